@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using JohnDeere.EIC.Models.RCD.Spatial;
+using JohnDeere.EIC.ModelsImpl.DataModels.RCD.Displays.Common;
+using TorraNor.LandeFen.CardManager;
+
+namespace TorraNor.LandeFen.CardManagers.Deere.GS3ForageHarvest
+{
+    internal class ForageCardReader : GSBaseCardReader
+    {
+        private static readonly Guid _key = new Guid("7975a0ea-5108-4629-885c-619572a86bd0");
+
+        internal ForageCardReader(string baseFolder, GSBaseCardManager manager, mpnCardOptions options)
+            : base(_key, baseFolder, MajorTaskType.ForageHarvest, 3, manager, options)
+        { }
+
+        protected override GSBaseCardFile CreateCardFileCore(string key, FileInfo fileInfo, RCDLogFile logFile,
+            string profile, int greenStarVersion, IList<IFieldFlagStream> flagStreams)
+        {
+            return new GSHarvestCardFile(key, fileInfo, logFile, profile, greenStarVersion, flagStreams, this);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace TorraNor.LandeFen.CardManagers.ISO
+{
+    public class AppData
+    {
+        public double EngagedArea { get; set; }
+    }
+}

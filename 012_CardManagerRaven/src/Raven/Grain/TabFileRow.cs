@@ -1,0 +1,80 @@
+using System;
+namespace TorraNor.LandeFen.CardManagers.Raven
+{
+    public class TabFileRow
+    {
+        private readonly string[] _row;
+        public TabFileRow(string[] row)
+        {
+            _row = row;
+        }
+        #region Interface
+        public double GetRowValueAsDouble(int columnIndex)
+        {
+            return double.Parse(_row[columnIndex]);
+        }
+        public int GetRowValueAsInt(int columnIndex)
+        {
+            return int.Parse(_row[columnIndex]);
+        }
+        #endregion
+        #region Properties
+        public string LegacyOpRegionKey
+        {
+            get
+            {
+                return _row[0];
+            }
+        }
+        public DateTime Timestamp
+        {
+            get
+            {
+                return DateTime.Parse(_row[1]);
+            }
+        }
+        public double Longitude
+        {
+            get
+            {
+                return double.Parse(_row[3]);
+            }
+        }
+        public double Latitude
+        {
+            get
+            {
+                return double.Parse(_row[2]);
+            }
+        }
+        public double Elevation
+        {
+            get
+            {
+                return double.Parse(_row[4]);
+            }
+        }
+        public double Heading
+        {
+            get
+            {
+                return double.Parse(_row[5]);
+            }
+        }
+        public double Speed
+        {
+            get
+            {
+                return double.Parse(_row[6]);
+            }
+        }
+        public string this[int index]
+        {
+            get
+            {
+                return _row[index];
+            }
+        }
+        #endregion
+    }
+}

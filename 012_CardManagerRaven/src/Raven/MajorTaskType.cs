@@ -1,0 +1,9 @@
+namespace TorraNor.LandeFen.CardManagers.Raven
+{
+    public enum MajorTaskType
+    {
+        None,
+        Application,
+        GrainHarvest
+    }
+}

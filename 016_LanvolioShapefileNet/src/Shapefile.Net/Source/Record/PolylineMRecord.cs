@@ -1,0 +1,154 @@
+using System.IO;
+using System.Collections.Generic;
+using System.Linq;
+using System;
+using TorraNor.Geometry;
+using TorraNor.Utilities;
+
+// Most cursory implementation: does not assume anything about which kinds of
+// dimensionality might be present in single shapefile
+
+namespace Lanvolio.Shapefile.Net
+{
+    public class PolylineMRecord : ShapeRecord
+    {
+        static PolylineMRecord()
+        {
+            RegisterSubclass ( ShapeType.PolylineM, Read );
+        }
+
+        private static PolylineMRecord Read ( int recordNumber, int length, byte[] data )
+        {
+            return new PolylineMRecord ( recordNumber, length, data );
+        }
+
+// Order: Box, Parts, Points, Range, Values
+
+        private BoundingBox boundingBox;
+        public BoundingBox BoundingBox =>
+            boundingBox ?? ( boundingBox =
+                !data.IsNullOrEmpty () ?
+                    BoundingBox.Read ( data, 0 ) :
+                lineString != null ?
+                    new BoundingBox ( lineString.Extent ) :
+                    BoundingBox.Compute ( Coords.Flatten () )
+            );
+        
+        private IList<IList<(double X, double Y)>> coords;
+        public IList<IList<(double X, double Y)>> Coords =>
+            coords ?? ( coords =
+                lineString != null ?
+                    lineString.ToCoordLists ().ToList () :
+                    ShapeUtil.ReadPolylineCoords ( data, 32, -1, -1 ).ToList ()
+            );
+        
+        private mpnCurve lineString;
+        public mpnCurve LineString =>
+            lineString ?? ( lineString =
+                coords != null ?
+                    coords.Count == 1 ?
+                        ShapeUtil.ToLineString ( coords[0] ) :
+                        ShapeUtil.ToMultiLineString ( coords ) :
+                    ShapeUtil.ReadPolyline ( data, 32, -1, -1 )
+            );
+
+        private Range mRange;
+        public Range MRange =>
+            mRange ?? ( mRange =
+                !data.IsNullOrEmpty () ?
+                    ShapeUtil.ReadFirstRange ( data ) :
+                    ShapeUtil.NoRange
+            );
+        
+        private IList<double> mValues;
+        public IList<double> MValues =>
+            mValues ?? ( mValues =
+                !data.IsNullOrEmpty () ?
+                    ShapeUtil.ReadFirstValues ( data ).ToList () :
+                    Enumerable.Repeat ( -1.1e+39, lineString.ToCoordLists ().SumCount () ).ToList ()
+            );
+
+        public override ShapeType ShapeType => ShapeType.PolylineM;
+
+        public override mpnGeometry Geometry => LineString;
+        
+        public PolylineMRecord ( int recordNumber, int length, byte[] data ) : base ( recordNumber, length, data )
+        {
+        }
+
+        public PolylineMRecord ( int recordNumber, int length, BoundingBox boundingBox, mpnCurve lineString, Range mRange, IList<double> mValues ) : base ( recordNumber, length, ShapeUtil.NoData )
+        {
+            this.boundingBox = boundingBox;
+            this.lineString = lineString;
+            this.mRange = mRange;
+            this.mValues = mValues;
+        }
+
+        protected override object GetCoords() => Coords;
+        
+        public override void ExtendBounds ( BoundingBox boundingBox, Range zRange, Range mRange )
+        {
+            if ( !BoundingBox.IsEmpty ) {
+                boundingBox.Extend ( BoundingBox );
+            } else if ( lineString != null ) {
+                boundingBox.Extend ( lineString.Extent );
+            } else {
+                boundingBox.Extend ( BoundingBox.Compute ( Coords.Flatten () ) );
+            }
+
+            if ( !MRange?.IsEmpty ?? false ) {
+                mRange.Extend ( MRange );
+            }
+            else if ( !MValues.IsNullOrEmpty () ) {
+                foreach ( var val in MValues ) {
+                    if ( val != -1.1e+39 ) {
+                        mRange.Extend ( val );
+                    }
+                }
+            }
+        }
+
+        public override void Write ( Stream w )
+        {
+            IList<int> partCounts;
+            IEnumerable<(double X, double Y)> flattened;
+            int count, pointCount;
+            BoundingBox bbox;
+            switch ( lineString ) {
+                case mpnLineString ls:
+                    partCounts = new int [ 1 ];
+                    flattened = ls.ToCoords ();
+                    count = 1;
+                    pointCount = ls.Count;
+                    bbox = new BoundingBox ( ls.Extent );
+                    break;
+                case mpnMultiLineString mls:
+                    partCounts = mls.GetLineStrings ().Counts ().GetStartIndices ().ToList ();
+                    flattened = mls.GetLineStrings ().SelectMany ( ShapeUtil.ToCoords );
+                    count = partCounts.Count - 1;
+                    pointCount = partCounts[ count ];
+                    partCounts.RemoveAt ( count );
+                    bbox = new BoundingBox ( mls.Extent );
+                    break;
+                default:
+                    partCounts = Coords.Counts ().GetStartIndices ().ToList ();
+                    flattened = Coords.Flatten ();
+                    count = Coords.Count;
+                    pointCount = partCounts[ partCounts.Count - 1 ]; partCounts.RemoveAt ( partCounts.Count - 1 );
+                    bbox = BoundingBox.Compute ( flattened );
+                    break;
+            }
+            
+            base.Write ( w );
+
+            bbox.Write ( w );
+            w.Write ( count );
+            w.Write ( pointCount );
+            partCounts.Write ( w );
+            flattened.Write ( w );
+            
+            MRange.Write ( w );
+            MValues.Write ( w );
+        }
+    }
+}
