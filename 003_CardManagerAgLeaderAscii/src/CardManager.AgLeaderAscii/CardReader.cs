@@ -201,13 +201,16 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderAscii
                 {
                     string name = Path.GetFileNameWithoutExtension(file.FullPath);
 
+                    if (onlyNewData && archive.HasFile(CardManager.Key, name))
+                        continue;
+
                     if (archiveSetRow == null)
                     {
                         archiveSetRow = CreateArchiveSet(archive, file, cropYear, "", comment);
                         result.ArchiveSets.Add(archiveSetRow);
                     }
 
-                    string possibility = Path.Combine(BaseFolder, name) + ".txt";
+                    string possibility = file.FullPath;
 
                     int size = 0;
 

@@ -44,7 +44,7 @@ namespace TorraNor.LandeFen.CardManagers.Loup
                 {
                     Column[] columns = null;
                     var harvestRecord = new HarvestRecord(this.Date ?? DateTime.MinValue);
-                    double cm2ToHa = mpnUOMConverter.ConvertUnits(1, mpnUnits.Centimeters, mpnUnits.Hectares);
+                    double cm2ToHa = mpnUOMConverter.ConvertUnits(1, mpnUnits.SquareCentimeters, mpnUnits.Hectares);
 
                     mpnCardMachine harvester = null;
 
@@ -141,7 +141,7 @@ namespace TorraNor.LandeFen.CardManagers.Loup
             var sqCmArea = site.Distance * site.Width;
             if (!double.IsNaN(sqCmArea))
             {
-                opRegionRow.Acres += mpnUOMConverter.ConvertUnits(sqCmArea, mpnUnits.Centimeters, mpnUnits.Acres);
+                opRegionRow.Acres += mpnUOMConverter.ConvertUnits(sqCmArea, mpnUnits.SquareCentimeters, mpnUnits.Acres);
 
                 var moisture = harvestRecord.MoistureContent;
                 site[region.AdjustmentIndex] = moisture;

@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using log4net;
+using log4net.Config;
+using TorraNor.FieldOps;
+using TorraNor.FieldOps.FCD;
+using TorraNor.LandeFen.CardManager;
+using TorraNor.LandeFen.Data;
+
+namespace TorraNor.LandeFen.Host
+{
+    /// <summary>The start: does the part of the LandeFen program that loads and runs the card managers.</summary>
+    public static class Program
+    {
+        private const int SitesShown = 3;
+
+        public static int Main(string[] args)
+        {
+            BasicConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()));
+
+            List<string> rest = args.Skip(1).Where(a => !a.StartsWith("--")).ToList();
+            string command = args.FirstOrDefault();
+            List<mpnCardManager> managers = CardManagerCatalog.Compose();
+
+            switch (command)
+            {
+                case "list":
+                    List(managers);
+                    return 0;
+                case "read" when rest.Count >= 1:
+                    Read(managers, rest[0], rest.ElementAtOrDefault(1));
+                    return 0;
+                case "archive" when rest.Count >= 2:
+                    Archive(managers, rest[0], rest[1], rest.ElementAtOrDefault(2), args.Contains("--only-new"));
+                    return 0;
+                default:
+                    Console.WriteLine("usage: list");
+                    Console.WriteLine("       read <card folder> [manager name]");
+                    Console.WriteLine("       archive <card folder> <archive folder> [manager name] [--only-new]");
+                    return 1;
+            }
+        }
+
+        private static void List(IEnumerable<mpnCardManager> managers)
+        {
+            foreach (mpnCardManager manager in managers)
+            {
+                var offers = new List<string>();
+                if (manager is mpnFieldOpsCardManager)
+                    offers.Add("reading");
+                Console.WriteLine($"{manager.Name}  {{{manager.Key}}}  {string.Join(", ", offers)}");
+            }
+        }
+
+        private static IEnumerable<mpnFieldOpsCardReader> Readers(IEnumerable<mpnCardManager> managers, string folder, string name)
+        {
+            foreach (mpnCardManager manager in CardManagerCatalog.Select(managers, name))
+            {
+                mpnFieldOpsCardReader reader = manager.GetFieldOpsCardReader(folder);
+                if (reader != null)
+                    yield return reader;
+            }
+        }
+
+        private static void Read(IEnumerable<mpnCardManager> managers, string folder, string name)
+        {
+            foreach (mpnFieldOpsCardReader reader in Readers(managers, folder, name))
+            {
+                Console.WriteLine($"== {reader.Name}");
+                PrintFiles(reader);
+                Console.WriteLine("Summary:");
+                Console.WriteLine(HtmlToText(reader.GetSummary()));
+
+                foreach (mpnFieldOpsCardFileReadResult result in reader.Process(null))
+                {
+                    foreach (mpnFieldOpRow fieldOp in result.FieldOps)
+                    {
+                        Console.WriteLine($"Field op '{fieldOp.Name}' ({fieldOp.Task}), {fieldOp.OpRegions.Count} op regions");
+                        foreach (mpnOpRegionRow region in fieldOp.OpRegions)
+                            PrintOpRegion(region);
+                    }
+                    foreach (mpnFieldOpsCardFileReadError error in result.Errors)
+                        Console.WriteLine($"Read error: {error.Exception.Message}");
+                }
+            }
+        }
+
+        private static void PrintFiles(mpnCardReader reader)
+        {
+            Console.WriteLine($"Files ({reader.Files.Count}):");
+            foreach (mpnCardFile file in reader.Files)
+            {
+                string properties = string.Join(", ", file.Properties.Select(p => $"{p.Key}={p.Value}"));
+                Console.WriteLine($"  {file.Key}  {(file.Selected ? "selected" : "not selected")}  {file.Date:yyyy-MM-dd HH:mm}  {properties}");
+            }
+        }
+
+        private static void PrintOpRegion(mpnOpRegionRow region)
+        {
+            int mappable = region.FCD.Count(s => s.Mappable);
+            Console.WriteLine($"  Op region '{region.Name}' {region.MonitorBrand} {region.MonitorModel}: {region.FCD.Count} sites ({mappable} mappable), {region.Acres:0.####} ac, {region.StartTime:yyyy-MM-dd HH:mm:ss} to {region.EndTime:yyyy-MM-dd HH:mm:ss}");
+            Console.WriteLine($"    Properties: {string.Join(", ", region.TaskPropertyUses.Select(p => $"{p.Name}={p.Value}"))}");
+            foreach (mpnComponentUseRow component in region.ComponentUses)
+                Console.WriteLine($"    Component {component.Name}: width {component.Width:0.###} m");
+            foreach (mpnProductUseRow product in region.ProductUses)
+                Console.WriteLine($"    Product '{product.Name}': quantity {product.SrcQuantity:0.####} over {product.SrcArea:0.##} {product.SrcAreaUnit}, rate {product.SrcRate:0.######}, {product.Acres:0.####} ac");
+            foreach (mpnSensorValueRow sensor in region.SensorValues)
+                Console.WriteLine($"    Sensor total {sensor.Name}: {sensor.Value:0.####}");
+            foreach (mpnFCDSites.FCDSite site in region.FCD.Take(SitesShown))
+            {
+                string values = string.Join(" ", region.SensorValues.Select(sv => $"{sv.Name}={site[sv.FCDIndex]:0.####}"));
+                Console.WriteLine($"    Site {site.Latitude:0.000000},{site.Longitude:0.000000} {values} width={site.Width:0.##}cm distance={site.Distance:0.##}cm pass={site.Pass}");
+            }
+        }
+
+        private static void Archive(IEnumerable<mpnCardManager> managers, string folder, string archiveFolder, string name, bool onlyNew)
+        {
+            var archive = new ArchiveDataSet(archiveFolder);
+            foreach (mpnFieldOpsCardReader reader in Readers(managers, folder, name))
+            {
+                Console.WriteLine($"== {reader.Name}");
+                mpnArchiveResult result = reader.Archive(null, archive, onlyNew, "Archived by the host", null);
+                Console.WriteLine($"Archive sets: {result.ArchiveSets.Count}");
+                foreach (ArchiveDataSet.ArchiveSetRow set in result.ArchiveSets)
+                {
+                    Console.WriteLine($"  Set {set.ArchiveSetKey} task '{set.TaskName}' season '{set.Season}' in {set.RawFolder}");
+                    foreach (ArchiveDataSet.ArchiveFileRow file in set.Files)
+                        Console.WriteLine($"    {file.Name} ({file.Size} KB)");
+                }
+            }
+            archive.Save();
+        }
+
+        private static string HtmlToText(string html)
+        {
+            string text = Regex.Replace(html, "<li>", "\n  - ");
+            text = Regex.Replace(text, "</p>|<ul>", "\n");
+            text = Regex.Replace(text, "<[^>]+>", "");
+            return Regex.Replace(text, "\n+", "\n").Trim();
+        }
+    }
+}

@@ -1,0 +1,216 @@
+// Stand-in for the LandeFen host: TorraNor.FieldOps, the field operations a card reader fills.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TorraNor.FieldOps.Enumerations;
+using TorraNor.FieldOps.FCD;
+using TorraNor.Utilities.Data;
+
+namespace TorraNor.FieldOps
+{
+    public class mpnFieldOps : List<mpnFieldOpRow>
+    {
+        public IEnumerable<mpnOpRegionRow> GetAllOpRegions()
+        {
+            return this.SelectMany(fieldOp => fieldOp.OpRegions);
+        }
+    }
+
+    public class mpnFieldOpTask
+    {
+        public mpnFieldOpTask(mpnFCD fcd, mpnTaskState state, mpnTaskCategory category, mpnTask task)
+        {
+            FCD = fcd;
+            State = state;
+            Category = category;
+            Task = task;
+        }
+
+        public mpnFCD FCD { get; }
+        public mpnTaskState State { get; }
+        public mpnTaskCategory Category { get; }
+        public mpnTask Task { get; }
+
+        public override string ToString()
+        {
+            return $"{FCD}/{State}/{Category}/{Task}";
+        }
+    }
+
+    public class mpnFieldOpRow
+    {
+        public mpnFieldOpRow(Guid key, string name, mpnFieldOpTask task)
+        {
+            Key = key;
+            Name = name;
+            Task = task;
+        }
+
+        public Guid Key { get; }
+        public string Name { get; set; }
+        public string SrcName { get; set; }
+        public mpnFieldOpTask Task { get; }
+        public List<mpnOpRegionRow> OpRegions { get; } = new List<mpnOpRegionRow>();
+    }
+
+    /// <summary>One logged region of a field op: its sites, its machine uses and its totals.</summary>
+    public class mpnOpRegionRow
+    {
+        public mpnOpRegionRow(string key, string taskName)
+        {
+            Key = key;
+            TaskName = taskName;
+        }
+
+        public string Key { get; }
+        public string TaskName { get; }
+        public string Name { get; set; }
+        public string SrcName { get; set; }
+        public string SrcCropName { get; set; }
+        public int SrcCropYear { get; set; }
+        public string MonitorBrand { get; set; }
+        public string MonitorModel { get; set; }
+        public Guid CardManagerRef { get; set; }
+        public double Acres { get; set; }
+        public DateTime DatePosted { get; set; }
+        public DateTimeOffset DateCreated { get; set; }
+        public DateTime? StartTime { get; set; }
+        public DateTime? EndTime { get; set; }
+        public DateTime SafeStartTime => StartTime ?? DateTime.MaxValue;
+        public DateTime SafeEndTime => EndTime ?? DateTime.MinValue;
+        public mpnFCDSites FCD { get; } = new mpnFCDSites();
+        public List<mpnComponentUseRow> ComponentUses { get; } = new List<mpnComponentUseRow>();
+        public List<mpnProductUseRow> ProductUses { get; } = new List<mpnProductUseRow>();
+        public List<mpnSensorValueRow> SensorValues { get; } = new List<mpnSensorValueRow>();
+        public List<mpnTaskPropertyUseRow> TaskPropertyUses { get; } = new List<mpnTaskPropertyUseRow>();
+    }
+
+    public class mpnComponentUseRow
+    {
+        public string Name { get; set; }
+        public string SrcRef { get; set; }
+        /// <summary>Working width in meters.</summary>
+        public double Width { get; set; }
+    }
+
+    public class mpnProductUseRow
+    {
+        public string Name { get; set; }
+        public string SrcName { get; set; }
+        public mpnProductType ProductType { get; set; }
+        public mpnProductForm ProductForm { get; set; }
+        public double Acres { get; set; }
+        public double SrcQuantity { get; set; }
+        public double SrcArea { get; set; }
+        public string SrcAreaUnit { get; set; }
+        public double SrcRate { get; set; }
+    }
+
+    public class mpnSensorValueRow
+    {
+        public string Name { get; set; }
+        public mpnSensorType SensorType { get; set; }
+        /// <summary>Index of this value's column in the op region's sites.</summary>
+        public int FCDIndex { get; set; }
+        public double Value { get; set; }
+        public double SrcValue { get; set; }
+    }
+
+    public class mpnTaskPropertyUseRow
+    {
+        public string Name { get; set; }
+        public string Value { get; set; }
+        public bool IsLoadProperty { get; set; }
+    }
+}
+
+namespace TorraNor.FieldOps.Enumerations
+{
+    public enum mpnFCD
+    {
+        Harvest,
+        Harvesting = Harvest,
+    }
+
+    public enum mpnTaskState
+    {
+        Logging,
+        Completed,
+    }
+
+    public enum mpnTaskCategory
+    {
+        Primary,
+        Actual,
+    }
+
+    public enum mpnTask
+    {
+        Harvest,
+        HarvestCrop = Harvest,
+    }
+}
+
+namespace TorraNor.FieldOps.FCD
+{
+    /// <summary>The logged sites of one op region.</summary>
+    public class mpnFCDSites : List<mpnFCDSites.FCDSite>
+    {
+        public class FCDSite
+        {
+            private double[] _values = new double[0];
+
+            public double Longitude { get; set; }
+            public double Latitude { get; set; }
+            /// <summary>Seconds since 1970-01-01 UTC.</summary>
+            public double UTC { get; set; }
+            /// <summary>Seconds.</summary>
+            public double Duration { get; set; }
+            public double Heading { get; set; }
+            /// <summary>Centimeters.</summary>
+            public double Width { get; set; }
+            /// <summary>Centimeters.</summary>
+            public double Distance { get; set; }
+            public double Elevation { get; set; }
+            public bool Engaged { get; set; }
+            public bool Mappable { get; set; }
+            public int Pass { get; set; }
+
+            /// <summary>The value of a sensor value column.</summary>
+            public double this[int index]
+            {
+                get { return index >= 0 && index < _values.Length ? _values[index] : 0d; }
+                set
+                {
+                    if (index >= _values.Length)
+                        Array.Resize(ref _values, index + 1);
+                    _values[index] = value;
+                }
+            }
+        }
+
+        public FCDSite NewSite()
+        {
+            var site = new FCDSite();
+            Add(site);
+            return site;
+        }
+
+        /// <summary>Sites are held as they are made, so nothing stays pending.</summary>
+        public void AcceptChanges()
+        {
+        }
+    }
+}
+
+namespace TorraNor.FieldOps.Editors
+{
+    public static class mpnHarvestFieldOpCleaner
+    {
+        /// <summary>Drops the harvest field ops that hold no op region.</summary>
+        public static void FixHarvestFieldOps(mpnFieldOps fieldOps)
+        {
+            fieldOps.RemoveAll(fieldOp => fieldOp.OpRegions.Count == 0);
+        }
+    }
+}

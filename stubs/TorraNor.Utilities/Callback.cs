@@ -1,0 +1,37 @@
+// Stand-in for the LandeFen host: TorraNor.Utilities.UI progress callbacks.
+namespace TorraNor.Utilities.UI
+{
+    public interface ImpnCallback
+    {
+        void ShowProgress(int minimum, int maximum, string message);
+        /// <summary>Moves the progress on; false when the user cancelled.</summary>
+        bool Increment();
+        void EndProgress();
+    }
+
+    /// <summary>Forwards progress to a callback that may be null.</summary>
+    public class mpnCallbackForwarder : ImpnCallback
+    {
+        private readonly ImpnCallback _callback;
+
+        public mpnCallbackForwarder(ImpnCallback callback)
+        {
+            _callback = callback;
+        }
+
+        public void ShowProgress(int minimum, int maximum, string message)
+        {
+            _callback?.ShowProgress(minimum, maximum, message);
+        }
+
+        public bool Increment()
+        {
+            return _callback == null || _callback.Increment();
+        }
+
+        public void EndProgress()
+        {
+            _callback?.EndProgress();
+        }
+    }
+}
