@@ -40,13 +40,11 @@ namespace TorraNor.LandeFen.CardManager
             Key = key;
             BaseFolder = baseFolder;
             CardManager = manager;
-            Options = options;
         }
 
         public Guid Key { get; }
         public string BaseFolder { get; }
         public mpnCardManager CardManager { get; }
-        public mpnCardOptions Options { get; }
         public string Name => CardManager.Name;
         public bool HasData { get; protected set; }
 
