@@ -88,7 +88,6 @@ namespace TorraNor.FieldOps
     public class mpnComponentUseRow
     {
         public string Name { get; set; }
-        public string SrcRef { get; set; }
         /// <summary>Working width in meters.</summary>
         public double Width { get; set; }
     }
@@ -97,8 +96,6 @@ namespace TorraNor.FieldOps
     {
         public string Name { get; set; }
         public string SrcName { get; set; }
-        public mpnProductType ProductType { get; set; }
-        public mpnProductForm ProductForm { get; set; }
         public double Acres { get; set; }
         public double SrcQuantity { get; set; }
         public double SrcArea { get; set; }

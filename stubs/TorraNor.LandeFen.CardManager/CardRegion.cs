@@ -70,16 +70,10 @@ namespace TorraNor.LandeFen.CardManager
         public void PopulateMachineUseHierarchy(mpnCardMachine machine)
         {
             foreach (mpnCardComponent component in machine.Components)
-                OpRegionRow.ComponentUses.Add(new mpnComponentUseRow { Name = component.Name, SrcRef = component.Ref });
+                OpRegionRow.ComponentUses.Add(new mpnComponentUseRow { Name = component.Name });
 
             foreach (mpnCardContainer container in machine.Containers)
-                OpRegionRow.ProductUses.Add(new mpnProductUseRow
-                {
-                    Name = container.Product.Name,
-                    SrcName = container.Product.Name,
-                    ProductType = container.Product.ProductType,
-                    ProductForm = container.Product.ProductForm,
-                });
+                OpRegionRow.ProductUses.Add(new mpnProductUseRow { Name = container.Product.Name, SrcName = container.Product.Name });
 
             foreach (mpnCardSensor sensor in machine.Components.SelectMany(c => c.Sensors))
             {

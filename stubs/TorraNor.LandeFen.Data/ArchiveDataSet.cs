@@ -40,7 +40,6 @@ namespace TorraNor.LandeFen.Data
                 Season = season,
                 CropYear = cropYear,
                 Comment = comment,
-                Created = DateTime.Now,
             };
             row.RawFolder = Path.Combine(Folder, "Raw", row.ArchiveSetKey.ToString());
             Directory.CreateDirectory(row.RawFolder);
@@ -62,7 +61,6 @@ namespace TorraNor.LandeFen.Data
             public string Season { get; set; }
             public int? CropYear { get; set; }
             public string Comment { get; set; }
-            public DateTime Created { get; set; }
             public string RawFolder { get; set; }
             public List<ArchiveFileRow> Files { get; set; } = new List<ArchiveFileRow>();
 
