@@ -9,6 +9,8 @@ using TorraNor.FieldOps;
 using TorraNor.FieldOps.FCD;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.LandeFen.Data;
+using TorraNor.GIS.GuidancePatterns;
+using TorraNor.Resource.Data;
 
 namespace TorraNor.LandeFen.Host
 {
@@ -36,10 +38,14 @@ namespace TorraNor.LandeFen.Host
                 case "archive" when rest.Count >= 2:
                     Archive(managers, rest[0], rest[1], rest.ElementAtOrDefault(2), args.Contains("--only-new"));
                     return 0;
+                case "resources" when rest.Count >= 1:
+                    Resources(managers, rest[0], rest.ElementAtOrDefault(1));
+                    return 0;
                 default:
                     Console.WriteLine("usage: list");
                     Console.WriteLine("       read <card folder> [manager name]");
                     Console.WriteLine("       archive <card folder> <archive folder> [manager name] [--only-new]");
+                    Console.WriteLine("       resources <card folder> [manager name]");
                     return 1;
             }
         }
@@ -51,6 +57,8 @@ namespace TorraNor.LandeFen.Host
                 var offers = new List<string>();
                 if (manager is mpnFieldOpsCardManager)
                     offers.Add("reading");
+                if (manager.CanReadResourcesCards)
+                    offers.Add("resources");
                 Console.WriteLine($"{manager.Name}  {{{manager.Key}}}  {string.Join(", ", offers)}");
             }
         }
@@ -132,6 +140,30 @@ namespace TorraNor.LandeFen.Host
                 }
             }
             archive.Save();
+        }
+
+        private static void Resources(IEnumerable<mpnCardManager> managers, string folder, string name)
+        {
+            foreach (mpnCardManager manager in CardManagerCatalog.Select(managers, name))
+            {
+                mpnResourcesCardReader reader = manager.GetResourcesCardReader(folder);
+                if (reader == null || !reader.HasData)
+                    continue;
+                Console.WriteLine($"== {reader.Name}");
+                PrintFiles(reader);
+                mpnResourceDataSet resources = reader.ReadSetup();
+                foreach (mpnResourceDataSet.BusinessRow grower in resources.Business)
+                    Console.WriteLine($"Grower '{grower.Name}'");
+                foreach (mpnResourceDataSet.FarmRow farm in resources.Farm)
+                    Console.WriteLine($"Farm '{farm.Name}' of {resources.Business.Find(b => b.Key == farm.BusinessKey)?.Name}");
+                foreach (mpnResourceDataSet.FieldRow field in resources.Field)
+                    Console.WriteLine($"Field '{field.Name}' of {resources.Farm.Find(f => f.Key == field.FarmKey)?.Name}");
+                foreach (mpnResourceDataSet.GuidancePatternRow row in resources.GuidancePattern)
+                {
+                    int points = row.GuidancePattern is mpnCurveGuidancePattern curve ? curve.Curve.Count : 2;
+                    Console.WriteLine($"Guidance pattern '{row.Name}' ({row.GuidancePattern.GetType().Name}, {points} points) from {row.Source}, field {resources.Field.Find(f => f.Key == row.RelatedDomainKey)?.Name}");
+                }
+            }
         }
 
         private static string HtmlToText(string html)

@@ -49,7 +49,7 @@ namespace TorraNor.FieldOps
         public Guid Key { get; }
         public string Name { get; set; }
         public string SrcName { get; set; }
-        public mpnFieldOpTask Task { get; }
+        public mpnFieldOpTask Task { get; set; }
         public List<mpnOpRegionRow> OpRegions { get; } = new List<mpnOpRegionRow>();
     }
 
@@ -70,17 +70,20 @@ namespace TorraNor.FieldOps
         public int SrcCropYear { get; set; }
         public string MonitorBrand { get; set; }
         public string MonitorModel { get; set; }
+        public string MonitorVersion { get; set; }
         public Guid CardManagerRef { get; set; }
         public double Acres { get; set; }
-        public DateTime DatePosted { get; set; }
+        public DateTimeOffset DatePosted { get; set; }
         public DateTimeOffset DateCreated { get; set; }
-        public DateTime? StartTime { get; set; }
-        public DateTime? EndTime { get; set; }
-        public DateTime SafeStartTime => StartTime ?? DateTime.MaxValue;
-        public DateTime SafeEndTime => EndTime ?? DateTime.MinValue;
+        public DateTimeOffset? StartTime { get; set; }
+        public DateTimeOffset? EndTime { get; set; }
+        public DateTimeOffset SafeStartTime => StartTime ?? DateTimeOffset.MaxValue;
+        public DateTimeOffset SafeEndTime => EndTime ?? DateTimeOffset.MinValue;
         public mpnFCDSites FCD { get; } = new mpnFCDSites();
         public List<mpnComponentUseRow> ComponentUses { get; } = new List<mpnComponentUseRow>();
         public List<mpnProductUseRow> ProductUses { get; } = new List<mpnProductUseRow>();
+        public List<mpnContainerUseRow> ContainerUses { get; } = new List<mpnContainerUseRow>();
+        public List<mpnSensorUseRow> SensorUses { get; } = new List<mpnSensorUseRow>();
         public List<mpnSensorValueRow> SensorValues { get; } = new List<mpnSensorValueRow>();
         public List<mpnTaskPropertyUseRow> TaskPropertyUses { get; } = new List<mpnTaskPropertyUseRow>();
     }
@@ -95,12 +98,33 @@ namespace TorraNor.FieldOps
     public class mpnProductUseRow
     {
         public string Name { get; set; }
+        /// <summary>The card product this use is of.</summary>
+        public object Resource { get; set; }
+        /// <summary>The mix this product is an element of, or null.</summary>
+        public Guid? MixKey { get; set; }
         public string SrcName { get; set; }
         public double Acres { get; set; }
         public double SrcQuantity { get; set; }
         public double SrcArea { get; set; }
         public string SrcAreaUnit { get; set; }
         public double SrcRate { get; set; }
+    }
+
+    public class mpnContainerUseRow
+    {
+        public string Name { get; set; }
+        /// <summary>The card container this use is of.</summary>
+        public object Resource { get; set; }
+    }
+
+    public class mpnSensorUseRow
+    {
+        public string Name { get; set; }
+        /// <summary>The card sensor this use is of.</summary>
+        public object Resource { get; set; }
+        public mpnSensorUseRow MasterUse { get; set; }
+        public mpnContainerUseRow ContainerUse { get; set; }
+        public List<mpnSensorValueRow> SensorValues { get; } = new List<mpnSensorValueRow>();
     }
 
     public class mpnSensorValueRow
@@ -123,28 +147,44 @@ namespace TorraNor.FieldOps
 
 namespace TorraNor.FieldOps.Enumerations
 {
+    public enum mpnSourceModes
+    {
+        Constant,
+        Active,
+        Card,
+    }
+
     public enum mpnFCD
     {
         Harvest,
         Harvesting = Harvest,
+        Default,
+        ActualApplied,
     }
 
     public enum mpnTaskState
     {
         Logging,
         Completed,
+        Complete = Completed,
+        InProgress,
     }
 
     public enum mpnTaskCategory
     {
         Primary,
         Actual,
+        TargetRow,
+        Nutrient,
+        Planting,
     }
 
     public enum mpnTask
     {
         Harvest,
         HarvestCrop = Harvest,
+        Unknown,
+        Planting,
     }
 }
 
@@ -156,6 +196,8 @@ namespace TorraNor.FieldOps.FCD
         public class FCDSite
         {
             private double[] _values = new double[0];
+
+            internal mpnFCDSites Owner { get; set; }
 
             public double Longitude { get; set; }
             public double Latitude { get; set; }
@@ -186,11 +228,19 @@ namespace TorraNor.FieldOps.FCD
             }
         }
 
+        /// <summary>A new site, held in this list.</summary>
         public FCDSite NewSite()
         {
-            var site = new FCDSite();
-            Add(site);
+            var site = new FCDSite { Owner = this };
+            base.Add(site);
             return site;
+        }
+
+        /// <summary>Holds the site; one made by <see cref="NewSite"/> is held already.</summary>
+        public new void Add(FCDSite site)
+        {
+            if (site.Owner != this)
+                base.Add(site);
         }
 
         /// <summary>Sites are held as they are made, so nothing stays pending.</summary>

@@ -2,7 +2,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using TorraNor.FieldOps.FCD;
+using TorraNor.Resource.Data;
 
 namespace TorraNor.LandeFen.CardManager
 {
@@ -24,7 +26,8 @@ namespace TorraNor.LandeFen.CardManager
         public mpnCardReader CardReader { get; }
         public string FullPath { get; set; }
         public bool Selected { get; set; }
-        public DateTime? Date { get; set; }
+        public virtual DateTime? Date { get; set; }
+        public string CardID { get; set; }
         public mpnCardFileProperties Properties { get; } = new mpnCardFileProperties();
 
         public string Name
@@ -45,8 +48,67 @@ namespace TorraNor.LandeFen.CardManager
             set { Properties.Set(mpnCardReader.SeasonPropertyName, value); }
         }
 
+        public string Grower
+        {
+            get { return Properties.Get(mpnCardReader.GrowerPropertyName); }
+            set { Properties.Set(mpnCardReader.GrowerPropertyName, value); }
+        }
+
+        public string Farm
+        {
+            get { return Properties.Get(mpnCardReader.FarmPropertyName); }
+            set { Properties.Set(mpnCardReader.FarmPropertyName, value); }
+        }
+
+        public string Field
+        {
+            get { return Properties.Get(mpnCardReader.FieldPropertyName); }
+            set { Properties.Set(mpnCardReader.FieldPropertyName, value); }
+        }
+
+        public string Crop
+        {
+            get { return Properties.Get(mpnCardReader.CropPropertyName); }
+            set { Properties.Set(mpnCardReader.CropPropertyName, value); }
+        }
+
         /// <summary>The date to use when the file has none: when it was last written.</summary>
-        public DateTime DefaultDate => File.Exists(FullPath) ? File.GetLastWriteTime(FullPath) : DateTime.MinValue;
+        public virtual DateTime DefaultDate => File.Exists(FullPath) ? File.GetLastWriteTime(FullPath) : DateTime.MinValue;
+
+        /// <summary>The grower, farm and field of the file's properties.</summary>
+        protected mpnCardField CreateFieldFromGFFProperties()
+        {
+            return new mpnCardField { Grower = Grower, Farm = Farm, Field = Field };
+        }
+
+        /// <summary>The grower of that name in the resources, added the first time.</summary>
+        public static mpnResourceDataSet.BusinessRow GetOrAddBusinessResource(mpnResourceDataSet resources, string grower)
+        {
+            mpnResourceDataSet.BusinessRow row = resources.Business.FirstOrDefault(b => b.Name == grower);
+            if (row == null)
+                resources.Business.Add(row = new mpnResourceDataSet.BusinessRow { Key = Guid.NewGuid(), Name = grower });
+            return row;
+        }
+
+        /// <summary>The grower's farm of that name in the resources, added the first time.</summary>
+        public static mpnResourceDataSet.FarmRow GetOrAddFarmResource(mpnResourceDataSet resources, string grower, string farm)
+        {
+            Guid businessKey = GetOrAddBusinessResource(resources, grower).Key;
+            mpnResourceDataSet.FarmRow row = resources.Farm.FirstOrDefault(f => f.BusinessKey == businessKey && f.Name == farm);
+            if (row == null)
+                resources.Farm.Add(row = new mpnResourceDataSet.FarmRow { Key = Guid.NewGuid(), Name = farm, BusinessKey = businessKey });
+            return row;
+        }
+
+        /// <summary>The farm's field of that name in the resources, added the first time.</summary>
+        public static mpnResourceDataSet.FieldRow GetOrAddFieldResource(mpnResourceDataSet resources, string grower, string farm, string field)
+        {
+            Guid farmKey = GetOrAddFarmResource(resources, grower, farm).Key;
+            mpnResourceDataSet.FieldRow row = resources.Field.FirstOrDefault(f => f.FarmKey == farmKey && f.Name == field);
+            if (row == null)
+                resources.Field.Add(row = new mpnResourceDataSet.FieldRow { Key = Guid.NewGuid(), Name = field, FarmKey = farmKey });
+            return row;
+        }
 
         /// <summary>A new pass starts where the implement is engaged again.</summary>
         protected virtual void SetPass(mpnFCDSites.FCDSite site, bool engaged, mpnCardRegion region)
@@ -62,6 +124,13 @@ namespace TorraNor.LandeFen.CardManager
             foreach (mpnFCDSites.FCDSite site in fcd)
                 site.Mappable = site.Mappable && (site.Latitude != 0 || site.Longitude != 0);
         }
+    }
+
+    public class mpnCardField
+    {
+        public string Grower { get; set; }
+        public string Farm { get; set; }
+        public string Field { get; set; }
     }
 
     public class mpnCardFileProperties : Dictionary<string, string>

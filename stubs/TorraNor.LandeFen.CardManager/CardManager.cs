@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using TorraNor.FieldOps;
 using TorraNor.LandeFen.Data;
+using TorraNor.Resource.Data;
 using TorraNor.Utilities.UI;
 
 namespace TorraNor.LandeFen.CardManager
@@ -21,6 +22,28 @@ namespace TorraNor.LandeFen.CardManager
         {
             return null;
         }
+
+        public virtual bool CanReadResourcesCards => false;
+
+        /// <summary>A reader of the setup resources on a card.</summary>
+        public virtual mpnResourcesCardReader GetResourcesCardReader(string baseFolder, mpnCardOptions options = null)
+        {
+            return null;
+        }
+
+        public virtual bool CanWriteCards => false;
+
+        /// <summary>A writer of the resources and prescriptions to a card in the folder.</summary>
+        public virtual mpnCardWriter GetCardWriter(string baseFolder, mpnResourceDataSet resources, mpnProductDataSet productDataSet, mpnVRAWriterConfiguration configuration)
+        {
+            return null;
+        }
+
+        /// <summary>An exporter of the export request to a card in the folder.</summary>
+        public virtual Exporter.ICardExporter CreateCardExporter(string outputPath, Exporter.Export export, int? version)
+        {
+            return null;
+        }
     }
 
     public abstract class mpnFieldOpsCardManager : mpnCardManager
@@ -34,6 +57,11 @@ namespace TorraNor.LandeFen.CardManager
     public abstract class mpnCardReader
     {
         public const string SeasonPropertyName = "Season";
+        public const string GrowerPropertyName = "Grower";
+        public const string FarmPropertyName = "Farm";
+        public const string FieldPropertyName = "Field";
+        public const string CropPropertyName = "Crop";
+        public const string DatePropertyName = "Date";
 
         protected mpnCardReader(Guid key, string baseFolder, mpnCardManager manager, mpnCardOptions options)
         {
@@ -52,10 +80,6 @@ namespace TorraNor.LandeFen.CardManager
 
         protected abstract mpnCardFiles FilesCore { get; }
 
-        public abstract string GetSummary();
-
-        public abstract mpnArchiveResult Archive(ImpnCallback callback, ArchiveDataSet archive, bool onlyNewData, string comment, int? cropYear, bool disableSplitting = false);
-
         /// <summary>The files under a folder that match the pattern, without hidden or system files and unreadable folders.</summary>
         public static IEnumerable<string> EnumerateValidFiles(string folder, string searchPattern, SearchOption searchOption)
         {
@@ -73,9 +97,15 @@ namespace TorraNor.LandeFen.CardManager
         }
 
         /// <summary>The file's key: its path under the card folder.</summary>
-        protected string GetStandardFileKey(FileInfo fileInfo)
+        protected virtual string GetStandardFileKey(FileInfo fileInfo)
         {
             return Path.GetRelativePath(Path.GetFullPath(BaseFolder), fileInfo.FullName).Replace('\\', '/');
+        }
+
+        /// <summary>Whether the shapefile's .shx and .dbf files are beside it.</summary>
+        public static bool IsShapefileComplete(string shapefile)
+        {
+            return File.Exists(shapefile) && File.Exists(Path.ChangeExtension(shapefile, ".shx")) && File.Exists(Path.ChangeExtension(shapefile, ".dbf"));
         }
 
         protected bool GetShouldProcessFile(mpnCardFile file)
@@ -99,12 +129,22 @@ namespace TorraNor.LandeFen.CardManager
 
         public abstract string TypeOfFieldOps { get; }
 
+        public abstract string GetSummary();
+
+        public abstract mpnArchiveResult Archive(ImpnCallback callback, ArchiveDataSet archive, bool onlyNewData, string comment, int? cropYear, bool disableSplitting = false);
+
         public virtual IEnumerable<mpnFieldOpsCardFileReadResult> Process(ImpnCallback callback)
         {
             return ProcessOneFileType(callback);
         }
 
         public abstract IEnumerable<mpnFieldOpsCardFileReadResult> ProcessOneFileType(ImpnCallback cb);
+
+        /// <summary>The bytes of the folder's files that match the pattern, subfolders included.</summary>
+        public static long DirectorySize(string folder, string searchPattern)
+        {
+            return Directory.GetFiles(folder, searchPattern, SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
+        }
 
         /// <summary>Drops the op regions that no site was logged in, and takes their times from the sites where unset.</summary>
         protected void PostProcessOpRegions(mpnFieldOps fieldOps)
@@ -119,6 +159,22 @@ namespace TorraNor.LandeFen.CardManager
                 }
             }
         }
+    }
+
+    /// <summary>A reader of the setup resources (growers, farms, fields, guidance patterns) on a card.</summary>
+    public abstract class mpnResourcesCardReader : mpnCardReader
+    {
+        protected mpnResourcesCardReader(Guid key, string baseFolder, mpnCardManager manager, mpnCardOptions options)
+            : base(key, baseFolder, manager, options)
+        {
+        }
+
+        public mpnResourceDataSet ReadSetup()
+        {
+            return ReadSetupCore();
+        }
+
+        protected abstract mpnResourceDataSet ReadSetupCore();
     }
 
     public class mpnFieldOpsCardFileReadResult
@@ -158,6 +214,10 @@ namespace TorraNor.LandeFen.CardManager
 
         public ArchiveDataSet Archive { get; }
         public mpnArchiveSets ArchiveSets { get; } = new mpnArchiveSets();
+    }
+
+    public class mpnArchiveSetList : List<ArchiveDataSet.ArchiveSetRow>
+    {
     }
 
     public class mpnArchiveSets : List<ArchiveDataSet.ArchiveSetRow>

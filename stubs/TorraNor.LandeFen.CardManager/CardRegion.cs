@@ -4,7 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using TorraNor.FieldOps;
 using TorraNor.FieldOps.FCD;
+using TorraNor.FieldOps.Enumerations;
 using TorraNor.Utilities.Data;
+using TorraNor.Utilities.UOM;
 
 namespace TorraNor.LandeFen.CardManager
 {
@@ -19,6 +21,16 @@ namespace TorraNor.LandeFen.CardManager
             _fieldOp = fieldOp;
         }
 
+        /// <summary>Drops the regions that no site was logged in, and their op regions.</summary>
+        public void DeleteSparseRegions()
+        {
+            foreach (var pair in _regions.Where(r => r.Value.FCDSites.Count == 0).ToList())
+            {
+                _fieldOp.OpRegions.Remove(pair.Value.OpRegionRow);
+                _regions.Remove(pair.Key);
+            }
+        }
+
         /// <summary>The region of that key, made with a new op region in the field op the first time.</summary>
         public mpnCardRegion GetRegion(string key, int index, string taskName, object field)
         {
@@ -26,7 +38,7 @@ namespace TorraNor.LandeFen.CardManager
             {
                 var opRegion = new mpnOpRegionRow(key, taskName);
                 _fieldOp.OpRegions.Add(opRegion);
-                region = new mpnCardRegion(opRegion);
+                region = new mpnCardRegion(opRegion) { CardField = field };
                 _regions.Add(key, region);
             }
             return region;
@@ -45,6 +57,11 @@ namespace TorraNor.LandeFen.CardManager
 
         public mpnOpRegionRow OpRegionRow { get; }
         public mpnFCDSites FCDSites => OpRegionRow.FCD;
+        public List<mpnSensorValueRow> SensorValues => OpRegionRow.SensorValues;
+        /// <summary>The grower, farm and field the region was logged in, or null.</summary>
+        public object CardField { get; set; }
+        /// <summary>The running statistics of each sensor value column.</summary>
+        public Dictionary<int, mpnStats> StatsCollection { get; } = new Dictionary<int, mpnStats>();
 
         /// <summary>Site column of the yield flow; -1 until the machine is set.</summary>
         public int FlowIndex { get; private set; } = -1;
@@ -66,21 +83,36 @@ namespace TorraNor.LandeFen.CardManager
         public bool LastEngaged { get; set; }
         public int LastPass { get; set; }
 
-        /// <summary>Adds the uses of the machine's components, products and sensor values to the op region.</summary>
+        /// <summary>Adds the uses of the machine's components, containers with their products, sensors and sensor values to the op region.</summary>
         public void PopulateMachineUseHierarchy(mpnCardMachine machine)
         {
             foreach (mpnCardComponent component in machine.Components)
-                OpRegionRow.ComponentUses.Add(new mpnComponentUseRow { Name = component.Name });
+                OpRegionRow.ComponentUses.Add(new mpnComponentUseRow { Name = component.Name, Width = component.Width });
 
+            var containerUses = new Dictionary<mpnCardContainer, mpnContainerUseRow>();
             foreach (mpnCardContainer container in machine.Containers)
-                OpRegionRow.ProductUses.Add(new mpnProductUseRow { Name = container.Product.Name, SrcName = container.Product.Name });
+            {
+                OpRegionRow.ProductUses.Add(new mpnProductUseRow { Name = container.Product.Name, SrcName = container.Product.Name, Resource = container.Product });
+                containerUses[container] = new mpnContainerUseRow { Name = container.Name, Resource = container };
+                OpRegionRow.ContainerUses.Add(containerUses[container]);
+            }
 
+            var sensorUses = new Dictionary<mpnCardSensor, mpnSensorUseRow>();
             foreach (mpnCardSensor sensor in machine.Components.SelectMany(c => c.Sensors))
             {
+                var sensorUse = new mpnSensorUseRow { Name = sensor.Name, Resource = sensor };
+                sensorUse.MasterUse = sensor.Master != null && sensorUses.TryGetValue(sensor.Master, out mpnSensorUseRow master) ? master : null;
+                sensorUse.ContainerUse = sensor.Container != null ? containerUses[sensor.Container] : null;
+                sensorUses[sensor] = sensorUse;
+                OpRegionRow.SensorUses.Add(sensorUse);
+
                 foreach (mpnCardSensorValue value in sensor.Values)
                 {
                     int index = OpRegionRow.SensorValues.Count;
-                    OpRegionRow.SensorValues.Add(new mpnSensorValueRow { Name = value.Name, SensorType = value.SensorType, FCDIndex = index });
+                    var valueRow = new mpnSensorValueRow { Name = value.Name, SensorType = value.SensorType, FCDIndex = index };
+                    OpRegionRow.SensorValues.Add(valueRow);
+                    sensorUse.SensorValues.Add(valueRow);
+                    StatsCollection[index] = new mpnStats();
 
                     // A sensor that fills a container measures the flow, one that does not adjusts it.
                     if (sensor.Container != null && FlowIndex < 0)
@@ -89,6 +121,30 @@ namespace TorraNor.LandeFen.CardManager
                         AdjustmentIndex = index;
                 }
             }
+        }
+
+        /// <summary>Sets the product use's rate (the area-weighted average of its sensor, times the factor), area and quantity.</summary>
+        public void SetProductUseValues(mpnCardProduct product, bool allSectionsInline, bool isMix, mpnUnits applicationUnit, double factor)
+        {
+            mpnProductUseRow productUse = OpRegionRow.ProductUses.FirstOrDefault(p => p.Resource == product);
+            mpnSensorValueRow value = OpRegionRow.SensorUses
+                .Where(s => s.MasterUse == null && s.ContainerUse.CardContainer()?.Product == product)
+                .SelectMany(s => s.SensorValues).FirstOrDefault();
+            if (productUse == null || value == null)
+                return;
+            mpnStats stats = StatsCollection[value.FCDIndex];
+            productUse.SrcRate = stats.WeightedAverage * factor;
+            productUse.SrcArea = mpnUOMConverter.ConvertUnits(stats.Weight, mpnUnits.SquareCentimeters, mpnUnits.Hectares);
+            productUse.SrcAreaUnit = "ha";
+            productUse.SrcQuantity = productUse.SrcRate * productUse.SrcArea;
+            productUse.Acres = mpnUOMConverter.ConvertUnits(stats.Weight, mpnUnits.SquareCentimeters, mpnUnits.Acres);
+        }
+
+        /// <summary>A field op that applied seed is a planting.</summary>
+        public void UpdateAsAppliedFieldOpByProductPrecedence(mpnCardProducts products, mpnFieldOpRow fieldOp)
+        {
+            if (products.Any(p => p.Type == mpnProductType.Seed))
+                fieldOp.Task = new mpnFieldOpTask(fieldOp.Task.FCD, fieldOp.Task.State, mpnTaskCategory.Planting, mpnTask.Planting);
         }
 
         public void AddTaskPropertyUse(string name, string value, bool isLoadProperty)
@@ -151,6 +207,26 @@ namespace TorraNor.LandeFen.CardManager
         private static double ToRadians(double degrees)
         {
             return degrees * Math.PI / 180;
+        }
+    }
+
+    /// <summary>The card resources behind an op region's uses.</summary>
+    public static class mpnCardUseExtensions
+    {
+        public static mpnCardProduct CardProduct(this mpnProductUseRow use)
+        {
+            return use?.Resource as mpnCardProduct;
+        }
+
+        public static mpnCardContainer CardContainer(this mpnContainerUseRow use)
+        {
+            return use?.Resource as mpnCardContainer;
+        }
+
+        /// <summary>The use of the first sensor that matches.</summary>
+        public static mpnSensorUseRow FindByResource(this List<mpnSensorUseRow> uses, Func<mpnCardSensor, bool> match)
+        {
+            return uses.FirstOrDefault(u => u.Resource is mpnCardSensor sensor && match(sensor));
         }
     }
 }

@@ -13,6 +13,16 @@ namespace TorraNor.LandeFen.CardManager
             return $"<p><font size='3' face='verdana' color='{color}'><b>{name} Summary</b></font></p>";
         }
 
+        public static string FormatCardCount(int count)
+        {
+            return FormatLine(count == 1 ? "1 card found" : $"{count} cards found");
+        }
+
+        public static string FormatCardLocation(string location)
+        {
+            return FormatLine($"<b>Card: {location}</b>");
+        }
+
         public static string FormatGrowers(IEnumerable<string> growers)
         {
             return growers.Any() ? FormatList("This card contains the data for the growers listed below:", growers) : "";

@@ -7,6 +7,8 @@ namespace TorraNor.Utilities.UI
         /// <summary>Moves the progress on; false when the user cancelled.</summary>
         bool Increment();
         void EndProgress();
+        /// <summary>False when the user cancelled.</summary>
+        bool Continue { get; }
     }
 
     /// <summary>Forwards progress to a callback that may be null.</summary>
@@ -33,5 +35,7 @@ namespace TorraNor.Utilities.UI
         {
             _callback?.EndProgress();
         }
+
+        public bool Continue => _callback == null || _callback.Continue;
     }
 }

@@ -1,28 +1,38 @@
 // Stand-in for the LandeFen host: TorraNor.Utilities.Data, resource enumerations and running statistics.
 namespace TorraNor.Utilities.Data
 {
-    public enum mpnSourceModes
-    {
-        Constant,
-        Active,
-    }
-
     public enum mpnSensorType
     {
         SeparatorLoad,
         Volume,
+        AppliedRate,
     }
 
     public enum mpnProductType
     {
         Grain,
         Crop,
+        Yield,
+        Seed,
+        Fertilizer,
+        Unspecified,
+    }
+
+    /// <summary>The product types a card reader tests for.</summary>
+    public static class eProductType
+    {
+        public const mpnProductType Seed = mpnProductType.Seed;
     }
 
     public enum mpnProductForm
     {
         Dry,
         Solid,
+        Red,
+        Seed,
+        Liquid,
+        Lanvolio,
+        Unspecified,
     }
 
     /// <summary>Running sum and area-weighted average of a logged value.</summary>

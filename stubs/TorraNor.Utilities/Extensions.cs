@@ -14,7 +14,7 @@ namespace TorraNor.Utilities
                 return null;
             try
             {
-                return (T)Convert.ChangeType(text.Trim(), typeof(T), System.Globalization.CultureInfo.InvariantCulture);
+                return (T)System.ComponentModel.TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text.Trim());
             }
             catch (Exception)
             {
@@ -31,9 +31,40 @@ namespace TorraNor.Utilities
 
     public static class StringExtensions
     {
+        /// <summary>The last <paramref name="length"/> characters.</summary>
+        public static string Right(this string text, int length)
+        {
+            return text.Substring(Math.Max(0, text.Length - length));
+        }
+
+        /// <summary>The path relative to this folder.</summary>
+        public static string GetRelativePath(this string folder, string path)
+        {
+            return System.IO.Path.GetRelativePath(folder, path);
+        }
+
         public static bool IsNullOrEmpty(this string text)
         {
             return string.IsNullOrEmpty(text);
+        }
+
+        public static bool IsNotNullOrEmpty(this string text)
+        {
+            return !string.IsNullOrEmpty(text);
+        }
+
+        /// <summary>The text as a file or folder name: the characters a Windows name cannot hold are replaced by '_', or left out when <paramref name="replace"/> is false.</summary>
+        public static string AsValidFilename(this string text, bool replace = false)
+        {
+            var sb = new StringBuilder();
+            foreach (char c in text ?? "")
+            {
+                if (c >= ' ' && "\"<>|:*?\\/".IndexOf(c) < 0)
+                    sb.Append(c);
+                else if (replace)
+                    sb.Append('_');
+            }
+            return sb.ToString();
         }
 
         /// <summary>Splits one comma-separated line; commas inside double quotes do not split, the quotes stay.</summary>
@@ -58,6 +89,30 @@ namespace TorraNor.Utilities
             }
             values.Add(value.ToString());
             return values.ToArray();
+        }
+    }
+
+    public static class EnumerableExtensions
+    {
+        /// <summary>Adds the items to the list given and returns it.</summary>
+        public static TList ToList<T, TList>(this IEnumerable<T> items, TList list) where TList : ICollection<T>
+        {
+            foreach (T item in items)
+                list.Add(item);
+            return list;
+        }
+    }
+
+    public static class mpnStringEx
+    {
+        public static bool IsNullOrEmpty(string text)
+        {
+            return string.IsNullOrEmpty(text);
+        }
+
+        public static bool IsNotNullOrEmpty(string text)
+        {
+            return !string.IsNullOrEmpty(text);
         }
     }
 

@@ -15,4 +15,12 @@ namespace TorraNor.Utilities.Logging
             logger.Error(message, ex);
         }
     }
+
+    public static class mpnILogExtensions
+    {
+        public static void Info(ILog logger, string message)
+        {
+            logger.Info(message);
+        }
+    }
 }

@@ -1,13 +1,10 @@
 using log4net;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.LandeFen.Data;
-using TorraNor.Extensions;
 using TorraNor.FieldOps;
 using TorraNor.FieldOps.Editors;
 using TorraNor.FieldOps.Enumerations;
-using TorraNor.FieldOps.Reports;
 using TorraNor.GIS.Data;
-using TorraNor.GIS.DataProviders.File;
 using TorraNor.Utilities;
 using TorraNor.Utilities.UI;
 using Newtonsoft.Json;

@@ -60,9 +60,9 @@ namespace Lanvolio.Shapefile.Net {
                 if (lineString == null) {
                     if (coords != null) {
                         if (coords.Count == 1) {
-                            lineString = ToLineString(coords[0]);
+                            lineString = ShapeUtil.ToLineString(coords[0]);
                         } else {
-                            lineString = ToMultiLineString(coords);
+                            lineString = ShapeUtil.ToMultiLineString(coords);
                         }
                     } else {
                         lineString = ShapeUtil.ReadPolyline(this.data, 32);
@@ -102,7 +102,7 @@ namespace Lanvolio.Shapefile.Net {
             get  {
                 if (mValues == null) {
                     if (this.data.IsNullOrEmpty()) {
-                        mValues = Enumerable.Repeat(-1.1e+39, lineString == null ? SumCount(Coords) : SumCount(lineString.GetLineStrings())).ToList();
+                        mValues = Enumerable.Repeat(-1.1e+39, lineString == null ? ShapeUtil.SumCount(Coords) : ShapeUtil.SumCount(lineString.GetLineStrings())).ToList();
                     } else {
                         mValues = ShapeUtil.ReadSecondValues(this.data).ToList();
                     }
@@ -195,7 +195,7 @@ namespace Lanvolio.Shapefile.Net {
 
         public override void Write(Stream w)
         {
-            var partStarts = GetStartIndices(Counts(Coords)).ToList();
+            var partStarts = ShapeUtil.GetStartIndices(ShapeUtil.Counts(Coords)).ToList();
             var points = ShapeUtil.Flatten(Coords);
             int numParts = Coords.Count;
             int numPoints = partStarts[partStarts.Count - 1];

@@ -17,7 +17,7 @@ namespace Lanvolio.Shapefile.Net
 
 		static ShapeRecord()
 		{
-			var subclasses = new[] { typeof(PointRecord), typeof(PointMRecord), typeof(PointZRecord),
+			var subclasses = new[] { typeof(NullShapeRecord), typeof(PointRecord), typeof(PointMRecord), typeof(PointZRecord),
 				typeof(MultiPointRecord), typeof(MultiPointMRecord), typeof(MultiPointZRecord),
 				typeof(PolylineRecord), typeof(PolylineMRecord), typeof(PolylineZRecord),
 				typeof(PolygonRecord), typeof(PolygonMRecord), typeof(PolygonZRecord), };
@@ -27,11 +27,11 @@ namespace Lanvolio.Shapefile.Net
 
 		protected static void RegisterSubclass(
 			ShapeType shapeType, ReadDelegate read,
-			mpnGeographyType[] geometryTypes, FromGeometryDelegate fromGeometry)
+			mpnGeographyType[] subtypes = null, FromGeometryDelegate fromGeometry = null)
 		{
 			creatorsByShapeType.Add(shapeType, read);
-			if (geometryTypes != null)
-				foreach (var geometryType in geometryTypes)
+			if (subtypes != null)
+				foreach (var geometryType in subtypes)
 					creatorsByGeometryType.Add(geometryType, fromGeometry);
 		}
 

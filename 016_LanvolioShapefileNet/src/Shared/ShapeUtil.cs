@@ -19,7 +19,7 @@ namespace Lanvolio.Shapefile.Net
 
         public static IEnumerable<T> Flatten<T>(this IEnumerable<IEnumerable<T>> source) => source.SelectMany(x => x);
 
-        public static (int types, int parts) GetCounts(mpnCurve c)
+        public static (int types, int parts) GetCounts(this mpnCurve c)
         {
             switch (c) {
                 case mpnLineString ls:
@@ -67,7 +67,7 @@ namespace Lanvolio.Shapefile.Net
                 yield return hole.Count;
         }
 
-        public static IEnumerable<int> GetStartIndices(IEnumerable<int> lengths)
+        public static IEnumerable<int> GetStartIndices(this IEnumerable<int> lengths)
         {
             var start = 0;
             foreach (var length in lengths) {
@@ -80,7 +80,7 @@ namespace Lanvolio.Shapefile.Net
         public static IEnumerable<(double x, double y)> ReadCoords(Stream r, int count) => Enumerable.Range(0, count).Select(
             _ => (StreamUtils.ReadDouble(r), StreamUtils.ReadDouble(r)));
 
-        public static IEnumerable<(double x, double y)> ReadCoords(byte[] data, int offset)
+        public static IEnumerable<(double x, double y)> ReadCoords(this byte[] data, int offset)
         {
             int count = StreamUtils.ReadInt32(data, offset);
             CheckCounts(data, offset + 4, 0, count, 16);
@@ -100,7 +100,7 @@ namespace Lanvolio.Shapefile.Net
         public static IEnumerable<double> ReadDoubles(Stream r, int count) => Enumerable.Range(0, count).Select(
             _ => StreamUtils.ReadDouble(r));
 
-        public static IEnumerable<double> ReadDoubles(byte[] data, int offset, int count) => Enumerable.Range(0, count).Select(
+        public static IEnumerable<double> ReadDoubles(this byte[] data, int offset, int count) => Enumerable.Range(0, count).Select(
             i => StreamUtils.ReadDouble(data, offset + i * 8));
 
         public static Range ReadFirstRange(byte[] data)

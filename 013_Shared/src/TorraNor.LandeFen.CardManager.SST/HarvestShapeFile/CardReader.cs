@@ -2,18 +2,15 @@ using log4net;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.LandeFen.Data;
 using TorraNor.ApiBridge.SST;
-using TorraNor.Extensions;
 using TorraNor.FieldOps;
 using TorraNor.FieldOps.Editors;
 using TorraNor.FieldOps.Enumerations;
-using TorraNor.FieldOps.Reports;
 using TorraNor.GIS.Data;
 using TorraNor.GIS.DataProviders.Shapefile;
 using TorraNor.Utilities;
 using TorraNor.Utilities.Data;
 using TorraNor.Utilities.UI;
 using TorraNor.Utilities.UOM;
-using TorraNor.UtilityClasses.Threading;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -273,6 +270,7 @@ namespace TorraNor.LandeFen.CardManagers.SST.HarvestShapefile
                     //Archive shapefiles
 
                     string fileName = Path.GetFileNameWithoutExtension(cardFile.FullPath).Replace("'", "");
+                    if (onlyNewData && archive.HasFile(CardManager.Key, fileName)) continue;
 
                     if (set == null)
                     {

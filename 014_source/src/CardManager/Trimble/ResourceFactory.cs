@@ -1,23 +1,21 @@
 using TorraNor.LandeFen.CardManager;
 using TorraNor.Geometry;
-using TorraNor.GIS.Transforms;
 using TorraNor.Utilities;
 using TorraNor.Utilities.Data;
-using TorraNor.Utilities.File;
 using TorraNor.Utilities.UOM;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Lanvolio.Shapefile.Net;
-using Lanvolio.Shapefile.Net.Gis;
-using TorraNor.Utilities.Extensibility;
 using TorraNor.FieldOps.Enumerations;
 using System.ComponentModel.Composition;
 using TorraNor.Resource.Interfaces;
 
 namespace TorraNor.LandeFen.CardManagers.Trimble
 {
+    using Shapefile = Lanvolio.Shapefile.Net.Shapefile;
+
     public class ResourceFactory
     {
         public const mpnUnits OffsetUnit = mpnUnits.Foot;

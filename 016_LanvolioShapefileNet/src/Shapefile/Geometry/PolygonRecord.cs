@@ -157,7 +157,7 @@ namespace Lanvolio.Shapefile.Net
             else
             {
                 boundingBox.Extend(
-                    Shapefile.Net.BoundingBox.Compute(
+                    Lanvolio.Shapefile.Net.BoundingBox.Compute(
                         ShapeUtil.Flatten<(double, double)>(Coords)));
             }
         }
@@ -189,7 +189,7 @@ namespace Lanvolio.Shapefile.Net
                 starts = ShapeUtil.GetStartIndices(ShapeUtil.Counts<(double, double)>(Coords))
                                   .ToList();
                 points = ShapeUtil.Flatten<(double, double)>(Coords);
-                polygonBoundingBox = Shapefile.Net.BoundingBox.Compute(points);
+                polygonBoundingBox = Lanvolio.Shapefile.Net.BoundingBox.Compute(points);
             }
             numPoints = starts[starts.Count - 1];
             starts.RemoveAt(starts.Count - 1);

@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using Lanvolio.Shapefile.Net;
 using TorraNor.Geometry;
-using AppliedCardFile = TorraNor.LandeFen.CardManager.Generator.Applied;
+using AppliedCardFile = TorraNor.LandeFen.CardManagers.Trimble.AppliedCardFile;
 
 namespace TorraNor.LandeFen.CardManagers.Trimble
 {
+    using Shapefile = Lanvolio.Shapefile.Net.Shapefile;
+
     class CoverageFeature
     {
         public static IEnumerable<CoverageFeature> GetAll(Shapefile coverage)

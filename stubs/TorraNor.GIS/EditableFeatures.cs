@@ -1,0 +1,217 @@
+// Stand-in for the LandeFen host: TorraNor.GIS.Data editable feature sets (features whose values are set), attribute columns with type, size and unit, copies, and surfaces: square cells over a boundary, each with the values of the zone it lies in.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using TorraNor.Geometry;
+using TorraNor.Utilities.Data;
+
+namespace TorraNor.GIS.Data
+{
+    public partial class mpnGISFeatureAttribute
+    {
+        /// <summary>The value type: double, DateTime or string (a group attribute); null when unknown.</summary>
+        public Type Type { get; set; }
+        public int MaxLength { get; set; }
+        public int Decimals { get; set; }
+        /// <summary>The unit of the values, such as "lb/ac"; null when none.</summary>
+        public string Unit { get; set; }
+        internal mpnGISFeatureSet FeatureSet { get; set; }
+
+        /// <summary>A name a dBase column can have: letters, digits and '_', at most 10 characters.</summary>
+        public static string GetValidAttributeName(string name)
+        {
+            var sb = new StringBuilder();
+            foreach (char c in name ?? "")
+                sb.Append(char.IsAsciiLetterOrDigit(c) ? c : '_');
+            string valid = sb.Length > 10 ? sb.ToString(0, 10) : sb.ToString();
+            return valid.Length > 0 ? valid : "Value";
+        }
+
+        /// <summary>The stand-in keeps no set points (the values a controller was given); there is nothing to clear.</summary>
+        public void ClearSetPointData()
+        {
+        }
+
+        /// <summary>The attribute's numeric values over the features of its set, weighted by their area (each feature counts 1 when it has none).</summary>
+        public mpnStats GetStats()
+        {
+            var stats = new mpnStats();
+            foreach (mpnGISFeature feature in (IEnumerable<mpnGISFeature>)FeatureSet ?? Enumerable.Empty<mpnGISFeature>())
+            {
+                if (feature.GetRawValue(this) is IConvertible value && !(value is string) && !(value is DateTime))
+                    stats.Increment(value.ToDouble(null), feature.Geometry is mpnRegion region ? region.Acres : 1d);
+            }
+            return stats;
+        }
+    }
+
+    public partial class mpnGISFeatureAttributes
+    {
+        internal mpnGISFeatureSet Owner { get; set; }
+
+        public mpnGISFeatureAttribute Add(string name, Type type, int maxLength, int decimals, string unit = null)
+        {
+            var attribute = new mpnGISFeatureAttribute(name, Count) { Type = type, MaxLength = maxLength, Decimals = decimals, Unit = unit, FeatureSet = Owner };
+            Add(attribute);
+            return attribute;
+        }
+
+        /// <summary>Adds a text attribute.</summary>
+        public mpnGISFeatureAttribute AddGroupAttribute(string name, int maxLength)
+        {
+            return Add(name, typeof(string), maxLength, 0);
+        }
+
+        /// <summary>Adds an attribute like one of another set.</summary>
+        public mpnGISFeatureAttribute Import(mpnGISFeatureAttribute source)
+        {
+            return Add(source.Name, source.Type, source.MaxLength, source.Decimals, source.Unit);
+        }
+    }
+
+    public partial class mpnGISFeatureSet : IEnumerable<mpnGISFeature>
+    {
+        public mpnGISFeatureSet()
+        {
+            Attributes.Owner = this;
+        }
+
+        IEnumerator<mpnGISFeature> IEnumerable<mpnGISFeature>.GetEnumerator() => Enumerable.Empty<mpnGISFeature>().GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => ((IEnumerable<mpnGISFeature>)this).GetEnumerator();
+    }
+
+    /// <summary>A feature set whose features take values.</summary>
+    public abstract class mpnGISEditableFeatureSet : mpnGISFeatureSet
+    {
+    }
+
+    public partial class mpnGISVectorFeatureSet
+    {
+        /// <summary>A new feature without values; add the attributes first.</summary>
+        public mpnGISVectorFeature AddFeature(mpnGeometry geometry)
+        {
+            var feature = new mpnGISVectorFeature(this, geometry, new object[Attributes.Count]);
+            _features.Add(feature);
+            return feature;
+        }
+    }
+
+    public partial class mpnGISFeature
+    {
+        public mpnGISFeatureSet Parent => FeatureSet;
+
+        public object this[mpnGISFeatureAttribute attribute] => GetRawValue(attribute);
+    }
+
+    public class mpnGISEditableFeature : mpnGISFeature
+    {
+        private readonly object[] _values;
+
+        internal mpnGISEditableFeature(mpnGISFeatureSet featureSet, mpnGeometry geometry, object[] values)
+            : base(featureSet, geometry, values)
+        {
+            _values = values;
+        }
+
+        public new object this[string name]
+        {
+            get => base[name];
+            set => this[Attributes[name] ?? throw new ArgumentException($"No attribute '{name}'", nameof(name))] = value;
+        }
+
+        public new object this[mpnGISFeatureAttribute attribute]
+        {
+            get => GetRawValue(attribute);
+            set => _values[attribute.Index] = value;
+        }
+    }
+
+    public class mpnGISVectorFeature : mpnGISEditableFeature
+    {
+        internal mpnGISVectorFeature(mpnGISFeatureSet featureSet, mpnGeometry geometry, object[] values)
+            : base(featureSet, geometry, values)
+        {
+        }
+    }
+
+    public static class mpnGISFeatureSetFactory
+    {
+        /// <summary>An editable copy: the same attributes, geometries and values.</summary>
+        public static mpnGISFeatureSet Copy(mpnGISFeatureSet source)
+        {
+            var copy = new mpnGISVectorFeatureSet();
+            foreach (mpnGISFeatureAttribute attribute in source.Attributes)
+                copy.Attributes.Import(attribute);
+            foreach (mpnGISFeature feature in source)
+            {
+                mpnGISVectorFeature f = copy.AddFeature(feature.Geometry);
+                for (int i = 0; i < copy.Attributes.Count; i++)
+                    f[copy.Attributes[i]] = feature.GetRawValue(source.Attributes[i]);
+            }
+            return copy;
+        }
+    }
+
+    /// <summary>A raster surface: square cells of <see cref="CellSize"/> meters over its constraint.</summary>
+    public abstract class mpnGISSurfaceFeatureSet : mpnGISVectorFeatureSet
+    {
+        protected mpnGISSurfaceFeatureSet(mpnGeometry constraint, double cellSize)
+        {
+            Constraint = constraint;
+            CellSize = cellSize;
+        }
+
+        public mpnGeometry Constraint { get; }
+        public double CellSize { get; }
+    }
+
+    /// <summary>A surface of cells aligned to longitude and latitude.</summary>
+    public class mpnGISCartesianSurfaceFeatureSet : mpnGISSurfaceFeatureSet
+    {
+        public mpnGISCartesianSurfaceFeatureSet(mpnGeometry boundary, double cellSize)
+            : base(boundary, cellSize)
+        {
+        }
+    }
+
+    /// <summary>Fills a surface from a feature set: each cell whose centre lies in the constraint takes the values of the feature that holds its centre.</summary>
+    public class mpnGISSpatialMerger
+    {
+        private const double MetersPerDegree = 6371008.8 * Math.PI / 180;
+
+        public mpnGISSpatialMerger(mpnGeometry constraint)
+        {
+            Constraint = constraint;
+        }
+
+        public mpnGeometry Constraint { get; }
+
+        public void Merge(mpnGISSurfaceFeatureSet surface, mpnGISFeatureSet source)
+        {
+            mpnGISFeatureAttribute[] attributes = source.Attributes.Select(a => surface.Attributes[a.Name] ?? surface.Attributes.Import(a)).ToArray();
+            mpnExtent extent = Constraint.Extent;
+            double dy = surface.CellSize / MetersPerDegree;
+            double dx = dy / Math.Cos((extent.MinY + extent.MaxY) / 2 * Math.PI / 180);
+            for (double y = extent.MinY; y < extent.MaxY; y += dy)
+            {
+                for (double x = extent.MinX; x < extent.MaxX; x += dx)
+                {
+                    var centre = new mpnPoint(x + dx / 2, y + dy / 2);
+                    mpnGISFeature zone = Holds(Constraint, centre) ? source.FirstOrDefault(f => Holds(f.Geometry, centre)) : null;
+                    if (zone == null)
+                        continue;
+                    mpnGISVectorFeature cell = surface.AddFeature(mpnGeometry.CreatePolygon(new[] { new mpnPoint(x, y), new mpnPoint(x + dx, y), new mpnPoint(x + dx, y + dy), new mpnPoint(x, y + dy) }, false));
+                    for (int i = 0; i < attributes.Length; i++)
+                        cell[attributes[i]] = zone.GetRawValue(source.Attributes[i]);
+                }
+            }
+        }
+
+        private static bool Holds(mpnGeometry area, mpnPoint point)
+        {
+            return area is mpnRegion region && region.GetPolygons().Any(p => p.Shell.Contains(point) && !p.Holes.Any(h => h.Contains(point)));
+        }
+    }
+}

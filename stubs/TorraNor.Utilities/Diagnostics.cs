@@ -1,0 +1,53 @@
+// Stand-in for the LandeFen host: TorraNor.Utilities diagnostics (the messages a card writer or exporter hands back) and the rounding methods of MathUtils.
+using System;
+using System.Collections.Generic;
+
+namespace TorraNor.Utilities
+{
+    public enum mpnDiagnosticType
+    {
+        Information,
+        Warning,
+        Error,
+    }
+
+    public class mpnDiagnostic
+    {
+        public mpnDiagnosticType Type { get; set; }
+        public string Message { get; set; }
+        /// <summary>What the message is about (a work item, a crop zone, a prescription).</summary>
+        public string Context { get; set; }
+        /// <summary>The step that gave the message.</summary>
+        public string Source { get; set; }
+        public Exception Exception { get; set; }
+
+        public override string ToString()
+        {
+            return $"{Type}: {Message} ({Context})";
+        }
+    }
+
+    public class mpnDiagnostics : List<mpnDiagnostic>
+    {
+        public void Add(mpnDiagnosticType type, string message, string context, string source = null, Exception exception = null)
+        {
+            Add(new mpnDiagnostic { Type = type, Message = message, Context = context, Source = source, Exception = exception });
+        }
+
+        /// <summary>Adds the messages of other diagnostics (none when they are these).</summary>
+        public void Add(mpnDiagnostics other)
+        {
+            if (other != null && !ReferenceEquals(other, this))
+                AddRange(other);
+        }
+    }
+
+    public static class MathUtils
+    {
+        public enum mpnRoundMethod
+        {
+            Nearest,
+            Down,
+        }
+    }
+}
