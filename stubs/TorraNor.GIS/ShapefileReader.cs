@@ -1,7 +1,6 @@
 // Stand-in for the LandeFen host: TorraNor.GIS.DataProviders.Shapefile, the shapefile reader. It hands on to NetTopologySuite.IO.Esri.Shapefile.
 using System.Linq;
 using NetTopologySuite.Geometries;
-using NetTopologySuite.IO.Esri;
 using TorraNor.Geometry;
 using TorraNor.GIS.Data;
 
@@ -32,38 +31,12 @@ namespace TorraNor.GIS.DataProviders.Shapefile
             return featureSet;
         }
 
+        /// <summary>The geometry; a shape of one part comes as that part (a line string, a polygon).</summary>
         private static mpnGeometry ToGeometry(NetTopologySuite.Geometries.Geometry geometry)
         {
-            switch (geometry)
-            {
-                case null:
-                    return null;
-                case Point p when p.IsEmpty:
-                    return null;
-                case Point p:
-                    return mpnGeometry.CreatePoint(p.X, p.Y);
-                case LinearRing ring:
-                    return mpnGeometry.CreateLinearRing(ToPoints(ring));
-                case LineString line:
-                    return mpnGeometry.CreateLineString(ToPoints(line));
-                case Polygon polygon:
-                    return mpnGeometry.CreatePolygon(mpnGeometry.CreateLinearRing(ToPoints(polygon.Shell)), polygon.Holes.Select(h => mpnGeometry.CreateLinearRing(ToPoints(h))));
-                case GeometryCollection single when single.NumGeometries == 1 && !(single is MultiPoint):
-                    return ToGeometry(single.GetGeometryN(0));
-                case MultiPoint points:
-                    return mpnGeometry.CreateMultiPoint(points.Coordinates.Select(c => new mpnPoint(c.X, c.Y)));
-                case MultiLineString lines:
-                    return mpnGeometry.CreateMultiLineString(lines.Geometries.Select(g => (mpnCurve)ToGeometry(g)));
-                case MultiPolygon polygons:
-                    return mpnGeometry.CreateMultiPolygon(polygons.Geometries.Select(g => (mpnRegion)ToGeometry(g)));
-                default:
-                    return null;
-            }
-        }
-
-        private static System.Collections.Generic.IEnumerable<mpnPoint> ToPoints(LineString line)
-        {
-            return line.Coordinates.Select(c => new mpnPoint(c.X, c.Y));
+            if (geometry is GeometryCollection single && single.NumGeometries == 1 && !(single is MultiPoint))
+                geometry = single.GetGeometryN(0);
+            return mpnGeometry.FromNts(geometry);
         }
     }
 }
