@@ -82,7 +82,6 @@ namespace TorraNor.FieldOps
         public mpnFCDSites FCD { get; } = new mpnFCDSites();
         public List<mpnComponentUseRow> ComponentUses { get; } = new List<mpnComponentUseRow>();
         public List<mpnProductUseRow> ProductUses { get; } = new List<mpnProductUseRow>();
-        public List<mpnContainerUseRow> ContainerUses { get; } = new List<mpnContainerUseRow>();
         public List<mpnSensorUseRow> SensorUses { get; } = new List<mpnSensorUseRow>();
         public List<mpnSensorValueRow> SensorValues { get; } = new List<mpnSensorValueRow>();
         public List<mpnTaskPropertyUseRow> TaskPropertyUses { get; } = new List<mpnTaskPropertyUseRow>();

@@ -94,7 +94,6 @@ namespace TorraNor.LandeFen.CardManager
             {
                 OpRegionRow.ProductUses.Add(new mpnProductUseRow { Name = container.Product.Name, SrcName = container.Product.Name, Resource = container.Product });
                 containerUses[container] = new mpnContainerUseRow { Name = container.Name, Resource = container };
-                OpRegionRow.ContainerUses.Add(containerUses[container]);
             }
 
             var sensorUses = new Dictionary<mpnCardSensor, mpnSensorUseRow>();

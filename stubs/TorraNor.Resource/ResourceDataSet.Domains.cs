@@ -111,7 +111,6 @@ namespace TorraNor.Resource.Data
         public class CropZoneRow : mpnDataRow, ImpnCropZone, ImpnDomainRow
         {
             public Guid Key { get; set; }
-            public Guid CropZoneKey => Key;
             public string Name { get; set; }
             public Guid FieldKey { get; set; }
             public Guid? CropKey { get; set; }
@@ -144,7 +143,6 @@ namespace TorraNor.Resource.Data
         /// <summary>A map layer of a domain; a variety layer has a "Variety" attribute.</summary>
         public class LayerRow : mpnDataRow
         {
-            public Guid LayerKey { get; set; }
             public Guid DomainKey { get; set; }
             public string Name { get; set; }
             public mpnGISFeatureSet GISFeatureSet { get; set; }
