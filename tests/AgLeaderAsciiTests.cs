@@ -28,7 +28,7 @@ namespace TorraNor.LandeFen.Tests
             Assert.Equal(42.030014, load.FCD[1].Latitude);
             Assert.Equal(909.07, load.FCD[0].Width, 6);
             Assert.Equal(160, load.FCD[1].Distance, 6);
-            Assert.Equal(15.6, load.FCD[1][1], 6);
+            Assert.Equal(15.6, load.FCD[1][1].Value, 6);
             Assert.False(load.FCD[2].Mappable);
             Assert.Equal("Corn", load.ProductUses[0].Name);
             Assert.Equal(12.5 + 13.1 + 600, load.ProductUses[0].SrcQuantity, 6);

@@ -26,8 +26,8 @@ namespace TorraNor.LandeFen.Tests
             Assert.Equal((42.0301, -93.62), (region.FCD[1].Latitude, region.FCD[1].Longitude));
             Assert.Equal(1111.95, region.FCD[1].Distance, 2);
             Assert.Equal(600, region.FCD[1].Width);
-            Assert.Equal(14.7, region.FCD[1][1], 6);
-            Assert.Equal(0.62 / (1111.95 * 600 * 1e-8), region.FCD[1][0], 1);
+            Assert.Equal(14.7, region.FCD[1][1].Value, 6);
+            Assert.Equal(0.62 / (1111.95 * 600 * 1e-8), region.FCD[1][0].Value, 1);
             Assert.Equal(1.8, region.ProductUses[0].SrcQuantity, 6);
             Assert.Equal("Wheat", region.ProductUses[0].Name);
             Assert.Equal(2 * 1111.95 * 600 / 40468564.224, region.Acres, 5);

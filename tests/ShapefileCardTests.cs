@@ -51,7 +51,7 @@ namespace TorraNor.LandeFen.Tests
             mpnOpRegionRow region = Assert.Single(Assert.Single(Cards.Read(reader)).OpRegions);
             // Five features, two closed at 10:00:02, make four spans; the last, at 0.7 m/s, lasts three seconds.
             Assert.Equal(6, region.FCD.Count);
-            Assert.Equal(new[] { 34000d, 34500, 33800, 34200, 34200, 34200 }, region.FCD.Select(s => s[0]));
+            Assert.Equal(new double?[] { 34000, 34500, 33800, 34200, 34200, 34200 }, region.FCD.Select(s => s[0]));
             Assert.Equal(2.2 / 0.7 / 3, region.FCD[5].Duration, 2);
             Assert.Equal(1219, region.FCD[0].Width, 6);
             Assert.Equal(98.5, region.FCD[0][region.SensorValues.Single(v => v.Name == "Singulation").FCDIndex]);

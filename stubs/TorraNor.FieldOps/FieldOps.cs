@@ -50,7 +50,22 @@ namespace TorraNor.FieldOps
         public string Name { get; set; }
         public string SrcName { get; set; }
         public mpnFieldOpTask Task { get; set; }
+        public mpnFieldOpTask FieldOpTask => Task;
+        /// <summary>What the field op did, as told from its data.</summary>
+        public mpnTask TaskType { get; set; }
         public List<mpnOpRegionRow> OpRegions { get; } = new List<mpnOpRegionRow>();
+    }
+
+    public static class mpnFieldOpTaskTypesFactory
+    {
+        /// <summary>What a field op did, told from the products its op regions used: seeding is planting, else its task.</summary>
+        public static mpnTask FindFromFieldOpData(mpnFieldOpRow fieldOp)
+        {
+            var types = fieldOp.OpRegions.SelectMany(r => r.ProductUses).Select(u => u.Resource).OfType<TorraNor.LandeFen.CardManager.mpnCardProduct>().Select(p => p.Type).ToList();
+            if (types.Contains(mpnProductType.Seed))
+                return mpnTask.Planting;
+            return types.Contains(mpnProductType.Tillage) ? mpnTask.Tillage : fieldOp.Task.Task;
+        }
     }
 
     /// <summary>One logged region of a field op: its sites, its machine uses and its totals.</summary>
@@ -90,6 +105,8 @@ namespace TorraNor.FieldOps
     public class mpnComponentUseRow
     {
         public string Name { get; set; }
+        /// <summary>The card component this use is of.</summary>
+        public object Resource { get; set; }
         /// <summary>Working width in meters.</summary>
         public double Width { get; set; }
     }
@@ -128,6 +145,8 @@ namespace TorraNor.FieldOps
 
     public class mpnSensorValueRow
     {
+        /// <summary>The card sensor value this row is of.</summary>
+        public object Resource { get; set; }
         public string Name { get; set; }
         public mpnSensorType SensorType { get; set; }
         /// <summary>Index of this value's column in the op region's sites.</summary>
@@ -151,6 +170,8 @@ namespace TorraNor.FieldOps.Enumerations
         Constant,
         Active,
         Card,
+        Parameter,
+        Required,
     }
 
     public enum mpnFCD
@@ -159,6 +180,8 @@ namespace TorraNor.FieldOps.Enumerations
         Harvesting = Harvest,
         Default,
         ActualApplied,
+        Display,
+        ADAPT,
     }
 
     public enum mpnTaskState
@@ -176,14 +199,20 @@ namespace TorraNor.FieldOps.Enumerations
         TargetRow,
         Nutrient,
         Planting,
+        Harvest,
+        Application,
+        Field,
     }
 
     public enum mpnTask
     {
         Harvest,
         HarvestCrop = Harvest,
+        Harvesting = Harvest,
         Unknown,
         Planting,
+        General,
+        Tillage,
     }
 }
 
@@ -194,9 +223,12 @@ namespace TorraNor.FieldOps.FCD
     {
         public class FCDSite
         {
-            private double[] _values = new double[0];
+            private double?[] _values = new double?[0];
 
             internal mpnFCDSites Owner { get; set; }
+
+            /// <summary>The component (section) uses working at this site.</summary>
+            public HashSet<object> EngagedComponents { get; } = new HashSet<object>();
 
             public double Longitude { get; set; }
             public double Latitude { get; set; }
@@ -215,9 +247,9 @@ namespace TorraNor.FieldOps.FCD
             public int Pass { get; set; }
 
             /// <summary>The value of a sensor value column.</summary>
-            public double this[int index]
+            public double? this[int index]
             {
-                get { return index >= 0 && index < _values.Length ? _values[index] : 0d; }
+                get { return index >= 0 && index < _values.Length ? _values[index] : null; }
                 set
                 {
                     if (index >= _values.Length)

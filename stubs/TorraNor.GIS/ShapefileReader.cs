@@ -1,4 +1,5 @@
 // Stand-in for the LandeFen host: TorraNor.GIS.DataProviders.Shapefile, the shapefile reader. It hands on to NetTopologySuite.IO.Esri.Shapefile.
+using System;
 using System.Linq;
 using NetTopologySuite.Geometries;
 using TorraNor.Geometry;
@@ -6,8 +7,21 @@ using TorraNor.GIS.Data;
 
 namespace TorraNor.GIS.DataProviders.Shapefile
 {
-    public static class mpnShapefileReader
+    public class mpnShapefileReader : IDisposable
     {
+        /// <summary>Reads the features of the shapefile, as <see cref="ReadIntoGISVectorFeatureSet"/> does.</summary>
+        public mpnShapefileReader(string path, Options options = null)
+        {
+            FeatureSet = ReadIntoGISVectorFeatureSet(path, options);
+        }
+
+        public mpnGISVectorFeatureSet FeatureSet { get; }
+
+        /// <summary>The file is closed once read, so nothing stays open.</summary>
+        public void Dispose()
+        {
+        }
+
         public class Options
         {
             /// <summary>Reads no more features than this; 0 reads them all.</summary>

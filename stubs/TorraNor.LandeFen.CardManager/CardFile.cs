@@ -154,6 +154,11 @@ namespace TorraNor.LandeFen.CardManager
     /// <summary>The file properties a reader shows as columns.</summary>
     public class mpnCardFilePropertyDefinitions : List<mpnCardFilePropertyDefinition>
     {
+        public void AddPropertyDefinition(string name, Type type, int width)
+        {
+            AddPropertyDefinition(name, type, width, 0);
+        }
+
         public void AddPropertyDefinition(string name, Type type, int width, int alignment)
         {
             Add(new mpnCardFilePropertyDefinition { Name = name, Type = type, Width = width, Alignment = alignment });

@@ -2,12 +2,20 @@
 using System.Collections.Generic;
 using System.Linq;
 using TorraNor.FieldOps.Enumerations;
+using TorraNor.Utilities;
 using TorraNor.Utilities.Data;
 using TorraNor.Utilities.UOM;
 
 namespace TorraNor.LandeFen.CardManager
 {
-    public class mpnCardMachine
+    /// <summary>A machine or component: what components hang from.</summary>
+    public abstract class mpnFieldOpResource
+    {
+        internal abstract mpnCardMachine OwnerMachine { get; }
+        internal abstract mpnCardComponents Children { get; }
+    }
+
+    public class mpnCardMachine : mpnFieldOpResource
     {
         private mpnCardMachine(string name, string model)
         {
@@ -18,12 +26,24 @@ namespace TorraNor.LandeFen.CardManager
         public string Name { get; }
         public string Model { get; }
         public double WidthInMeters { get; set; }
-        /// <summary>Every component, sections included, in the order added.</summary>
-        public List<mpnCardComponent> Components { get; } = new List<mpnCardComponent>();
+        /// <summary>The reader's own data behind the machine.</summary>
+        public object SrcObject { get; set; }
+        public List<mpnCardMachineIdentifier> IdentifierData { get; set; }
+        /// <summary>The components on the machine itself; sections hang from them.</summary>
+        public mpnCardComponents Components { get; } = new mpnCardComponents();
         public List<mpnCardContainer> Containers { get; } = new List<mpnCardContainer>();
+        internal override mpnCardMachine OwnerMachine => this;
+        internal override mpnCardComponents Children => Components;
+
+        /// <summary>Every component, sections included.</summary>
+        public IEnumerable<mpnCardComponent> AllComponents => Components.SelectMany(c => c.SelfAndDescendants);
+
+        public IEnumerable<mpnCardSensorValue> AllSensorValues => AllComponents.SelectMany(c => c.Sensors).SelectMany(s => s.SensorValues);
+
+        public mpnCardProducts Products => Containers.Select(c => c.Product).Distinct().ToList(new mpnCardProducts());
 
         /// <summary>Whether no component sits ahead of or behind another.</summary>
-        public bool AreAllSectionsInline => Components.All(c => c.InlineOffset == Components[0].InlineOffset);
+        public bool AreAllSectionsInline => AllComponents.Select(c => c.InlineOffset).Distinct().Count() <= 1;
 
         public static mpnCardMachine GetMachine(string name, string model = null)
         {
@@ -31,57 +51,83 @@ namespace TorraNor.LandeFen.CardManager
         }
     }
 
-    public class mpnCardComponent
+    public class mpnCardMachineIdentifier
     {
-        private mpnCardComponent(mpnCardMachine machine, mpnCardComponent parent, string name, string reference)
+        public enum mpnCardMachineIdentifierType
+        {
+            Serial,
+        }
+
+        public mpnCardMachineIdentifier(mpnCardMachineIdentifierType type)
+        {
+            Type = type;
+        }
+
+        public mpnCardMachineIdentifierType Type { get; }
+        public string SerialNumber { get; set; }
+    }
+
+    public class mpnCardComponents : List<mpnCardComponent>
+    {
+        /// <summary>The component of that code, or null.</summary>
+        public mpnCardComponent TryGetValue(string code)
+        {
+            return this.FirstOrDefault(c => c.Code == code);
+        }
+    }
+
+    public class mpnCardComponent : mpnFieldOpResource
+    {
+        private mpnCardComponent(mpnCardMachine machine, string name, string code)
         {
             Machine = machine;
-            Parent = parent;
             Name = name;
-            Ref = reference;
+            Code = code;
         }
 
         public mpnCardMachine Machine { get; }
-        public mpnCardComponent Parent { get; }
         public string Name { get; }
-        public string Ref { get; }
+        public string Code { get; }
         /// <summary>Meters.</summary>
         public double Width { get; set; }
         /// <summary>Meters to the right of the machine's center line.</summary>
         public double LateralOffset { get; set; }
         /// <summary>Meters ahead of the machine's reference point.</summary>
         public double InlineOffset { get; set; }
-        public double VerticalOffset { get; set; }
-        public bool IsFixed { get; set; }
         public object Tag { get; set; }
         public mpnSourceModes WidthMode { get; set; }
         public mpnSourceModes EngagedMode { get; set; }
-        public List<mpnCardSensor> Sensors { get; } = new List<mpnCardSensor>();
+        public mpnCardComponents ChildComponents { get; } = new mpnCardComponents();
+        public mpnCardSensors Sensors { get; } = new mpnCardSensors();
+        internal override mpnCardMachine OwnerMachine => Machine;
+        internal override mpnCardComponents Children => ChildComponents;
 
-        /// <summary>The machine's component of that reference, added the first time.</summary>
-        public static mpnCardComponent GetComponent(mpnCardMachine machine, string name, string reference)
+        internal IEnumerable<mpnCardComponent> SelfAndDescendants => new[] { this }.Concat(ChildComponents.SelectMany(c => c.SelfAndDescendants));
+
+        /// <summary>The machine's component of that code, added the first time.</summary>
+        public static mpnCardComponent GetComponent(mpnCardMachine machine, string name, string code)
         {
-            return GetComponent(machine, null, name, reference);
+            return GetOrAdd(machine, name, code);
         }
 
-        public static mpnCardComponent GetComponent(mpnCardMachine machine, string name, string reference, double width, double lateralOffset, double inlineOffset, double verticalOffset, bool isFixed, object tag)
+        /// <summary>The component of that code on the machine, or a section of that code on the component, added the first time.</summary>
+        public static mpnCardComponent GetComponent(mpnFieldOpResource parent, string name, string code, double width, double lateralOffset, double inlineOffset, double verticalOffset, bool isFixed, object tag)
         {
-            return Set(GetComponent(machine, null, name, reference), width, lateralOffset, inlineOffset, verticalOffset, isFixed, tag);
+            mpnCardComponent component = GetOrAdd(parent, name, code);
+            component.Width = width;
+            component.LateralOffset = lateralOffset;
+            component.InlineOffset = inlineOffset;
+            component.Tag = tag;
+            return component;
         }
 
-        /// <summary>A section of the component, added the first time.</summary>
-        public static mpnCardComponent GetComponent(mpnCardComponent parent, string name, string reference, double width, double lateralOffset, double inlineOffset, double verticalOffset, bool isFixed, object tag)
+        private static mpnCardComponent GetOrAdd(mpnFieldOpResource parent, string name, string code)
         {
-            return Set(GetComponent(parent.Machine, parent, name, reference), width, lateralOffset, inlineOffset, verticalOffset, isFixed, tag);
-        }
-
-        private static mpnCardComponent GetComponent(mpnCardMachine machine, mpnCardComponent parent, string name, string reference)
-        {
-            mpnCardComponent component = machine.Components.FirstOrDefault(c => c.Ref == reference);
+            mpnCardComponent component = parent.Children.TryGetValue(code);
             if (component == null)
             {
-                component = new mpnCardComponent(machine, parent, name, reference);
-                machine.Components.Add(component);
+                component = new mpnCardComponent(parent.OwnerMachine, name, code);
+                parent.Children.Add(component);
             }
             return component;
         }
@@ -90,17 +136,17 @@ namespace TorraNor.LandeFen.CardManager
         {
             return Name;
         }
+    }
 
-        private static mpnCardComponent Set(mpnCardComponent component, double width, double lateralOffset, double inlineOffset, double verticalOffset, bool isFixed, object tag)
-        {
-            component.Width = width;
-            component.LateralOffset = lateralOffset;
-            component.InlineOffset = inlineOffset;
-            component.VerticalOffset = verticalOffset;
-            component.IsFixed = isFixed;
-            component.Tag = tag;
-            return component;
-        }
+    /// <summary>An element of a tank mix: its product and rate in the solution.</summary>
+    public class mpnCardProductMixElement
+    {
+        public mpnCardProduct MixElementProduct { get; set; }
+        public double SolutionRate { get; set; }
+        public mpnUnits SolutionRateUnit { get; set; }
+        public mpnUnits CarrierRateUnit { get; set; }
+        /// <summary>The element's rate per unit of the carrier's.</summary>
+        public double MixCompositionFactor { get; set; }
     }
 
     public class mpnCardProduct
@@ -119,9 +165,9 @@ namespace TorraNor.LandeFen.CardManager
         /// <summary>Multiplies a logged rate into the application unit.</summary>
         public double AppUnitFactor { get; set; } = 1d;
         public double Density { get; set; }
-        public mpnCardProduct Carrier { get; set; }
+        public mpnCardProductMixElement Carrier { get; set; }
         public string CropName { get; set; }
-        public List<mpnCardProduct> MixElements { get; } = new List<mpnCardProduct>();
+        public List<mpnCardProductMixElement> MixElements { get; } = new List<mpnCardProductMixElement>();
 
         /// <summary>How a sensor of the product is classed: by the product's type.</summary>
         public static string GetSensorClassification(mpnCardProduct product)
@@ -132,13 +178,13 @@ namespace TorraNor.LandeFen.CardManager
 
     public class mpnCardProducts : List<mpnCardProduct>
     {
-        /// <summary>The product of that reference and name, added the first time.</summary>
-        public mpnCardProduct GetCardProduct(string reference, string name, mpnProductType type, mpnProductForm form, mpnUnits unit, double density)
+        /// <summary>The product of that code and name, added the first time.</summary>
+        public mpnCardProduct GetCardProduct(string code, string name, mpnProductType type, mpnProductForm form, mpnUnits unit, double density = 0d)
         {
-            mpnCardProduct product = this.FirstOrDefault(p => p.Code == reference && p.Name == name);
+            mpnCardProduct product = this.FirstOrDefault(p => p.Code == code && p.Name == name);
             if (product == null)
             {
-                product = new mpnCardProduct(name, reference) { Type = type, Form = form, AppUnit = unit, Density = density };
+                product = new mpnCardProduct(name, code) { Type = type, Form = form, AppUnit = unit, Density = density };
                 Add(product);
             }
             return product;
@@ -152,74 +198,110 @@ namespace TorraNor.LandeFen.CardManager
 
     public class mpnCardContainer
     {
-        private mpnCardContainer(mpnCardProduct product, string reference, string name)
+        private mpnCardContainer(mpnCardProduct product, string name, string code)
         {
             Product = product;
-            Ref = reference;
             Name = name;
+            Code = code;
         }
 
         public mpnCardProduct Product { get; }
-        public string Ref { get; }
         public string Name { get; }
+        public string Code { get; }
 
-        /// <summary>The machine's container of that reference, added the first time.</summary>
-        public static mpnCardContainer GetContainer(mpnCardMachine machine, mpnCardProduct product, string reference, string name)
+        /// <summary>The machine's container of that code, added the first time.</summary>
+        public static mpnCardContainer GetContainer(mpnCardMachine machine, mpnCardProduct product, string name, string code)
         {
-            mpnCardContainer container = machine.Containers.FirstOrDefault(c => c.Ref == reference);
+            mpnCardContainer container = machine.Containers.FirstOrDefault(c => c.Code == code);
             if (container == null)
             {
-                container = new mpnCardContainer(product, reference, name);
+                container = new mpnCardContainer(product, name, code);
                 machine.Containers.Add(container);
             }
             return container;
         }
     }
 
+    public class mpnCardSensors : List<mpnCardSensor>
+    {
+        /// <summary>The sensor of that code, or null.</summary>
+        public mpnCardSensor TryGetValue(string code)
+        {
+            return this.FirstOrDefault(s => s.Code == code);
+        }
+    }
+
     public class mpnCardSensor
     {
-        private mpnCardSensor(mpnCardContainer container, string reference, string name, string classification, mpnUnits unit, mpnCardSensor master)
+        private mpnCardComponent _component;
+
+        private mpnCardSensor(mpnCardComponent component, mpnCardContainer container, string name, string code, string classification, mpnUnits unit, mpnCardSensor master)
         {
+            _component = component;
             Container = container;
-            Ref = reference;
             Name = name;
+            Code = code;
             Classification = classification;
             Unit = unit;
             Master = master;
         }
 
+        /// <summary>The component the sensor is on; setting it moves the sensor there.</summary>
+        public mpnCardComponent Component
+        {
+            get { return _component; }
+            set
+            {
+                _component.Sensors.Remove(this);
+                value.Sensors.Add(this);
+                _component = value;
+            }
+        }
+
         /// <summary>The container the sensor measures into, or null.</summary>
         public mpnCardContainer Container { get; }
-        public string Ref { get; }
         public string Name { get; }
+        public string Code { get; }
         public string Classification { get; }
         public mpnUnits Unit { get; }
         /// <summary>The sensor this one (a section's) reports to, or null.</summary>
         public mpnCardSensor Master { get; }
-        public List<mpnCardSensorValue> Values { get; } = new List<mpnCardSensorValue>();
+        public mpnCardSensorValues SensorValues { get; } = new mpnCardSensorValues();
 
-        /// <summary>The component's sensor of that reference, added the first time.</summary>
-        public static mpnCardSensor GetCardSensor(mpnCardComponent component, mpnCardContainer container, string reference, string name, string classification, mpnUnits unit, mpnCardSensor master = null)
+        /// <summary>The component's sensor of that code, added the first time.</summary>
+        public static mpnCardSensor GetCardSensor(mpnCardComponent component, mpnCardContainer container, string name, string code, string classification, mpnUnits unit, mpnCardSensor master = null)
         {
-            mpnCardSensor sensor = component.Sensors.FirstOrDefault(s => s.Ref == reference);
+            mpnCardSensor sensor = component.Sensors.TryGetValue(code);
             if (sensor == null)
             {
-                sensor = new mpnCardSensor(container, reference, name, classification, unit, master);
+                sensor = new mpnCardSensor(component, container, name, code, classification, unit, master);
                 component.Sensors.Add(sensor);
             }
             return sensor;
         }
 
-        public void AddSensorValue(string name, mpnSensorType sensorType = default, object tag = null)
+        public mpnCardSensorValue AddSensorValue(string name, mpnSensorType sensorType = default, object tag = null)
         {
-            Values.Add(new mpnCardSensorValue { Name = name, SensorType = sensorType, Tag = tag });
+            var value = new mpnCardSensorValue { Sensor = this, Name = name, Type = sensorType, Tag = tag };
+            SensorValues.Add(value);
+            return value;
+        }
+    }
+
+    public class mpnCardSensorValues : List<mpnCardSensorValue>
+    {
+        /// <summary>The value of that type, or null.</summary>
+        public mpnCardSensorValue TryGetValue(mpnSensorType type)
+        {
+            return this.FirstOrDefault(v => v.Type == type);
         }
     }
 
     public class mpnCardSensorValue
     {
+        public mpnCardSensor Sensor { get; set; }
         public string Name { get; set; }
-        public mpnSensorType SensorType { get; set; }
+        public mpnSensorType Type { get; set; }
         public object Tag { get; set; }
     }
 }

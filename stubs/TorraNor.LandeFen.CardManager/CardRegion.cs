@@ -32,7 +32,7 @@ namespace TorraNor.LandeFen.CardManager
         }
 
         /// <summary>The region of that key, made with a new op region in the field op the first time.</summary>
-        public mpnCardRegion GetRegion(string key, int index, string taskName, object field)
+        public mpnCardRegion GetRegion(string key, int index, string taskName, object field = null)
         {
             if (!_regions.TryGetValue(key, out mpnCardRegion region))
             {
@@ -57,11 +57,12 @@ namespace TorraNor.LandeFen.CardManager
 
         public mpnOpRegionRow OpRegionRow { get; }
         public mpnFCDSites FCDSites => OpRegionRow.FCD;
-        public List<mpnSensorValueRow> SensorValues => OpRegionRow.SensorValues;
+        /// <summary>The op region's sensor values by their site column.</summary>
+        public Dictionary<int, mpnSensorValueRow> SensorValues { get; } = new Dictionary<int, mpnSensorValueRow>();
         /// <summary>The grower, farm and field the region was logged in, or null.</summary>
         public object CardField { get; set; }
         /// <summary>The running statistics of each sensor value column.</summary>
-        public Dictionary<int, mpnStats> StatsCollection { get; } = new Dictionary<int, mpnStats>();
+        public mpnStatsCollection StatsCollection { get; } = new mpnStatsCollection();
 
         /// <summary>Site column of the yield flow; -1 until the machine is set.</summary>
         public int FlowIndex { get; private set; } = -1;
@@ -83,11 +84,12 @@ namespace TorraNor.LandeFen.CardManager
         public bool LastEngaged { get; set; }
         public int LastPass { get; set; }
 
-        /// <summary>Adds the uses of the machine's components, containers with their products, sensors and sensor values to the op region.</summary>
+        /// <summary>Adds the uses of the machine's components, containers with their products, sensors and sensor values to the op region.
+        /// Values that sites were given before keep their columns.</summary>
         public void PopulateMachineUseHierarchy(mpnCardMachine machine)
         {
-            foreach (mpnCardComponent component in machine.Components)
-                OpRegionRow.ComponentUses.Add(new mpnComponentUseRow { Name = component.Name, Width = component.Width });
+            foreach (mpnCardComponent component in machine.AllComponents)
+                GetComponentUse(component);
 
             var containerUses = new Dictionary<mpnCardContainer, mpnContainerUseRow>();
             foreach (mpnCardContainer container in machine.Containers)
@@ -97,7 +99,7 @@ namespace TorraNor.LandeFen.CardManager
             }
 
             var sensorUses = new Dictionary<mpnCardSensor, mpnSensorUseRow>();
-            foreach (mpnCardSensor sensor in machine.Components.SelectMany(c => c.Sensors))
+            foreach (mpnCardSensor sensor in machine.AllComponents.SelectMany(c => c.Sensors))
             {
                 var sensorUse = new mpnSensorUseRow { Name = sensor.Name, Resource = sensor };
                 sensorUse.MasterUse = sensor.Master != null && sensorUses.TryGetValue(sensor.Master, out mpnSensorUseRow master) ? master : null;
@@ -105,33 +107,63 @@ namespace TorraNor.LandeFen.CardManager
                 sensorUses[sensor] = sensorUse;
                 OpRegionRow.SensorUses.Add(sensorUse);
 
-                foreach (mpnCardSensorValue value in sensor.Values)
+                foreach (mpnCardSensorValue value in sensor.SensorValues)
                 {
-                    int index = OpRegionRow.SensorValues.Count;
-                    var valueRow = new mpnSensorValueRow { Name = value.Name, SensorType = value.SensorType, FCDIndex = index };
-                    OpRegionRow.SensorValues.Add(valueRow);
+                    mpnSensorValueRow valueRow = GetSensorValue(value);
                     sensorUse.SensorValues.Add(valueRow);
-                    StatsCollection[index] = new mpnStats();
 
                     // A sensor that fills a container measures the flow, one that does not adjusts it.
                     if (sensor.Container != null && FlowIndex < 0)
-                        FlowIndex = index;
+                        FlowIndex = valueRow.FCDIndex;
                     else if (sensor.Container == null && AdjustmentIndex < 0)
-                        AdjustmentIndex = index;
+                        AdjustmentIndex = valueRow.FCDIndex;
                 }
             }
+        }
+
+        /// <summary>The row of the sensor value, given the next site column the first time.</summary>
+        public mpnSensorValueRow GetSensorValue(mpnCardSensorValue value)
+        {
+            mpnSensorValueRow row = OpRegionRow.SensorValues.FirstOrDefault(sv => sv.Resource == value);
+            if (row == null)
+            {
+                row = new mpnSensorValueRow { Name = value.Name, SensorType = value.Type, FCDIndex = OpRegionRow.SensorValues.Count, Resource = value };
+                OpRegionRow.SensorValues.Add(row);
+                SensorValues[row.FCDIndex] = row;
+            }
+            return row;
+        }
+
+        /// <summary>The use of the component, added the first time.</summary>
+        public mpnComponentUseRow GetComponentUse(mpnCardComponent component)
+        {
+            mpnComponentUseRow use = OpRegionRow.ComponentUses.FirstOrDefault(u => u.Resource == component);
+            if (use == null)
+                OpRegionRow.ComponentUses.Add(use = new mpnComponentUseRow { Name = component.Name, Width = component.Width, Resource = component });
+            return use;
+        }
+
+        /// <summary>Records whether the component was working at the site.</summary>
+        public void SetComponentUseEngaged(mpnComponentUseRow use, mpnFCDSites.FCDSite site, bool engaged)
+        {
+            if (engaged)
+                site.EngagedComponents.Add(use);
+            else
+                site.EngagedComponents.Remove(use);
         }
 
         /// <summary>Sets the product use's rate (the area-weighted average of its sensor, times the factor), area and quantity.</summary>
         public void SetProductUseValues(mpnCardProduct product, bool allSectionsInline, bool isMix, mpnUnits applicationUnit, double factor)
         {
             mpnProductUseRow productUse = OpRegionRow.ProductUses.FirstOrDefault(p => p.Resource == product);
-            mpnSensorValueRow value = OpRegionRow.SensorUses
-                .Where(s => s.MasterUse == null && s.ContainerUse.CardContainer()?.Product == product)
-                .SelectMany(s => s.SensorValues).FirstOrDefault();
-            if (productUse == null || value == null)
+            List<mpnSensorValueRow> values = OpRegionRow.SensorUses
+                .Where(s => s.MasterUse == null && s.ContainerUse.CardContainer()?.Product == product && s.SensorValues.Count > 0)
+                .Select(s => s.SensorValues[0]).ToList();
+            if (productUse == null || values.Count == 0)
                 return;
-            mpnStats stats = StatsCollection[value.FCDIndex];
+            var stats = new mpnStats();
+            foreach (mpnSensorValueRow value in values)
+                stats.Increment(StatsCollection[value.FCDIndex]);
             productUse.SrcRate = stats.WeightedAverage * factor;
             productUse.SrcArea = mpnUOMConverter.ConvertUnits(stats.Weight, mpnUnits.SquareCentimeters, mpnUnits.Hectares);
             productUse.SrcAreaUnit = "ha";
@@ -146,7 +178,7 @@ namespace TorraNor.LandeFen.CardManager
                 fieldOp.Task = new mpnFieldOpTask(fieldOp.Task.FCD, fieldOp.Task.State, mpnTaskCategory.Planting, mpnTask.Planting);
         }
 
-        public void AddTaskPropertyUse(string name, string value, bool isLoadProperty)
+        public void AddTaskPropertyUse(string name, string value, bool isLoadProperty = false)
         {
             OpRegionRow.TaskPropertyUses.Add(new mpnTaskPropertyUseRow { Name = name, Value = value, IsLoadProperty = isLoadProperty });
         }
@@ -179,11 +211,10 @@ namespace TorraNor.LandeFen.CardManager
             return 2 * EarthRadiusCm * Math.Asin(Math.Min(1d, Math.Sqrt(a)));
         }
 
-        /// <summary>A site is mappable when it has a position, is engaged, is not too small and its flow and moisture are within the maximums.</summary>
+        /// <summary>A site is mappable when it is engaged, is not too small and its flow and moisture are within the maximums;
+        /// the card file's ResetFCDMappableState then leaves out the sites without a position.</summary>
         public bool DetermineMappableState(mpnFCDSites.FCDSite site)
         {
-            if (site.Latitude == 0 && site.Longitude == 0)
-                return false;
             if (!site.Engaged || site.Width < SmallAreaQualifierWidth || site.Distance < SmallAreaQualifierDistance)
                 return false;
             if (MaximumGrainFlow > 0 && FlowIndex >= 0 && site[FlowIndex] > MaximumGrainFlow)
@@ -206,6 +237,20 @@ namespace TorraNor.LandeFen.CardManager
         private static double ToRadians(double degrees)
         {
             return degrees * Math.PI / 180;
+        }
+    }
+
+    /// <summary>The running statistics of each site column; a column's are made when first asked for.</summary>
+    public class mpnStatsCollection : Dictionary<int, mpnStats>
+    {
+        public new mpnStats this[int index]
+        {
+            get
+            {
+                if (!TryGetValue(index, out mpnStats stats))
+                    Add(index, stats = new mpnStats());
+                return stats;
+            }
         }
     }
 

@@ -6,6 +6,11 @@ namespace TorraNor.Utilities.Data
         SeparatorLoad,
         Volume,
         AppliedRate,
+        PlantProductWeight,
+        ApplicationRate,
+        TargetApplicationRate,
+        ControlRate,
+        EngineCycle,
     }
 
     public enum mpnProductType
@@ -16,6 +21,9 @@ namespace TorraNor.Utilities.Data
         Seed,
         Fertilizer,
         Unspecified,
+        Tillage,
+        Mix,
+        GrainOrCrop,
     }
 
     /// <summary>The product types a card reader tests for.</summary>
@@ -33,6 +41,10 @@ namespace TorraNor.Utilities.Data
         Liquid,
         Lanvolio,
         Unspecified,
+        Other,
+        Liquids,
+        DontCare,
+        Wet,
     }
 
     /// <summary>Running sum and area-weighted average of a logged value.</summary>
@@ -43,6 +55,14 @@ namespace TorraNor.Utilities.Data
         public double Sum { get; private set; }
         public double Weight { get; private set; }
         public double WeightedAverage => Weight > 0 ? _weightedSum / Weight : 0d;
+
+        /// <summary>Adds the values counted in other statistics.</summary>
+        public void Increment(mpnStats other)
+        {
+            Sum += other.Sum;
+            Weight += other.Weight;
+            _weightedSum += other._weightedSum;
+        }
 
         public void Increment(double value, double weight)
         {

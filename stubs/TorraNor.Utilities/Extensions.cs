@@ -22,6 +22,14 @@ namespace TorraNor.Utilities
             }
         }
 
+        /// <summary>Whether the text is a value; the value, or the default.</summary>
+        public static bool TryParse<T>(this string text, out T value) where T : struct
+        {
+            T? parsed = text.TryParse<T>();
+            value = parsed ?? default;
+            return parsed.HasValue;
+        }
+
         /// <summary>The parsed value, or <paramref name="defaultValue"/> when the text is not one.</summary>
         public static T TryParse<T>(this string text, T defaultValue) where T : struct
         {
@@ -100,6 +108,24 @@ namespace TorraNor.Utilities
             foreach (T item in items)
                 list.Add(item);
             return list;
+        }
+    }
+
+    public static class DictionaryValueExtensions
+    {
+        /// <summary>The value of the key, or null when there is none.</summary>
+        public static TValue? TryGetValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) where TValue : struct
+        {
+            return dictionary.TryGetValue(key, out TValue value) ? value : (TValue?)null;
+        }
+    }
+
+    public static class DictionaryReferenceExtensions
+    {
+        /// <summary>The value of the key, or null when there is none.</summary>
+        public static TValue TryGetValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) where TValue : class
+        {
+            return dictionary.TryGetValue(key, out TValue value) ? value : null;
         }
     }
 

@@ -27,7 +27,6 @@ namespace TorraNor.Utilities.UOM
         MASS_PER_AREA,
         Undefined,
         Inches,
-        Kilogram,
         Kernel,
         Liter,
         bushelUS_Wheat,
@@ -38,12 +37,35 @@ namespace TorraNor.Utilities.UOM
         LitersPerHectare,
         AcresPerMinute,
         NoUnits,
+        SqInches,
+        Bushels,
+        Millimeter,
+        TONS,
+        TonsPerAcre,
+        CropYieldBushelsPerAcre,
         mass = Mass,
         percent = Percent,
         SquareCentimeter = SquareCentimeters,
         Acre = Acres,
         Hectare = Hectares,
         Foot = Feet,
+        Kilogram = Mass,
+        Meter = Meters,
+        Unknown = Undefined,
+        CENTIMETER_SQUARED = SquareCentimeters,
+        UOM_CM2 = SquareCentimeters,
+        ACRE = Acres,
+        UOM_ACRE = Acres,
+        CropYieldMassPerArea_KilogramsPerHectare = KilogramsPerHectare,
+        Moisture_Fraction = Percent,
+    }
+
+    /// <summary>What a unit's numerator measures.</summary>
+    public enum mpnDomains
+    {
+        Other,
+        Mass,
+        Density,
     }
 
     public class mpnUOM
@@ -57,8 +79,28 @@ namespace TorraNor.Utilities.UOM
         public mpnUnits Category { get; }
         public mpnUnits Unit { get; }
 
-        /// <summary>The dimension of the unit's numerator (Mass for "lb/ac").</summary>
-        public mpnUnits Numerator => Category;
+        /// <summary>The unit's numerator (Kilogram for kg/ha), or for a unit of one kind the dimension of it (Mass for lb).</summary>
+        public mpnUnits Numerator => mpnUOMConverter.Composites.TryGetValue(Unit, out var c) ? c.Numerator : Category;
+
+        /// <summary>The unit's denominator (Hectares for kg/ha); Custom for a unit of one kind.</summary>
+        public mpnUnits Denominator => mpnUOMConverter.Composites.TryGetValue(Unit, out var c) ? c.Denominator : mpnUnits.Custom;
+
+        /// <summary>Mass for a mass (per area), Density for a volume per area.</summary>
+        public mpnDomains Domain
+        {
+            get
+            {
+                mpnUnits numerator = Numerator;
+                if (numerator == mpnUnits.Mass || mpnUOMConverter.GetDimension(numerator) == mpnUnits.Mass)
+                    return mpnDomains.Mass;
+                return numerator == mpnUnits.Liter ? mpnDomains.Density : mpnDomains.Other;
+            }
+        }
+
+        public static mpnUOM GetUOM(mpnUnits unit)
+        {
+            return new mpnUOM(mpnUOMConverter.GetDimension(unit), unit);
+        }
 
         /// <summary>The unit of a text such as "lb/ac"; its category is the dimension of the numerator, Custom when unknown.</summary>
         public static mpnUOM GetUOM(string unit)
@@ -66,12 +108,16 @@ namespace TorraNor.Utilities.UOM
             return new mpnUOM(mpnUOMConverter.GetDimension(GetUnit((unit ?? "").Split('/')[0].Trim())), GetUnit(unit));
         }
 
-        /// <summary>A unit of a dimension (Mass, Custom, ...), or else the unit of the first per the second.</summary>
+        /// <summary>The unit of the first per the second where there is one (kernels per hectare), else the second, of the first's category (bushels of mass).</summary>
         public static mpnUOM GetUOM(mpnUnits category, mpnUnits unit)
         {
-            if (category == mpnUnits.Custom || category == mpnUnits.Mass || category == mpnUnits.Distance || category == mpnUnits.Time)
-                return new mpnUOM(category, unit);
-            return new mpnUOM(category, mpnUOMConverter.CreateCompositeUnit(category, unit));
+            mpnUnits composite = mpnUOMConverter.CreateCompositeUnit(category, unit);
+            return new mpnUOM(category, composite == mpnUnits.Custom ? unit : composite);
+        }
+
+        public static mpnUnits GetUnit(mpnUnits unit)
+        {
+            return unit;
         }
 
         /// <summary>The unit of a symbol ("cm", "inch", "lb/second") or name; Custom when unknown.</summary>
@@ -79,13 +125,16 @@ namespace TorraNor.Utilities.UOM
         {
             if (_symbols.TryGetValue(symbol ?? "", out mpnUnits unit))
                 return unit;
+            string[] parts = (symbol ?? "").Split('/');
+            if (parts.Length == 2)
+                return mpnUOMConverter.CreateCompositeUnit(GetUnit(parts[0]), GetUnit(parts[1]));
             return Enum.TryParse(symbol, true, out unit) ? unit : mpnUnits.Custom;
         }
 
         private static readonly Dictionary<string, mpnUnits> _symbols = new Dictionary<string, mpnUnits>(StringComparer.OrdinalIgnoreCase)
         {
-            { "m", mpnUnits.Meters }, { "cm", mpnUnits.Centimeters }, { "ft", mpnUnits.Feet }, { "inch", mpnUnits.Inches }, { "in", mpnUnits.Inches },
-            { "ac", mpnUnits.Acres }, { "ha", mpnUnits.Hectares }, { "kg", mpnUnits.Kilogram }, { "lb", mpnUnits.Pounds },
+            { "m", mpnUnits.Meters }, { "cm", mpnUnits.Centimeters }, { "ft", mpnUnits.Feet }, { "inch", mpnUnits.Inches }, { "in", mpnUnits.Inches }, { "in2", mpnUnits.SqInches },
+            { "ac", mpnUnits.Acres }, { "ha", mpnUnits.Hectares }, { "kg", mpnUnits.Kilogram }, { "lb", mpnUnits.Pounds }, { "mm", mpnUnits.Millimeter }, { "l", mpnUnits.Liter }, { "t", mpnUnits.TONS }, { "%", mpnUnits.Percent },
             { "lb/second", mpnUnits.PoundsPerSecond }, { "km/hour", mpnUnits.KilometersPerHour },
         };
     }
@@ -111,7 +160,6 @@ namespace TorraNor.Utilities.UOM
             { mpnUnits.MassPerTime, ("mass/time", 1d) },
             { mpnUnits.MASS_PER_AREA, ("mass/area", 1d) },
             { mpnUnits.Inches, ("length", 0.0254) },
-            { mpnUnits.Kilogram, ("mass", 1d) },
             { mpnUnits.Kernel, ("count", 1d) },
             { mpnUnits.Liter, ("volume", 0.001) },
             { mpnUnits.bushelUS_Wheat, ("mass", 27.2155422) },
@@ -121,7 +169,27 @@ namespace TorraNor.Utilities.UOM
             { mpnUnits.KilogramsPerHectare, ("mass/area", 1d / 10000d) },
             { mpnUnits.LitersPerHectare, ("volume/area", 0.001 / 10000d) },
             { mpnUnits.AcresPerMinute, ("area/time", 4046.8564224 / 60d) },
+            { mpnUnits.SqInches, ("area", 0.00064516) },
+            { mpnUnits.Bushels, ("volume", 0.035239070166880) },
+            { mpnUnits.Millimeter, ("length", 0.001) },
+            { mpnUnits.TONS, ("mass", 907.18474) },
+            { mpnUnits.TonsPerAcre, ("mass/area", 907.18474 / 4046.8564224) },
         };
+
+        /// <summary>The units made of one unit per another.</summary>
+        internal static readonly Dictionary<mpnUnits, (mpnUnits Numerator, mpnUnits Denominator)> Composites = new Dictionary<mpnUnits, (mpnUnits, mpnUnits)>
+        {
+            { mpnUnits.KernelsPerHectare, (mpnUnits.Kernel, mpnUnits.Hectares) },
+            { mpnUnits.KilogramsPerHectare, (mpnUnits.Kilogram, mpnUnits.Hectares) },
+            { mpnUnits.LitersPerHectare, (mpnUnits.Liter, mpnUnits.Hectares) },
+            { mpnUnits.TonsPerAcre, (mpnUnits.TONS, mpnUnits.Acres) },
+            { mpnUnits.PoundsPerSecond, (mpnUnits.Pounds, mpnUnits.Time) },
+        };
+
+        public static double GetConversionRate(mpnUnits from, mpnUnits to)
+        {
+            return ConvertUnits(1d, from, to);
+        }
 
         public static double ConvertUnits(double value, mpnUnits from, mpnUnits to)
         {

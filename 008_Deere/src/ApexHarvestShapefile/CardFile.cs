@@ -9,7 +9,6 @@ using TorraNor.FieldOps.FCD;
 using TorraNor.Geometry;
 using TorraNor.GIS.Data;
 using TorraNor.GIS.DataProviders.Shapefile;
-using TorraNor.GIS.Mathematics;
 using TorraNor.Utilities;
 using TorraNor.Utilities.Data;
 using TorraNor.Utilities.UI;
@@ -165,7 +164,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere.ApexHarvestShapefile
 						if (opRegionRow.ComponentUses[0].Width < fileWidth * odd) opRegionRow.ComponentUses[0].Width = fileWidth * odd;
 
 						var adjustmentRow = region.GetSensorValue(region.AdjustmentIndex);
-						adjustmentRow.Value = region.FlowStats.WeightedAverage;
+						adjustmentRow.Value = region.MoistureStats.WeightedAverage;
 						adjustmentRow.SrcValue = region.MoistureStats.WeightedAverage;
 
 						var measurementRow = region.GetSensorValue(region.FlowIndex);

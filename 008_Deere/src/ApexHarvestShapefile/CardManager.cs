@@ -11,7 +11,6 @@ using TorraNor.FieldOps.Editors;
 using TorraNor.Geometry;
 using TorraNor.GIS.Data;
 using TorraNor.GIS.DataProviders.Shapefile;
-using TorraNor.GIS.Mathematics;
 using TorraNor.Utilities;
 using TorraNor.Utilities.UI;
 

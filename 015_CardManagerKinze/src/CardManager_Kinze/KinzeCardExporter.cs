@@ -6,10 +6,8 @@ using System.Linq;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.LandeFen.CardManager.Exporter;
 using TorraNor.GIS.Data;
-using TorraNor.GIS.Interfaces;
 using TorraNor.Geometry;
 using TorraNor.Utilities;
-using TorraNor.Utilities.Strings;
 using TorraNor.Utilities.UOM;
 
 namespace TorraNor.LandeFen.CardManagers.Kinze

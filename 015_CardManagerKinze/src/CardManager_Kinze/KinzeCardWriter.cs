@@ -8,13 +8,11 @@ using log4net;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.LandeFen.CardManager.Exporter;
 using TorraNor.GIS.Data;
-using TorraNor.GIS.Data.Extensions;
 using TorraNor.Geometry;
 using TorraNor.Resource.Data;
 using TorraNor.Resource.Interfaces;
 using TorraNor.Resource.Interfaces.Domains;
 using TorraNor.Utilities;
-using TorraNor.Utilities.Strings;
 
 namespace TorraNor.LandeFen.CardManagers.Kinze
 {

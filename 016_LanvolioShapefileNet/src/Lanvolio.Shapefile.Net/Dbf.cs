@@ -170,7 +170,7 @@ namespace Lanvolio.Shapefile.Net
 				foreach (var f in Fields)
 				{
 					var d = new byte[32];
-					encoding.GetBytes(f.Name, 0, Math.Min(10, f.Name.Length), d, 0);
+					encoding.GetBytes(f.Name, 0, Math.Min(11, f.Name.Length), d, 0);
 					d[11] = (byte)f.Type;
 					d[16] = (byte)f.Length;
 					d[17] = (byte)f.DecimalCount;

@@ -5,7 +5,6 @@ using log4net;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.FieldOps.Enumerations;
 using TorraNor.GIS.Data;
-using TorraNor.GIS.Data.Decomposer;
 using TorraNor.Resource.Data;
 using TorraNor.Utilities;
 using TorraNor.Utilities.Data;

@@ -158,9 +158,9 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
 
 
-            _distanceConversion = mpnUOMConverter.ConvertUnits(1, distanceUnit, mpnUnits.Meter);
-            _widthConversion = mpnUOMConverter.ConvertUnits(1, widthUnit, mpnUnits.Meter);
-            _elevationConversion = mpnUOMConverter.ConvertUnits(1, elevationUnit, mpnUnits.Meter);
+            _distanceConversion = mpnUOMConverter.ConvertUnits(1, distanceUnit, mpnUnits.Centimeters);
+            _widthConversion = mpnUOMConverter.ConvertUnits(1, widthUnit, mpnUnits.Centimeters);
+            _elevationConversion = mpnUOMConverter.ConvertUnits(1, elevationUnit, mpnUnits.Centimeters);
         }
 
         internal readonly static TimeSpan MaximumTimeGap = TimeSpan.FromMinutes(3);

@@ -1,4 +1,4 @@
-using Lanvolio.Shapefile.Net.Dbf;
+using static Lanvolio.Shapefile.Net.Dbf;
 using log4net;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.FieldOps;
@@ -142,7 +142,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                         }
 
                         // Create FCD Sites
-                        CreateOrUpdateSite(ref site, ref previousTimestamp, ref siteGeometry, opRegion, feature, feature.Index + 1, shapefile.Count, machineInformation.WidthInMeters * 100, isHarvest: true);
+                        CreateOrUpdateSite(ref site, ref previousTimestamp, ref siteGeometry, opRegion, feature, feature.Index, shapefile.Count, machineInformation.WidthInMeters * 100, isHarvest: true);
 
                         // Set data related values
                         double workRateSquareMeters = GetWidth(feature) * _widthConversion * site.Distance; // convert widths from inches to centimeters

@@ -221,7 +221,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                 try
                 {
                     var fileName = Path.GetFileName(file.FullPath);
-                    if (!onlyNewData || !archive.HasFile(CardManager.Key, fileName))
+                    if (!onlyNewData || !archive.HasFile(CardManager.Key, file.Key))
                     {
                         archiveSet = result.ArchiveSets.FindLastByTaskNameAndSeason(taskName, season);
                         if (archiveSet == null)
@@ -242,7 +242,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
                         if (!Directory.GetDirectories(rawFolder).Any())
                         {
-                            mpnDirectory.CopyDirectory(Path.GetDirectoryName(file.FullPath), archiveSet.RawFolder, true, true, true);
+                            mpnDirectory.CopyDirectory(Path.GetDirectoryName(file.FullPath), rawFolder, true, true, true);
                         }
 
                         var fileSize = (int) (new FileInfo(file.FullPath).Length/1024);

@@ -1,4 +1,3 @@
-using AgGateway.ADAPT.ApplicationDataModel.ADM;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.FieldOps;
 using TorraNor.FieldOps.Enumerations;

@@ -1,0 +1,56 @@
+using System.IO;
+using System.Linq;
+using TorraNor.FieldOps;
+using TorraNor.FieldOps.FCD;
+using TorraNor.LandeFen.CardManager;
+using Xunit;
+
+namespace TorraNor.LandeFen.Tests
+{
+    /// <summary>The Deere Field Ops API readers (008) on shapefiles written by 016 with their -Deere-Metadata.json.</summary>
+    public class DeereFieldOpsTests
+    {
+        private const string Harvest = "Deere Field Ops API Harvest";
+        private const string Applied = "Deere Field Ops API As-Applied";
+
+        [Fact]
+        public void HarvestListsOnlyHarvestWithSectionIdsAndReadsARegionPerVarietyWithFlowInKilogramsPerSecond()
+        {
+            mpnFieldOpsCardReader reader = Cards.Manager(Harvest).GetFieldOpsCardReader(Cards.Copy("DeereFieldOps"));
+
+            Assert.Equal("Harvest.shp", Assert.Single(reader.Files).Key);
+            mpnFieldOpRow harvest = Assert.Single(Cards.Read(reader));
+            Assert.Equal(new[] { 3, 2 }, harvest.OpRegions.Select(r => r.FCD.Count));
+            Assert.Equal("P0589", harvest.OpRegions[1].TaskPropertyUses.Single(p => p.Name == "Load").Value);
+            mpnFCDSites.FCDSite site = harvest.OpRegions[0].FCD[0];
+            // Two 10 ft sections 4.92 ft long, 4.5 t/ac in one second.
+            Assert.Equal((2 * 304.8, 4.92 * 30.48), (site.Width, site.Distance));
+            Assert.Equal(2 * 4.5 * 907.18474 * 304.8 * 4.92 * 30.48 / 40468564.224, site[0].Value, 6);
+            Assert.Equal(18.5, site[1]);
+            Assert.Equal(42.03, site.Latitude, 6);
+        }
+
+        [Fact]
+        public void AppliedUnzipsTheDfoAndGroupsSectionFeaturesIntoSitesOfOneMachine()
+        {
+            mpnFieldOpsCardReader reader = Cards.Manager(Applied).GetFieldOpsCardReader(Cards.Copy("DeereFieldOps"));
+
+            Assert.Equal("Application.dfo/Application.shp", Assert.Single(reader.Files).Key);
+            mpnOpRegionRow region = Assert.Single(Assert.Single(Cards.Read(reader)).OpRegions);
+            Assert.Equal(4, region.FCD.Count);
+            Assert.Equal(3 * 609.6, region.FCD[0].Width, 6);
+            Assert.Equal(new[] { 1, 2, 3 }.Select(s => $"Fertilizer UAN 28, section {s}"), region.ComponentUses.Take(3).Select(c => c.Name));
+            Assert.Equal(new double?[] { 141, 140, 141, 142, 140, 142, 143, 140, 143 }, region.SensorValues.Select(v => region.FCD[0][v.FCDIndex]));
+            Assert.Null(region.FCD[3][region.SensorValues[6].FCDIndex]);
+            Assert.Equal("UAN 28", region.ProductUses.Single().Name);
+        }
+
+        [Fact]
+        public void ArchiveCopiesEachOperationOnce()
+        {
+            string card = Cards.Copy("DeereFieldOps");
+            Assert.NotEqual(0, Cards.ArchiveTwice(Cards.Manager(Applied).GetFieldOpsCardReader(card), Directory.CreateTempSubdirectory().FullName).First);
+            Assert.NotEqual(0, Cards.ArchiveTwice(Cards.Manager(Harvest).GetFieldOpsCardReader(card), Directory.CreateTempSubdirectory().FullName).First);
+        }
+    }
+}
