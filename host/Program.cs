@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -8,9 +9,11 @@ using log4net.Config;
 using TorraNor.FieldOps;
 using TorraNor.FieldOps.FCD;
 using TorraNor.LandeFen.CardManager;
+using TorraNor.LandeFen.CardManager.Exporter;
 using TorraNor.LandeFen.Data;
 using TorraNor.GIS.GuidancePatterns;
 using TorraNor.Resource.Data;
+using TorraNor.Utilities;
 
 namespace TorraNor.LandeFen.Host
 {
@@ -41,11 +44,17 @@ namespace TorraNor.LandeFen.Host
                 case "resources" when rest.Count >= 1:
                     Resources(managers, rest[0], rest.ElementAtOrDefault(1));
                     return 0;
+                case "write" when rest.Count >= 3:
+                    return Write(managers, rest[0], rest[1], rest[2]);
+                case "export" when rest.Count >= 3:
+                    return Export(managers, rest[0], rest[1], rest[2]);
                 default:
                     Console.WriteLine("usage: list");
                     Console.WriteLine("       read <card folder> [manager name]");
                     Console.WriteLine("       archive <card folder> <archive folder> [manager name] [--only-new]");
                     Console.WriteLine("       resources <card folder> [manager name]");
+                    Console.WriteLine("       write <manager name> <setup file> <out folder>");
+                    Console.WriteLine("       export <manager name> <setup file> <out folder>");
                     return 1;
             }
         }
@@ -59,6 +68,8 @@ namespace TorraNor.LandeFen.Host
                     offers.Add("reading");
                 if (manager.CanReadResourcesCards)
                     offers.Add("resources");
+                if (manager.CanWriteCards)
+                    offers.Add("writing");
                 Console.WriteLine($"{manager.Name}  {{{manager.Key}}}  {string.Join(", ", offers)}");
             }
         }
@@ -164,6 +175,55 @@ namespace TorraNor.LandeFen.Host
                     Console.WriteLine($"Guidance pattern '{row.Name}' ({row.GuidancePattern.GetType().Name}, {points} points) from {row.Source}, field {resources.Field.Find(f => f.Key == row.RelatedDomainKey)?.Name}");
                 }
             }
+        }
+
+        /// <summary>Publishes the setup's resources (when the writer writes a setup card) and each prescription as a work item.</summary>
+        private static int Write(IEnumerable<mpnCardManager> managers, string name, string setupFile, string folder)
+        {
+            mpnCardManager manager = CardManagerCatalog.Select(managers, name).FirstOrDefault(m => m.CanWriteCards);
+            if (manager == null)
+            {
+                Console.WriteLine($"No card manager '{name}' writes cards");
+                return 1;
+            }
+            Setup setup = Setup.Load(setupFile);
+            Directory.CreateDirectory(folder); // the card the user picks
+            mpnCardWriter writer = manager.GetCardWriter(folder, setup.Resources, setup.Products, new mpnVRAWriterConfiguration());
+            Console.WriteLine($"== {manager.Name}: writer '{writer.Capabilities.WriterName}'");
+            mpnDiagnostics diagnostics = setup.Publish(writer);
+            foreach (mpnVRAPrescription prescription in setup.WorkItems.SelectMany(i => i.Prescriptions))
+            {
+                foreach (mpnVRAPrescribedProduct product in prescription.Products.Where(p => p.WriterStats?.Count > 0))
+                    Console.WriteLine($"Prescription '{prescription.LayerName}', {product.Name}: {product.WriterStats.Count} zones, rates {product.WriterStats.Minimum:0.###} to {product.WriterStats.Maximum:0.###}, average {product.WriterStats.Average:0.###}");
+            }
+            PrintWritten(diagnostics, folder);
+            return 0;
+        }
+
+        /// <summary>Runs the manager's exporter on an export filled from the setup.</summary>
+        private static int Export(IEnumerable<mpnCardManager> managers, string name, string setupFile, string folder)
+        {
+            Setup setup = Setup.Load(setupFile);
+            ICardExporter exporter = CardManagerCatalog.Select(managers, name).Select(m => m.CreateCardExporter(folder, setup.ToExport(), null)).FirstOrDefault(e => e != null);
+            if (exporter == null)
+            {
+                Console.WriteLine($"No card manager '{name}' offers an exporter");
+                return 1;
+            }
+            Console.WriteLine($"== {name}: exporter {exporter.GetType().Name}");
+            Directory.CreateDirectory(folder);
+            PrintWritten(Setup.Run(exporter), folder);
+            return 0;
+        }
+
+        private static void PrintWritten(mpnDiagnostics diagnostics, string folder)
+        {
+            foreach (mpnDiagnostic diagnostic in diagnostics)
+                Console.WriteLine(diagnostic);
+            string[] files = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal).ToArray();
+            Console.WriteLine($"Files written ({files.Length}):");
+            foreach (string file in files)
+                Console.WriteLine($"  {Path.GetRelativePath(folder, file)} ({new FileInfo(file).Length} bytes)");
         }
 
         private static string HtmlToText(string html)

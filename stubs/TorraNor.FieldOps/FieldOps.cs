@@ -10,9 +10,30 @@ namespace TorraNor.FieldOps
 {
     public class mpnFieldOps : List<mpnFieldOpRow>
     {
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, mpnFieldOps> _exported = new System.Collections.Concurrent.ConcurrentDictionary<string, mpnFieldOps>();
+
         public IEnumerable<mpnOpRegionRow> GetAllOpRegions()
         {
             return this.SelectMany(fieldOp => fieldOp.OpRegions);
+        }
+
+        /// <summary>The op regions of all the field ops.</summary>
+        public List<mpnOpRegionRow> OpRegion => GetAllOpRegions().ToList();
+
+        /// <summary>Exports the field ops to the folder for the program to import: FieldOps.json lists them with their op regions;
+        /// this stand-in keeps the field ops themselves for <see cref="Import"/> in the same process.</summary>
+        public void Export(string folder)
+        {
+            System.IO.Directory.CreateDirectory(folder);
+            var list = this.Select(f => new { f.Name, Task = f.Task.ToString(), OpRegions = f.OpRegions.Select(r => new { r.Key, r.Name, Sites = r.FCD.Count, r.Acres, r.StartTime, r.EndTime }) });
+            System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "FieldOps.json"), System.Text.Json.JsonSerializer.Serialize(list, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+            _exported[System.IO.Path.GetFullPath(folder)] = this;
+        }
+
+        /// <summary>The field ops exported to the folder; none when nothing was.</summary>
+        public static mpnFieldOps Import(string folder)
+        {
+            return _exported.TryRemove(System.IO.Path.GetFullPath(folder), out mpnFieldOps fieldOps) ? fieldOps : new mpnFieldOps();
         }
     }
 
@@ -35,6 +56,19 @@ namespace TorraNor.FieldOps
         {
             return $"{FCD}/{State}/{Category}/{Task}";
         }
+
+        /// <summary>The task of a kind of work: harvest, planting, application or tillage.</summary>
+        public static mpnFieldOpTask Convert(mpnFieldOpTaskTypes type)
+        {
+            if (type.HasFlag(mpnFieldOpTaskTypes.Harvest))
+                return new mpnFieldOpTask(mpnFCD.Harvest, mpnTaskState.Completed, mpnTaskCategory.Harvest, mpnTask.Harvest);
+            if (type.HasFlag(mpnFieldOpTaskTypes.Planting))
+                return new mpnFieldOpTask(mpnFCD.ActualApplied, mpnTaskState.Completed, mpnTaskCategory.Planting, mpnTask.Planting);
+            if (type.HasFlag(mpnFieldOpTaskTypes.Tillage))
+                return new mpnFieldOpTask(mpnFCD.ActualApplied, mpnTaskState.Completed, mpnTaskCategory.Application, mpnTask.Tillage);
+            mpnTaskCategory category = type == mpnFieldOpTaskTypes.Unknown ? mpnTaskCategory.Primary : mpnTaskCategory.Application;
+            return new mpnFieldOpTask(mpnFCD.ActualApplied, mpnTaskState.Completed, category, mpnTask.General);
+        }
     }
 
     public class mpnFieldOpRow
@@ -52,19 +86,42 @@ namespace TorraNor.FieldOps
         public mpnFieldOpTask Task { get; set; }
         public mpnFieldOpTask FieldOpTask => Task;
         /// <summary>What the field op did, as told from its data.</summary>
-        public mpnTask TaskType { get; set; }
+        public mpnFieldOpTaskTypes TaskType { get; set; }
         public List<mpnOpRegionRow> OpRegions { get; } = new List<mpnOpRegionRow>();
+    }
+
+    /// <summary>Kinds of field op work.</summary>
+    [Flags]
+    public enum mpnFieldOpTaskTypes
+    {
+        Unknown = 0,
+        Harvest = 1,
+        Harvester = Harvest,
+        Planting = 2,
+        Fertility = 4,
+        Spraying = 8,
+        Tillage = 16,
     }
 
     public static class mpnFieldOpTaskTypesFactory
     {
-        /// <summary>What a field op did, told from the products its op regions used: seeding is planting, else its task.</summary>
-        public static mpnTask FindFromFieldOpData(mpnFieldOpRow fieldOp)
+        /// <summary>What a field op did, told from the types of the products its op regions used.</summary>
+        public static mpnFieldOpTaskTypes FindFromFieldOpData(mpnFieldOpRow fieldOp)
         {
-            var types = fieldOp.OpRegions.SelectMany(r => r.ProductUses).Select(u => u.Resource).OfType<TorraNor.LandeFen.CardManager.mpnCardProduct>().Select(p => p.Type).ToList();
-            if (types.Contains(mpnProductType.Seed))
-                return mpnTask.Planting;
-            return types.Contains(mpnProductType.Tillage) ? mpnTask.Tillage : fieldOp.Task.Task;
+            var types = mpnFieldOpTaskTypes.Unknown;
+            foreach (var product in fieldOp.OpRegions.SelectMany(r => r.ProductUses).Select(u => u.Resource).OfType<TorraNor.LandeFen.CardManager.mpnCardProduct>())
+            {
+                switch (product.Type)
+                {
+                    case mpnProductType.Yield: case mpnProductType.Grain: case mpnProductType.Crop: types |= mpnFieldOpTaskTypes.Harvest; break;
+                    case mpnProductType.Seed: types |= mpnFieldOpTaskTypes.Planting; break;
+                    case mpnProductType.Fertilizer: types |= mpnFieldOpTaskTypes.Fertility; break;
+                    case mpnProductType.Tillage: types |= mpnFieldOpTaskTypes.Tillage; break;
+                    case mpnProductType.Unspecified: break;
+                    default: types |= mpnFieldOpTaskTypes.Spraying; break;
+                }
+            }
+            return types;
         }
     }
 
@@ -81,6 +138,8 @@ namespace TorraNor.FieldOps
         public string TaskName { get; }
         public string Name { get; set; }
         public string SrcName { get; set; }
+        /// <summary>The task the monitor logged the region under.</summary>
+        public string SrcTaskName { get; set; }
         public string SrcCropName { get; set; }
         public int SrcCropYear { get; set; }
         public string MonitorBrand { get; set; }
@@ -96,10 +155,73 @@ namespace TorraNor.FieldOps
         public DateTimeOffset SafeEndTime => EndTime ?? DateTimeOffset.MinValue;
         public mpnFCDSites FCD { get; } = new mpnFCDSites();
         public List<mpnComponentUseRow> ComponentUses { get; } = new List<mpnComponentUseRow>();
-        public List<mpnProductUseRow> ProductUses { get; } = new List<mpnProductUseRow>();
+        public mpnOpRegionUses<mpnProductUseRow> ProductUses => _productUses ??= new mpnOpRegionUses<mpnProductUseRow>(this);
         public List<mpnSensorUseRow> SensorUses { get; } = new List<mpnSensorUseRow>();
         public List<mpnSensorValueRow> SensorValues { get; } = new List<mpnSensorValueRow>();
         public List<mpnTaskPropertyUseRow> TaskPropertyUses { get; } = new List<mpnTaskPropertyUseRow>();
+        public mpnOpRegionUses<mpnContainerUseRow> ContainerUses => _containerUses ??= new mpnOpRegionUses<mpnContainerUseRow>(this);
+        public mpnContainerProductUses ContainerProductUses { get; } = new mpnContainerProductUses();
+        public mpnOpRegionUses<mpnOperatorUseRow> OperatorUses => _operatorUses ??= new mpnOpRegionUses<mpnOperatorUseRow>(this);
+        private mpnOpRegionUses<mpnProductUseRow> _productUses;
+        private mpnOpRegionUses<mpnContainerUseRow> _containerUses;
+        private mpnOpRegionUses<mpnOperatorUseRow> _operatorUses;
+    }
+
+    /// <summary>A use of an op region, keyed.</summary>
+    public abstract class mpnOpRegionUse
+    {
+        public Guid Key { get; } = Guid.NewGuid();
+        /// <summary>The op region the use was added to.</summary>
+        public mpnOpRegionRow OpRegion { get; internal set; }
+    }
+
+    /// <summary>An op region's uses of one kind; a use added knows its op region.</summary>
+    public class mpnOpRegionUses<T> : List<T> where T : mpnOpRegionUse, new()
+    {
+        private readonly mpnOpRegionRow _opRegion;
+
+        internal mpnOpRegionUses(mpnOpRegionRow opRegion)
+        {
+            _opRegion = opRegion;
+        }
+
+        /// <summary>A new use, added.</summary>
+        public T Add()
+        {
+            var use = new T();
+            Add(use);
+            return use;
+        }
+
+        public new void Add(T use)
+        {
+            use.OpRegion = _opRegion;
+            base.Add(use);
+        }
+    }
+
+    public class mpnOperatorUseRow : mpnOpRegionUse
+    {
+        public string Name { get; set; }
+        public string SrcName { get; set; }
+    }
+
+    /// <summary>Which product use each container use holds.</summary>
+    public class mpnContainerProductUses : List<mpnContainerProductUseRow>
+    {
+        public mpnContainerProductUseRow Add(Guid key, Guid productUseKey, Guid containerUseKey)
+        {
+            var row = new mpnContainerProductUseRow { Key = key, ProductUseKey = productUseKey, ContainerUseKey = containerUseKey };
+            Add(row);
+            return row;
+        }
+    }
+
+    public class mpnContainerProductUseRow
+    {
+        public Guid Key { get; set; }
+        public Guid ProductUseKey { get; set; }
+        public Guid ContainerUseKey { get; set; }
     }
 
     public class mpnComponentUseRow
@@ -109,13 +231,24 @@ namespace TorraNor.FieldOps
         public object Resource { get; set; }
         /// <summary>Working width in meters.</summary>
         public double Width { get; set; }
+        public object ResourceObject { get => Resource; set => Resource = value; }
+        /// <summary>Meters to the right of the machine's center line: the component's.</summary>
+        public double OffsetLateral => (Resource as TorraNor.LandeFen.CardManager.mpnCardComponent)?.LateralOffset ?? 0;
     }
 
-    public class mpnProductUseRow
+    public class mpnProductUseRow : mpnOpRegionUse
     {
         public string Name { get; set; }
         /// <summary>The card product this use is of.</summary>
         public object Resource { get; set; }
+        public object ResourceObject { get => Resource; set => Resource = value; }
+        public TorraNor.UOM.mpnProductForm ProductForm { get; set; }
+        public TorraNor.UOM.mpnProductType ProductType { get; set; }
+
+        public IEnumerable<mpnContainerProductUseRow> GetContainerProductUses()
+        {
+            return OpRegion?.ContainerProductUses.Where(c => c.ProductUseKey == Key) ?? Enumerable.Empty<mpnContainerProductUseRow>();
+        }
         /// <summary>The mix this product is an element of, or null.</summary>
         public Guid? MixKey { get; set; }
         public string SrcName { get; set; }
@@ -126,11 +259,18 @@ namespace TorraNor.FieldOps
         public double SrcRate { get; set; }
     }
 
-    public class mpnContainerUseRow
+    public class mpnContainerUseRow : mpnOpRegionUse
     {
         public string Name { get; set; }
+        public string SrcName { get; set; }
         /// <summary>The card container this use is of.</summary>
         public object Resource { get; set; }
+
+        /// <summary>The sensor uses that fill this container.</summary>
+        public IEnumerable<mpnSensorUseRow> GetSensorUses()
+        {
+            return OpRegion?.SensorUses.Where(s => s.ContainerUse == this || s.ContainerUseKey == Key).ToList() ?? new List<mpnSensorUseRow>();
+        }
     }
 
     public class mpnSensorUseRow
@@ -138,9 +278,32 @@ namespace TorraNor.FieldOps
         public string Name { get; set; }
         /// <summary>The card sensor this use is of.</summary>
         public object Resource { get; set; }
+        public object ResourceObject { get => Resource; set => Resource = value; }
+        /// <summary>What the sensor measures: its card sensor's classification unless set.</summary>
+        public string Classification
+        {
+            get => _classification ?? (Resource as TorraNor.LandeFen.CardManager.mpnCardSensor)?.Classification;
+            set => _classification = value;
+        }
         public mpnSensorUseRow MasterUse { get; set; }
         public mpnContainerUseRow ContainerUse { get; set; }
-        public List<mpnSensorValueRow> SensorValues { get; } = new List<mpnSensorValueRow>();
+        /// <summary>The key of a container use the sensor was moved to by key.</summary>
+        public Guid? ContainerUseKey { get; set; }
+        public mpnSensorValueRows SensorValues { get; } = new mpnSensorValueRows();
+        private string _classification;
+    }
+
+    public class mpnSensorValueRows : List<mpnSensorValueRow>
+    {
+        /// <summary>The value at the position (declared here so that a literal 0 is a position, not a type).</summary>
+        public new mpnSensorValueRow this[int index]
+        {
+            get { return base[index]; }
+            set { base[index] = value; }
+        }
+
+        /// <summary>The value of that type, or null.</summary>
+        public mpnSensorValueRow this[mpnSensorType type] => this.FirstOrDefault(v => v.SensorType == type);
     }
 
     public class mpnSensorValueRow
@@ -182,6 +345,7 @@ namespace TorraNor.FieldOps.Enumerations
         ActualApplied,
         Display,
         ADAPT,
+        Product = ActualApplied,
     }
 
     public enum mpnTaskState
@@ -190,6 +354,7 @@ namespace TorraNor.FieldOps.Enumerations
         Completed,
         Complete = Completed,
         InProgress,
+        Applied = Completed,
     }
 
     public enum mpnTaskCategory
@@ -202,6 +367,8 @@ namespace TorraNor.FieldOps.Enumerations
         Harvest,
         Application,
         Field,
+        Fertilizer = Nutrient,
+        Grain = Harvest,
     }
 
     public enum mpnTask
@@ -213,6 +380,14 @@ namespace TorraNor.FieldOps.Enumerations
         Planting,
         General,
         Tillage,
+        Silage,
+    }
+
+    /// <summary>Why a site is not mappable; a site's Mappable is whether it is, so each of these is false.</summary>
+    public static class mpnMappableStates
+    {
+        public const bool BadSpeed = false;
+        public const bool BadXvwSpeed = false;
     }
 }
 
@@ -274,9 +449,53 @@ namespace TorraNor.FieldOps.FCD
                 base.Add(site);
         }
 
+        public int RecordCount => Count;
+
+        /// <summary>The values of a sensor value column, a site without one as 0.</summary>
+        public double[] DoubleArray(int index)
+        {
+            return this.Select(site => site[index] ?? 0d).ToArray();
+        }
+
         /// <summary>Sites are held as they are made, so nothing stays pending.</summary>
         public void AcceptChanges()
         {
+        }
+    }
+}
+
+namespace TorraNor.FieldOps
+{
+    using TorraNor.FieldOps.FCD;
+
+    /// <summary>Moves the grain flow logged at a site back to the site logged the delay (seconds) before it, where the grain was cut;
+    /// a site keeps its own flow until a flow that late is added.</summary>
+    public class mpnHarvestFlowDelay
+    {
+        private readonly double _delay;
+        private readonly int _flowIndex;
+        private readonly int _moistureIndex;
+        private readonly bool _delayMoisture;
+        private readonly List<mpnFCDSites.FCDSite> _pending = new List<mpnFCDSites.FCDSite>();
+
+        public mpnHarvestFlowDelay(double delaySeconds, int flowIndex, int moistureIndex, bool delayMoisture)
+        {
+            _delay = delaySeconds;
+            _flowIndex = flowIndex;
+            _moistureIndex = moistureIndex;
+            _delayMoisture = delayMoisture;
+        }
+
+        public void Add(mpnFCDSites.FCDSite site)
+        {
+            while (_pending.Count > 0 && _pending[0].UTC + _delay <= site.UTC)
+            {
+                _pending[0][_flowIndex] = site[_flowIndex];
+                if (_delayMoisture)
+                    _pending[0][_moistureIndex] = site[_moistureIndex];
+                _pending.RemoveAt(0);
+            }
+            _pending.Add(site);
         }
     }
 }

@@ -1,9 +1,10 @@
-// Stand-in for the LandeFen host: TorraNor.GIS.Data editable feature sets (features whose values are set), attribute columns with type, size and unit, copies, and surfaces: square cells over a boundary, each with the values of the zone it lies in.
+// Stand-in for the LandeFen host: TorraNor.GIS.Data editable feature sets (features whose values are set), attribute columns with type, size and unit, copies, and surfaces: square cells over a boundary, each with the values of the zone it lies in; polygonising merges the cells of one value (NetTopologySuite).
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using NetTopologySuite.Operation.Union;
 using TorraNor.Geometry;
 using TorraNor.Utilities.Data;
 
@@ -78,6 +79,11 @@ namespace TorraNor.GIS.Data
             Attributes.Owner = this;
         }
 
+        public int Count => Enumerable.Count(this);
+
+        /// <summary>The union of the features' geometries.</summary>
+        public virtual mpnGeometry Geometry => this.Select(f => f.Geometry).Where(g => g != null).Aggregate((mpnGeometry)null, (union, g) => union == null ? g : union.Union(g, false));
+
         IEnumerator<mpnGISFeature> IEnumerable<mpnGISFeature>.GetEnumerator() => Enumerable.Empty<mpnGISFeature>().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => ((IEnumerable<mpnGISFeature>)this).GetEnumerator();
     }
@@ -138,17 +144,31 @@ namespace TorraNor.GIS.Data
 
     public static class mpnGISFeatureSetFactory
     {
-        /// <summary>An editable copy: the same attributes, geometries and values.</summary>
+        /// <summary>An editable copy: the same attributes, geometries and values; a surface's copy is a surface of its cell size.</summary>
         public static mpnGISFeatureSet Copy(mpnGISFeatureSet source)
         {
-            var copy = new mpnGISVectorFeatureSet();
+            var copy = source is mpnGISSurfaceFeatureSet surface ? new mpnGISCartesianSurfaceFeatureSet(surface.Constraint, surface.CellSize) : new mpnGISVectorFeatureSet();
+            return CopyInto(copy, source, g => g.ToEnumerable());
+        }
+
+        /// <summary>A copy with a feature for each polygon of a multi polygon.</summary>
+        public static mpnGISVectorFeatureSet Decompose(mpnGISVectorFeatureSet source)
+        {
+            return CopyInto(new mpnGISVectorFeatureSet(), source, g => g is mpnRegion region ? region.GetPolygons() : g.ToEnumerable());
+        }
+
+        private static mpnGISVectorFeatureSet CopyInto(mpnGISVectorFeatureSet copy, mpnGISFeatureSet source, Func<mpnGeometry, IEnumerable<mpnGeometry>> parts)
+        {
             foreach (mpnGISFeatureAttribute attribute in source.Attributes)
                 copy.Attributes.Import(attribute);
             foreach (mpnGISFeature feature in source)
             {
-                mpnGISVectorFeature f = copy.AddFeature(feature.Geometry);
-                for (int i = 0; i < copy.Attributes.Count; i++)
-                    f[copy.Attributes[i]] = feature.GetRawValue(source.Attributes[i]);
+                foreach (mpnGeometry part in feature.Geometry == null ? new mpnGeometry[] { null } : parts(feature.Geometry))
+                {
+                    mpnGISVectorFeature f = copy.AddFeature(part);
+                    for (int i = 0; i < copy.Attributes.Count; i++)
+                        f[copy.Attributes[i]] = feature.GetRawValue(source.Attributes[i]);
+                }
             }
             return copy;
         }
@@ -165,6 +185,20 @@ namespace TorraNor.GIS.Data
 
         public mpnGeometry Constraint { get; }
         public double CellSize { get; }
+
+        /// <summary>The area the surface covers.</summary>
+        public override mpnGeometry Geometry => Constraint;
+
+        /// <summary>Zones of the cells: the cells of one value of the attribute merged into one (multi) polygon.</summary>
+        public mpnGISVectorFeatureSet Polygonize(string attributeName)
+        {
+            var zones = new mpnGISVectorFeatureSet();
+            mpnGISFeatureAttribute source = Attributes[attributeName];
+            mpnGISFeatureAttribute target = zones.Attributes.Import(source);
+            foreach (IGrouping<object, mpnGISFeature> cells in this.Where(f => f.Geometry != null).GroupBy(f => f.GetRawValue(source)))
+                zones.AddFeature(mpnGeometry.FromNts(UnaryUnionOp.Union(cells.Select(c => c.Geometry.Nts).ToList())))[target] = cells.Key;
+            return zones;
+        }
     }
 
     /// <summary>A surface of cells aligned to longitude and latitude.</summary>
@@ -188,8 +222,9 @@ namespace TorraNor.GIS.Data
 
         public mpnGeometry Constraint { get; }
 
-        public void Merge(mpnGISSurfaceFeatureSet surface, mpnGISFeatureSet source)
+        public void Merge(mpnGISEditableFeatureSet target, mpnGISFeatureSet source)
         {
+            var surface = (mpnGISSurfaceFeatureSet)target;
             mpnGISFeatureAttribute[] attributes = source.Attributes.Select(a => surface.Attributes[a.Name] ?? surface.Attributes.Import(a)).ToArray();
             mpnExtent extent = Constraint.Extent;
             double dy = surface.CellSize / MetersPerDegree;
@@ -211,7 +246,8 @@ namespace TorraNor.GIS.Data
 
         private static bool Holds(mpnGeometry area, mpnPoint point)
         {
-            return area is mpnRegion region && region.GetPolygons().Any(p => p.Shell.Contains(point) && !p.Holes.Any(h => h.Contains(point)));
+            mpnExtent extent = area?.Extent;
+            return area is mpnRegion region && point.X >= extent.MinX && point.X <= extent.MaxX && point.Y >= extent.MinY && point.Y <= extent.MaxY && region.GetPolygons().Any(p => p.Shell.Contains(point) && !p.Holes.Any(h => h.Contains(point)));
         }
     }
 }

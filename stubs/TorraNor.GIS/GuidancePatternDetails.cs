@@ -12,12 +12,15 @@ namespace TorraNor.GIS.GuidancePatterns
         AB,
         APlus,
         Curve,
+        Pivot,
+        Spiral,
     }
 
     public abstract partial class mpnGuidancePattern
     {
         public mpnGuidancePatternType GuidancePatternType =>
-            this is mpnABGuidancePattern ? mpnGuidancePatternType.AB : this is mpnAPlusGuidancePattern ? mpnGuidancePatternType.APlus : mpnGuidancePatternType.Curve;
+            this is mpnABGuidancePattern ? mpnGuidancePatternType.AB : this is mpnAPlusGuidancePattern ? mpnGuidancePatternType.APlus
+            : this is mpnPivotGuidancePattern ? mpnGuidancePatternType.Pivot : this is mpnSpiralGuidancePattern ? mpnGuidancePatternType.Spiral : mpnGuidancePatternType.Curve;
 
         /// <summary>&lt;GuidancePattern Type Name [Heading]&gt; with a &lt;Point X Y/&gt; for each point.</summary>
         public string ToXml()
@@ -77,6 +80,11 @@ namespace TorraNor.GIS.GuidancePatterns
         {
             Point = point;
             Heading = heading;
+        }
+
+        public mpnAPlusGuidancePattern(GeoAPI.Geometries.IPoint point, double heading)
+            : this(new mpnPoint(point.X, point.Y), heading)
+        {
         }
 
         public mpnPoint Point { get; }

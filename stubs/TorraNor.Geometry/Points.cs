@@ -7,7 +7,7 @@ using NetTopologySuite.Geometries;
 
 namespace TorraNor.Geometry
 {
-    public class mpnPoint : mpnGeometry
+    public class mpnPoint : mpnGeometry, GeoAPI.Geometries.IPoint, GeoAPI.Geometries.ICoordinate
     {
         public mpnPoint(double x, double y)
         {

@@ -54,6 +54,8 @@ namespace TorraNor.Geometry
             _polygons = polygons.ToArray();
         }
 
+        public int Count => _polygons.Length;
+
         public override mpnGeographyType Type => mpnGeographyType.MultiPolygon;
 
         protected override NetTopologySuite.Geometries.Geometry ToNts()

@@ -22,6 +22,21 @@ namespace TorraNor.LandeFen.CardManager
             CardReader = reader;
         }
 
+        public mpnCardFile(string key)
+            : this(key, null)
+        {
+        }
+
+        public const string GrowerPropertyName = mpnCardReader.GrowerPropertyName;
+        public const string FarmPropertyName = mpnCardReader.FarmPropertyName;
+        public const string FieldPropertyName = mpnCardReader.FieldPropertyName;
+        public const string CropPropertyName = mpnCardReader.CropPropertyName;
+
+        public static mpnCardField CreateField(string grower, string farm, string field)
+        {
+            return new mpnCardField { Grower = grower, Farm = farm, Field = field };
+        }
+
         public string Key { get; }
         public mpnCardReader CardReader { get; }
         public string FullPath { get; set; }
@@ -135,6 +150,13 @@ namespace TorraNor.LandeFen.CardManager
 
     public class mpnCardFileProperties : Dictionary<string, string>
     {
+        /// <summary>The property's value; null when the file has none.</summary>
+        public new string this[string name]
+        {
+            get { return Get(name); }
+            set { base[name] = value; }
+        }
+
         public void Set(string name, string value)
         {
             this[name] = value;
@@ -148,6 +170,15 @@ namespace TorraNor.LandeFen.CardManager
 
     public class mpnCardFiles : List<mpnCardFile>
     {
+        /// <summary>Whether a file of that key is listed.</summary>
+        public bool Contains(string key)
+        {
+            return this.Any(f => f.Key == key);
+        }
+
+        /// <summary>The file of that key, or null.</summary>
+        public mpnCardFile this[string key] => this.FirstOrDefault(f => f.Key == key);
+
         public mpnCardFilePropertyDefinitions PropertyDefinitions { get; } = new mpnCardFilePropertyDefinitions();
     }
 
@@ -163,6 +194,18 @@ namespace TorraNor.LandeFen.CardManager
         {
             Add(new mpnCardFilePropertyDefinition { Name = name, Type = type, Width = width, Alignment = alignment });
         }
+
+        /// <summary>A column shown as the enumeration value says (the readers' spellings: display and edit type, category, sort, filter method).</summary>
+        public void AddPropertyDefinition(string name, Type type, Enum display = null, Enum edit = null)
+        {
+            Add(new mpnCardFilePropertyDefinition { Name = name, Type = type });
+        }
+
+        /// <summary>Whether a column of that name is defined.</summary>
+        public bool Contains(string name)
+        {
+            return this.Any(d => d.Name == name);
+        }
     }
 
     public class mpnCardFilePropertyDefinition
@@ -171,5 +214,37 @@ namespace TorraNor.LandeFen.CardManager
         public Type Type { get; set; }
         public int Width { get; set; }
         public int Alignment { get; set; }
+
+        public enum PropCategory
+        {
+            Field,
+        }
+    }
+
+    /// <summary>How the program shows a file property column.</summary>
+    public static class mpnProperty
+    {
+        public enum FleetViewDisplayType
+        {
+            Attribute,
+            Detail,
+        }
+
+        public enum FleetViewEditType
+        {
+            None,
+        }
+    }
+
+    public enum CardFileProperty
+    {
+        Sort,
+    }
+
+    /// <summary>How the program filters a file property column.</summary>
+    public enum mpnPropertyFilterMethods
+    {
+        Contains,
+        Begins,
     }
 }

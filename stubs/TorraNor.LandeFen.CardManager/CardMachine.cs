@@ -45,6 +45,8 @@ namespace TorraNor.LandeFen.CardManager
         /// <summary>Whether no component sits ahead of or behind another.</summary>
         public bool AreAllSectionsInline => AllComponents.Select(c => c.InlineOffset).Distinct().Count() <= 1;
 
+        public IEnumerable<mpnCardComponent> GetAllComponents() => AllComponents;
+
         public static mpnCardMachine GetMachine(string name, string model = null)
         {
             return new mpnCardMachine(name, model);
@@ -95,6 +97,8 @@ namespace TorraNor.LandeFen.CardManager
         /// <summary>Meters ahead of the machine's reference point.</summary>
         public double InlineOffset { get; set; }
         public object Tag { get; set; }
+        /// <summary>The reader's own data behind the component: its tag.</summary>
+        public object SrcObject { get => Tag; set => Tag = value; }
         public mpnSourceModes WidthMode { get; set; }
         public mpnSourceModes EngagedMode { get; set; }
         public mpnCardComponents ChildComponents { get; } = new mpnCardComponents();

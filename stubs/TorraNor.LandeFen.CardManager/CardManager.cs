@@ -96,6 +96,28 @@ namespace TorraNor.LandeFen.CardManager
             return Directory.EnumerateFiles(folder, searchPattern, options).OrderBy(f => f, StringComparer.Ordinal);
         }
 
+        /// <summary>The folders under a folder that match the pattern, without hidden or system folders and unreadable ones.</summary>
+        public static IEnumerable<string> EnumerateValidDirectories(string folder, string searchPattern, SearchOption searchOption)
+        {
+            if (!Directory.Exists(folder))
+                return Enumerable.Empty<string>();
+
+            var options = new EnumerationOptions
+            {
+                RecurseSubdirectories = searchOption == SearchOption.AllDirectories,
+                IgnoreInaccessible = true,
+                MatchCasing = MatchCasing.CaseInsensitive,
+                AttributesToSkip = FileAttributes.Hidden | FileAttributes.System,
+            };
+            return Directory.EnumerateDirectories(folder, searchPattern, options).OrderBy(f => f, StringComparer.Ordinal);
+        }
+
+        /// <summary>The folders of the card that hold its data: the card folder itself, where a reader looks no further.</summary>
+        protected virtual IEnumerable<string> GetCardLocations(string rootFolder)
+        {
+            return new[] { rootFolder };
+        }
+
         /// <summary>The file's key: its path under the card folder.</summary>
         protected virtual string GetStandardFileKey(FileInfo fileInfo)
         {
@@ -108,9 +130,15 @@ namespace TorraNor.LandeFen.CardManager
             return File.Exists(shapefile) && File.Exists(Path.ChangeExtension(shapefile, ".shx")) && File.Exists(Path.ChangeExtension(shapefile, ".dbf"));
         }
 
+        /// <summary>The keys of the selected files.</summary>
+        protected List<string> GetSelectedFileKeys()
+        {
+            return Files.Where(f => f.Selected).Select(f => f.Key).ToList();
+        }
+
         protected bool GetShouldProcessFile(mpnCardFile file)
         {
-            return file.Selected && File.Exists(file.FullPath);
+            return file.Selected && (File.Exists(file.FullPath) || Directory.Exists(file.FullPath)); // a card file may be a folder (CNH Voyager's *.cnh)
         }
 
         /// <summary>A new archive set of this card manager, for the file's season, with its raw folder made.</summary>
@@ -131,14 +159,59 @@ namespace TorraNor.LandeFen.CardManager
 
         public abstract string GetSummary();
 
-        public abstract mpnArchiveResult Archive(ImpnCallback callback, ArchiveDataSet archive, bool onlyNewData, string comment, int? cropYear, bool disableSplitting = false);
+        /// <summary>Messages about the files read, by file key.</summary>
+        public mpnCardFileReadResults FileReadResults { get; } = new mpnCardFileReadResults();
+
+        /// <summary>Archives the selected files; a reader overrides this or the older form without <paramref name="disableSplitting"/>.</summary>
+        public virtual mpnArchiveResult Archive(ImpnCallback callback, ArchiveDataSet archive, bool onlyNewData, string comment, int? cropYear, bool disableSplitting = false)
+        {
+            return Archive(callback, archive, onlyNewData, comment, cropYear);
+        }
+
+        public virtual mpnArchiveResult Archive(ImpnCallback callback, ArchiveDataSet archive, bool onlyNewData, string comment, int? cropYear)
+        {
+            return Archive(callback, archive, onlyNewData, comment, cropYear, false);
+        }
 
         public virtual IEnumerable<mpnFieldOpsCardFileReadResult> Process(ImpnCallback callback)
         {
             return ProcessOneFileType(callback);
         }
 
-        public abstract IEnumerable<mpnFieldOpsCardFileReadResult> ProcessOneFileType(ImpnCallback cb);
+        /// <summary>Reads the selected files; a reader overrides this or the older <see cref="Process(ImpnCallback, string)"/>, whose
+        /// field ops the program imports from the folder they were exported to.</summary>
+        public virtual IEnumerable<mpnFieldOpsCardFileReadResult> ProcessOneFileType(ImpnCallback cb)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "fieldops-" + Guid.NewGuid().ToString("N"));
+            var errors = new List<mpnFieldOpsCardFileReadError>();
+            try
+            {
+                Process(cb, folder);
+            }
+            catch (Exception e)
+            {
+                errors.Add(new mpnFieldOpsCardFileReadError(e));
+            }
+            mpnFieldOps fieldOps = mpnFieldOps.Import(folder);
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+            return new[] { new mpnFieldOpsCardFileReadResult(this, null, fieldOps, errors) };
+        }
+
+        /// <summary>The older form: reads the selected files into field ops exported to the folder; gives the number of op regions.</summary>
+        public virtual int Process(ImpnCallback callback, string destinationFolder)
+        {
+            var fieldOps = new mpnFieldOps();
+            fieldOps.AddRange(Process(callback).SelectMany(r => r.FieldOps));
+            fieldOps.Export(destinationFolder);
+            return fieldOps.GetAllOpRegions().Count();
+        }
+
+        /// <summary>The card's files; the first only when <paramref name="breakOnAny"/>.</summary>
+        protected virtual mpnCardFiles GetFileList(string rootFolder, bool breakOnAny)
+        {
+            return new mpnCardFiles();
+        }
 
         /// <summary>The bytes of the folder's files that match the pattern, subfolders included.</summary>
         public static long DirectorySize(string folder, string searchPattern)
@@ -150,13 +223,16 @@ namespace TorraNor.LandeFen.CardManager
         protected void PostProcessOpRegions(mpnFieldOps fieldOps)
         {
             foreach (mpnFieldOpRow fieldOp in fieldOps)
+                PostProcessOpRegions(fieldOp);
+        }
+
+        protected void PostProcessOpRegions(mpnFieldOpRow fieldOp)
+        {
+            fieldOp.OpRegions.RemoveAll(region => region.FCD.Count == 0);
+            foreach (mpnOpRegionRow region in fieldOp.OpRegions)
             {
-                fieldOp.OpRegions.RemoveAll(region => region.FCD.Count == 0);
-                foreach (mpnOpRegionRow region in fieldOp.OpRegions)
-                {
-                    region.StartTime ??= mpnCardFile.UnixEpochDate.AddSeconds(region.FCD.Min(site => site.UTC));
-                    region.EndTime ??= mpnCardFile.UnixEpochDate.AddSeconds(region.FCD.Max(site => site.UTC));
-                }
+                region.StartTime ??= mpnCardFile.UnixEpochDate.AddSeconds(region.FCD.Min(site => site.UTC));
+                region.EndTime ??= mpnCardFile.UnixEpochDate.AddSeconds(region.FCD.Max(site => site.UTC));
             }
         }
     }
@@ -191,15 +267,49 @@ namespace TorraNor.LandeFen.CardManager
         public mpnCardFile CardFile { get; }
         public mpnFieldOps FieldOps { get; }
         public List<mpnFieldOpsCardFileReadError> Errors { get; }
+
+        public enum Statuses
+        {
+            Success,
+            NoNavigation,
+            Failed,
+        }
+
+        /// <summary>How the file read.</summary>
+        public Statuses Status { get; set; }
+        public string Message { get; set; }
+        public bool IsValidResult => Status == Statuses.Success;
+    }
+
+    /// <summary>Messages about the files a reader read, by file key; logged as they come.</summary>
+    public class mpnCardFileReadResults : List<KeyValuePair<string, string>>
+    {
+        private static readonly log4net.ILog _logger = log4net.LogManager.GetLogger(typeof(mpnCardFileReadResults));
+
+        public void AddErrorMessage(string fileKey, string message)
+        {
+            Add(new KeyValuePair<string, string>(fileKey, message));
+            _logger.Error(message);
+        }
+
+        public void AddInfoMessage(string fileKey, string message)
+        {
+            Add(new KeyValuePair<string, string>(fileKey, message));
+            _logger.Info(message);
+        }
     }
 
     public class mpnFieldOpsCardFileReadError
     {
-        public mpnFieldOpsCardFileReadError(Exception exception, mpnCardFile cardFile = null)
+        /// <summary>An error reading a card file, or the op region of that key.</summary>
+        public mpnFieldOpsCardFileReadError(Exception exception, object source = null)
         {
             Exception = exception;
-            CardFile = cardFile;
+            CardFile = source as mpnCardFile;
+            OpRegionKey = source as string;
         }
+
+        public string OpRegionKey { get; }
 
         public Exception Exception { get; }
         public mpnCardFile CardFile { get; }
@@ -214,10 +324,20 @@ namespace TorraNor.LandeFen.CardManager
 
         public ArchiveDataSet Archive { get; }
         public mpnArchiveSets ArchiveSets { get; } = new mpnArchiveSets();
+
+        /// <summary>Adds a message to the archive set of that key in the archive.</summary>
+        public void AddArchiveSetMessage(ArchiveDataSet archive, Guid archiveSetKey, string fileName, ArchiveDataSet.MessageType type, string message, string details = "")
+        {
+            archive.ArchiveSets.First(set => set.ArchiveSetKey == archiveSetKey).Messages.Add($"{type}: {message}{(string.IsNullOrEmpty(details) ? "" : " " + details)}");
+        }
     }
 
     public class mpnArchiveSetList : List<ArchiveDataSet.ArchiveSetRow>
     {
+        public ArchiveDataSet.ArchiveSetRow FindLastByTaskNameAndSeason(string taskName, string season)
+        {
+            return this.LastOrDefault(set => set.TaskName == taskName && set.Season == season);
+        }
     }
 
     public class mpnArchiveSets : List<ArchiveDataSet.ArchiveSetRow>

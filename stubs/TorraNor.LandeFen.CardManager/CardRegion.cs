@@ -153,6 +153,12 @@ namespace TorraNor.LandeFen.CardManager
         }
 
         /// <summary>Sets the product use's rate (the area-weighted average of its sensor, times the factor), area and quantity.</summary>
+        /// <summary>As the five-argument form, with factor 1; the area unit is that of the sites (square centimeters).</summary>
+        public void SetProductUseValues(mpnCardProduct product, bool allSectionsInline, bool isMix, TorraNor.UOM.mpnUnits areaUnit)
+        {
+            SetProductUseValues(product, allSectionsInline, isMix, mpnUnits.Custom, 1d);
+        }
+
         public void SetProductUseValues(mpnCardProduct product, bool allSectionsInline, bool isMix, mpnUnits applicationUnit, double factor)
         {
             mpnProductUseRow productUse = OpRegionRow.ProductUses.FirstOrDefault(p => p.Resource == product);
@@ -189,6 +195,16 @@ namespace TorraNor.LandeFen.CardManager
         }
 
         /// <summary>Heading in degrees from the last site to the newest one.</summary>
+        /// <summary>Heading in degrees from the last site to the position.</summary>
+        public double GetHeadingFromPreviousSite(double latitude, double longitude)
+        {
+            if (!_hasLastSite)
+                return 0d;
+            double lat1 = ToRadians(LastLatitude), lat2 = ToRadians(latitude);
+            double dLon = ToRadians(longitude - LastLongitude);
+            return (Math.Atan2(Math.Sin(dLon) * Math.Cos(lat2), Math.Cos(lat1) * Math.Sin(lat2) - Math.Sin(lat1) * Math.Cos(lat2) * Math.Cos(dLon)) * 180 / Math.PI + 360) % 360;
+        }
+
         public double GetHeadingFromPreviousSite()
         {
             if (!_hasLastSite || FCDSites.Count == 0)

@@ -34,6 +34,17 @@ namespace TorraNor.LandeFen.CardManager
             CardManager = manager;
         }
 
+        protected mpnCardWriter(Guid key, ICardExporter exporter, string outputPath, mpnVRAWriterConfiguration configuration, mpnResourceDataSet resourceDataSet, mpnProductDataSet productDataSet, mpnCardManager manager)
+            : this(key, exporter, configuration, resourceDataSet, productDataSet, manager)
+        {
+            _outputPath = outputPath;
+        }
+
+        private readonly string _outputPath;
+
+        /// <summary>The card folder: the one given, else the exporter's.</summary>
+        public string OutputPath => _outputPath ?? Exporter?.OutputPath;
+
         public Guid Key { get; }
         public mpnCardManager CardManager { get; }
         public ICardExporter Exporter { get; }
@@ -151,15 +162,26 @@ namespace TorraNor.LandeFen.CardManager
         }
     }
 
+    /// <summary>Whether the program hands the writer prescriptions as cells (the writers' spellings).</summary>
     public enum mpnCardWriterRasterizationRequirement
     {
         None,
         Required,
+        RxCard,
+        PostGroup,
+        PreferGridded,
+        eWriterDecidesVectorVSRaster,
+        RasterizationRequired = Required,
     }
 
+    /// <summary>Where a writer property is offered (the writers' spellings).</summary>
     public enum mpnVRAWriterPropertyScopes
     {
         RxFiles,
+        RxCard,
+        VRAWriter,
+        Configuration,
+        eFile,
     }
 
     public class mpnCardWriterCapabilities
@@ -232,6 +254,9 @@ namespace TorraNor.LandeFen.CardManager
     public class mpnVRAWorkItem
     {
         public Guid DomainKey { get; set; }
+        /// <summary>The crop of the crop zone; null when none.</summary>
+        public string CropName { get; set; }
+        public Guid? CropKey { get; set; }
         public mpnVRAWorkOrder WorkOrder { get; set; } = new mpnVRAWorkOrder();
         public List<mpnVRAPrescription> Prescriptions { get; } = new List<mpnVRAPrescription>();
     }
@@ -240,6 +265,7 @@ namespace TorraNor.LandeFen.CardManager
     public class mpnVRAPrescription
     {
         public Guid Key { get; set; }
+        public string LayerName { get; set; }
         public mpnGISFeatureSet SrcFeatureSet { get; set; }
         /// <summary>What the writer wrote.</summary>
         public mpnGISFeatureSet DstFeatureSet { get; set; }
@@ -250,6 +276,9 @@ namespace TorraNor.LandeFen.CardManager
     {
         public Guid ProductKey { get; set; }
         public string Name { get; set; }
+        public string GrowerName { get; set; }
+        public string FarmName { get; set; }
+        public string FieldName { get; set; }
         /// <summary>The rate column of the prescription; blank when the product has none.</summary>
         public string LayerAttribute { get; set; }
         /// <summary>The rate where a zone has none.</summary>
@@ -264,12 +293,14 @@ namespace TorraNor.LandeFen.CardManager
         public MathUtils.mpnRoundMethod RoundMethod { get; set; }
     }
 
-    /// <summary>The rates written for a product, times the factor: least, greatest and area-weighted average.</summary>
+    /// <summary>The rates written for a product, times the factor: least, greatest and area-weighted average; none when nothing was written.</summary>
     public class mpnVRAWriterStats
     {
         public mpnVRAWriterStats(double factor, mpnGISFeatureSet featureSet, string attributeName)
         {
-            mpnGISFeatureAttribute attribute = featureSet.Attributes[attributeName];
+            mpnGISFeatureAttribute attribute = featureSet?.Attributes[attributeName];
+            if (attribute == null)
+                return;
             double[] values = featureSet.Select(f => f.GetRawValue(attribute)).OfType<double>().Select(v => v * factor).ToArray();
             Count = values.Length;
             Minimum = values.DefaultIfEmpty().Min();

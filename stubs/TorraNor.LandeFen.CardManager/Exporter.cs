@@ -1,4 +1,4 @@
-// Stand-in for the LandeFen host: TorraNor.LandeFen.CardManager.Exporter, the export request (growers, farms, fields, products and prescriptions) a card exporter writes to a card.
+// Stand-in for the LandeFen host: TorraNor.LandeFen.CardManager.Exporter, the export request (growers, farms, fields, crops, tasks, products and prescriptions) a card exporter writes to a card.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,6 +14,8 @@ namespace TorraNor.LandeFen.CardManager.Exporter
     public interface ICardExporter
     {
         Export Export { get; }
+        /// <summary>The card folder.</summary>
+        string OutputPath { get; }
         mpnDiagnostics Initialize(bool requestIsPrepopulated = true);
         mpnDiagnostics Execute();
         mpnDiagnostics Complete();
@@ -31,8 +33,22 @@ namespace TorraNor.LandeFen.CardManager.Exporter
             {
                 ResourceCatalog.Growers.Clear();
                 ResourceCatalog.Products.Clear();
+                ResourceCatalog.Crops.Clear();
+                ResourceCatalog.Tasks.Clear();
                 Prescriptions.Clear();
             }
+        }
+
+        public void AddCrop(Crop crop)
+        {
+            if (!ResourceCatalog.Crops.Any(c => c.Key == crop.Key))
+                ResourceCatalog.Crops.Add(crop);
+        }
+
+        public void AddTask(FieldTask task)
+        {
+            if (!ResourceCatalog.Tasks.Any(t => t.Key == task.Key))
+                ResourceCatalog.Tasks.Add(task);
         }
 
         /// <summary>The field of the catalog with the field's key, added with its farm and grower when not there yet.</summary>
@@ -62,6 +78,19 @@ namespace TorraNor.LandeFen.CardManager.Exporter
     {
         public List<Grower> Growers { get; } = new List<Grower>();
         public List<Product> Products { get; } = new List<Product>();
+        public List<Crop> Crops { get; } = new List<Crop>();
+        public List<FieldTask> Tasks { get; } = new List<FieldTask>();
+
+        /// <summary>The grower holding the field (of its key), or null.</summary>
+        public Grower GetGrowerByField(Field field)
+        {
+            return Growers.FirstOrDefault(g => g.Farms.Any(f => f.Fields.Any(x => x.Key == field.Key)));
+        }
+
+        public Farm GetFarmByField(Field field)
+        {
+            return Growers.SelectMany(g => g.Farms).FirstOrDefault(f => f.Fields.Any(x => x.Key == field.Key));
+        }
     }
 
     public class Grower
@@ -108,28 +137,76 @@ namespace TorraNor.LandeFen.CardManager.Exporter
         public object SourceObject { get; }
     }
 
+    /// <summary>The task of a work order; without a task row, a task of no name.</summary>
     public class FieldTask
     {
         public FieldTask(mpnResourceDataSet.TaskRow row)
         {
-            Key = row.TaskKey;
-            Name = row.Name;
+            Key = row?.TaskKey ?? Guid.Empty;
+            Name = row?.Name;
         }
 
         public Guid Key { get; }
         public string Name { get; }
     }
 
+    public class Crop
+    {
+        public Crop()
+        {
+        }
+
+        public Crop(mpnResourceDataSet.CropRow row)
+        {
+            Key = row.CropKey;
+            Name = row.Name;
+        }
+
+        public Guid Key { get; set; }
+        public string Name { get; set; }
+    }
+
+    /// <summary>The state a product is applied in; the program's forms map to these by name.</summary>
+    public enum ProductForm
+    {
+        Unspecified,
+        Solid,
+        Dry = Solid,
+        Liquid,
+        Gas,
+        Seed,
+    }
+
+    public enum ProductType
+    {
+        Unspecified,
+        Seed,
+        Fertilizer,
+        Chemical,
+    }
+
     public class Product
     {
         public Product(mpnProductDataSet.ProductsRow row)
+            : this(row, null)
+        {
+        }
+
+        /// <summary>The product, with the crop of a seed.</summary>
+        public Product(mpnProductDataSet.ProductsRow row, Crop crop)
         {
             Key = row.ProductKey;
             Name = row.Name;
+            ProductForm = Enum.TryParse(row.ProductForm.ToString(), out ProductForm form) ? form : ProductForm.Unspecified;
+            ProductType = Enum.TryParse(row.ProductType.ToString(), out ProductType type) ? type : ProductType.Unspecified;
+            SeedCrop = crop;
         }
 
         public Guid Key { get; }
         public string Name { get; }
+        public ProductForm ProductForm { get; }
+        public ProductType ProductType { get; }
+        public Crop SeedCrop { get; set; }
     }
 
     /// <summary>A prescription: its zones and rates, the products of its rate columns, and the file to write.</summary>
@@ -140,6 +217,8 @@ namespace TorraNor.LandeFen.CardManager.Exporter
         public mpnGISFeatureSet SourceFeatureSet { get; set; }
         public Guid? TaskKey { get; set; }
         public Guid FieldKey { get; set; }
+        public Field Field { get; set; }
+        public FieldTask Task { get; set; }
         public List<RxAttribute> Attributes { get; } = new List<RxAttribute>();
         /// <summary>The feature sets written for this prescription.</summary>
         public List<mpnGISFeatureSet> Outputs { get; } = new List<mpnGISFeatureSet>();
@@ -150,8 +229,38 @@ namespace TorraNor.LandeFen.CardManager.Exporter
         }
     }
 
+    /// <summary>A rate column of a prescription: its product, the unit of its rates, and what was written for it.</summary>
     public class RxAttribute
     {
+        public RxAttribute()
+        {
+        }
+
+        public RxAttribute(mpnVRAPrescribedProduct prescribedProduct, Product product, string rateUnit)
+        {
+            AttributeId = prescribedProduct.LayerAttribute;
+            Product = product;
+            RateUnit = rateUnit;
+        }
+
+        /// <summary>The name of the rate column.</summary>
+        public string AttributeId { get; set; }
         public Product Product { get; set; }
+        public string RateUnit { get; set; }
+        /// <summary>The file to write (without extension), or null for the product's name.</summary>
+        public string DesiredFileName { get; set; }
+        public RxAttributeOutput AttributeOutput { get; private set; }
+
+        public void AddOutput(mpnGISFeatureSet featureSet)
+        {
+            AttributeOutput = new RxAttributeOutput { OutputFeatureSet = featureSet };
+        }
+    }
+
+    public class RxAttributeOutput
+    {
+        public mpnGISFeatureSet OutputFeatureSet { get; set; }
+        /// <summary>The file written.</summary>
+        public string FinalPath { get; set; }
     }
 }

@@ -23,11 +23,26 @@ namespace TorraNor.LandeFen.Data
         public string Folder { get; }
         public List<ArchiveSetRow> ArchiveSets { get; } = new List<ArchiveSetRow>();
 
+        /// <summary>The kinds of message an archive set holds (the readers' spellings).</summary>
+        public enum MessageType
+        {
+            Info,
+            Warning,
+            Message = Info,
+            Notification = Info,
+        }
+
         /// <summary>True when a card manager has archived a file of that name before.</summary>
         public bool HasFile(Guid cardManagerKey, string fileName)
         {
             return ArchiveSets.Where(set => set.CardManagerKey == cardManagerKey)
                               .Any(set => set.Files.Any(file => string.Equals(file.Name, fileName, StringComparison.OrdinalIgnoreCase)));
+        }
+
+        /// <summary>A new archive set of the card manager, with its raw folder made; the reader fills in its task, season and comment.</summary>
+        public ArchiveSetRow CreateArchiveSet(Guid cardManagerKey, string cardId, string cardManagerName, Version cardManagerVersion, string contentType)
+        {
+            return NewArchiveSet(cardManagerKey, null, null, null, null);
         }
 
         public ArchiveSetRow NewArchiveSet(Guid cardManagerKey, string taskName, string season, int? cropYear, string comment)
@@ -64,11 +79,38 @@ namespace TorraNor.LandeFen.Data
             public string RawFolder { get; set; }
             public List<ArchiveFileRow> Files { get; set; } = new List<ArchiveFileRow>();
 
+            /// <summary>Messages about the archiving, such as files left out.</summary>
+            public List<string> Messages { get; set; } = new List<string>();
+
+            /// <summary>The set's data files.</summary>
+            public DataFileRow[] GetDataFileRows()
+            {
+                return Files.Select(f => new DataFileRow { Name = f.Name, Size_kb = f.Size }).ToArray();
+            }
+
+            /// <summary>KB of the set's files.</summary>
+            public int DataSize_kb => Files.Sum(f => f.Size);
+
+            /// <summary>Notes which reader archives into the set, and the crop year.</summary>
+            public void WriteContent(Guid readerKey, IEnumerable<string> fileKeys, int? cropYear)
+            {
+                ReaderKey = readerKey;
+                CropYear = cropYear;
+            }
+
+            public Guid? ReaderKey { get; set; }
+
             /// <param name="size">Size in KB.</param>
             public void AddFile(string name, int size)
             {
                 Files.Add(new ArchiveFileRow { Name = name, Size = size });
             }
+        }
+
+        public class DataFileRow
+        {
+            public string Name { get; set; }
+            public int Size_kb { get; set; }
         }
 
         public class ArchiveFileRow

@@ -20,6 +20,7 @@ namespace TorraNor.Resource.Interfaces.Domains
     {
         Guid Key { get; }
         string Name { get; }
+        TorraNor.Resource.Interfaces.mpnResourceType ResourceType { get; }
         /// <summary>The domain above this one; null for a business.</summary>
         ImpnDomain Parent { get; }
     }
@@ -34,7 +35,6 @@ namespace TorraNor.Resource.Interfaces.Domains
 
     public interface ImpnDomainRow : ImpnDomain
     {
-        TorraNor.Resource.Interfaces.mpnResourceType ResourceType { get; }
         ImpnDomainRow ParentRow { get; }
         /// <summary>The boundary, or null when the domain has none.</summary>
         mpnResourceDataSet.BoundaryRow Boundary { get; }

@@ -137,6 +137,7 @@ namespace TorraNor.Resource.Data
         public class CropRow : mpnDataRow
         {
             public Guid CropKey { get; set; }
+            public Guid Key => CropKey;
             public string Name { get; set; }
         }
 

@@ -38,4 +38,13 @@ namespace TorraNor.Utilities.UI
 
         public bool Continue => _callback == null || _callback.Continue;
     }
+
+    public static class mpnCallbackExtensions
+    {
+        /// <summary>Moves the progress on, saying what is being done; false when the user cancelled. A null callback goes on.</summary>
+        public static bool Increment(this ImpnCallback callback, string message)
+        {
+            return callback == null || callback.Increment();
+        }
+    }
 }

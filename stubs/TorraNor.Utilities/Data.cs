@@ -1,4 +1,6 @@
 // Stand-in for the LandeFen host: TorraNor.Utilities.Data, resource enumerations and running statistics.
+using System.Collections.Generic;
+
 namespace TorraNor.Utilities.Data
 {
     public enum mpnSensorType
@@ -11,6 +13,10 @@ namespace TorraNor.Utilities.Data
         TargetApplicationRate,
         ControlRate,
         EngineCycle,
+        Default,
+        Double,
+        As_Applied = AppliedRate,
+        RX = TargetApplicationRate,
     }
 
     public enum mpnProductType
@@ -55,10 +61,26 @@ namespace TorraNor.Utilities.Data
         public double Sum { get; private set; }
         public double Weight { get; private set; }
         public double WeightedAverage => Weight > 0 ? _weightedSum / Weight : 0d;
+        public int Count { get; private set; }
+        public double Average => Count > 0 ? Sum / Count : 0d;
+        public double Max { get; private set; } = double.NaN;
+        public double MinNonZero { get; private set; } = double.NaN;
+
+        public mpnStats()
+        {
+        }
+
+        /// <summary>The statistics of the values, each of weight 1.</summary>
+        public mpnStats(IEnumerable<double> values)
+        {
+            foreach (double value in values)
+                Increment(value, 1d);
+        }
 
         /// <summary>Adds the values counted in other statistics.</summary>
         public void Increment(mpnStats other)
         {
+            Count += other.Count;
             Sum += other.Sum;
             Weight += other.Weight;
             _weightedSum += other._weightedSum;
@@ -66,6 +88,10 @@ namespace TorraNor.Utilities.Data
 
         public void Increment(double value, double weight)
         {
+            Count++;
+            Max = double.IsNaN(Max) ? value : System.Math.Max(Max, value);
+            if (value != 0)
+                MinNonZero = double.IsNaN(MinNonZero) ? value : System.Math.Min(MinNonZero, value);
             Sum += value;
             Weight += weight;
             _weightedSum += value * weight;

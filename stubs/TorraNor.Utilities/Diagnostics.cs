@@ -7,8 +7,10 @@ namespace TorraNor.Utilities
     public enum mpnDiagnosticType
     {
         Information,
+        Notice,
         Warning,
         Error,
+        eError = Error,
     }
 
     public class mpnDiagnostic
@@ -32,6 +34,22 @@ namespace TorraNor.Utilities
         public void Add(mpnDiagnosticType type, string message, string context, string source = null, Exception exception = null)
         {
             Add(new mpnDiagnostic { Type = type, Message = message, Context = context, Source = source, Exception = exception });
+        }
+
+        /// <summary>With the code line and member that gave the message (not kept here).</summary>
+        public void Add(mpnDiagnosticType type, string message, string context, string source, int line, string member)
+        {
+            Add(type, message, context, source);
+        }
+
+        public void Add(mpnDiagnosticType type, string message, string context, string source, Exception exception, int line, string member)
+        {
+            Add(type, message, context, source, exception);
+        }
+
+        public void Add(mpnDiagnosticType type, string message, string context, int line, string member)
+        {
+            Add(type, message, context, member);
         }
 
         /// <summary>Adds the messages of other diagnostics (none when they are these).</summary>

@@ -20,5 +20,29 @@ namespace TorraNor.Utilities.IO
                     CopyDirectory(folder, Path.Combine(target, Path.GetFileName(folder)), true, overwrite, skipHidden);
             }
         }
+
+        /// <summary>Copies the folder with its subfolders into the target folder, over files already there.</summary>
+        public static void CopyDirectory(string source, string target)
+        {
+            CopyDirectory(source, target, true, true);
+        }
+
+        /// <summary>The bytes of the folder's files, its subfolders' too with <see cref="SearchOption.AllDirectories"/>.</summary>
+        public static long GetDirectorySize(string folder, SearchOption searchOption)
+        {
+            long size = 0;
+            foreach (string file in Directory.GetFiles(folder, "*", searchOption))
+                size += new FileInfo(file).Length;
+            return size;
+        }
+    }
+
+    public static class mpnFileUtilities
+    {
+        /// <summary>Copies the folder into the target folder: as a subfolder of its own name when <paramref name="includeFolder"/>, else its content.</summary>
+        public static void CopyFolder(string source, string target, bool recursive, bool overwrite, bool includeFolder)
+        {
+            mpnDirectory.CopyDirectory(source, includeFolder ? Path.Combine(target, Path.GetFileName(Path.GetFullPath(source).TrimEnd(Path.DirectorySeparatorChar))) : target, recursive, overwrite);
+        }
     }
 }

@@ -35,6 +35,12 @@ namespace TorraNor.Utilities
         {
             return text.TryParse<T>() ?? defaultValue;
         }
+
+        /// <summary>The parsed value, or <paramref name="defaultValue"/> (which may be null) when the text is not one.</summary>
+        public static T? TryParse<T>(this string text, T? defaultValue) where T : struct
+        {
+            return text.TryParse<T>() ?? defaultValue;
+        }
     }
 
     public static class StringExtensions
@@ -102,6 +108,13 @@ namespace TorraNor.Utilities
 
     public static class EnumerableExtensions
     {
+        /// <summary>Adds the items to the collection.</summary>
+        public static void AddRange<T>(this ICollection<T> collection, IEnumerable<T> items)
+        {
+            foreach (T item in items)
+                collection.Add(item);
+        }
+
         /// <summary>Adds the items to the list given and returns it.</summary>
         public static TList ToList<T, TList>(this IEnumerable<T> items, TList list) where TList : ICollection<T>
         {
@@ -155,6 +168,18 @@ namespace TorraNor.Utilities
                 sb.Append(e.Message);
             }
             return sb.ToString();
+        }
+    }
+}
+
+namespace TorraNor
+{
+    /// <summary>The host's extensions in its root namespace, as the TaskData-era ISO files call them.</summary>
+    public static class TorraNorExtensions
+    {
+        public static bool IsNotNullOrEmpty(this string text)
+        {
+            return !string.IsNullOrEmpty(text);
         }
     }
 }

@@ -6,6 +6,11 @@ namespace TorraNor.Utilities.Logging
 {
     public enum mpnLogMsgType
     {
+        General,
+        None,
+        Verbose,
+        Normal,
+        Error,
     }
 
     public static class mpnLogExtensions
@@ -14,6 +19,11 @@ namespace TorraNor.Utilities.Logging
         {
             logger.Error(message, ex);
         }
+
+        public static void Info(this ILog logger, string message, mpnLogMsgType type, Exception ex)
+        {
+            logger.Info(message, ex);
+        }
     }
 
     public static class mpnILogExtensions
@@ -21,6 +31,18 @@ namespace TorraNor.Utilities.Logging
         public static void Info(ILog logger, string message)
         {
             logger.Info(message);
+        }
+    }
+}
+
+namespace TorraNor
+{
+    /// <summary>The host's log extension as the TaskData-era ISO files call it, from the root namespace.</summary>
+    public static class TorraNorLogExtensions
+    {
+        public static void Error(this ILog logger, string message, TorraNor.Utilities.Logging.mpnLogMsgType type, Exception ex)
+        {
+            logger.Error(message, ex);
         }
     }
 }

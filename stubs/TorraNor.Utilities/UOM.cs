@@ -43,6 +43,14 @@ namespace TorraNor.Utilities.UOM
         TONS,
         TonsPerAcre,
         CropYieldBushelsPerAcre,
+        USFluidGallons,
+        GallonsPerAcre,
+        PoundsPerAcre,
+        KilogramsPerAcre,
+        /// <summary>The kind of a volume rate's numerator (see <see cref="mpnUOM.GetNumerator"/>).</summary>
+        LiquidVolume,
+        /// <summary>The kind of a seed (count) rate's numerator.</summary>
+        SeedWeightMass,
         mass = Mass,
         percent = Percent,
         SquareCentimeter = SquareCentimeters,
@@ -131,10 +139,31 @@ namespace TorraNor.Utilities.UOM
             return Enum.TryParse(symbol, true, out unit) ? unit : mpnUnits.Custom;
         }
 
+        /// <summary>LiquidVolume for a volume (per area), SeedWeightMass for a count of seeds (per area), else the dimension of the numerator.</summary>
+        public static mpnUnits GetNumerator(mpnUnits unit)
+        {
+            mpnUnits numerator = mpnUOMConverter.Composites.TryGetValue(unit, out var c) ? c.Numerator : unit;
+            string dimension = mpnUOMConverter.GetDimensionName(numerator);
+            return dimension == "volume" ? mpnUnits.LiquidVolume : dimension == "count" ? mpnUnits.SeedWeightMass : mpnUOMConverter.GetDimension(numerator);
+        }
+
+        /// <summary>The unit's symbol ("gal/ac"), or its name where it has none.</summary>
+        public static string GetName(mpnUnits unit, bool abbreviated)
+        {
+            if (mpnUOMConverter.Composites.TryGetValue(unit, out var c))
+                return GetName(c.Numerator, abbreviated) + "/" + GetName(c.Denominator, abbreviated);
+            foreach (var symbol in _symbols)
+            {
+                if (symbol.Value == unit)
+                    return symbol.Key;
+            }
+            return unit.ToString();
+        }
+
         private static readonly Dictionary<string, mpnUnits> _symbols = new Dictionary<string, mpnUnits>(StringComparer.OrdinalIgnoreCase)
         {
             { "m", mpnUnits.Meters }, { "cm", mpnUnits.Centimeters }, { "ft", mpnUnits.Feet }, { "inch", mpnUnits.Inches }, { "in", mpnUnits.Inches }, { "in2", mpnUnits.SqInches },
-            { "ac", mpnUnits.Acres }, { "ha", mpnUnits.Hectares }, { "kg", mpnUnits.Kilogram }, { "lb", mpnUnits.Pounds }, { "mm", mpnUnits.Millimeter }, { "l", mpnUnits.Liter }, { "t", mpnUnits.TONS }, { "%", mpnUnits.Percent },
+            { "ac", mpnUnits.Acres }, { "ha", mpnUnits.Hectares }, { "kg", mpnUnits.Kilogram }, { "lb", mpnUnits.Pounds }, { "mm", mpnUnits.Millimeter }, { "l", mpnUnits.Liter }, { "t", mpnUnits.TONS }, { "%", mpnUnits.Percent }, { "gal", mpnUnits.USFluidGallons },
             { "lb/second", mpnUnits.PoundsPerSecond }, { "km/hour", mpnUnits.KilometersPerHour },
         };
     }
@@ -174,6 +203,10 @@ namespace TorraNor.Utilities.UOM
             { mpnUnits.Millimeter, ("length", 0.001) },
             { mpnUnits.TONS, ("mass", 907.18474) },
             { mpnUnits.TonsPerAcre, ("mass/area", 907.18474 / 4046.8564224) },
+            { mpnUnits.USFluidGallons, ("volume", 0.003785411784) },
+            { mpnUnits.GallonsPerAcre, ("volume/area", 0.003785411784 / 4046.8564224) },
+            { mpnUnits.PoundsPerAcre, ("mass/area", 0.45359237 / 4046.8564224) },
+            { mpnUnits.KilogramsPerAcre, ("mass/area", 1d / 4046.8564224) },
         };
 
         /// <summary>The units made of one unit per another.</summary>
@@ -184,6 +217,9 @@ namespace TorraNor.Utilities.UOM
             { mpnUnits.LitersPerHectare, (mpnUnits.Liter, mpnUnits.Hectares) },
             { mpnUnits.TonsPerAcre, (mpnUnits.TONS, mpnUnits.Acres) },
             { mpnUnits.PoundsPerSecond, (mpnUnits.Pounds, mpnUnits.Time) },
+            { mpnUnits.GallonsPerAcre, (mpnUnits.USFluidGallons, mpnUnits.Acres) },
+            { mpnUnits.PoundsPerAcre, (mpnUnits.Pounds, mpnUnits.Acres) },
+            { mpnUnits.KilogramsPerAcre, (mpnUnits.Kilogram, mpnUnits.Acres) },
         };
 
         public static double GetConversionRate(mpnUnits from, mpnUnits to)
@@ -205,9 +241,19 @@ namespace TorraNor.Utilities.UOM
             return ConvertUnits(value, from, mpnUOM.GetUnit(to));
         }
 
+        public static double ConvertUnits(double value, string from, mpnUnits to)
+        {
+            return ConvertUnits(value, mpnUOM.GetUnit(from), to);
+        }
+
         public static double ConvertUnits(double value, string from, string to)
         {
             return ConvertUnits(value, mpnUOM.GetUnit(from), mpnUOM.GetUnit(to));
+        }
+
+        internal static string GetDimensionName(mpnUnits unit)
+        {
+            return _units.TryGetValue(unit, out var u) ? u.Dimension : null;
         }
 
         /// <summary>Mass, Distance or Time for a unit of that dimension; the unit itself otherwise.</summary>
@@ -229,5 +275,14 @@ namespace TorraNor.Utilities.UOM
             }
             return mpnUnits.Custom;
         }
+    }
+
+    /// <summary>Units by the names an exporter gives them.</summary>
+    public static class mpnNamedUnits
+    {
+        public const mpnUnits Pounds = mpnUnits.Pounds;
+        public const mpnUnits Kilograms = mpnUnits.Kilogram;
+        public const mpnUnits AcreUs = mpnUnits.Acres;
+        public const mpnUnits USFluidGallons = mpnUnits.USFluidGallons;
     }
 }

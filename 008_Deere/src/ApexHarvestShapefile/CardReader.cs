@@ -307,6 +307,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere.ApexHarvestShapefile
 				try
 				{
 					var fileName = Path.GetFileNameWithoutExtension(file.FullPath).Replace("'", ""); //apostrophies are not good in filenames or directories for landefen
+					if (onlyNewData && archive.HasFile(CardManager.Key, fileName)) continue;
 
 					if (archiveSet == null)
 					{

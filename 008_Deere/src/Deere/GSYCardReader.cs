@@ -15,7 +15,6 @@ using log4net;
 using TorraNor.FieldOps;
 using TorraNor.FieldOps.Editors;
 using TorraNor.FieldOps.FODMImport;
-using TorraNor.LandeFen.Data.FieldOps;
 using TorraNor.FieldOps.Enumerations;
 
 namespace TorraNor.LandeFen.CardManagers.Deere

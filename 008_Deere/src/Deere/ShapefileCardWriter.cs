@@ -1,7 +1,6 @@
 using log4net;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.LandeFen.CardManager.Exporter;
-using TorraNor.LandeFen.Data.FieldOps;
 using TorraNor.Resource.Data;
 using System;
 using System.Reflection;

@@ -7,7 +7,7 @@ using log4net;
 using TorraNor.FieldOps;
 using TorraNor.FieldOps.Enumerations;
 using TorraNor.FieldOps.FCD;
-using TorraNor.FieldOps.Resources;
+using TorraNor.Utilities.Data;
 using TorraNor.UOM;
 
 namespace TorraNor.LandeFen.CardManagers.ISO

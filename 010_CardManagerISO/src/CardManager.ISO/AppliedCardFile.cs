@@ -124,7 +124,7 @@ namespace TorraNor.LandeFen.CardManagers.ISO
                 }
 
                 // set time range in text form
-                oprow.Acres = mpnUOMConverter.ConvertUnits(engagedAreaSum2, mpnUnits.SquareMeter, mpnUnits.Acre);
+                oprow.Acres = mpnUOMConverter.ConvertUnits(engagedAreaSum2, mpnUnits.SquareCentimeter, mpnUnits.Acre);
                 oprow.DateCreated = oprow.StartTime ?? DateTimeOffset.MinValue;
                 oprow.Name = Date.ToString("MM/dd HH:mm");
 

@@ -45,7 +45,7 @@ namespace TorraNor.LandeFen.CardManagers.ISO
                     var subFolder = System.IO.Directory.GetDirectories(rootFolder, "TaskData", System.IO.SearchOption.AllDirectories);
                     bool expected = subFolder.Any();
 
-                    foreach (var f in System.IO.Directory.GetFiles(rootFolder, "TaskData.xml", System.IO.SearchOption.AllDirectories))
+                    foreach (var f in EnumerateValidFiles(rootFolder, "TaskData.xml", System.IO.SearchOption.AllDirectories))
                     {
                         try
                         {

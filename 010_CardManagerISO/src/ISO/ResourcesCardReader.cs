@@ -29,7 +29,7 @@ namespace TorraNor.LandeFen.CardManagers.ISO
             :
             base(_key, baseFolder, manager, options)
         {
-            if (Directory.GetFiles(baseFolder, "TaskData.xml", SearchOption.AllDirectories).GetLength(0) > 0)
+            if (EnumerateValidFiles(baseFolder, "TaskData.xml", SearchOption.AllDirectories).Any())
             {
                 HasData = GetFileList(baseFolder, true).Any();
             }
@@ -67,11 +67,11 @@ namespace TorraNor.LandeFen.CardManagers.ISO
                 if (Directory.Exists(rootFolder))
                 {
                     bool showExceptions = Directory.GetDirectories(rootFolder, "TaskData", SearchOption.AllDirectories).Any();
-                    foreach (var fleName in Directory.GetFiles(rootFolder, "TaskData.xml", SearchOption.AllDirectories))
+                    foreach (var fleName in EnumerateValidFiles(rootFolder, "TaskData.xml", SearchOption.AllDirectories))
                     {
                         try
                         {
-                            TaskData.TaskData data = TaskData.TaskData.FromXml(fleName);
+                            TaskData data = TaskData.FromXml(fleName);
 
                             foreach (PartField field in data.PartFields)
                             {

@@ -7,7 +7,6 @@ using TorraNor.FieldOps;
 using TorraNor.FieldOps.Editors;
 using TorraNor.FieldOps.Enumerations;
 using TorraNor.GIS;
-using TorraNor.GIS.GeoTools;
 using TorraNor.UOM;
 using TorraNor.Utilities.Data;
 using TorraNor.Utilities.IO;
@@ -30,7 +29,7 @@ namespace TorraNor.LandeFen.CardManagers.ISO
         public FieldOpsCardReader(Guid key, string baseFolder, BaseCardManager manager, mpnCardOptions options) :
             base(key, baseFolder, manager, options)
         {
-            if (Directory.GetFiles(baseFolder, "TaskData.xml", SearchOption.AllDirectories).GetLength(0) > 0)
+            if (EnumerateValidFiles(baseFolder, "TaskData.xml", SearchOption.AllDirectories).Any())
             {
                 HasData = GetFileList(baseFolder, true).Any();
             }
@@ -150,7 +149,7 @@ namespace TorraNor.LandeFen.CardManagers.ISO
                     try
                     {
                         var fileName = Path.GetFileName(file.FullPath);
-                        if (!onlyNewData || !archive.HasFile(CardManager.Key, fileName))
+                        if (!onlyNewData || !archive.HasFile(CardManager.Key, file.Key))
                         {
                             archiveSet = archiveResult.ArchiveSets.FindLastByTaskNameAndSeason(taskName, season);
                             if (archiveSet == null)

@@ -169,7 +169,7 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
         {
             var fs = rx.SourceFeatureSet;
 
-            var massAttributes = rx.SourceFeatureSet.Attributes.Where(a => a.Unit.IsNotNullOrEmpty() && UOM.mpnUOM.GetUOM(a.Unit).Numerator == mpnUnits.MASS).ToList();
+            var massAttributes = rx.SourceFeatureSet.Attributes.Where(a => a.Unit.IsNotNullOrEmpty() && TorraNor.Utilities.UOM.mpnUOM.GetUOM(a.Unit).Numerator == mpnUnits.MASS).ToList();
             if (massAttributes.Any())
             {
                 var copy = mpnGISFeatureSetFactory.Copy(rx.SourceFeatureSet) as mpnGISEditableFeatureSet;

@@ -21,6 +21,8 @@ using TorraNor.Utilities.UOM;
 
 namespace TorraNor.LandeFen.CardManagers.Deere
 {
+    using Shapefile = Lanvolio.Shapefile.Net.Shapefile;
+
     public abstract class FieldOperationsCardReader : mpnFieldOpsCardReader
     {
         private static readonly ILog _logger =

@@ -19,6 +19,8 @@ using TorraNor.Utilities.UI;
 
 namespace TorraNor.LandeFen.CardManagers.Deere
 {
+    using Shapefile = Lanvolio.Shapefile.Net.Shapefile;
+
     public class FieldOpAppFile : FieldOperationsCardFile
     {
         // Constructor for file of XmlFileType

@@ -8,6 +8,8 @@ using Lanvolio.Shapefile.Net;
 
 namespace TorraNor.LandeFen.CardManagers.Deere
 {
+    using Shapefile = Lanvolio.Shapefile.Net.Shapefile;
+
     internal class DfoSite
     {
         public List<Shapefile.Feature> Features { get; }

@@ -65,7 +65,7 @@ namespace TorraNor.LandeFen.CardManagers.ISO
         var directories = Directory.GetDirectories(rootFolder, "TaskData", SearchOption.AllDirectories);
         bool badFile = directories.Any();
 
-        var files = Directory.GetFiles(rootFolder, "TaskData.xml", SearchOption.AllDirectories);
+        var files = EnumerateValidFiles(rootFolder, "TaskData.xml", SearchOption.AllDirectories);
         foreach (string path in files)
         {
           try

@@ -17,7 +17,6 @@ using TorraNor.Utilities.COM;
 using TorraNor.Utilities.IO;
 using TorraNor.Utilities.Logging;
 using TorraNor.Utilities.UI;
-using TorraNor.Utilities.Extensions;
 
 namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting
 {

@@ -8,7 +8,6 @@ using TorraNor.LandeFen.CardManager;
 using TorraNor.Utilities.UI;
 using TorraNor.Utilities.IO;
 using TorraNor.Utilities.Logging;
-using TorraNor.Utilities.Extensions;
 
 namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting
 {

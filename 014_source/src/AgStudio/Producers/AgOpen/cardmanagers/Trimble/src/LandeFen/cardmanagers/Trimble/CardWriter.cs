@@ -213,7 +213,7 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
 
             this.AddVarietyLayers( domainFolders, diagnostics );
 
-            _ = this.ExportWorkItem( item );
+            diagnostics.Add( this.ExportWorkItem( item ) );
 
             foreach( Rx exportRx in this.Exporter.Export.Prescriptions )
             {

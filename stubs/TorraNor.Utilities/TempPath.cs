@@ -1,0 +1,33 @@
+// Stand-in for the LandeFen host: TorraNor.Utilities.IO temporary files, file deletion and MD5 hashes of files.
+using System;
+using System.IO;
+using System.Security.Cryptography;
+
+namespace TorraNor.Utilities.IO
+{
+    public static class mpnTempPath
+    {
+        /// <summary>The program's folder of temporary files, made when missing.</summary>
+        public static string TorraNorTempPath => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "TorraNor")).FullName;
+    }
+
+    public static class mpnFile
+    {
+        /// <summary>Deletes the file where it is there.</summary>
+        public static void DeleteFile(string path)
+        {
+            if (File.Exists(path))
+                File.Delete(path);
+        }
+    }
+
+    public class mpnMD5HashCalculator
+    {
+        /// <summary>The file's MD5 hash in hexadecimal.</summary>
+        public string GetMD5HashFromFile(string path)
+        {
+            using (FileStream stream = File.OpenRead(path))
+                return Convert.ToHexString(MD5.HashData(stream)).ToLowerInvariant();
+        }
+    }
+}

@@ -1,0 +1,35 @@
+using System.IO;
+using System.Linq;
+using TorraNor.FieldOps;
+using TorraNor.LandeFen.CardManager;
+using Xunit;
+
+namespace TorraNor.LandeFen.Tests
+{
+    /// <summary>The FODM Summary reader (019) on FODM tables in the importer's plain XML form.</summary>
+    public class FODMSummaryTests
+    {
+        private const string ManagerName = "FODM Summary Card Manager";
+
+        [Fact]
+        public void ReadSkipsXmlThatIsNotFodmAndNamesEachFieldOpByWhatItsProductsDid()
+        {
+            mpnFieldOpsCardReader reader = Cards.Manager(ManagerName).GetFieldOpsCardReader(Cards.Copy("FODM"));
+
+            Assert.Equal(new[] { "Harvest.xml", "Planting.xml" }, reader.Files.Select(f => f.Key).OrderBy(k => k));
+            mpnFieldOps fieldOps = Cards.Read(reader);
+            Assert.Equal(new[] { "Harvest", "Planting" }, fieldOps.Select(f => f.Name).OrderBy(n => n));
+            mpnOpRegionRow load = fieldOps.Single(f => f.Name == "Harvest").OpRegions.Single();
+            Assert.Equal(new double?[] { 9.1, 18.0 }, new[] { load.FCD[1][0], load.FCD[1][1] });
+            Assert.Equal((8.5 + 9.1 + 8.8 / 2) / 2.5, load.SensorValues[0].Value, 6);
+            Assert.Equal(load.CardManagerRef, Cards.Manager(ManagerName).Key);
+        }
+
+        [Fact]
+        public void ArchiveCopiesEachFileOnce()
+        {
+            mpnFieldOpsCardReader reader = Cards.Manager(ManagerName).GetFieldOpsCardReader(Cards.Copy("FODM"));
+            Assert.Equal((2, 0), Cards.ArchiveTwice(reader, Directory.CreateTempSubdirectory().FullName));
+        }
+    }
+}
