@@ -9,7 +9,7 @@ namespace TorraNor.LandeFen.CardManagers.Raven
         private static readonly Guid _key = new Guid("68449cae-796e-4acf-89c0-3949ff25c471");
 
         public ADVAppliedCardReader(string baseFolder, RavenBaseCardManager manager, CardManager.mpnCardOptions options) :
-            base(_key, baseFolder, Data.MajorTaskType.Application, manager, options)
+            base(_key, baseFolder, MajorTaskType.Application, manager, options)
         {
 
         }

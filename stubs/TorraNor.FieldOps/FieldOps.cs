@@ -256,6 +256,7 @@ namespace TorraNor.FieldOps
         public double SrcQuantity { get; set; }
         public double SrcArea { get; set; }
         public string SrcAreaUnit { get; set; }
+        public string SrcRateUnit { get; set; }
         public double SrcRate { get; set; }
     }
 
@@ -335,6 +336,7 @@ namespace TorraNor.FieldOps.Enumerations
         Card,
         Parameter,
         Required,
+        OnManual,
     }
 
     public enum mpnFCD
@@ -386,6 +388,7 @@ namespace TorraNor.FieldOps.Enumerations
     /// <summary>Why a site is not mappable; a site's Mappable is whether it is, so each of these is false.</summary>
     public static class mpnMappableStates
     {
+        public const bool Unqualified = false;
         public const bool BadSpeed = false;
         public const bool BadXvwSpeed = false;
     }
@@ -420,6 +423,8 @@ namespace TorraNor.FieldOps.FCD
             public bool Engaged { get; set; }
             public bool Mappable { get; set; }
             public int Pass { get; set; }
+            /// <summary>The site's number in its op region, from 0.</summary>
+            public int FCDID { get; internal set; }
 
             /// <summary>The value of a sensor value column.</summary>
             public double? this[int index]
@@ -437,9 +442,14 @@ namespace TorraNor.FieldOps.FCD
         /// <summary>A new site, held in this list.</summary>
         public FCDSite NewSite()
         {
-            var site = new FCDSite { Owner = this };
+            var site = new FCDSite { Owner = this, FCDID = Count };
             base.Add(site);
             return site;
+        }
+
+        public FCDSite FindByFCDID(int fcdID)
+        {
+            return this.FirstOrDefault(site => site.FCDID == fcdID);
         }
 
         /// <summary>Holds the site; one made by <see cref="NewSite"/> is held already.</summary>

@@ -40,7 +40,7 @@ namespace TorraNor.GIS.Data
     {
         private readonly List<mpnGISFeature> _features = new List<mpnGISFeature>();
 
-        public int Count => _features.Count;
+        public new int Count => _features.Count;
         public mpnGISFeature this[int index] => _features[index];
 
         public mpnGISFeature AddFeature(mpnGeometry geometry, object[] values)

@@ -8,9 +8,13 @@ using TorraNor.Utilities.UOM;
 
 namespace TorraNor.LandeFen.CardManager
 {
-    /// <summary>A machine or component: what components hang from.</summary>
+    /// <summary>A machine, component or sensor: its name, code and the reader's object; components hang from machines and components.</summary>
     public abstract class mpnFieldOpResource
     {
+        public string Name { get; protected set; }
+        public string Code { get; protected set; }
+        /// <summary>The reader's own data behind the resource.</summary>
+        public virtual object SrcObject { get; set; }
         internal abstract mpnCardMachine OwnerMachine { get; }
         internal abstract mpnCardComponents Children { get; }
     }
@@ -23,11 +27,8 @@ namespace TorraNor.LandeFen.CardManager
             Model = model;
         }
 
-        public string Name { get; }
         public string Model { get; }
         public double WidthInMeters { get; set; }
-        /// <summary>The reader's own data behind the machine.</summary>
-        public object SrcObject { get; set; }
         public List<mpnCardMachineIdentifier> IdentifierData { get; set; }
         /// <summary>The components on the machine itself; sections hang from them.</summary>
         public mpnCardComponents Components { get; } = new mpnCardComponents();
@@ -37,6 +38,8 @@ namespace TorraNor.LandeFen.CardManager
 
         /// <summary>Every component, sections included.</summary>
         public IEnumerable<mpnCardComponent> AllComponents => Components.SelectMany(c => c.SelfAndDescendants);
+
+        public IEnumerable<mpnCardSensor> AllSensors => AllComponents.SelectMany(c => c.Sensors);
 
         public IEnumerable<mpnCardSensorValue> AllSensorValues => AllComponents.SelectMany(c => c.Sensors).SelectMany(s => s.SensorValues);
 
@@ -88,17 +91,17 @@ namespace TorraNor.LandeFen.CardManager
         }
 
         public mpnCardMachine Machine { get; }
-        public string Name { get; }
-        public string Code { get; }
         /// <summary>Meters.</summary>
         public double Width { get; set; }
         /// <summary>Meters to the right of the machine's center line.</summary>
         public double LateralOffset { get; set; }
         /// <summary>Meters ahead of the machine's reference point.</summary>
         public double InlineOffset { get; set; }
+        /// <summary>Meters above the machine's reference point.</summary>
+        public double VerticalOffset { get; set; }
         public object Tag { get; set; }
         /// <summary>The reader's own data behind the component: its tag.</summary>
-        public object SrcObject { get => Tag; set => Tag = value; }
+        public override object SrcObject { get => Tag; set => Tag = value; }
         public mpnSourceModes WidthMode { get; set; }
         public mpnSourceModes EngagedMode { get; set; }
         public mpnCardComponents ChildComponents { get; } = new mpnCardComponents();
@@ -122,6 +125,18 @@ namespace TorraNor.LandeFen.CardManager
             component.LateralOffset = lateralOffset;
             component.InlineOffset = inlineOffset;
             component.Tag = tag;
+            return component;
+        }
+
+        /// <summary>The component of that code on the machine or component, added the first time, with its offsets and the reader's object.</summary>
+        public static mpnCardComponent GetComponent(mpnFieldOpResource parent, string name, string code, double width, double lateralOffset, double verticalOffset, double inlineOffset, object srcObject = null)
+        {
+            mpnCardComponent component = GetOrAdd(parent, name, code);
+            component.Width = width;
+            component.LateralOffset = lateralOffset;
+            component.VerticalOffset = verticalOffset;
+            component.InlineOffset = inlineOffset;
+            component.SrcObject = srcObject;
             return component;
         }
 
@@ -151,6 +166,8 @@ namespace TorraNor.LandeFen.CardManager
         public mpnUnits CarrierRateUnit { get; set; }
         /// <summary>The element's rate per unit of the carrier's.</summary>
         public double MixCompositionFactor { get; set; }
+        /// <summary>The reader's own data behind the element.</summary>
+        public object SrcObject { get; set; }
     }
 
     public class mpnCardProduct
@@ -171,6 +188,8 @@ namespace TorraNor.LandeFen.CardManager
         public double Density { get; set; }
         public mpnCardProductMixElement Carrier { get; set; }
         public string CropName { get; set; }
+        /// <summary>The reader's own data behind the product.</summary>
+        public object SrcObject { get; set; }
         public List<mpnCardProductMixElement> MixElements { get; } = new List<mpnCardProductMixElement>();
 
         /// <summary>How a sensor of the product is classed: by the product's type.</summary>
@@ -235,7 +254,7 @@ namespace TorraNor.LandeFen.CardManager
         }
     }
 
-    public class mpnCardSensor
+    public class mpnCardSensor : mpnFieldOpResource
     {
         private mpnCardComponent _component;
 
@@ -263,13 +282,16 @@ namespace TorraNor.LandeFen.CardManager
         }
 
         /// <summary>The container the sensor measures into, or null.</summary>
-        public mpnCardContainer Container { get; }
-        public string Name { get; }
-        public string Code { get; }
+        public mpnCardContainer Container { get; set; }
         public string Classification { get; }
         public mpnUnits Unit { get; }
         /// <summary>The sensor this one (a section's) reports to, or null.</summary>
         public mpnCardSensor Master { get; }
+        /// <summary>The sensors (a section's) that report to this one.</summary>
+        public List<mpnCardSensor> SlaveSensors { get; } = new List<mpnCardSensor>();
+        internal override mpnCardMachine OwnerMachine => _component.Machine;
+        /// <summary>A sensor holds no components.</summary>
+        internal override mpnCardComponents Children => null;
         public mpnCardSensorValues SensorValues { get; } = new mpnCardSensorValues();
 
         /// <summary>The component's sensor of that code, added the first time.</summary>
@@ -280,6 +302,7 @@ namespace TorraNor.LandeFen.CardManager
             {
                 sensor = new mpnCardSensor(component, container, name, code, classification, unit, master);
                 component.Sensors.Add(sensor);
+                master?.SlaveSensors.Add(sensor);
             }
             return sensor;
         }

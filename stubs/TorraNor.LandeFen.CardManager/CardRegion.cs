@@ -240,6 +240,18 @@ namespace TorraNor.LandeFen.CardManager
             return true;
         }
 
+        /// <summary>Sites whose flow lies more than three standard deviations from the engaged sites' mean flow are not mappable.</summary>
+        public void PerformStatisticalFiltering(object options)
+        {
+            List<double> flows = FCDSites.Where(s => s.Engaged && s[FlowIndex].HasValue).Select(s => s[FlowIndex].Value).ToList();
+            if (flows.Count < 2)
+                return;
+            double mean = flows.Average();
+            double deviation = Math.Sqrt(flows.Sum(f => (f - mean) * (f - mean)) / flows.Count);
+            foreach (mpnFCDSites.FCDSite site in FCDSites.Where(s => s[FlowIndex].HasValue && Math.Abs(s[FlowIndex].Value - mean) > 3 * deviation))
+                site.Mappable = false;
+        }
+
         public void SetLastProperties(mpnFCDSites.FCDSite site)
         {
             _hasLastSite = true;

@@ -15,6 +15,8 @@ namespace TorraNor.Utilities.Data
         EngineCycle,
         Default,
         Double,
+        Actual,
+        Request,
         As_Applied = AppliedRate,
         RX = TargetApplicationRate,
     }
@@ -30,6 +32,13 @@ namespace TorraNor.Utilities.Data
         Tillage,
         Mix,
         GrainOrCrop,
+        Solution,
+        SprayMaterial,
+        Bulk,
+        Chemical,
+        Seeding = Seed,
+        TankMix = Mix,
+        Unknown = Unspecified,
     }
 
     /// <summary>The product types a card reader tests for.</summary>
@@ -51,6 +60,9 @@ namespace TorraNor.Utilities.Data
         Liquids,
         DontCare,
         Wet,
+        Volumetric,
+        Mass,
+        Unknown = Unspecified,
     }
 
     /// <summary>Running sum and area-weighted average of a logged value.</summary>

@@ -177,6 +177,11 @@ namespace TorraNor
     /// <summary>The host's extensions in its root namespace, as the TaskData-era ISO files call them.</summary>
     public static class TorraNorExtensions
     {
+        public static bool IsNullOrEmpty(this string text)
+        {
+            return string.IsNullOrEmpty(text);
+        }
+
         public static bool IsNotNullOrEmpty(this string text)
         {
             return !string.IsNullOrEmpty(text);

@@ -1,11 +1,64 @@
 using TorraNor.LandeFen.CardManager;
 using TorraNor.Utilities.Xml;
+using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using System.Xml;
 
 namespace TorraNor.LandeFen.CardManagers.Raven
 {
+    internal enum ImplementType
+    {
+        Unknown,
+        Sprayer,
+        Spreader,
+        Planter,
+        CombineHarvester
+    }
+
+    /// <summary>An implement of advanced.xml; its rows are those of the card's data file (DeviceFileName), whose first column is the segment (region) ID.</summary>
+    internal class Implement
+    {
+        private readonly string _dataFilename;
+        private List<string[]> _rows;
+
+        public Implement(string key, XmlNode implementNode, string directoryPath, XmlNamespaceManager nsManager, AvpFile avpFile)
+        {
+            this.Key = key;
+            ImplementType implementType;
+            Enum.TryParse(mpnXmlDocUtils.GetChildTextValue(implementNode, "d:Type", "", nsManager), true, out implementType);
+            this.ImplementType = implementType;
+            _dataFilename = Path.Combine(directoryPath, avpFile.DeviceFilename);
+        }
+
+        public string Key { get; private set; }
+        public ImplementType ImplementType { get; private set; }
+
+        private List<string[]> Rows
+        {
+            get
+            {
+                if (_rows == null)
+                {
+                    _rows = File.ReadLines(_dataFilename).Select(line => line.Split('\t')).ToList();
+                }
+                return _rows;
+            }
+        }
+
+        public IEnumerable<TabFileRow> GetSitesForRegion(string segmentID)
+        {
+            return this.Rows.Where(row => row[0] == segmentID).Select(row => new TabFileRow(row));
+        }
+
+        public List<string> GetDistinctValues(int tabIndex)
+        {
+            return this.Rows.Where(row => row.Length > tabIndex).Select(row => row[tabIndex]).Distinct().ToList();
+        }
+    }
+
     internal class Implements : KeyedCollection<string, Implement>
     {
         protected override string GetKeyForItem(Implement item)

@@ -10,7 +10,6 @@ using TorraNor.FieldOps;
 using TorraNor.FieldOps.Enumerations;
 using TorraNor.Geometry;
 using TorraNor.LandeFen.CardManager;
-using TorraNor.Utilities.Common;
 using TorraNor.Resource.Interfaces;
 using TorraNor.LandeFen.CardManagers.Raven;
 using TorraNor.FieldOps.FCD;

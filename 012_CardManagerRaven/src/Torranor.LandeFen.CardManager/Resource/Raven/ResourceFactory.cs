@@ -26,9 +26,9 @@ namespace TorraNor.LandeFen.CardManagers.Raven
 			var grainProduct = new mpnCardProducts().GetCardProduct(string.Empty, "Unknown Crop", mpnProductType.Bulk, mpnProductForm.Volumetric, mpnUOM.GetUOM(mpnUnits.KilogramsPerHectare, mpnUnits.MassPerVolume).Unit, 1);
 			var grainTank = mpnCardContainer.GetContainer(machine, grainProduct, GrainTankRef, GrainTankRef);
 			mpnCardSensor.GetCardSensor(separator, grainTank, "GrainFlow", "GrainFlow", "GrainFlow", mpnUOM.GetUOM(mpnUnits.KilogramsPerHectare, mpnUnits.MassPerVolume).Unit)
-				.AddSensorValue("GrainFlow", FieldOps.Enumerations.mpnSensorType.Actual);
+				.AddSensorValue("GrainFlow", mpnSensorType.Actual);
 			mpnCardSensor.GetCardSensor(separator, null, "GrainMoisture", "GrainMoisture", "GrainMoisture", mpnUnits.Percent)
-				.AddSensorValue("GrainMoisture", FieldOps.Enumerations.mpnSensorType.Actual);
+				.AddSensorValue("GrainMoisture", mpnSensorType.Actual);
 			return machine;
 		}
 
@@ -254,13 +254,13 @@ namespace TorraNor.LandeFen.CardManagers.Raven
 			var sensor = mpnCardSensor.GetCardSensor(component, container, sensorName, sensorName, sensorClassification, defaultUnit);
 
 			var sensorValue = new RavenAppliedSensorData() {ProductColumnIndex = productTabIndex, RateColumnIndex = column.TabIndex};
-			sensor.AddSensorValue(column.Key, FieldOps.Enumerations.mpnSensorType.Actual, sensorValue);
+			sensor.AddSensorValue(column.Key, mpnSensorType.Actual, sensorValue);
 
 			if (targetIndex.HasValue)
 			{
 				// request
 				sensorValue = new RavenAppliedSensorData() {ProductColumnIndex = productTabIndex, RateColumnIndex = targetIndex};
-				sensor.AddSensorValue("TargetRate", FieldOps.Enumerations.mpnSensorType.Request, sensorValue);
+				sensor.AddSensorValue("TargetRate", mpnSensorType.Request, sensorValue);
 			}
 
 			return sensor;

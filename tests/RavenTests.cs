@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Linq;
+using TorraNor.FieldOps;
+using TorraNor.LandeFen.CardManager;
+using TorraNor.LandeFen.CardManagers.Raven;
+using Xunit;
+
+namespace TorraNor.LandeFen.Tests
+{
+    /// <summary>The Raven advanced readers (012): advanced.xml beside the tab-separated data file it names.</summary>
+    public class RavenTests
+    {
+        private const string Applied = "Raven Application";
+        private const string Grain = "Raven Grain Harvest";
+
+        [Fact]
+        public void AppliedReadsARegionPerSegmentWithTheSectionsAndProductOfAdvancedXml()
+        {
+            mpnFieldOpsCardReader reader = Cards.Manager(Applied).GetFieldOpsCardReader(Cards.Copy("RavenApplied"));
+
+            // Job2/advanced.xml names a data file that is not on the card.
+            Assert.Equal("Job1/Job1.tab", Assert.Single(reader.Files).Key);
+            mpnFieldOpRow fieldOp = Assert.Single(Cards.Read(reader));
+            Assert.Equal(new[] { 4, 3 }, fieldOp.OpRegions.Select(r => r.FCD.Count));
+            mpnOpRegionRow region = fieldOp.OpRegions[0];
+            Assert.Equal(new[] { "Chemical_Glyphosate", "Chemical_Glyphosate_0|1_1", "Chemical_Glyphosate_0|1_2" }, region.ComponentUses.Select(c => c.Name));
+            // Two 6 m sections, 2.5 m/s; the second section is off in the third row, both in the fourth.
+            Assert.Equal(new double[] { 1200, 1200, 600, 0 }, region.FCD.Select(s => Math.Round(s.Width, 6)));
+            Assert.Equal(new double?[] { 9800, 10000 }, region.SensorValues.Select(v => region.FCD[0][v.FCDIndex]));
+            mpnProductUseRow product = Assert.Single(region.ProductUses);
+            // D2 is mm³/m²: 10000 on average is 100 L/ha, over 75 m².
+            Assert.Equal(("Glyphosate", 100, 0.0075), (product.Name, Math.Round(product.SrcRate, 6), Math.Round(product.SrcArea, 9)));
+        }
+
+        [Fact]
+        public void GrainReadsFlowMoistureAndEngagedSectionsIntoSites()
+        {
+            string card = Cards.Copy("RavenGrain");
+            Assert.Null(Cards.Manager(Applied).GetFieldOpsCardReader(card));
+            mpnOpRegionRow region = Assert.Single(Assert.Single(Cards.Read(Cards.Manager(Grain).GetFieldOpsCardReader(card))).OpRegions);
+
+            mpnSensorValueRow flow = region.SensorValues.Single(v => v.Name == "GrainFlow");
+            mpnSensorValueRow moisture = region.SensorValues.Single(v => v.Name == "GrainMoisture");
+            Assert.Equal(new double?[] { 20.5, 21, 19.8, 10.2, 0 }, region.FCD.Select(s => s[flow.FCDIndex]));
+            Assert.Equal(17.5, region.FCD[0][moisture.FCDIndex]);
+            Assert.Equal(new[] { 914.4, 914.4, 914.4, 457.2, 0 }, region.FCD.Select(s => Math.Round(s.Width, 6)));
+            Assert.Equal(new[] { true, true, true, true, false }, region.FCD.Select(s => s.Engaged));
+        }
+
+        [Fact]
+        public void ArchiveCopiesEachDataFileWithItsAdvancedXmlOnce()
+        {
+            Assert.Equal((2, 0), Cards.ArchiveTwice(Cards.Manager(Applied).GetFieldOpsCardReader(Cards.Copy("RavenApplied")), Directory.CreateTempSubdirectory().FullName));
+            Assert.Equal((2, 0), Cards.ArchiveTwice(Cards.Manager(Grain).GetFieldOpsCardReader(Cards.Copy("RavenGrain")), Directory.CreateTempSubdirectory().FullName));
+        }
+
+        [Fact]
+        public void AdvancedXmlGivesTheImplementAndSectionColumnsAndTheTabRowsOfEachRegion()
+        {
+            AvpFile avp = AvpFile.ReadAvpFile(Path.Combine(Cards.Copy("RavenApplied"), "Job1", "advanced.xml"));
+
+            Implement implement = Assert.Single(avp.Implements);
+            Assert.Equal(ImplementType.Sprayer, implement.ImplementType);
+            Assert.Equal(new[] { "1", "2" }, avp.Regions.Select(r => r.SegmentID));
+            ImplementSegment segment = Assert.Single(avp.Regions["2"].ImplementSegments);
+            // Row columns: region, time, latitude, longitude, elevation, heading, speed, then the DDIs from 7 on.
+            Assert.Equal(new[] { ("D1", 7), ("D2", 8) }, segment.Columns.Select(c => (c.Key, c.TabIndex)));
+            Assert.Equal(new[] { ("R13", 11), ("R22", 12) }, segment.Sections["2"].Columns.Select(c => (c.Key, c.TabIndex)));
+            Assert.Equal(new[] { "P1" }, segment.Sections["2"].ProductIDs);
+            TabFileRow row = implement.GetSitesForRegion("2").First();
+            Assert.Equal((44.5001, -96.699907, 3.0, "15000"), (row.Latitude, row.Longitude, row.Speed, row[7]));
+            Assert.Equal(3, implement.GetSitesForRegion("2").Count());
+        }
+    }
+}
