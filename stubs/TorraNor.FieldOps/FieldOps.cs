@@ -57,6 +57,17 @@ namespace TorraNor.FieldOps
             return $"{FCD}/{State}/{Category}/{Task}";
         }
 
+        /// <summary>Tasks of the same FCD, state, category and task are equal.</summary>
+        public override bool Equals(object obj)
+        {
+            return obj is mpnFieldOpTask other && other.FCD == FCD && other.State == State && other.Category == Category && other.Task == Task;
+        }
+
+        public override int GetHashCode()
+        {
+            return HashCode.Combine(FCD, State, Category, Task);
+        }
+
         /// <summary>The task of a kind of work: harvest, planting, application or tillage.</summary>
         public static mpnFieldOpTask Convert(mpnFieldOpTaskTypes type)
         {
@@ -88,6 +99,24 @@ namespace TorraNor.FieldOps
         /// <summary>What the field op did, as told from its data.</summary>
         public mpnFieldOpTaskTypes TaskType { get; set; }
         public List<mpnOpRegionRow> OpRegions { get; } = new List<mpnOpRegionRow>();
+
+        /// <summary>A field op of a kind of work (the older SDK's form).</summary>
+        public mpnFieldOpRow(Guid key, string name, mpnFieldOpTaskTypes taskType)
+            : this(key, name, mpnFieldOpTask.Convert(taskType))
+        {
+            TaskType = taskType;
+        }
+
+        /// <summary>The task the field op's data tell: as <see cref="mpnFieldOpTask.Convert"/>, with fertilizing and spraying told apart.</summary>
+        public mpnFieldOpTask GetTaskFromFieldOpData()
+        {
+            mpnFieldOpTaskTypes types = mpnFieldOpTaskTypesFactory.FindFromFieldOpData(this);
+            mpnFieldOpTask task = mpnFieldOpTask.Convert(types);
+            if (task.Task != mpnTask.General)
+                return task;
+            mpnTask kind = types.HasFlag(mpnFieldOpTaskTypes.Fertility) ? mpnTask.Fertilizing : types.HasFlag(mpnFieldOpTaskTypes.Spraying) ? mpnTask.Spraying : mpnTask.General;
+            return new mpnFieldOpTask(task.FCD, task.State, task.Category, kind);
+        }
     }
 
     /// <summary>Kinds of field op work.</summary>
@@ -146,6 +175,8 @@ namespace TorraNor.FieldOps
         public string MonitorModel { get; set; }
         public string MonitorVersion { get; set; }
         public Guid CardManagerRef { get; set; }
+        /// <summary>What tells the op regions to merge (see mpnCardRegion.GetMergeSignature).</summary>
+        public string MergeSignature { get; set; }
         public double Acres { get; set; }
         public DateTimeOffset DatePosted { get; set; }
         public DateTimeOffset DateCreated { get; set; }
@@ -154,14 +185,16 @@ namespace TorraNor.FieldOps
         public DateTimeOffset SafeStartTime => StartTime ?? DateTimeOffset.MaxValue;
         public DateTimeOffset SafeEndTime => EndTime ?? DateTimeOffset.MinValue;
         public mpnFCDSites FCD { get; } = new mpnFCDSites();
-        public List<mpnComponentUseRow> ComponentUses { get; } = new List<mpnComponentUseRow>();
+        public mpnOpRegionUses<mpnComponentUseRow> ComponentUses => _componentUses ??= new mpnOpRegionUses<mpnComponentUseRow>(this);
         public mpnOpRegionUses<mpnProductUseRow> ProductUses => _productUses ??= new mpnOpRegionUses<mpnProductUseRow>(this);
-        public List<mpnSensorUseRow> SensorUses { get; } = new List<mpnSensorUseRow>();
+        public mpnOpRegionUses<mpnSensorUseRow> SensorUses => _sensorUses ??= new mpnOpRegionUses<mpnSensorUseRow>(this);
         public List<mpnSensorValueRow> SensorValues { get; } = new List<mpnSensorValueRow>();
         public List<mpnTaskPropertyUseRow> TaskPropertyUses { get; } = new List<mpnTaskPropertyUseRow>();
         public mpnOpRegionUses<mpnContainerUseRow> ContainerUses => _containerUses ??= new mpnOpRegionUses<mpnContainerUseRow>(this);
         public mpnContainerProductUses ContainerProductUses { get; } = new mpnContainerProductUses();
         public mpnOpRegionUses<mpnOperatorUseRow> OperatorUses => _operatorUses ??= new mpnOpRegionUses<mpnOperatorUseRow>(this);
+        private mpnOpRegionUses<mpnComponentUseRow> _componentUses;
+        private mpnOpRegionUses<mpnSensorUseRow> _sensorUses;
         private mpnOpRegionUses<mpnProductUseRow> _productUses;
         private mpnOpRegionUses<mpnContainerUseRow> _containerUses;
         private mpnOpRegionUses<mpnOperatorUseRow> _operatorUses;
@@ -198,6 +231,12 @@ namespace TorraNor.FieldOps
             use.OpRegion = _opRegion;
             base.Add(use);
         }
+
+        /// <summary>Removes the use of that key.</summary>
+        public bool Remove(Guid key)
+        {
+            return RemoveAll(use => use.Key == key) > 0;
+        }
     }
 
     public class mpnOperatorUseRow : mpnOpRegionUse
@@ -224,8 +263,21 @@ namespace TorraNor.FieldOps
         public Guid ContainerUseKey { get; set; }
     }
 
-    public class mpnComponentUseRow
+    public class mpnComponentUseRow : mpnOpRegionUse
     {
+        /// <summary>The component use this one is part of (a section of an implement), or null.</summary>
+        public mpnComponentUseRow Parent { get; set; }
+
+        public IEnumerable<mpnComponentUseRow> GetChildComponentUses()
+        {
+            return OpRegion?.ComponentUses.Where(c => c.Parent == this).ToList() ?? new List<mpnComponentUseRow>();
+        }
+
+        public IEnumerable<mpnSensorUseRow> GetSensorUses()
+        {
+            return OpRegion?.SensorUses.Where(s => s.ComponentUse == this).ToList() ?? new List<mpnSensorUseRow>();
+        }
+
         public string Name { get; set; }
         /// <summary>The card component this use is of.</summary>
         public object Resource { get; set; }
@@ -257,11 +309,22 @@ namespace TorraNor.FieldOps
         public double SrcArea { get; set; }
         public string SrcAreaUnit { get; set; }
         public string SrcRateUnit { get; set; }
+        public string SrcQuantityUnit { get; set; }
+        /// <summary>The product lot used, or null.</summary>
+        public Guid? ProductLotRef { get; set; }
         public double SrcRate { get; set; }
     }
 
     public class mpnContainerUseRow : mpnOpRegionUse
     {
+        /// <summary>The container use this one is part of, or null.</summary>
+        public mpnContainerUseRow Parent { get; set; }
+
+        public IEnumerable<mpnContainerUseRow> GetChildContainerUses()
+        {
+            return OpRegion?.ContainerUses.Where(c => c.Parent == this).ToList() ?? new List<mpnContainerUseRow>();
+        }
+
         public string Name { get; set; }
         public string SrcName { get; set; }
         /// <summary>The card container this use is of.</summary>
@@ -274,8 +337,24 @@ namespace TorraNor.FieldOps
         }
     }
 
-    public class mpnSensorUseRow
+    public class mpnSensorUseRow : mpnOpRegionUse
     {
+        /// <summary>The unit of the sensor's values.</summary>
+        public string Unit { get; set; }
+        /// <summary>The component use the sensor is on.</summary>
+        public mpnComponentUseRow ComponentUse { get; set; }
+
+        /// <summary>The sensor uses whose master this one is.</summary>
+        public IEnumerable<mpnSensorUseRow> GetSlaveSensors()
+        {
+            return OpRegion?.SensorUses.Where(s => s.MasterUse == this).ToList() ?? new List<mpnSensorUseRow>();
+        }
+
+        public List<mpnSensorValueRow> GetSensorValues(mpnSensorType type)
+        {
+            return SensorValues.Where(v => v.SensorType == type).ToList();
+        }
+
         public string Name { get; set; }
         /// <summary>The card sensor this use is of.</summary>
         public object Resource { get; set; }
@@ -319,6 +398,15 @@ namespace TorraNor.FieldOps
         public double SrcValue { get; set; }
     }
 
+    public static class mpnTaskPropertyUseRows
+    {
+        /// <summary>The task property use of that name, or null.</summary>
+        public static mpnTaskPropertyUseRow FindByName(this List<mpnTaskPropertyUseRow> uses, string name)
+        {
+            return uses.FirstOrDefault(u => u.Name == name);
+        }
+    }
+
     public class mpnTaskPropertyUseRow
     {
         public string Name { get; set; }
@@ -347,6 +435,7 @@ namespace TorraNor.FieldOps.Enumerations
         ActualApplied,
         Display,
         ADAPT,
+        NONE,
         Product = ActualApplied,
     }
 
@@ -356,6 +445,7 @@ namespace TorraNor.FieldOps.Enumerations
         Completed,
         Complete = Completed,
         InProgress,
+        NONE,
         Applied = Completed,
     }
 
@@ -369,6 +459,7 @@ namespace TorraNor.FieldOps.Enumerations
         Harvest,
         Application,
         Field,
+        NONE,
         Fertilizer = Nutrient,
         Grain = Harvest,
     }
@@ -383,6 +474,13 @@ namespace TorraNor.FieldOps.Enumerations
         General,
         Tillage,
         Silage,
+        Fertilizing,
+        Spraying,
+        NONE = Unknown,
+        PLANTING = Planting,
+        FERTILIZING = Fertilizing,
+        SPRAYING = Spraying,
+        TILLAGE = Tillage,
     }
 
     /// <summary>Why a site is not mappable; a site's Mappable is whether it is, so each of these is false.</summary>
@@ -465,6 +563,12 @@ namespace TorraNor.FieldOps.FCD
         public double[] DoubleArray(int index)
         {
             return this.Select(site => site[index] ?? 0d).ToArray();
+        }
+
+        /// <summary>The sites' times (seconds since 1970-01-01 UTC).</summary>
+        public double[] UTCArray()
+        {
+            return this.Select(site => site.UTC).ToArray();
         }
 
         /// <summary>Sites are held as they are made, so nothing stays pending.</summary>

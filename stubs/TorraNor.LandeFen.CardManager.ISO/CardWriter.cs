@@ -32,12 +32,9 @@ namespace TorraNor.LandeFen.CardManager.ISO
     public abstract class CardWriter : mpnCardWriter
     {
         protected CardWriter(Guid key, ICardExporter exporter, string outputPath, mpnVRAWriterConfiguration configuration, mpnResourceDataSet resourceDataSet, mpnProductDataSet productDataSet, mpnCardManager manager)
-            : base(key, exporter, configuration, resourceDataSet, productDataSet, manager)
+            : base(key, exporter, outputPath, configuration, resourceDataSet, productDataSet, manager)
         {
-            OutputPath = outputPath;
         }
-
-        public string OutputPath { get; }
 
         protected override mpnDiagnostics BeginPublishCore() => Exporter.Initialize(false);
 
@@ -73,7 +70,7 @@ namespace TorraNor.LandeFen.CardManager.ISO
                     mpnProductDataSet.ProductsRow row = GetProductsRowFromPrescribedProduct(prescribed) ?? new mpnProductDataSet.ProductsRow { ProductKey = prescribed.ProductKey, Name = prescribed.Name };
                     var product = new Product(row);
                     Exporter.Export.AddProduct(product);
-                    rx.Attributes.Add(new ISORxAttribute { Product = product, AttributeName = prescribed.LayerAttribute, DefaultRate = prescribed.DefaultRate, RateUnit = row.AppRateUnit });
+                    rx.Attributes.Add(new RxAttribute(prescribed, product, row.AppRateUnit));
                 }
                 prescription.DstFeatureSet = prescription.SrcFeatureSet;
                 Exporter.Export.Prescriptions.Add(rx);
@@ -93,14 +90,6 @@ namespace TorraNor.LandeFen.CardManager.ISO
             mpnResourceDataSet.FarmRow farm = (fieldRow ?? (mpnResourceDataSet.FieldRow)row).FarmRow;
             return Exporter.Export.GetOrAddField(new Field(row, name, boundary), new Farm(farm), new Grower(farm.BusinessRow));
         }
-    }
-
-    /// <summary>A product of a prescription with its rate column, the rate where a zone has none, and the product's rate unit.</summary>
-    public class ISORxAttribute : RxAttribute
-    {
-        public string AttributeName { get; set; }
-        public double? DefaultRate { get; set; }
-        public string RateUnit { get; set; }
     }
 
     /// <summary>Writes an export to &lt;output&gt;/TASKDATA/TASKDATA.XML.</summary>
@@ -166,10 +155,10 @@ namespace TorraNor.LandeFen.CardManager.ISO
                 foreach (mpnGISFeature feature in rx.SourceFeatureSet ?? Enumerable.Empty<mpnGISFeature>())
                 {
                     var tzn = new XElement("TZN", new XAttribute("A", ++zone), new XAttribute("B", "Zone " + zone));
-                    foreach (ISORxAttribute attribute in rx.Attributes.Select(a => a as ISORxAttribute ?? new ISORxAttribute { Product = a.Product }))
+                    foreach (RxAttribute attribute in rx.Attributes)
                     {
-                        object value = attribute.AttributeName == null ? null : feature[attribute.AttributeName];
-                        double rate = value is IConvertible && !(value is string) ? Convert.ToDouble(value, CultureInfo.InvariantCulture) : attribute.DefaultRate ?? 0;
+                        object value = string.IsNullOrEmpty(attribute.AttributeId) ? null : feature[attribute.AttributeId];
+                        double rate = value is IConvertible && !(value is string) ? Convert.ToDouble(value, CultureInfo.InvariantCulture) : 0;
                         (string ddi, long isoRate) = ToIsoRate(rate, attribute.RateUnit);
                         tzn.Add(new XElement("PDV", new XAttribute("A", ddi), new XAttribute("B", isoRate), new XAttribute("C", Id("PDT", attribute.Product.Key))));
                     }

@@ -45,7 +45,7 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
             {
                 var cropType = new CropType { CropTypeId = Iso.Text(e, "A"), CropTypeDesignator = Iso.Text(e, "B") };
                 foreach (XElement v in e.Elements("CVT"))
-                    cropType.CropVarieties.Add(new CropVariety { CropVarietyId = Iso.Text(v, "A"), CropVarietyDesignator = Iso.Text(v, "B") });
+                    cropType.CropVarieties.Add(new CropVariety { CropVarietyId = Iso.Text(v, "A") });
                 data.CropTypes.Add(cropType);
             }
             foreach (XElement e in root.Elements("PFD"))
@@ -124,7 +124,6 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
     public class CropVariety
     {
         public string CropVarietyId { get; set; }
-        public string CropVarietyDesignator { get; set; }
     }
 
     public class CropTypes : IsoElements<CropType>
@@ -160,7 +159,7 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
             field.CropVariety = data.CropTypes.SelectMany(t => t.CropVarieties).FirstOrDefault(v => v.CropVarietyId == Iso.Text(e, "H"));
             foreach (XElement g in e.Elements("GGP"))
             {
-                var group = new GuidanceGroup { GuidanceGroupId = Iso.Text(g, "A"), GuidanceGroupDesignator = Iso.Text(g, "B") };
+                var group = new GuidanceGroup { GuidanceGroupId = Iso.Text(g, "A") };
                 foreach (XElement p in g.Elements("GPN"))
                     group.GuidancePatterns.Add(GuidancePattern.FromXml(p));
                 field.GuidanceGroups.Add(group);
@@ -172,7 +171,6 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
     public class GuidanceGroup
     {
         public string GuidanceGroupId { get; set; }
-        public string GuidanceGroupDesignator { get; set; }
         public List<GuidancePattern> GuidancePatterns { get; } = new List<GuidancePattern>();
     }
 
@@ -185,7 +183,6 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
             { 4, mpnGuidancePatternType.Pivot }, { 5, mpnGuidancePatternType.Spiral },
         };
 
-        public string GuidancePatternId { get; set; }
         public string GuidancePatternDesignator { get; set; }
         public mpnGuidancePatternType GuidancePatternType { get; set; }
         /// <summary>D, of a pivot: 1 clockwise, 2 counter-clockwise, 3 full circle.</summary>
@@ -202,7 +199,6 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
         {
             var pattern = new GuidancePattern
             {
-                GuidancePatternId = Iso.Text(e, "A"),
                 GuidancePatternDesignator = Iso.Text(e, "B"),
                 GuidancePatternType = _types.TryGetValue((int)Iso.Long(e, "C"), out mpnGuidancePatternType type) ? type : (mpnGuidancePatternType)(-1),
                 GuidancePatternOptions = (int)Iso.Long(e, "D"),
@@ -211,7 +207,7 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
                 GuidancePatternRadius = Iso.Double(e, "H"),
             };
             foreach (XElement p in e.Elements("LSG").Take(1).Elements("PNT"))
-                pattern.LineString.Points.Add(new Point { PointType = (int)Iso.Long(p, "A"), PointNorth = Iso.Double(p, "C"), PointEast = Iso.Double(p, "D") });
+                pattern.LineString.Points.Add(new Point { PointNorth = Iso.Double(p, "C"), PointEast = Iso.Double(p, "D") });
             return pattern;
         }
     }
@@ -224,7 +220,6 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
     /// <summary>A PNT: north (latitude) and east (longitude) in degrees.</summary>
     public class Point
     {
-        public int PointType { get; set; }
         public double PointNorth { get; set; }
         public double PointEast { get; set; }
     }
@@ -252,12 +247,11 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
             foreach (XElement d in e.Elements("DPD"))
                 device.DeviceProcessDatas.Add(new DeviceProcessData { ObjectId = Iso.Long(d, "A"), DeviceProcessDataDDI = Iso.Ddi(d, "B"), DeviceProcessDataDesignator = Iso.Text(d, "E"), ValuePresentation = Presentation(d) });
             foreach (XElement d in e.Elements("DPT"))
-                device.DeviceProperties.Add(new DeviceProperty { ObjectId = Iso.Long(d, "A"), DevicePropertyDDI = Iso.Ddi(d, "B"), DevicePropertyValue = Iso.Long(d, "C"), DevicePropertyDesignator = Iso.Text(d, "D"), ValuePresentation = Presentation(d) });
+                device.DeviceProperties.Add(new DeviceProperty { ObjectId = Iso.Long(d, "A"), DevicePropertyDDI = Iso.Ddi(d, "B"), DevicePropertyValue = Iso.Long(d, "C"), ValuePresentation = Presentation(d) });
             foreach (XElement d in e.Elements("DET"))
             {
                 var element = new DeviceElement
                 {
-                    Device = device,
                     DeviceElementId = Iso.Text(d, "A"),
                     DeviceElementObjectId = Iso.Long(d, "B"),
                     DeviceElementType = (int)Iso.Long(d, "C"),
@@ -269,7 +263,6 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
                     long objectId = Iso.Long(r, "A");
                     element.DeviceObjectReferences.Add(new DeviceObjectReference
                     {
-                        DeviceObjectId = objectId,
                         DeviceProcessData = device.DeviceProcessDatas.FirstOrDefault(p => p.ObjectId == objectId),
                         DeviceProperty = device.DeviceProperties.FirstOrDefault(p => p.ObjectId == objectId),
                     });
@@ -283,7 +276,6 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
     /// <summary>A DET: C is its type (1 device, 2 function, 3 bin, 4 section, 5 unit, 6 connector, 7 navigation); F its parent's object id.</summary>
     public class DeviceElement
     {
-        public Device Device { get; set; }
         public string DeviceElementId { get; set; }
         public long DeviceElementObjectId { get; set; }
         public int DeviceElementType { get; set; }
@@ -297,7 +289,6 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
 
     public class DeviceObjectReference
     {
-        public long DeviceObjectId { get; set; }
         /// <summary>The DPD the reference names, or null (for a DPT).</summary>
         public DeviceProcessData DeviceProcessData { get; set; }
         public DeviceProperty DeviceProperty { get; set; }
@@ -317,7 +308,6 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
         public long ObjectId { get; set; }
         public string DevicePropertyDDI { get; set; }
         public long DevicePropertyValue { get; set; }
-        public string DevicePropertyDesignator { get; set; }
         public DeviceValuePresentation ValuePresentation { get; set; }
 
         /// <summary>The value as presented, and its unit.</summary>
@@ -416,7 +406,6 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
     public class Time
     {
         public DateTime Start { get; set; }
-        public DateTime? Stop { get; set; }
         public TimeType Type { get; set; }
         internal XElement Position { get; set; }
         public List<DataLogValue> DataLogValues { get; } = new List<DataLogValue>();
@@ -426,12 +415,11 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
             var time = new Time
             {
                 Start = Iso.Date(e, "A") ?? DateTime.MinValue,
-                Stop = Iso.Date(e, "B"),
                 Type = (TimeType)Iso.Long(e, "D"),
                 Position = e.Element("PTN"),
             };
             foreach (XElement d in e.Elements("DLV"))
-                time.DataLogValues.Add(new DataLogValue(Iso.Ddi(d, "A"), Iso.Text(d, "C"), data, Iso.Long(d, "B")));
+                time.DataLogValues.Add(new DataLogValue(Iso.Ddi(d, "A"), Iso.Text(d, "C"), data, Iso.Long(d, "B")) { Logged = d.Attribute("B")?.Value.Length == 0 });
             return time;
         }
     }
@@ -454,6 +442,8 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
         /// <summary>The DPD of the DDI on the device element, or null.</summary>
         public DeviceProcessData DeviceProcessData { get; }
         public long ProcessDataValue { get; internal set; }
+        /// <summary>In a time log's header: the value is logged in the records (B is empty).</summary>
+        internal bool Logged { get; set; }
         public double Value => DeviceValuePresentation.Present(DeviceProcessData?.ValuePresentation, ProcessDataValue);
         public mpnUnits SourceUnits => DeviceValuePresentation.GetUnits(DeviceProcessData?.ValuePresentation, ProcessDataDDI);
 

@@ -35,11 +35,11 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
         public string Filename { get; }
 
         /// <summary>The header: its PTN and DLV attributes with no value are logged in each record.</summary>
-        public Time Time => _time ??= Time.FromXml(XDocument.Load(GetPath(".XML")).Root.Element("TIM") ?? XDocument.Load(GetPath(".XML")).Root, Task.Parent);
+        public Time Time => _time ??= Time.FromXml(Header(XDocument.Load(GetPath(".XML")).Root), Task.Parent);
 
         /// <summary>The records: TimeStart (ms since midnight, uint32; days since 1980-01-01, uint16), the header's PTN values with no value
         /// (north, east: int32 × 1e-7 degrees; up: int32 mm; status: byte; PDOP, HDOP: uint16; satellites: byte; GPS UTC time: uint32 ms, date: uint16 days),
-        /// then a byte count of DLVs and (DLV index byte, int32 value) pairs. A DLV keeps its last value until logged again.</summary>
+        /// then a byte count of DLVs and (DLV index byte, int32 value) pairs. A DLV keeps its last value until logged again; one the header gives a value is that value throughout.</summary>
         public List<LogDatum> ReadLogData(TimeLogFormat format)
         {
             XElement ptn = Time.Position;
@@ -47,7 +47,7 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
             double? Fixed(string name) => ptn == null || Logged(name) || ptn.Attribute(name) == null ? (double?)null : Iso.Double(ptn, name);
 
             var data = new List<LogDatum>();
-            var current = Time.DataLogValues.Select(v => v.ProcessDataValue != 0 ? v : null).ToArray();
+            var current = Time.DataLogValues.Select(v => v.Logged ? null : v).ToArray();
             using (var reader = new BinaryReader(File.OpenRead(GetPath(".BIN"))))
             {
                 long length = reader.BaseStream.Length;
@@ -57,7 +57,7 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
                     datum.Latitude = Logged("A") ? reader.ReadInt32() * 1e-7 : Fixed("A") ?? 0;
                     datum.Longitude = Logged("B") ? reader.ReadInt32() * 1e-7 : Fixed("B") ?? 0;
                     datum.ElevationInMeters = Logged("C") ? reader.ReadInt32() / 1000d : Fixed("C") / 1000d ?? int.MaxValue;
-                    datum.PositionStatus = Logged("D") ? reader.ReadByte() : (int)(Fixed("D") ?? 0);
+                    if (Logged("D")) reader.ReadByte();
                     if (Logged("E")) reader.ReadUInt16();
                     if (Logged("F")) reader.ReadUInt16();
                     if (Logged("G")) reader.ReadByte();
@@ -81,6 +81,12 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
                 }
             }
             return data;
+        }
+
+        /// <summary>The TIM: the file's root, or its child.</summary>
+        private static XElement Header(XElement root)
+        {
+            return root.Name == "TIM" ? root : root.Element("TIM");
         }
 
         private static ushort ReadUInt16After(BinaryReader reader, out uint milliseconds)
@@ -115,7 +121,6 @@ namespace TorraNor.LandeFen.CardManager.ISO
         public double Longitude { get; set; }
         /// <summary>int.MaxValue where no height is logged.</summary>
         public double ElevationInMeters { get; set; }
-        public int PositionStatus { get; set; }
         /// <summary>The values of the header's DLVs logged so far, each at its last value.</summary>
         public List<DataLogValue> DataValues { get; } = new List<DataLogValue>();
     }

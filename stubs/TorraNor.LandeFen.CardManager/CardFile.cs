@@ -141,8 +141,26 @@ namespace TorraNor.LandeFen.CardManager
         }
     }
 
+    public class mpnCardFarm
+    {
+        public string Grower { get; set; }
+        public string Name { get; set; }
+
+        /// <summary>The farm of that name, of the grower where given.</summary>
+        public static mpnCardFarm CreateFarm(string name, string grower = null)
+        {
+            return new mpnCardFarm { Grower = grower, Name = name };
+        }
+    }
+
     public class mpnCardField
     {
+        /// <summary>The field of that name on the farm.</summary>
+        public static mpnCardField CreateField(string name, mpnCardFarm farm)
+        {
+            return new mpnCardField { Grower = farm?.Grower, Farm = farm?.Name, Field = name };
+        }
+
         public string Grower { get; set; }
         public string Farm { get; set; }
         public string Field { get; set; }

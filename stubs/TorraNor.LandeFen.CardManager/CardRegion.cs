@@ -47,6 +47,12 @@ namespace TorraNor.LandeFen.CardManager
 
     public class mpnCardRegion
     {
+        /// <summary>What tells op regions to merge: the same grower, farm, field, field op, crop and extra text.</summary>
+        public static string GetMergeSignature(TorraNor.FieldOps.mpnOpRegionRow opRegion, mpnCardField field, string fieldOpName, string extra)
+        {
+            return string.Join("|", field?.Grower, field?.Farm, field?.Field, fieldOpName, opRegion.SrcCropName, extra);
+        }
+
         private const double EarthRadiusCm = 6371008.8 * 100;
         private bool _hasLastSite;
 

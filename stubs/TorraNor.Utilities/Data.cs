@@ -17,6 +17,7 @@ namespace TorraNor.Utilities.Data
         Double,
         Actual,
         Request,
+        Class,
         As_Applied = AppliedRate,
         RX = TargetApplicationRate,
     }

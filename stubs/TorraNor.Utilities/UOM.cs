@@ -85,6 +85,7 @@ namespace TorraNor.Utilities.UOM
         Other,
         Mass,
         Density,
+        Length,
     }
 
     public class mpnUOM
@@ -104,7 +105,7 @@ namespace TorraNor.Utilities.UOM
         /// <summary>The unit's denominator (Hectares for kg/ha); Custom for a unit of one kind.</summary>
         public mpnUnits Denominator => mpnUOMConverter.Composites.TryGetValue(Unit, out var c) ? c.Denominator : mpnUnits.Custom;
 
-        /// <summary>Mass for a mass (per area), Density for a volume per area.</summary>
+        /// <summary>Mass for a mass (per area), Length for a length, Density for a volume per area.</summary>
         public mpnDomains Domain
         {
             get
@@ -112,6 +113,8 @@ namespace TorraNor.Utilities.UOM
                 mpnUnits numerator = Numerator;
                 if (numerator == mpnUnits.Mass || mpnUOMConverter.GetDimension(numerator) == mpnUnits.Mass)
                     return mpnDomains.Mass;
+                if (mpnUOMConverter.GetDimension(Unit) == mpnUnits.Distance)
+                    return mpnDomains.Length;
                 return numerator == mpnUnits.Liter ? mpnDomains.Density : mpnDomains.Other;
             }
         }

@@ -153,7 +153,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                     }
                     if (file.Season != null)
                     {
-                        int year = ParseExtensions.TryParse<int>(file.Season);
+                        int year = ParseExtensions.TryParse<int>(file.Season) ?? 0;
                         if (year > 0 && !years.Contains(year))
                             years.Add(year);
                     }

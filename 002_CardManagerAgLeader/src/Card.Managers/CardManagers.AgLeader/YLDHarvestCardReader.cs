@@ -13,7 +13,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
     using TorraNor.Utilities.UI;
     using log4net;
 
-    public class YLDHarvestCardReader : mpnFieldOpsCardReader
+    public partial class YLDHarvestCardReader : mpnFieldOpsCardReader
     {
         private readonly string _foddProgID = "alFOD2.alHarvestDriver";
         private static readonly ILog _logger = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
