@@ -41,6 +41,9 @@ namespace TorraNor.LandeFen.Host
                 case "archive" when rest.Count >= 2:
                     Archive(managers, rest[0], rest[1], rest.ElementAtOrDefault(2), args.Contains("--only-new"));
                     return 0;
+                case "split" when rest.Count >= 2:
+                    Split(managers, rest[0], rest[1], rest.ElementAtOrDefault(2));
+                    return 0;
                 case "resources" when rest.Count >= 1:
                     Resources(managers, rest[0], rest.ElementAtOrDefault(1));
                     return 0;
@@ -52,6 +55,7 @@ namespace TorraNor.LandeFen.Host
                     Console.WriteLine("usage: list");
                     Console.WriteLine("       read <card folder> [manager name]");
                     Console.WriteLine("       archive <card folder> <archive folder> [manager name] [--only-new]");
+                    Console.WriteLine("       split <card folder> <out folder> [manager name]");
                     Console.WriteLine("       resources <card folder> [manager name]");
                     Console.WriteLine("       write <manager name> <setup file> <out folder>");
                     Console.WriteLine("       export <manager name> <setup file> <out folder>");
@@ -128,6 +132,8 @@ namespace TorraNor.LandeFen.Host
                 Console.WriteLine($"    Product '{product.Name}': quantity {product.SrcQuantity:0.####} over {product.SrcArea:0.##} {product.SrcAreaUnit}, rate {product.SrcRate:0.######}, {product.Acres:0.####} ac");
             foreach (mpnSensorValueRow sensor in region.SensorValues)
                 Console.WriteLine($"    Sensor total {sensor.Name}: {sensor.Value:0.####}");
+            foreach (mpnMarkerRow marker in region.Markers)
+                Console.WriteLine($"    Marker '{marker.Note}' at {marker.Latitude:0.000000},{marker.Longitude:0.000000}");
             foreach (mpnFCDSites.FCDSite site in region.FCD.Take(SitesShown))
             {
                 string values = string.Join(" ", region.SensorValues.Select(sv => $"{sv.Name}={site[sv.FCDIndex]:0.####}"));
@@ -153,6 +159,25 @@ namespace TorraNor.LandeFen.Host
             archive.Save();
         }
 
+        /// <summary>Splits the card with each reader that splits, into the smallest parts it makes (a split size of 0 MB: each
+        /// part the reader keeps together in a folder of its own), and prints the folders made and what each holds.</summary>
+        private static void Split(IEnumerable<mpnCardManager> managers, string folder, string outFolder, string name)
+        {
+            foreach (mpnFieldOpsCardReader reader in Readers(managers, folder, name).Where(r => r.CanSplitData))
+            {
+                Console.WriteLine($"== {reader.Name}");
+                string output = Path.Combine(outFolder, reader.CardManager.Name.AsValidFilename(true));
+                List<string> parts = reader.SplitData(folder, output, 0);
+                Console.WriteLine($"Folders made: {parts.Count}");
+                foreach (string part in parts)
+                {
+                    Console.WriteLine($"  {part}");
+                    foreach (string file in Directory.GetFiles(part, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
+                        Console.WriteLine($"    {Path.GetRelativePath(part, file)} ({new FileInfo(file).Length} bytes)");
+                }
+            }
+        }
+
         private static void Resources(IEnumerable<mpnCardManager> managers, string folder, string name)
         {
             foreach (mpnCardManager manager in CardManagerCatalog.Select(managers, name))
@@ -174,6 +199,7 @@ namespace TorraNor.LandeFen.Host
                     int points = row.GuidancePattern is mpnCurveGuidancePattern curve ? curve.Curve.Count : 2;
                     Console.WriteLine($"Guidance pattern '{row.Name}' ({row.GuidancePattern.GetType().Name}, {points} points) from {row.Source}, field {resources.Field.Find(f => f.Key == row.RelatedDomainKey)?.Name}");
                 }
+                (reader as IDisposable)?.Dispose(); // a reader may hold temporary folders
             }
         }
 

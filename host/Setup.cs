@@ -24,7 +24,7 @@ namespace TorraNor.LandeFen.Host
         public mpnResourceDataSet Resources { get; } = new mpnResourceDataSet();
         public mpnProductDataSet Products { get; } = new mpnProductDataSet();
         public List<mpnVRAWorkItem> WorkItems { get; } = new List<mpnVRAWorkItem>();
-        /// <summary>Operators' names; no writer in the build writes operators yet.</summary>
+        /// <summary>Operators' names; they are also in the resources as people in the operator role.</summary>
         public List<string> Operators { get; private set; }
 
         public static Setup Load(string path)
@@ -35,13 +35,15 @@ namespace TorraNor.LandeFen.Host
             return setup;
         }
 
-        /// <summary>Begins, publishes the resources when the writer writes a setup card, each work item, and ends.</summary>
+        /// <summary>Begins, publishes the resources when the writer writes a setup card, each work item when it writes prescriptions, and ends.</summary>
         public mpnDiagnostics Publish(mpnCardWriter writer)
         {
             mpnDiagnostics diagnostics = writer.BeginPublish();
+            if (diagnostics.Any(d => d.Type >= mpnDiagnosticType.Error))
+                return diagnostics; // the writer could not begin its card: nothing is published into it
             if (writer.Capabilities.SupportsSetupCard)
                 diagnostics.Add(writer.PublishResources());
-            foreach (mpnVRAWorkItem item in WorkItems)
+            foreach (mpnVRAWorkItem item in WorkItems.Where(_ => writer.Capabilities.SupportsRxCard))
                 diagnostics.Add(writer.PublishWorkItem(item));
             diagnostics.Add(writer.EndPublish());
             return diagnostics;
@@ -51,6 +53,8 @@ namespace TorraNor.LandeFen.Host
         public static mpnDiagnostics Run(ICardExporter exporter)
         {
             mpnDiagnostics diagnostics = exporter.Initialize(true);
+            if (diagnostics.Any(d => d.Type >= mpnDiagnosticType.Error))
+                return diagnostics; // the exporter could not begin its card: it is not run
             diagnostics.Add(exporter.Execute());
             diagnostics.Add(exporter.Complete());
             return diagnostics;
@@ -63,6 +67,11 @@ namespace TorraNor.LandeFen.Host
         {
             foreach (string crop in file.Crops)
                 Resources.Crop.Add(new mpnResourceDataSet.CropRow { CropKey = KeyOf("crop", crop), Name = crop });
+            foreach (string name in file.Operators)
+            {
+                var person = new mpnResourceDataSet.EntityRow { EntityKey = KeyOf("operator", name), Name = name };
+                Resources.EntityRoleActor.Add(new mpnResourceDataSet.EntityRoleActorRow { RoleKey = mpnResourceDataSet.RoleKeys.Operator, EntityRow = person });
+            }
             foreach (GrowerEntry grower in file.Growers)
             {
                 var business = new mpnResourceDataSet.BusinessRow { Key = KeyOf("grower", grower.Name), Name = grower.Name };

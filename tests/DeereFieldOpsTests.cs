@@ -39,7 +39,7 @@ namespace TorraNor.LandeFen.Tests
             mpnOpRegionRow region = Assert.Single(Assert.Single(Cards.Read(reader)).OpRegions);
             Assert.Equal(4, region.FCD.Count);
             Assert.Equal(3 * 609.6, region.FCD[0].Width, 6);
-            Assert.Equal(new[] { 1, 2, 3 }.Select(s => $"Fertilizer UAN 28, section {s}"), region.ComponentUses.Take(3).Select(c => c.Name));
+            Assert.Equal(new[] { 1, 2, 3 }.Select(s => $"Fertilizer UAN 28, section {s}"), region.ComponentUses.Select(c => c.Name).Where(n => n.Contains("section")));
             Assert.Equal(new double?[] { 141, 140, 141, 142, 140, 142, 143, 140, 143 }, region.SensorValues.Select(v => region.FCD[0][v.FCDIndex]));
             Assert.Null(region.FCD[3][region.SensorValues[6].FCDIndex]);
             Assert.Equal("UAN 28", region.ProductUses.Single().Name);

@@ -1,8 +1,6 @@
 using log4net;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.LandeFen.CardManager.Exporter;
-using TorraNor.LandeFen.CardManager.Hardware;
-using TorraNor.LandeFen.CardManager.HoverAccessory;
 using TorraNor.Resource.Data;
 using System;
 using System.ComponentModel.Composition;
@@ -66,7 +64,7 @@ namespace TorraNor.LandeFen.CardManagers.Raven
             return new EnvizioWriter(baseFolder, configuration, resources, productDataSet, this);
         }
 
-        public override ICardExporter CreateCardExporter(string outputPath, Exporter.Export export, int? version)
+        public override ICardExporter CreateCardExporter(string outputPath, Export export, int? version)
         {
             return new EnvizioExporter(outputPath, export);
         }

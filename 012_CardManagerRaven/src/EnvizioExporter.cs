@@ -1,10 +1,7 @@
 using log4net;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.LandeFen.CardManager.Exporter;
-using TorraNor.LandeFen.CardManager.HoverAccessory;
-using TorraNor.Data;
 using TorraNor.FieldOps;
-using TorraNor.FieldOps.TaskDocument;
 using TorraNor.Geometry;
 using TorraNor.Resource.Data;
 using TorraNor.Resource.Interfaces;
@@ -16,7 +13,7 @@ namespace TorraNor.LandeFen.CardManagers.Raven
 {
     public class EnvizioExporter : RavenExporter, ICardExporter
     {
-        public EnvizioExporter(string outputPath, Exporter.Export export = null)
+        public EnvizioExporter(string outputPath, Export export = null)
             : base(Path.Combine(outputPath, "ePro", "WorkOrders", "rxMaps"), export) { }
     }
 }

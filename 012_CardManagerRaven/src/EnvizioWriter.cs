@@ -1,11 +1,6 @@
 using log4net;
 using TorraNor.LandeFen.CardManager;
-using TorraNor.LandeFen.CardManager.HoverAccessory;
-using TorraNor.Data;
-using TorraNor.Data.VRA;
-using TorraNor.FieldOps.TaskDocument;
 using TorraNor.Geometry;
-using TorraNor.GIS.ESRI;
 using TorraNor.Resource.Data;
 using TorraNor.Utilities;
 using System;

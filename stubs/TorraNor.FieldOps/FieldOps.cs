@@ -8,7 +8,7 @@ using TorraNor.Utilities.Data;
 
 namespace TorraNor.FieldOps
 {
-    public class mpnFieldOps : List<mpnFieldOpRow>
+    public partial class mpnFieldOps : List<mpnFieldOpRow>
     {
         private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, mpnFieldOps> _exported = new System.Collections.Concurrent.ConcurrentDictionary<string, mpnFieldOps>();
 
@@ -37,8 +37,14 @@ namespace TorraNor.FieldOps
         }
     }
 
-    public class mpnFieldOpTask
+    public partial class mpnFieldOpTask
     {
+        /// <summary>A task of the category whose kind of work its data tell later: General.</summary>
+        public mpnFieldOpTask(mpnFCD fcd, mpnTaskState state, mpnTaskCategory category)
+            : this(fcd, state, category, mpnTask.General)
+        {
+        }
+
         public mpnFieldOpTask(mpnFCD fcd, mpnTaskState state, mpnTaskCategory category, mpnTask task)
         {
             FCD = fcd;
@@ -49,8 +55,8 @@ namespace TorraNor.FieldOps
 
         public mpnFCD FCD { get; }
         public mpnTaskState State { get; }
-        public mpnTaskCategory Category { get; }
-        public mpnTask Task { get; }
+        public mpnTaskCategory Category { get; set; }
+        public mpnTask Task { get; set; }
 
         public override string ToString()
         {
@@ -82,7 +88,7 @@ namespace TorraNor.FieldOps
         }
     }
 
-    public class mpnFieldOpRow
+    public partial class mpnFieldOpRow
     {
         public mpnFieldOpRow(Guid key, string name, mpnFieldOpTask task)
         {
@@ -94,6 +100,8 @@ namespace TorraNor.FieldOps
         public Guid Key { get; }
         public string Name { get; set; }
         public string SrcName { get; set; }
+        /// <summary>The card's key of the grower the field op was logged for, or null.</summary>
+        public Guid? GrowerXRef { get; set; }
         public mpnFieldOpTask Task { get; set; }
         public mpnFieldOpTask FieldOpTask => Task;
         /// <summary>What the field op did, as told from its data.</summary>
@@ -155,7 +163,7 @@ namespace TorraNor.FieldOps
     }
 
     /// <summary>One logged region of a field op: its sites, its machine uses and its totals.</summary>
-    public class mpnOpRegionRow
+    public partial class mpnOpRegionRow
     {
         public mpnOpRegionRow(string key, string taskName)
         {
@@ -171,6 +179,11 @@ namespace TorraNor.FieldOps
         public string SrcTaskName { get; set; }
         public string SrcCropName { get; set; }
         public int SrcCropYear { get; set; }
+        /// <summary>The card's keys of the crop and field the region was logged in, or null.</summary>
+        public Guid? CropXRef { get; set; }
+        public Guid? FieldXRef { get; set; }
+        /// <summary>The marks (flags) set while the region was logged.</summary>
+        public List<mpnMarkerRow> Markers { get; } = new List<mpnMarkerRow>();
         public string MonitorBrand { get; set; }
         public string MonitorModel { get; set; }
         public string MonitorVersion { get; set; }
@@ -209,7 +222,7 @@ namespace TorraNor.FieldOps
     }
 
     /// <summary>An op region's uses of one kind; a use added knows its op region.</summary>
-    public class mpnOpRegionUses<T> : List<T> where T : mpnOpRegionUse, new()
+    public partial class mpnOpRegionUses<T> : List<T> where T : mpnOpRegionUse, new()
     {
         private readonly mpnOpRegionRow _opRegion;
 
@@ -246,7 +259,7 @@ namespace TorraNor.FieldOps
     }
 
     /// <summary>Which product use each container use holds.</summary>
-    public class mpnContainerProductUses : List<mpnContainerProductUseRow>
+    public partial class mpnContainerProductUses : List<mpnContainerProductUseRow>
     {
         public mpnContainerProductUseRow Add(Guid key, Guid productUseKey, Guid containerUseKey)
         {
@@ -263,7 +276,7 @@ namespace TorraNor.FieldOps
         public Guid ContainerUseKey { get; set; }
     }
 
-    public class mpnComponentUseRow : mpnOpRegionUse
+    public partial class mpnComponentUseRow : mpnOpRegionUse
     {
         /// <summary>The component use this one is part of (a section of an implement), or null.</summary>
         public mpnComponentUseRow Parent { get; set; }
@@ -294,8 +307,9 @@ namespace TorraNor.FieldOps
         /// <summary>The card product this use is of.</summary>
         public object Resource { get; set; }
         public object ResourceObject { get => Resource; set => Resource = value; }
-        public TorraNor.UOM.mpnProductForm ProductForm { get; set; }
-        public TorraNor.UOM.mpnProductType ProductType { get; set; }
+        /// <summary>The product's form and type, as either SDK generation's enumeration spells them (TorraNor.UOM's, TorraNor.Utilities.Data's).</summary>
+        public Enum ProductForm { get; set; }
+        public Enum ProductType { get; set; }
 
         public IEnumerable<mpnContainerProductUseRow> GetContainerProductUses()
         {
@@ -337,7 +351,7 @@ namespace TorraNor.FieldOps
         }
     }
 
-    public class mpnSensorUseRow : mpnOpRegionUse
+    public partial class mpnSensorUseRow : mpnOpRegionUse
     {
         /// <summary>The unit of the sensor's values.</summary>
         public string Unit { get; set; }
@@ -386,7 +400,7 @@ namespace TorraNor.FieldOps
         public mpnSensorValueRow this[mpnSensorType type] => this.FirstOrDefault(v => v.SensorType == type);
     }
 
-    public class mpnSensorValueRow
+    public partial class mpnSensorValueRow
     {
         /// <summary>The card sensor value this row is of.</summary>
         public object Resource { get; set; }
@@ -407,6 +421,14 @@ namespace TorraNor.FieldOps
         }
     }
 
+    /// <summary>A mark set at a position, with its note.</summary>
+    public class mpnMarkerRow
+    {
+        public double Longitude { get; set; }
+        public double Latitude { get; set; }
+        public string Note { get; set; }
+    }
+
     public class mpnTaskPropertyUseRow
     {
         public string Name { get; set; }
@@ -425,6 +447,13 @@ namespace TorraNor.FieldOps.Enumerations
         Parameter,
         Required,
         OnManual,
+        /// <summary>As the monitor measured it: from the card.</summary>
+        Measured = Card,
+        Dynamic = Active,
+        Static = Constant,
+        HarvestStatus = Card,
+        Specified = Constant,
+        mpnSourceValue = Card,
     }
 
     public enum mpnFCD
@@ -436,7 +465,13 @@ namespace TorraNor.FieldOps.Enumerations
         Display,
         ADAPT,
         NONE,
+        /// <summary>The field op's own data, as the monitor logged it.</summary>
+        Official,
         Product = ActualApplied,
+        Outcome = Official,
+        Applied = ActualApplied,
+        Field = Official,
+        Unknown = NONE,
     }
 
     public enum mpnTaskState
@@ -447,6 +482,10 @@ namespace TorraNor.FieldOps.Enumerations
         InProgress,
         NONE,
         Applied = Completed,
+        Fixed = Completed,
+        Loaded = Completed,
+        Done = Completed,
+        NA = NONE,
     }
 
     public enum mpnTaskCategory
@@ -462,6 +501,12 @@ namespace TorraNor.FieldOps.Enumerations
         NONE,
         Fertilizer = Nutrient,
         Grain = Harvest,
+        CropCare = Application,
+        None = NONE,
+        Crop = Harvest,
+        HarvestRApp = Harvest,
+        Unknown = NONE,
+        ApplyApp = Application,
     }
 
     public enum mpnTask
@@ -476,11 +521,20 @@ namespace TorraNor.FieldOps.Enumerations
         Silage,
         Fertilizing,
         Spraying,
+        CottonHarvest,
         NONE = Unknown,
         PLANTING = Planting,
         FERTILIZING = Fertilizing,
         SPRAYING = Spraying,
         TILLAGE = Tillage,
+        GrainHarvest = Harvest,
+        ForageHarvest = Silage,
+        Other = General,
+        Unspecified = Unknown,
+        WheatHarvest = Harvest,
+        HarvestCotton = CottonHarvest,
+        Seeding = Planting,
+        TillageTask = Tillage,
     }
 
     /// <summary>Why a site is not mappable; a site's Mappable is whether it is, so each of these is false.</summary>
@@ -489,6 +543,12 @@ namespace TorraNor.FieldOps.Enumerations
         public const bool Unqualified = false;
         public const bool BadSpeed = false;
         public const bool BadXvwSpeed = false;
+        public const bool Unmappable = false;
+        /// <summary>Mappable.</summary>
+        public const bool Good = true;
+        public const bool LegacyClearMessage = false;
+        public const bool DistanceLTEThreshold = false;
+        public const bool IsMappableFalse = false;
     }
 }
 
@@ -591,6 +651,18 @@ namespace TorraNor.FieldOps
         private readonly int _moistureIndex;
         private readonly bool _delayMoisture;
         private readonly List<mpnFCDSites.FCDSite> _pending = new List<mpnFCDSites.FCDSite>();
+
+        /// <summary>The flow of the op region's sites, moisture not delayed.</summary>
+        public mpnHarvestFlowDelay(double delaySeconds, int flowIndex, int moistureIndex, mpnFCDSites sites)
+            : this(delaySeconds, flowIndex, moistureIndex, false)
+        {
+        }
+
+        /// <summary>The sites logged within the delay of the last keep their own flow.</summary>
+        public void Close()
+        {
+            _pending.Clear();
+        }
 
         public mpnHarvestFlowDelay(double delaySeconds, int flowIndex, int moistureIndex, bool delayMoisture)
         {

@@ -130,7 +130,7 @@ namespace TorraNor.GIS.Data
         public new object this[mpnGISFeatureAttribute attribute]
         {
             get => GetRawValue(attribute);
-            set => _values[attribute.Index] = value;
+            set => SetRawValue(attribute, value);
         }
     }
 
@@ -175,7 +175,7 @@ namespace TorraNor.GIS.Data
     }
 
     /// <summary>A raster surface: square cells of <see cref="CellSize"/> meters over its constraint.</summary>
-    public abstract class mpnGISSurfaceFeatureSet : mpnGISVectorFeatureSet
+    public abstract partial class mpnGISSurfaceFeatureSet : mpnGISVectorFeatureSet
     {
         protected mpnGISSurfaceFeatureSet(mpnGeometry constraint, double cellSize)
         {

@@ -60,7 +60,7 @@ namespace TorraNor.GIS.Data
 
     public partial class mpnGISFeature
     {
-        private readonly object[] _values;
+        private object[] _values;
 
         internal mpnGISFeature(mpnGISFeatureSet featureSet, mpnGeometry geometry, object[] values)
         {
@@ -79,7 +79,7 @@ namespace TorraNor.GIS.Data
         /// <summary>The value as the file holds it.</summary>
         public object GetRawValue(mpnGISFeatureAttribute attribute)
         {
-            return _values[attribute.Index];
+            return attribute.Index < _values.Length ? _values[attribute.Index] : null;
         }
 
         /// <summary>The value as a number where it is one (null as 0).</summary>

@@ -14,6 +14,8 @@ namespace TorraNor.GIS.GuidancePatterns
         Curve,
         Pivot,
         Spiral,
+        ABLine = AB,
+        PivotAutoSteerFrozen = Pivot,
     }
 
     public abstract partial class mpnGuidancePattern

@@ -12,7 +12,7 @@ namespace TorraNor.Geometry
         public abstract IEnumerable<mpnLineString> GetLineStrings();
     }
 
-    public class mpnLineString : mpnCurve, IList<mpnPoint>
+    public class mpnLineString : mpnCurve, IList<mpnPoint>, GeoAPI.Geometries.ILineString
     {
         private readonly IList<mpnPoint> _points;
 
@@ -27,6 +27,8 @@ namespace TorraNor.Geometry
         public mpnPoint EndPoint => _points[_points.Count - 1];
 
         protected Coordinate[] Coordinates => _points.Select(p => new Coordinate(p.X, p.Y)).ToArray();
+
+        GeoAPI.Geometries.ICoordinate[] GeoAPI.Geometries.ILineString.Coordinates => _points.ToArray();
 
         protected override NetTopologySuite.Geometries.Geometry ToNts()
         {

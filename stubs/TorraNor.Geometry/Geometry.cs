@@ -36,12 +36,24 @@ namespace TorraNor.Geometry
 
         public mpnExtent Extent => new mpnExtent(Nts.EnvelopeInternal);
 
+        /// <summary>The bounding box, as GeoAPI gives it.</summary>
+        public GeoAPI.Geometries.Envelope EnvelopeInternal => new GeoAPI.Geometries.Envelope(Nts.EnvelopeInternal.MinX, Nts.EnvelopeInternal.MaxX, Nts.EnvelopeInternal.MinY, Nts.EnvelopeInternal.MaxY);
+
         public mpnPoint Centroid => new mpnPoint(Nts.Centroid.X, Nts.Centroid.Y);
 
         /// <summary>The area in acres, in a local equirectangular projection about the centroid.</summary>
         public double Acres => SquareMeters(Nts) / SquareMetersPerAcre;
 
+        /// <summary>Well-known text.</summary>
+        public string AsText() => Nts.AsText();
+
         /// <summary>Meters between the nearest points of the two geometries (haversine).</summary>
+        /// <summary>Whether the geometries have a point in common.</summary>
+        public bool Intersects(mpnGeometry other)
+        {
+            return Nts.Intersects(other.Nts);
+        }
+
         public double Distance(mpnGeometry other)
         {
             Coordinate[] nearest = NetTopologySuite.Operation.Distance.DistanceOp.NearestPoints(Nts, other.Nts);
@@ -105,6 +117,12 @@ namespace TorraNor.Geometry
             return new mpnPoint(x, y);
         }
 
+        /// <summary>The point at longitude <paramref name="x"/>, latitude <paramref name="y"/>; a point here has no elevation, so <paramref name="z"/> is not kept.</summary>
+        public static mpnPoint CreatePoint(double x, double y, double? z)
+        {
+            return new mpnPoint(x, y);
+        }
+
         public static mpnLineString CreateLineString(IEnumerable<mpnPoint> points)
         {
             return new mpnLineString(points);
@@ -152,7 +170,7 @@ namespace TorraNor.Geometry
         #endregion
     }
 
-    public class mpnExtent
+    public partial class mpnExtent
     {
         internal mpnExtent(Envelope envelope)
         {
@@ -166,6 +184,11 @@ namespace TorraNor.Geometry
         public double MinY { get; }
         public double MaxX { get; }
         public double MaxY { get; }
+        public double XSpan => MaxX - MinX;
+        public double YSpan => MaxY - MinY;
+
+        /// <summary>The extent as a polygon.</summary>
+        public mpnGeometry Geometry => mpnGeometry.CreatePolygon(new[] { new mpnPoint(MinX, MinY), new mpnPoint(MaxX, MinY), new mpnPoint(MaxX, MaxY), new mpnPoint(MinX, MaxY) }, false);
     }
 
     public static class mpnGeometryExtensions

@@ -6,7 +6,7 @@ using NetTopologySuite.Geometries;
 
 namespace TorraNor.Geometry
 {
-    public abstract class mpnRegion : mpnGeometry
+    public abstract partial class mpnRegion : mpnGeometry
     {
         public abstract IEnumerable<mpnPolygon> GetPolygons();
 
@@ -20,7 +20,7 @@ namespace TorraNor.Geometry
         }
     }
 
-    public class mpnPolygon : mpnRegion
+    public class mpnPolygon : mpnRegion, GeoAPI.Geometries.IPolygon
     {
         internal mpnPolygon(mpnLinearRing shell, IEnumerable<mpnLinearRing> holes)
         {
@@ -31,6 +31,8 @@ namespace TorraNor.Geometry
         public mpnLinearRing Shell { get; }
         public IList<mpnLinearRing> Holes { get; }
         public IEnumerable<mpnLinearRing> Rings => new[] { Shell }.Concat(Holes);
+        GeoAPI.Geometries.ILineString GeoAPI.Geometries.IPolygon.ExteriorRing => Shell;
+        GeoAPI.Geometries.ILineString[] GeoAPI.Geometries.IPolygon.InteriorRings => Holes.ToArray();
 
         public override mpnGeographyType Type => mpnGeographyType.Polygon;
 

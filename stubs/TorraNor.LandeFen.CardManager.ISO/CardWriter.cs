@@ -1,6 +1,6 @@
 // Stand-in for the LandeFen host: TorraNor.LandeFen.CardManager.ISO card writer and exporter: the writer puts the growers, farms, fields
 // and products, and each work item's prescriptions, into the exporter's export; the exporter writes them to TASKDATA/TASKDATA.XML
-// (CTR, FRM, PFD with its boundary, PDT, and a TSK per prescription with a treatment zone per zone or cell).
+// (CTR, FRM, PFD with its boundary (a crop zone without one: its field's), PDT, and a TSK per prescription with a treatment zone per zone or cell).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -61,7 +61,7 @@ namespace TorraNor.LandeFen.CardManager.ISO
                 return diagnostics;
             }
             Field field = cropZone == null ? AddField(fieldRow, fieldRow.Name, fieldRow.Boundary?.Geometry)
-                : AddField(cropZone, BuildFieldName(FieldNameRule.Product, fieldRow.Name, cropZone.Name), cropZone.Boundary?.Geometry, fieldRow);
+                : AddField(cropZone, BuildFieldName(FieldNameRule.Product, fieldRow.Name, cropZone.Name), cropZone.Boundary?.Geometry ?? fieldRow.Boundary?.Geometry, fieldRow);
             foreach (mpnVRAPrescription prescription in item.Prescriptions)
             {
                 var rx = new Rx { Name = string.Join(", ", prescription.Products.Select(p => p.Name)), SourceFeatureSet = prescription.SrcFeatureSet, FieldKey = field.Key, TaskKey = item.WorkOrder.TaskKey };
@@ -181,7 +181,7 @@ namespace TorraNor.LandeFen.CardManager.ISO
             return new mpnDiagnostics();
         }
 
-        /// <summary>A rate in the DDI of its kind: 0006 (mg/m²) for a mass per area, else 0001 (mm³/m²) for a volume per area (l/ha as given when the unit is not one).</summary>
+        /// <summary>A rate in the DDI of its kind: 0006 (mg/m²) for a mass per area, 000B (0.001/m²) for a count (seeds, kernels, plants) per area, else 0001 (mm³/m²) for a volume per area (l/ha as given when the unit is not one).</summary>
         private static (string Ddi, long Value) ToIsoRate(double rate, string unit)
         {
             mpnUnits units = mpnUOM.GetUnit(unit);
@@ -189,6 +189,9 @@ namespace TorraNor.LandeFen.CardManager.ISO
                 return ("0006", (long)Math.Round(mpnUOMConverter.ConvertUnits(rate, units, mpnUnits.KilogramsPerHectare) * 100));
             try
             {
+                string[] parts = (unit ?? "").Split('/');
+                if (parts.Length == 2 && (mpnUOM.GetUnit(parts[0].Trim()) == mpnUnits.Kernel || CountUnits.Contains(parts[0].Trim(), StringComparer.OrdinalIgnoreCase)))
+                    return ("000B", (long)Math.Round(rate / mpnUOMConverter.ConvertUnits(1.0, parts[1].Trim(), mpnUnits.SquareMeters) * 1000));
                 return ("0001", (long)Math.Round(mpnUOMConverter.ConvertUnits(rate, units, mpnUnits.LitersPerHectare) * 100));
             }
             catch (InvalidOperationException)
@@ -196,6 +199,8 @@ namespace TorraNor.LandeFen.CardManager.ISO
                 return ("0001", (long)Math.Round(rate * 100));
             }
         }
+
+        private static readonly string[] CountUnits = { "seed", "seeds", "kernels", "plant", "plants" };
 
         /// <summary>A PLN of the type (1 boundary, 2 treatment zone) for each polygon, its rings as LSGs (1 exterior, 2 interior) of PNTs.</summary>
         private static IEnumerable<XElement> Polygons(mpnRegion region, int type)

@@ -153,7 +153,7 @@ namespace TorraNor.LandeFen.CardManager
         }
     }
 
-    public class mpnCardField
+    public partial class mpnCardField
     {
         /// <summary>The field of that name on the farm.</summary>
         public static mpnCardField CreateField(string name, mpnCardFarm farm)
@@ -196,6 +196,12 @@ namespace TorraNor.LandeFen.CardManager
 
         /// <summary>The file of that key, or null.</summary>
         public mpnCardFile this[string key] => this.FirstOrDefault(f => f.Key == key);
+
+        public bool TryGetValue(string key, out mpnCardFile file)
+        {
+            file = this[key];
+            return file != null;
+        }
 
         public mpnCardFilePropertyDefinitions PropertyDefinitions { get; } = new mpnCardFilePropertyDefinitions();
     }

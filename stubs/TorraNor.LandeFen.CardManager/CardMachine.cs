@@ -19,7 +19,7 @@ namespace TorraNor.LandeFen.CardManager
         internal abstract mpnCardComponents Children { get; }
     }
 
-    public class mpnCardMachine : mpnFieldOpResource
+    public partial class mpnCardMachine : mpnFieldOpResource
     {
         private mpnCardMachine(string name, string model)
         {
@@ -32,7 +32,7 @@ namespace TorraNor.LandeFen.CardManager
         public List<mpnCardMachineIdentifier> IdentifierData { get; set; }
         /// <summary>The components on the machine itself; sections hang from them.</summary>
         public mpnCardComponents Components { get; } = new mpnCardComponents();
-        public List<mpnCardContainer> Containers { get; } = new List<mpnCardContainer>();
+        public mpnCardContainers Containers { get; } = new mpnCardContainers();
         internal override mpnCardMachine OwnerMachine => this;
         internal override mpnCardComponents Children => Components;
 
@@ -56,11 +56,16 @@ namespace TorraNor.LandeFen.CardManager
         }
     }
 
-    public class mpnCardMachineIdentifier
+    public partial class mpnCardMachineIdentifier
     {
         public enum mpnCardMachineIdentifierType
         {
             Serial,
+            ProductIdentificationNumber,
+            Machine,
+            Implement,
+            SerialNumber = Serial,
+            Vehicle = Machine,
         }
 
         public mpnCardMachineIdentifier(mpnCardMachineIdentifierType type)
@@ -69,6 +74,8 @@ namespace TorraNor.LandeFen.CardManager
         }
 
         public mpnCardMachineIdentifierType Type { get; }
+        /// <summary>The identifier's value.</summary>
+        public string Name { get; set; }
         public string SerialNumber { get; set; }
     }
 
@@ -81,7 +88,7 @@ namespace TorraNor.LandeFen.CardManager
         }
     }
 
-    public class mpnCardComponent : mpnFieldOpResource
+    public partial class mpnCardComponent : mpnFieldOpResource
     {
         private mpnCardComponent(mpnCardMachine machine, string name, string code)
         {
@@ -91,6 +98,8 @@ namespace TorraNor.LandeFen.CardManager
         }
 
         public mpnCardMachine Machine { get; }
+        /// <summary>The machine or component the component hangs from.</summary>
+        public mpnFieldOpResource Parent { get; set; }
         /// <summary>Meters.</summary>
         public double Width { get; set; }
         /// <summary>Meters to the right of the machine's center line.</summary>
@@ -104,7 +113,7 @@ namespace TorraNor.LandeFen.CardManager
         public override object SrcObject { get => Tag; set => Tag = value; }
         public mpnSourceModes WidthMode { get; set; }
         public mpnSourceModes EngagedMode { get; set; }
-        public mpnCardComponents ChildComponents { get; } = new mpnCardComponents();
+        public mpnCardComponents ChildComponents { get; set; } = new mpnCardComponents();
         public mpnCardSensors Sensors { get; } = new mpnCardSensors();
         internal override mpnCardMachine OwnerMachine => Machine;
         internal override mpnCardComponents Children => ChildComponents;
@@ -128,6 +137,12 @@ namespace TorraNor.LandeFen.CardManager
             return component;
         }
 
+        /// <summary>As the form above; a width or offset the reader does not know is 0.</summary>
+        public static mpnCardComponent GetComponent(mpnFieldOpResource parent, string name, string code, double? width, double? lateralOffset, double inlineOffset, double verticalOffset, bool isFixed, object tag)
+        {
+            return GetComponent(parent, name, code, width ?? 0d, lateralOffset ?? 0d, inlineOffset, verticalOffset, isFixed, tag);
+        }
+
         /// <summary>The component of that code on the machine or component, added the first time, with its offsets and the reader's object.</summary>
         public static mpnCardComponent GetComponent(mpnFieldOpResource parent, string name, string code, double width, double lateralOffset, double verticalOffset, double inlineOffset, object srcObject = null)
         {
@@ -145,7 +160,7 @@ namespace TorraNor.LandeFen.CardManager
             mpnCardComponent component = parent.Children.TryGetValue(code);
             if (component == null)
             {
-                component = new mpnCardComponent(parent.OwnerMachine, name, code);
+                component = new mpnCardComponent(parent.OwnerMachine, name, code) { Parent = parent };
                 parent.Children.Add(component);
             }
             return component;
@@ -170,7 +185,7 @@ namespace TorraNor.LandeFen.CardManager
         public object SrcObject { get; set; }
     }
 
-    public class mpnCardProduct
+    public partial class mpnCardProduct
     {
         public mpnCardProduct(string name, string code)
         {
@@ -181,6 +196,8 @@ namespace TorraNor.LandeFen.CardManager
         public string Name { get; set; }
         public string Code { get; set; }
         public mpnProductType Type { get; set; }
+        /// <summary>The product's key: its code.</summary>
+        public string Key => Code;
         public mpnProductForm Form { get; set; }
         public mpnUnits AppUnit { get; set; }
         /// <summary>Multiplies a logged rate into the application unit.</summary>
@@ -199,7 +216,7 @@ namespace TorraNor.LandeFen.CardManager
         }
     }
 
-    public class mpnCardProducts : List<mpnCardProduct>
+    public partial class mpnCardProducts : List<mpnCardProduct>
     {
         /// <summary>The product of that code and name, added the first time.</summary>
         public mpnCardProduct GetCardProduct(string code, string name, mpnProductType type, mpnProductForm form, mpnUnits unit, double density = 0d)
@@ -219,7 +236,8 @@ namespace TorraNor.LandeFen.CardManager
         }
     }
 
-    public class mpnCardContainer
+    /// <summary>A container (tank, hopper) of a machine, or of another container.</summary>
+    public partial class mpnCardContainer : mpnFieldOpResource
     {
         private mpnCardContainer(mpnCardProduct product, string name, string code)
         {
@@ -228,9 +246,7 @@ namespace TorraNor.LandeFen.CardManager
             Code = code;
         }
 
-        public mpnCardProduct Product { get; }
-        public string Name { get; }
-        public string Code { get; }
+        public mpnCardProduct Product { get; set; }
 
         /// <summary>The machine's container of that code, added the first time.</summary>
         public static mpnCardContainer GetContainer(mpnCardMachine machine, mpnCardProduct product, string name, string code)
@@ -238,14 +254,14 @@ namespace TorraNor.LandeFen.CardManager
             mpnCardContainer container = machine.Containers.FirstOrDefault(c => c.Code == code);
             if (container == null)
             {
-                container = new mpnCardContainer(product, name, code);
+                container = new mpnCardContainer(product, name, code) { Parent = machine, Machine = machine };
                 machine.Containers.Add(container);
             }
             return container;
         }
     }
 
-    public class mpnCardSensors : List<mpnCardSensor>
+    public partial class mpnCardSensors : List<mpnCardSensor>
     {
         /// <summary>The sensor of that code, or null.</summary>
         public mpnCardSensor TryGetValue(string code)
@@ -254,7 +270,7 @@ namespace TorraNor.LandeFen.CardManager
         }
     }
 
-    public class mpnCardSensor : mpnFieldOpResource
+    public partial class mpnCardSensor : mpnFieldOpResource
     {
         private mpnCardComponent _component;
 
@@ -283,10 +299,13 @@ namespace TorraNor.LandeFen.CardManager
 
         /// <summary>The container the sensor measures into, or null.</summary>
         public mpnCardContainer Container { get; set; }
-        public string Classification { get; }
+        public string Classification { get; set; }
         public mpnUnits Unit { get; }
         /// <summary>The sensor this one (a section's) reports to, or null.</summary>
         public mpnCardSensor Master { get; }
+        public mpnCardSensor MasterSensor => Master;
+        /// <summary>The sensor's key: its component's code and its own.</summary>
+        public string Key => _component.Code + "/" + Code;
         /// <summary>The sensors (a section's) that report to this one.</summary>
         public List<mpnCardSensor> SlaveSensors { get; } = new List<mpnCardSensor>();
         internal override mpnCardMachine OwnerMachine => _component.Machine;
@@ -330,5 +349,7 @@ namespace TorraNor.LandeFen.CardManager
         public string Name { get; set; }
         public mpnSensorType Type { get; set; }
         public object Tag { get; set; }
+        /// <summary>The reader's own data behind the value: its tag.</summary>
+        public dynamic SrcSensor => Tag;
     }
 }

@@ -52,6 +52,10 @@ namespace TorraNor.LandeFen.CardManager
 
     public class mpnCardOptions
     {
+        /// <summary>The sensors a read takes.</summary>
+        public mpnSensorClassification.SensorClassificationType SensorClassificationFilter { get; set; }
+        /// <summary>The keys of the files the user chose; null when the reader chooses.</summary>
+        public List<string> SelectedFiles { get; set; }
     }
 
     public abstract class mpnCardReader
@@ -68,11 +72,29 @@ namespace TorraNor.LandeFen.CardManager
             Key = key;
             BaseFolder = baseFolder;
             CardManager = manager;
+            CardOptions = options;
         }
 
         public Guid Key { get; }
         public string BaseFolder { get; }
         public mpnCardManager CardManager { get; }
+        /// <summary>The options the reader was made with, or null.</summary>
+        public mpnCardOptions CardOptions { get; }
+
+        /// <summary>How large a split card or an archive set may grow.</summary>
+        public class SplitParameters
+        {
+            public double DataSizeMB { get; set; }
+        }
+
+        /// <summary>Null where the reader does not split.</summary>
+        public SplitParameters SplitDefinition { get; protected set; }
+
+        /// <summary>Whether the archive set has grown to the split size, so the next file goes into a new one.</summary>
+        protected bool ShouldSplitArchive(ArchiveDataSet.ArchiveSetRow archiveSet)
+        {
+            return SplitDefinition != null && archiveSet.DataSize_kb >= SplitDefinition.DataSizeMB * 1024;
+        }
         public string Name => CardManager.Name;
         public bool HasData { get; protected set; }
 
@@ -148,7 +170,7 @@ namespace TorraNor.LandeFen.CardManager
         }
     }
 
-    public abstract class mpnFieldOpsCardReader : mpnCardReader
+    public abstract partial class mpnFieldOpsCardReader : mpnCardReader
     {
         protected mpnFieldOpsCardReader(Guid key, string baseFolder, mpnCardManager manager, mpnCardOptions options)
             : base(key, baseFolder, manager, options)
@@ -158,6 +180,15 @@ namespace TorraNor.LandeFen.CardManager
         public abstract string TypeOfFieldOps { get; }
 
         public abstract string GetSummary();
+
+        /// <summary>Whether the reader splits a large card into smaller ones (<see cref="SplitData"/>).</summary>
+        public virtual bool CanSplitData => false;
+
+        /// <summary>Splits the card into folders in <paramref name="outputDirectory"/> and gives them; a reader that does not split gives none.</summary>
+        public virtual List<string> SplitData(string sourceDataLocation, string outputDirectory, double? splitSizeInMB = null, int? splitFilesCount = null)
+        {
+            return new List<string>();
+        }
 
         /// <summary>Messages about the files read, by file key.</summary>
         public mpnCardFileReadResults FileReadResults { get; } = new mpnCardFileReadResults();
@@ -261,6 +292,12 @@ namespace TorraNor.LandeFen.CardManager
             CardFile = cardFile;
             FieldOps = fieldOps;
             Errors = errors.ToList();
+        }
+
+        /// <summary>The field ops read from several files, with each file's errors.</summary>
+        public mpnFieldOpsCardFileReadResult(mpnFieldOpsCardReader reader, mpnFieldOps fieldOps, Dictionary<mpnCardFile, IEnumerable<mpnFieldOpsCardFileReadError>> fileErrors)
+            : this(reader, null, fieldOps, fileErrors.Values.SelectMany(e => e))
+        {
         }
 
         public mpnFieldOpsCardReader Reader { get; }

@@ -11,7 +11,7 @@ using TorraNor.Utilities.UOM;
 namespace TorraNor.LandeFen.CardManager
 {
     /// <summary>The card regions of one field op, by key.</summary>
-    public class mpnCardRegions
+    public partial class mpnCardRegions
     {
         private readonly mpnFieldOpRow _fieldOp;
         private readonly Dictionary<string, mpnCardRegion> _regions = new Dictionary<string, mpnCardRegion>();
@@ -45,7 +45,7 @@ namespace TorraNor.LandeFen.CardManager
         }
     }
 
-    public class mpnCardRegion
+    public partial class mpnCardRegion
     {
         /// <summary>What tells op regions to merge: the same grower, farm, field, field op, crop and extra text.</summary>
         public static string GetMergeSignature(TorraNor.FieldOps.mpnOpRegionRow opRegion, mpnCardField field, string fieldOpName, string extra)
@@ -74,8 +74,10 @@ namespace TorraNor.LandeFen.CardManager
         public int FlowIndex { get; private set; } = -1;
         /// <summary>Site column of the flow adjustment (moisture); -1 until the machine is set.</summary>
         public int AdjustmentIndex { get; private set; } = -1;
-        public mpnStats FlowStats { get; } = new mpnStats();
-        public mpnStats MoistureStats { get; } = new mpnStats();
+        /// <summary>The statistics of the flow column (those of <see cref="StatsCollection"/>).</summary>
+        public mpnStats FlowStats => StatsCollection[FlowIndex];
+        /// <summary>The statistics of the moisture column (those of <see cref="StatsCollection"/>).</summary>
+        public mpnStats MoistureStats => StatsCollection[AdjustmentIndex];
 
         public double MaximumGrainFlow { get; set; }
         public double MaximumGrainMoisture { get; set; }
@@ -98,16 +100,17 @@ namespace TorraNor.LandeFen.CardManager
                 GetComponentUse(component);
 
             var containerUses = new Dictionary<mpnCardContainer, mpnContainerUseRow>();
-            foreach (mpnCardContainer container in machine.Containers)
+            foreach (mpnCardContainer container in machine.AllContainers)
             {
-                OpRegionRow.ProductUses.Add(new mpnProductUseRow { Name = container.Product.Name, SrcName = container.Product.Name, Resource = container.Product });
+                if (container.Product != null && !OpRegionRow.ProductUses.Any(p => p.Resource == container.Product))
+                    OpRegionRow.ProductUses.Add(new mpnProductUseRow { Name = container.Product.Name, SrcName = container.Product.Name, Resource = container.Product });
                 containerUses[container] = new mpnContainerUseRow { Name = container.Name, Resource = container };
             }
 
             var sensorUses = new Dictionary<mpnCardSensor, mpnSensorUseRow>();
             foreach (mpnCardSensor sensor in machine.AllComponents.SelectMany(c => c.Sensors))
             {
-                var sensorUse = new mpnSensorUseRow { Name = sensor.Name, Resource = sensor };
+                var sensorUse = new mpnSensorUseRow { Name = sensor.Name, Resource = sensor, ComponentUse = GetComponentUse(sensor.Component) };
                 sensorUse.MasterUse = sensor.Master != null && sensorUses.TryGetValue(sensor.Master, out mpnSensorUseRow master) ? master : null;
                 sensorUse.ContainerUse = sensor.Container != null ? containerUses[sensor.Container] : null;
                 sensorUses[sensor] = sensorUse;
@@ -117,6 +120,7 @@ namespace TorraNor.LandeFen.CardManager
                 {
                     mpnSensorValueRow valueRow = GetSensorValue(value);
                     sensorUse.SensorValues.Add(valueRow);
+                    valueRow.SensorUse = sensorUse;
 
                     // A sensor that fills a container measures the flow, one that does not adjusts it.
                     if (sensor.Container != null && FlowIndex < 0)
@@ -145,7 +149,7 @@ namespace TorraNor.LandeFen.CardManager
         {
             mpnComponentUseRow use = OpRegionRow.ComponentUses.FirstOrDefault(u => u.Resource == component);
             if (use == null)
-                OpRegionRow.ComponentUses.Add(use = new mpnComponentUseRow { Name = component.Name, Width = component.Width, Resource = component });
+                OpRegionRow.ComponentUses.Add(use = new mpnComponentUseRow { Name = component.Name, Width = component.Width, Resource = component, Parent = component.Parent is mpnCardComponent parent ? GetComponentUse(parent) : null });
             return use;
         }
 
@@ -168,8 +172,12 @@ namespace TorraNor.LandeFen.CardManager
         public void SetProductUseValues(mpnCardProduct product, bool allSectionsInline, bool isMix, mpnUnits applicationUnit, double factor)
         {
             mpnProductUseRow productUse = OpRegionRow.ProductUses.FirstOrDefault(p => p.Resource == product);
+            // A section's sensor (one without values) reports through its master.
             List<mpnSensorValueRow> values = OpRegionRow.SensorUses
-                .Where(s => s.MasterUse == null && s.ContainerUse.CardContainer()?.Product == product && s.SensorValues.Count > 0)
+                .Where(s => s.ContainerUse.CardContainer()?.Product == product)
+                .Select(s => s.SensorValues.Count > 0 ? s : s.MasterUse)
+                .Where(s => s != null && s.MasterUse == null && s.SensorValues.Count > 0)
+                .Distinct()
                 .Select(s => s.SensorValues[0]).ToList();
             if (productUse == null || values.Count == 0)
                 return;
@@ -184,10 +192,16 @@ namespace TorraNor.LandeFen.CardManager
         }
 
         /// <summary>A field op that applied seed is a planting.</summary>
-        public void UpdateAsAppliedFieldOpByProductPrecedence(mpnCardProducts products, mpnFieldOpRow fieldOp)
+        public void UpdateAsAppliedFieldOpByProductPrecedence(IEnumerable<mpnCardProduct> products, mpnFieldOpRow fieldOp)
         {
             if (products.Any(p => p.Type == mpnProductType.Seed))
                 fieldOp.Task = new mpnFieldOpTask(fieldOp.Task.FCD, fieldOp.Task.State, mpnTaskCategory.Planting, mpnTask.Planting);
+        }
+
+        /// <summary>Adds a mark (flag) set at the position to the op region.</summary>
+        public void AddMarker(double longitude, double latitude, string note)
+        {
+            OpRegionRow.Markers.Add(new mpnMarkerRow { Longitude = longitude, Latitude = latitude, Note = note });
         }
 
         public void AddTaskPropertyUse(string name, string value, bool isLoadProperty = false)
@@ -299,6 +313,16 @@ namespace TorraNor.LandeFen.CardManager
         public static mpnCardContainer CardContainer(this mpnContainerUseRow use)
         {
             return use?.Resource as mpnCardContainer;
+        }
+
+        public static mpnCardComponent CardComponent(this mpnComponentUseRow use)
+        {
+            return use?.Resource as mpnCardComponent;
+        }
+
+        public static mpnCardSensorValue CardSensorValue(this mpnSensorValueRow row)
+        {
+            return row?.Resource as mpnCardSensorValue;
         }
 
         /// <summary>The use of the first sensor that matches.</summary>

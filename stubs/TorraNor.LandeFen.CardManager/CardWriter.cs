@@ -22,6 +22,15 @@ namespace TorraNor.LandeFen.CardManager
             Product,
             /// <summary>"Field - Crop zone".</summary>
             ProductName,
+            /// <summary>The field's name.</summary>
+            FieldOnly,
+            FieldName = FieldOnly,
+            CropOnly = Name,
+            FieldDashCrop = Product,
+            FieldNameAndCropZone = Product,
+            FarmNameAndCropZone = Product,
+            JustCropZoneName = Name,
+            AppendCropZoneToFieldName = Product,
         }
 
         protected mpnCardWriter(Guid key, ICardExporter exporter, mpnVRAWriterConfiguration configuration, mpnResourceDataSet resourceDataSet, mpnProductDataSet productDataSet, mpnCardManager manager)
@@ -38,6 +47,12 @@ namespace TorraNor.LandeFen.CardManager
             : this(key, exporter, configuration, resourceDataSet, productDataSet, manager)
         {
             _outputPath = outputPath;
+        }
+
+        /// <summary>A writer without an exporter: it writes the card itself.</summary>
+        protected mpnCardWriter(Guid key, string outputPath, mpnVRAWriterConfiguration configuration, mpnResourceDataSet resourceDataSet, mpnProductDataSet productDataSet, mpnCardManager manager)
+            : this(key, null, outputPath, configuration, resourceDataSet, productDataSet, manager)
+        {
         }
 
         private readonly string _outputPath;
@@ -78,17 +93,29 @@ namespace TorraNor.LandeFen.CardManager
 
         protected virtual mpnDiagnostics EndPublishCore() => new mpnDiagnostics();
 
-        public static string BuildFieldName(FieldNameRule rule, string fieldName, string cropZoneName)
+        /// <summary>A grower is written when it holds a field.</summary>
+        protected bool IsGrowerExportable(mpnResourceDataSet.BusinessRow grower)
         {
-            return rule == FieldNameRule.Name ? cropZoneName : $"{fieldName} - {cropZoneName}";
+            return grower.GetFarmRows().Any(IsFarmExportable);
         }
 
-        protected static string GetDiagnosticContextFromWorkItem(mpnVRAWorkItem item)
+        /// <summary>A farm is written when it holds a field.</summary>
+        protected bool IsFarmExportable(mpnResourceDataSet.FarmRow farm)
+        {
+            return farm.GetFieldRows().Any();
+        }
+
+        public static string BuildFieldName(FieldNameRule rule, string fieldName, string cropZoneName)
+        {
+            return rule == FieldNameRule.Name ? cropZoneName : rule == FieldNameRule.FieldOnly ? fieldName : $"{fieldName} - {cropZoneName}";
+        }
+
+        protected string GetDiagnosticContextFromWorkItem(mpnVRAWorkItem item)
         {
             return $"work item of domain {item.DomainKey}";
         }
 
-        protected mpnProductDataSet.ProductsRow GetProductsRowFromPrescribedProduct(mpnVRAPrescribedProduct product)
+        public mpnProductDataSet.ProductsRow GetProductsRowFromPrescribedProduct(mpnVRAPrescribedProduct product)
         {
             return ProductDataSet.Products.FindByProductKey(product.ProductKey);
         }
@@ -97,6 +124,12 @@ namespace TorraNor.LandeFen.CardManager
         protected mpnResourceDataSet.LayerRow GetVarietyLayerForDomain(Guid domainKey, mpnResourceDataSet resources)
         {
             return resources.Layer.FirstOrDefault(l => l.DomainKey == domainKey && l.GISFeatureSet != null && l.GISFeatureSet.Attributes.Contains("Variety"));
+        }
+
+        /// <summary>The crop zone's variety layer for the exporter (see <see cref="mpnCardWriterVarietyLayers.CreateVarietyLayerForExport"/>).</summary>
+        protected VarietyLayer CreateVarietyLayerForExport(mpnResourceDataSet.CropZoneRow cropZone, mpnDiagnostics diagnostics)
+        {
+            return mpnCardWriterVarietyLayers.CreateVarietyLayerForExport(this, cropZone, diagnostics);
         }
 
         protected bool IsSurfaceCellSizeOutOfBounds(mpnGISSurfaceFeatureSet surface)
@@ -171,7 +204,17 @@ namespace TorraNor.LandeFen.CardManager
         PostGroup,
         PreferGridded,
         eWriterDecidesVectorVSRaster,
+        /// <summary>Cells, each rated by the zone holding its center.</summary>
+        RequireCenterPointBased,
+        /// <summary>Zones as they are, not cells.</summary>
+        Vector,
         RasterizationRequired = Required,
+        RequiredOnSeparateLayer = Required,
+        All = Required,
+        Optional = eWriterDecidesVectorVSRaster,
+        TrueRasterOnly = Required,
+        VectorAndRaster = eWriterDecidesVectorVSRaster,
+        PrescriptionDelegatesRasterization = eWriterDecidesVectorVSRaster,
     }
 
     /// <summary>Where a writer property is offered (the writers' spellings).</summary>
@@ -182,6 +225,11 @@ namespace TorraNor.LandeFen.CardManager
         VRAWriter,
         Configuration,
         eFile,
+        /// <summary>Wherever the writer is configured.</summary>
+        All,
+        Card = RxCard,
+        Rx = RxFiles,
+        PerSession = RxFiles,
     }
 
     public class mpnCardWriterCapabilities
@@ -229,6 +277,15 @@ namespace TorraNor.LandeFen.CardManager
             PublishCropZones,
             /// <summary>A field's one crop zone in its place, or the field and each of its crop zones.</summary>
             PublishCropZonesThatArePublished,
+            PublishFieldName = PublishFields,
+            PublishCropZoneName = PublishCropZones,
+            OnlyPublishIfMatched = PublishCropZonesThatArePublished,
+            ExportOnlyOnFieldRow = PublishFields,
+            ExportOnlyOnCropZoneRow = PublishCropZones,
+            ExportOnlyOnCropZoneCountEqualsSingle = PublishCropZonesThatArePublished,
+            OnlyWithoutSingleCrop = PublishFields,
+            WithAndWithoutMultipleCrops = PublishCropZones,
+            OnlyWithoutMultipleCrops = PublishCropZonesThatArePublished,
         }
 
         public FieldPublicationRule PublishFieldRule { get; set; }
@@ -243,6 +300,8 @@ namespace TorraNor.LandeFen.CardManager
         /// <summary>Null for the first the writer offers.</summary>
         public string FileNameTemplate { get; set; }
         public mpnCardWriterProperties Properties { get; } = new mpnCardWriterProperties();
+        /// <summary>The resources a setup card gets: all by default.</summary>
+        public mpnVRAExportResourceTypes ExportResourceTypes { get; set; } = mpnVRAExportResourceTypes.Domains | mpnVRAExportResourceTypes.Products;
     }
 
     public class mpnVRAWorkOrder
@@ -254,11 +313,16 @@ namespace TorraNor.LandeFen.CardManager
     public class mpnVRAWorkItem
     {
         public Guid DomainKey { get; set; }
+        /// <summary>The grower, farm and field as the writer names them on the card.</summary>
+        public string GrowerName { get; set; }
+        public string FarmName { get; set; }
+        public string FieldName { get; set; }
         /// <summary>The crop of the crop zone; null when none.</summary>
         public string CropName { get; set; }
         public Guid? CropKey { get; set; }
         public mpnVRAWorkOrder WorkOrder { get; set; } = new mpnVRAWorkOrder();
-        public List<mpnVRAPrescription> Prescriptions { get; } = new List<mpnVRAPrescription>();
+        public mpnVRAPrescriptions Prescriptions => _prescriptions ??= new mpnVRAPrescriptions(this);
+        private mpnVRAPrescriptions _prescriptions;
     }
 
     /// <summary>A prescription: zones (or cells) with a rate column for each product.</summary>
@@ -269,11 +333,50 @@ namespace TorraNor.LandeFen.CardManager
         public mpnGISFeatureSet SrcFeatureSet { get; set; }
         /// <summary>What the writer wrote.</summary>
         public mpnGISFeatureSet DstFeatureSet { get; set; }
-        public List<mpnVRAPrescribedProduct> Products { get; } = new List<mpnVRAPrescribedProduct>();
+        public mpnVRAPrescribedProducts Products => _products ??= new mpnVRAPrescribedProducts(this);
+        private mpnVRAPrescribedProducts _products;
+        /// <summary>The work item the prescription was added to.</summary>
+        public mpnVRAWorkItem WorkItem { get; internal set; }
+    }
+
+    /// <summary>A prescription's products: adding one makes it the prescription's.</summary>
+    public class mpnVRAPrescribedProducts : List<mpnVRAPrescribedProduct>
+    {
+        private readonly mpnVRAPrescription _prescription;
+
+        public mpnVRAPrescribedProducts(mpnVRAPrescription prescription)
+        {
+            _prescription = prescription;
+        }
+
+        public new void Add(mpnVRAPrescribedProduct product)
+        {
+            product.Prescription = _prescription;
+            base.Add(product);
+        }
+    }
+
+    /// <summary>A work item's prescriptions: adding one makes it the work item's.</summary>
+    public class mpnVRAPrescriptions : List<mpnVRAPrescription>
+    {
+        private readonly mpnVRAWorkItem _workItem;
+
+        public mpnVRAPrescriptions(mpnVRAWorkItem workItem)
+        {
+            _workItem = workItem;
+        }
+
+        public new void Add(mpnVRAPrescription prescription)
+        {
+            prescription.WorkItem = _workItem;
+            base.Add(prescription);
+        }
     }
 
     public class mpnVRAPrescribedProduct
     {
+        /// <summary>The prescription the product was added to.</summary>
+        public mpnVRAPrescription Prescription { get; internal set; }
         public Guid ProductKey { get; set; }
         public string Name { get; set; }
         public string GrowerName { get; set; }
@@ -283,6 +386,9 @@ namespace TorraNor.LandeFen.CardManager
         public string LayerAttribute { get; set; }
         /// <summary>The rate where a zone has none.</summary>
         public double? DefaultRate { get; set; }
+        /// <summary>The rates when the GPS is lost and outside the field; null for the writer's choice.</summary>
+        public double? GPSLostRate { get; set; }
+        public double? OutOfFieldRate { get; set; }
         public mpnValueAdjuster ValueAdjuster { get; } = new mpnValueAdjuster();
         public mpnVRAWriterStats WriterStats { get; set; }
         public mpnGISFeatureSet DstFeatureSet { get; set; }

@@ -21,7 +21,7 @@ namespace TorraNor.LandeFen.CardManager.Exporter
         mpnDiagnostics Complete();
     }
 
-    public class Export
+    public partial class Export
     {
         public ResourceCatalog ResourceCatalog { get; } = new ResourceCatalog();
         public List<Rx> Prescriptions { get; } = new List<Rx>();
@@ -133,6 +133,8 @@ namespace TorraNor.LandeFen.CardManager.Exporter
         public Guid Key { get; }
         public string Name { get; }
         public mpnRegion BoundaryGeometry { get; }
+        /// <summary>The acres of the boundary; 0 without one.</summary>
+        public double ReportedAcres => BoundaryGeometry?.Acres ?? 0d;
         /// <summary>The field or crop zone row.</summary>
         public object SourceObject { get; }
     }
@@ -150,7 +152,7 @@ namespace TorraNor.LandeFen.CardManager.Exporter
         public string Name { get; }
     }
 
-    public class Crop
+    public partial class Crop : KeyedEntity
     {
         public Crop()
         {
@@ -160,10 +162,13 @@ namespace TorraNor.LandeFen.CardManager.Exporter
         {
             Key = row.CropKey;
             Name = row.Name;
+            SourceObject = row;
         }
 
         public Guid Key { get; set; }
         public string Name { get; set; }
+        /// <summary>The crop row, or null.</summary>
+        public object SourceObject { get; set; }
     }
 
     /// <summary>The state a product is applied in; the program's forms map to these by name.</summary>
@@ -175,6 +180,8 @@ namespace TorraNor.LandeFen.CardManager.Exporter
         Liquid,
         Gas,
         Seed,
+        /// <summary>Neither solid, liquid nor gas: a product applied by count, as seed.</summary>
+        Other = Seed,
     }
 
     public enum ProductType
@@ -183,9 +190,18 @@ namespace TorraNor.LandeFen.CardManager.Exporter
         Seed,
         Fertilizer,
         Chemical,
+        Commodity,
+        Mix,
+        Spray = Chemical,
+        ProductMix = Mix,
+        ProductMixStatic = Mix,
+        Pesticide = Chemical,
+        ArbitraryProduct = Unspecified,
+        Applicant = Chemical,
+        Planter = Seed,
     }
 
-    public class Product
+    public partial class Product : KeyedEntity
     {
         public Product(mpnProductDataSet.ProductsRow row)
             : this(row, null)
@@ -200,18 +216,43 @@ namespace TorraNor.LandeFen.CardManager.Exporter
             ProductForm = Enum.TryParse(row.ProductForm.ToString(), out ProductForm form) ? form : ProductForm.Unspecified;
             ProductType = Enum.TryParse(row.ProductType.ToString(), out ProductType type) ? type : ProductType.Unspecified;
             SeedCrop = crop;
+            ApplicationUnit = row.AppRateUnit;
+            SourceObject = row;
+            GovernmentID = row.EPARegistrationID;
         }
+
+        /// <summary>The products row.</summary>
+        public object SourceObject { get; }
 
         public Guid Key { get; }
         public string Name { get; }
         public ProductForm ProductForm { get; }
         public ProductType ProductType { get; }
         public Crop SeedCrop { get; set; }
+        /// <summary>The unit the product is applied in, such as "gal/ac"; null when unknown.</summary>
+        public string ApplicationUnit { get; }
+        /// <summary>Such as "Herbicide" for a spray; null when none.</summary>
+        public string ProductSubType { get; set; }
+        public string Manufacturer { get; set; }
+        /// <summary>The products of a mix; none for a single product.</summary>
+        public List<Product> MixComponents { get; } = new List<Product>();
+        public Guid ProductKey => Key;
+        /// <summary>The product's registration number (EPA); null when none.</summary>
+        public string GovernmentID { get; set; }
+        /// <summary>As a mix component: its amount per unit of the mix, and the unit of that amount.</summary>
+        public double Quantity { get; set; }
+        public string QuantityUnit { get; set; }
+        /// <summary>0 when unknown.</summary>
+        public double ProductDensity { get; set; }
+        /// <summary>Such as "lb/gal"; null when unknown.</summary>
+        public string ProductDensityUnit { get; set; }
     }
 
     /// <summary>A prescription: its zones and rates, the products of its rate columns, and the file to write.</summary>
-    public class Rx
+    public partial class Rx
     {
+        /// <summary>The prescription's key.</summary>
+        public Guid Key { get; set; }
         public string Name { get; set; }
         public string DesiredFileName { get; set; }
         public mpnGISFeatureSet SourceFeatureSet { get; set; }
@@ -241,12 +282,19 @@ namespace TorraNor.LandeFen.CardManager.Exporter
             AttributeId = prescribedProduct.LayerAttribute;
             Product = product;
             RateUnit = rateUnit;
+            DefaultRate = prescribedProduct.DefaultRate;
         }
 
         /// <summary>The name of the rate column.</summary>
         public string AttributeId { get; set; }
         public Product Product { get; set; }
         public string RateUnit { get; set; }
+        /// <summary>The rate where a cell has none; null for the writer's choice.</summary>
+        public double? DefaultRate { get; set; }
+        /// <summary>The rate outside the field; null for none.</summary>
+        public double? OutOfFieldRate { get; set; }
+        /// <summary>The rate when the GPS is lost; null for the writer's choice.</summary>
+        public double? LossOfGPSRate { get; set; }
         /// <summary>The file to write (without extension), or null for the product's name.</summary>
         public string DesiredFileName { get; set; }
         public RxAttributeOutput AttributeOutput { get; private set; }

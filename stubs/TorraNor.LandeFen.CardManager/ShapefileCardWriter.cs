@@ -20,6 +20,19 @@ namespace TorraNor.LandeFen.CardManager
         {
         }
 
+        /// <summary>A writer whose prescriptions and boundaries go to the output folder.</summary>
+        protected mpnShapefileCardWriter(Guid key, string outputPath, mpnVRAWriterConfiguration configuration, mpnResourceDataSet resourceDataSet, mpnProductDataSet productDataSet, mpnCardManager manager)
+            : this(key, new ShapefileExporter(outputPath), outputPath, configuration, resourceDataSet, productDataSet, manager)
+        {
+        }
+
+        /// <summary>The folder the prescriptions go to, where it is not the output folder.</summary>
+        protected string RxOutputPathOverride
+        {
+            get { return ((ShapefileExporter)Exporter).RxOutputPath; }
+            set { ((ShapefileExporter)Exporter).RxOutputPath = value; }
+        }
+
         protected override mpnDiagnostics BeginPublishCore() => Exporter.Initialize();
 
         protected override mpnDiagnostics EndPublishCore() => Exporter.Complete();

@@ -21,6 +21,8 @@ namespace TorraNor.LandeFen.CardManager.Exporter
 
         public Export Export { get; }
         public string OutputPath { get; }
+        /// <summary>Where prescriptions go: the output folder unless a writer names another.</summary>
+        public string RxOutputPath { get; set; }
 
         public mpnDiagnostics Initialize(bool requestIsPrepopulated = true)
         {
@@ -86,7 +88,8 @@ namespace TorraNor.LandeFen.CardManager.Exporter
             }
 
             string name = rx.DesiredFileName ?? rx.Name ?? string.Join("_", rx.Attributes.Select(a => a.Product.Name));
-            string path = Path.Combine(OutputPath, _fileNames.GetUniqueName(name.AsValidFilename(true)) + ".shp");
+            Directory.CreateDirectory(RxOutputPath ?? OutputPath);
+            string path = Path.Combine(RxOutputPath ?? OutputPath, _fileNames.GetUniqueName(name.AsValidFilename(true)) + ".shp");
             mpnShapefileWriter.Write(path, rates);
             rx.AddOutput(rates);
             foreach (var column in columns)

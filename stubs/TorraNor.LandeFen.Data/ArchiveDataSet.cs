@@ -8,7 +8,7 @@ using System.Text.Json;
 
 namespace TorraNor.LandeFen.Data
 {
-    public class ArchiveDataSet
+    public partial class ArchiveDataSet
     {
         private const string IndexFileName = "archive.json";
 
@@ -68,7 +68,7 @@ namespace TorraNor.LandeFen.Data
             File.WriteAllText(Path.Combine(Folder, IndexFileName), JsonSerializer.Serialize(ArchiveSets, new JsonSerializerOptions { WriteIndented = true }));
         }
 
-        public class ArchiveSetRow
+        public partial class ArchiveSetRow
         {
             public Guid ArchiveSetKey { get; set; }
             public Guid CardManagerKey { get; set; }
@@ -99,6 +99,12 @@ namespace TorraNor.LandeFen.Data
             }
 
             public Guid? ReaderKey { get; set; }
+
+            /// <summary>Whether this set (of that key) holds a file of that name.</summary>
+            public bool ContainsFile(Guid archiveSetKey, string name)
+            {
+                return archiveSetKey == ArchiveSetKey && Files.Any(f => f.Name == name);
+            }
 
             /// <param name="size">Size in KB.</param>
             public void AddFile(string name, int size)

@@ -38,5 +38,15 @@ namespace TorraNor.Resource.Interfaces.Domains
         ImpnDomainRow ParentRow { get; }
         /// <summary>The boundary, or null when the domain has none.</summary>
         mpnResourceDataSet.BoundaryRow Boundary { get; }
+        /// <summary>The row above this one; null for a business.</summary>
+        new ImpnDomainRow Parent => ParentRow;
+    }
+
+    public interface ImpnFieldRow : ImpnField, ImpnDomainRow
+    {
+    }
+
+    public interface ImpnCropZoneRow : ImpnCropZone, ImpnDomainRow
+    {
     }
 }

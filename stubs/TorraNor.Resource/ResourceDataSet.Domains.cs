@@ -60,6 +60,7 @@ namespace TorraNor.Resource.Data
         public class BoundaryRow
         {
             public mpnRegion Geometry { get; set; }
+            public bool HasGeometry => Geometry != null;
         }
 
         public partial class BusinessRow : mpnDataRow, ImpnDomainRow
@@ -89,12 +90,19 @@ namespace TorraNor.Resource.Data
             }
         }
 
-        public partial class FieldRow : mpnDataRow, ImpnField, ImpnDomainRow
+        public partial class FieldRow : mpnDataRow, ImpnField, ImpnDomainRow, ImpnFieldRow
         {
             public Guid FieldKey => Key;
             public BoundaryRow Boundary { get; set; }
             public mpnResourceType ResourceType => mpnResourceType.Field;
             public FarmRow FarmRow => DataSet.Farm.FirstOrDefault(f => f.Key == FarmKey);
+            /// <summary>Acres of the boundary; 0 without one.</summary>
+            public double ReportedArea => Boundary?.Geometry?.Acres ?? 0d;
+
+            public CropZoneRow[] GetCropZoneRows()
+            {
+                return DataSet.CropZone.Where(c => c.FieldKey == Key).ToArray();
+            }
             ImpnDomain ImpnDomain.Parent => FarmRow;
             ImpnDomainRow ImpnDomainRow.ParentRow => FarmRow;
 
@@ -108,9 +116,10 @@ namespace TorraNor.Resource.Data
             }
         }
 
-        public class CropZoneRow : mpnDataRow, ImpnCropZone, ImpnDomainRow
+        public class CropZoneRow : mpnDataRow, ImpnCropZone, ImpnDomainRow, ImpnCropZoneRow
         {
             public Guid Key { get; set; }
+            public Guid CropZoneKey => Key;
             public string Name { get; set; }
             public Guid FieldKey { get; set; }
             public Guid? CropKey { get; set; }
@@ -118,6 +127,12 @@ namespace TorraNor.Resource.Data
             public BoundaryRow Boundary { get; set; }
             public mpnResourceType ResourceType => mpnResourceType.CropZone;
             public FieldRow FieldRow => DataSet.Field.FindByFieldKey(FieldKey);
+            public FarmRow FarmRow => FieldRow?.FarmRow;
+            public BusinessRow BusinessRow => FarmRow?.BusinessRow;
+            /// <summary>The crop of the crop zone, or null.</summary>
+            public CropRow CropRow => CropKey is Guid cropKey ? DataSet.Crop.FindByCropKey(cropKey) : null;
+            /// <summary>Acres of the boundary, else of the field's.</summary>
+            public double ReportedArea => Boundary?.Geometry?.Acres ?? FieldRow?.ReportedArea ?? 0d;
             ImpnDomain ImpnDomain.Parent => FieldRow;
             ImpnDomainRow ImpnDomainRow.ParentRow => FieldRow;
 

@@ -38,9 +38,15 @@ namespace TorraNor.UOM
         TonPerHectare,
         KgPerHectare,
         LiterPerHectare,
+        Minutes,
+        Ounces,
         Millimeters = Mm,
         Kilogram = Kg,
         Second = Sec,
+        None = Unknown,
+        Acres = Acre,
+        Hectares = Hectare,
+        Pounds = Lb,
     }
 
     public enum mpnProductForm
@@ -54,6 +60,14 @@ namespace TorraNor.UOM
         Unknown,
         /// <summary>A crop (harvested commodity).</summary>
         C,
+        Agchem,
+        Variety,
+        ProductMix,
+        Other,
+        MicroNutrient,
+        Seed,
+        Plant,
+        Biosolids,
     }
 
     public class mpnUOM
@@ -104,6 +118,7 @@ namespace TorraNor.UOM
             { mpnUnits.DUSAcres, ("area", 4046.8564224) }, { mpnUnits.Hectare, ("area", 10000d) },
             { mpnUnits.Mg, ("mass", 0.000001) }, { mpnUnits.Kg, ("mass", 1d) }, { mpnUnits.Lb, ("mass", 0.45359237) }, { mpnUnits.Ton, ("mass", 1000d) },
             { mpnUnits.Sec, ("time", 1d) }, { mpnUnits.Hr, ("time", 3600d) },
+            { mpnUnits.Minutes, ("time", 60d) }, { mpnUnits.Ounces, ("mass", 0.028349523125) },
             { mpnUnits.Percent, ("ratio", 0.01) }, { mpnUnits.Points, ("ratio", 0.01) }, { mpnUnits.Ppm, ("ratio", 0.000001) },
             { mpnUnits.Liter, ("volume", 0.001) },
             { mpnUnits.KgPerSecond, ("mass/time", 1d) }, { mpnUnits.KgPerHour, ("mass/time", 1d / 3600) }, { mpnUnits.TonPerHour, ("mass/time", 1000d / 3600) },

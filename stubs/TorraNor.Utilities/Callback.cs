@@ -26,6 +26,11 @@ namespace TorraNor.Utilities.UI
             _callback?.ShowProgress(minimum, maximum, message);
         }
 
+        public void ShowProgress(double minimum, double maximum, string message)
+        {
+            ShowProgress((int)minimum, (int)maximum, message);
+        }
+
         public bool Increment()
         {
             return _callback == null || _callback.Increment();
@@ -45,6 +50,12 @@ namespace TorraNor.Utilities.UI
         public static bool Increment(this ImpnCallback callback, string message)
         {
             return callback == null || callback.Increment();
+        }
+
+        /// <summary>Reports the percent done; false when the user cancelled. A null callback goes on.</summary>
+        public static bool Progress(this ImpnCallback callback, double percent)
+        {
+            return callback == null || callback.Continue;
         }
     }
 }

@@ -18,8 +18,21 @@ namespace TorraNor.Utilities.Data
         Actual,
         Request,
         Class,
+        /// <summary>A section's reported (actual) value.</summary>
+        SectionReported,
+        /// <summary>What a meter metered (a flow meter's reading).</summary>
+        Metered,
         As_Applied = AppliedRate,
         RX = TargetApplicationRate,
+        Sample = Actual,
+        SectionCommanded = Request,
+        Measured = Actual,
+        Target = TargetApplicationRate,
+        RateApplied = Actual,
+        RateDesired = TargetApplicationRate,
+        RateCommanded = ControlRate,
+        Control = ControlRate,
+        FlowValue = Actual,
     }
 
     public enum mpnProductType
@@ -37,9 +50,19 @@ namespace TorraNor.Utilities.Data
         SprayMaterial,
         Bulk,
         Chemical,
+        HarvestParentCrop,
+        ChemicalWet,
+        FertilizerWet,
+        FertilizerDry,
+        /// <summary>A product that changes how others work (an additive, a stabilizer).</summary>
+        Indirect,
+        Carrier,
+        /// <summary>A product applied to the field, of no more exact type.</summary>
+        Application,
         Seeding = Seed,
         TankMix = Mix,
         Unknown = Unspecified,
+        None = Unspecified,
     }
 
     /// <summary>The product types a card reader tests for.</summary>
@@ -63,7 +86,11 @@ namespace TorraNor.Utilities.Data
         Wet,
         Volumetric,
         Mass,
+        Bulk,
         Unknown = Unspecified,
+        Powder = Solid,
+        None = Unspecified,
+        Undefined = Unspecified,
     }
 
     /// <summary>Running sum and area-weighted average of a logged value.</summary>
@@ -77,6 +104,7 @@ namespace TorraNor.Utilities.Data
         public int Count { get; private set; }
         public double Average => Count > 0 ? Sum / Count : 0d;
         public double Max { get; private set; } = double.NaN;
+        public double Min { get; private set; } = double.NaN;
         public double MinNonZero { get; private set; } = double.NaN;
 
         public mpnStats()
@@ -99,10 +127,20 @@ namespace TorraNor.Utilities.Data
             _weightedSum += other._weightedSum;
         }
 
+        /// <summary>Sum of the values times their weights.</summary>
+        public double WeightedSum => _weightedSum;
+
+        /// <summary>Adds a value of weight 1.</summary>
+        public void Increment(double value)
+        {
+            Increment(value, 1d);
+        }
+
         public void Increment(double value, double weight)
         {
             Count++;
             Max = double.IsNaN(Max) ? value : System.Math.Max(Max, value);
+            Min = double.IsNaN(Min) ? value : System.Math.Min(Min, value);
             if (value != 0)
                 MinNonZero = double.IsNaN(MinNonZero) ? value : System.Math.Min(MinNonZero, value);
             Sum += value;

@@ -10,7 +10,12 @@ namespace TorraNor.Utilities
         Notice,
         Warning,
         Error,
+        /// <summary>A step failed and wrote nothing more.</summary>
+        Critical,
         eError = Error,
+        Fatal = Critical,
+        Flag = Information,
+        Advisory = Notice,
     }
 
     public class mpnDiagnostic
@@ -29,9 +34,9 @@ namespace TorraNor.Utilities
         }
     }
 
-    public class mpnDiagnostics : List<mpnDiagnostic>
+    public partial class mpnDiagnostics : List<mpnDiagnostic>
     {
-        public void Add(mpnDiagnosticType type, string message, string context, string source = null, Exception exception = null)
+        public void Add(mpnDiagnosticType type, string message, string context = null, string source = null, Exception exception = null)
         {
             Add(new mpnDiagnostic { Type = type, Message = message, Context = context, Source = source, Exception = exception });
         }
@@ -49,6 +54,16 @@ namespace TorraNor.Utilities
 
         public void Add(mpnDiagnosticType type, string message, string context, int line, string member)
         {
+            Add(type, message, context, member);
+        }
+
+        /// <summary>Adds the message and logs it.</summary>
+        public void Add(log4net.ILog logger, mpnDiagnosticType type, string message, string context, int line, string member)
+        {
+            if (type >= mpnDiagnosticType.Error)
+                logger.Error(message);
+            else
+                logger.Info(message);
             Add(type, message, context, member);
         }
 

@@ -27,8 +27,15 @@ namespace TorraNor.Utilities.IO
             CopyDirectory(source, target, true, true);
         }
 
+        /// <summary>Deletes the folder (with its content when <paramref name="recursive"/>) if it is there.</summary>
+        public static void DeleteDirectory(string folder, bool recursive)
+        {
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, recursive);
+        }
+
         /// <summary>The bytes of the folder's files, its subfolders' too with <see cref="SearchOption.AllDirectories"/>.</summary>
-        public static long GetDirectorySize(string folder, SearchOption searchOption)
+        public static long GetDirectorySize(this string folder, SearchOption searchOption)
         {
             long size = 0;
             foreach (string file in Directory.GetFiles(folder, "*", searchOption))

@@ -67,6 +67,11 @@ namespace TorraNor.Utilities
             return !string.IsNullOrEmpty(text);
         }
 
+        public static bool IsNotNullOrWhiteSpace(this string text)
+        {
+            return !string.IsNullOrWhiteSpace(text);
+        }
+
         /// <summary>The text as a file or folder name: the characters a Windows name cannot hold are replaced by '_', or left out when <paramref name="replace"/> is false.</summary>
         public static string AsValidFilename(this string text, bool replace = false)
         {
@@ -115,6 +120,12 @@ namespace TorraNor.Utilities
                 collection.Add(item);
         }
 
+        /// <summary>The items, or none when null.</summary>
+        public static IEnumerable<T> EmptyIfNull<T>(this IEnumerable<T> items)
+        {
+            return items ?? System.Linq.Enumerable.Empty<T>();
+        }
+
         /// <summary>Adds the items to the list given and returns it.</summary>
         public static TList ToList<T, TList>(this IEnumerable<T> items, TList list) where TList : ICollection<T>
         {
@@ -153,6 +164,12 @@ namespace TorraNor.Utilities
         {
             return !string.IsNullOrEmpty(text);
         }
+
+        /// <summary>The first <paramref name="length"/> characters (all when fewer).</summary>
+        public static string Left(string text, int length)
+        {
+            return text.Length > length ? text.Substring(0, length) : text;
+        }
     }
 
     public static class ExceptionExtensions
@@ -185,6 +202,12 @@ namespace TorraNor
         public static bool IsNotNullOrEmpty(this string text)
         {
             return !string.IsNullOrEmpty(text);
+        }
+
+        /// <summary>The first <paramref name="length"/> characters (all when fewer).</summary>
+        public static string Left(this string text, int length)
+        {
+            return text.Length > length ? text.Substring(0, length) : text;
         }
     }
 }

@@ -11,6 +11,9 @@ namespace TorraNor.Utilities.Logging
         Verbose,
         Normal,
         Error,
+        /// <summary>A business rule the data broke.</summary>
+        bizRule,
+        Debug = Verbose,
     }
 
     public static class mpnLogExtensions
@@ -23,6 +26,11 @@ namespace TorraNor.Utilities.Logging
         public static void Info(this ILog logger, string message, mpnLogMsgType type, Exception ex)
         {
             logger.Info(message, ex);
+        }
+
+        public static void Warn(this ILog logger, string message, mpnLogMsgType type)
+        {
+            logger.Warn(message);
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the LandeFen host: TorraNor.Utilities.IO temporary files, file deletion and MD5 hashes of files.
+// Stand-in for the LandeFen host: TorraNor.Utilities.IO temporary files, file deletion, valid file names and MD5 hashes of files.
 using System;
 using System.IO;
 using System.Security.Cryptography;
@@ -9,6 +9,12 @@ namespace TorraNor.Utilities.IO
     {
         /// <summary>The program's folder of temporary files, made when missing.</summary>
         public static string TorraNorTempPath => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "TorraNor")).FullName;
+
+        /// <summary>A folder of that name in the program's folder of temporary files, made.</summary>
+        public static string CreateTorraNorTempFolder(string name)
+        {
+            return Directory.CreateDirectory(Path.Combine(TorraNorTempPath, name)).FullName;
+        }
     }
 
     public static class mpnFile
@@ -18,6 +24,14 @@ namespace TorraNor.Utilities.IO
         {
             if (File.Exists(path))
                 File.Delete(path);
+        }
+
+        /// <summary>The name with each character a Windows file name cannot hold replaced by '_'.</summary>
+        public static string MakeValidFilename(string name)
+        {
+            foreach (char c in "\"<>|:*?\\/")
+                name = name.Replace(c, '_');
+            return name;
         }
     }
 

@@ -59,6 +59,16 @@ namespace TorraNor.Utilities.UOM
         PercentByMass,
         PercentByVolume,
         MassPerVolume,
+        USOunce,
+        USQuart,
+        USPint,
+        KernelsPerAcre,
+        CubicFeet,
+        /// <summary>Cubic meters.</summary>
+        M3,
+        Milligrams,
+        /// <summary>A fraction: 1 is 100 percent.</summary>
+        Ratio,
         mass = Mass,
         percent = Percent,
         SquareCentimeter = SquareCentimeters,
@@ -77,6 +87,51 @@ namespace TorraNor.Utilities.UOM
         Unitless = NoUnits,
         Liters = Liter,
         Kilograms = Mass,
+        kg = Mass,
+        Gallons = USFluidGallons,
+        USGallon = USFluidGallons,
+        USPound = Pounds,
+        USBushel = Bushels,
+        USTon = TONS,
+        Seeds = Kernel,
+        USBillionSeeds = Kernel,
+        PerAcre = Acres,
+        M = Meters,
+        MetersSquared = SquareMeters,
+        PercentFraction = Percent,
+        Seconds = Time,
+        Ounce = USOunce,
+        None = NoUnits,
+        /// <summary>Feet as CNH logs them.</summary>
+        CNHFeet = Feet,
+        /// <summary>Survey inches, taken as inches.</summary>
+        uomInchesSurvey = Inches,
+        uomCentimeters = Centimeters,
+        uomAcres = Acres,
+        uomHectares = Hectares,
+        Pound = Pounds,
+        SolidPound = Pounds,
+        LiquidGallon = USFluidGallons,
+        LiquidOunce = USOunce,
+        Fluid_ounces = USOunce,
+        Seed = Kernel,
+        US_tons = TONS,
+        NotSet = Undefined,
+        Ha = Hectares,
+        KG = Mass,
+        BUSHELS = Bushels,
+        ACRES = Acres,
+        FEET = Feet,
+        METERS = Meters,
+        CENTIMETERS = Centimeters,
+        Centimeter = Centimeters,
+        SqrMeter = SquareMeters,
+        MassMetricTonnes = MetricTons,
+        Area_ha = Hectares,
+        VolumeMetric = Liter,
+        Pieces = Kernel,
+        DecimalRatio = NoUnits,
+        Actual = Centimeters,
     }
 
     /// <summary>What a unit's numerator measures.</summary>
@@ -86,9 +141,11 @@ namespace TorraNor.Utilities.UOM
         Mass,
         Density,
         Length,
+        /// <summary>Parts per million.</summary>
+        PPM,
     }
 
-    public class mpnUOM
+    public partial class mpnUOM
     {
         private mpnUOM(mpnUnits category, mpnUnits unit)
         {
@@ -142,10 +199,18 @@ namespace TorraNor.Utilities.UOM
             return unit;
         }
 
+        /// <summary>What the unit measures (see <see cref="Domain"/>).</summary>
+        public static mpnDomains GetDomain(mpnUnits unit)
+        {
+            return GetUOM(unit).Domain;
+        }
+
         /// <summary>The unit of a symbol ("cm", "inch", "lb/second") or name; Custom when unknown.</summary>
         public static mpnUnits GetUnit(string symbol)
         {
             if (_symbols.TryGetValue(symbol ?? "", out mpnUnits unit))
+                return unit;
+            if (TryGetDeereUnit(symbol, out unit))
                 return unit;
             string[] parts = (symbol ?? "").Split('/');
             if (parts.Length == 2)
@@ -225,10 +290,18 @@ namespace TorraNor.Utilities.UOM
             { mpnUnits.PercentByMass, ("ratio", 1d) },
             { mpnUnits.PercentByVolume, ("ratio", 1d) },
             { mpnUnits.MassPerVolume, ("mass/volume", 1d) },
+            { mpnUnits.Milligrams, ("mass", 0.000001) },
+            { mpnUnits.Ratio, ("ratio", 100d) },
             { mpnUnits.USFluidGallons, ("volume", 0.003785411784) },
+            { mpnUnits.M3, ("volume", 1d) },
             { mpnUnits.GallonsPerAcre, ("volume/area", 0.003785411784 / 4046.8564224) },
             { mpnUnits.PoundsPerAcre, ("mass/area", 0.45359237 / 4046.8564224) },
             { mpnUnits.KilogramsPerAcre, ("mass/area", 1d / 4046.8564224) },
+            { mpnUnits.KernelsPerAcre, ("count/area", 1d / 4046.8564224) },
+            { mpnUnits.USOunce, ("volume", 0.0000295735295625) },
+            { mpnUnits.USQuart, ("volume", 0.000946352946) },
+            { mpnUnits.USPint, ("volume", 0.000473176473) },
+            { mpnUnits.CubicFeet, ("volume", 0.028316846592) },
         };
 
         /// <summary>The units made of one unit per another.</summary>
@@ -243,6 +316,7 @@ namespace TorraNor.Utilities.UOM
             { mpnUnits.GallonsPerAcre, (mpnUnits.USFluidGallons, mpnUnits.Acres) },
             { mpnUnits.PoundsPerAcre, (mpnUnits.Pounds, mpnUnits.Acres) },
             { mpnUnits.KilogramsPerAcre, (mpnUnits.Kilogram, mpnUnits.Acres) },
+            { mpnUnits.KernelsPerAcre, (mpnUnits.Kernel, mpnUnits.Acres) },
         };
 
         public static double GetConversionRate(mpnUnits from, mpnUnits to)

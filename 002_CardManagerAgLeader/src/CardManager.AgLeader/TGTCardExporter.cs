@@ -1,6 +1,5 @@
 using TorraNor.LandeFen.CardManager.Exporter;
 using TorraNor.GIS.Data;
-using TorraNor.GIS.SurfaceGenerator;
 using TorraNor.Utilities;
 using TorraNor.Utilities.Data;
 using TorraNor.Utilities.UOM;

@@ -64,7 +64,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 
 		public byte Encode(double value)
 		{
-			var encoded = (byte)((value - MinRate) / Slope + 1);
+			var encoded = (value - MinRate) / Scale / Slope + 1;
 
 			return (byte)System.Math.Max(1, System.Math.Min(255, (int)encoded));
 		}

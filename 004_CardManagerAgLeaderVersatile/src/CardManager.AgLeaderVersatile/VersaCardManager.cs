@@ -1,5 +1,6 @@
 using log4net;
 using TorraNor.LandeFen.CardManager;
+using TorraNor.LandeFen.CardManager.Exporter;
 using TorraNor.Resource.Data;
 using System;
 using System.ComponentModel.Composition;
@@ -66,6 +67,11 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
             mpnVRAWriterConfiguration configuration)
         {
             return new VersaCardWriter(baseFolder, configuration, resources, productDataSet, this);
+        }
+
+        public override ICardExporter CreateCardExporter(string outputPath, Export export, int? version)
+        {
+            return new VersaCardExporter(outputPath, export);
         }
 
         public override string ToString()

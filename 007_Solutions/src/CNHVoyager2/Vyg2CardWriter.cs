@@ -363,7 +363,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
                     var product = GetProductsRowFromPrescribedProduct(rxProduct);
                     if (product != null)
                     {
-                        Crop productCrop = null;
+                        TorraNor.LandeFen.CardManager.Exporter.Crop productCrop = null;
 
                         //no filtered version of a product run can be exported without a crop
                         if (!product.IsCropKeyNull())
@@ -376,7 +376,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 
                                 if (productCrop == null)
                                 {
-                                    productCrop = new Crop(cropRow);
+                                    productCrop = new TorraNor.LandeFen.CardManager.Exporter.Crop(cropRow);
                                     Exporter.Export.AddCrop(productCrop);
                                 }
                             }

@@ -4,11 +4,9 @@ using System.Reflection;
 using CNHVoyager2;
 using log4net;
 using TorraNor.LandeFen.CardManager;
-using TorraNor.Data;
 using TorraNor.FieldOps;
 using TorraNor.Geometry;
 using TorraNor.Resource.Data;
-using TorraNor.Utilities.Environment;
 using TorraNor.Utilities.UOM;
 
 namespace TorraNor.LandeFen.CardManagers.CNHVoyager2

@@ -1,12 +1,11 @@
 using AgGateway.ADAPT.ApplicationDataModel.LoggedData;
 using AgGateway.ADAPT.ApplicationDataModel.Products;
-using JohnDeere.EIC.SpatialTools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using AgGateway.ADAPT.ApplicationDataModel.Common;
+using AgGateway.ADAPT.ApplicationDataModel.Equipment;
 using TorraNor.Geometry;
-using TorraNor.Geometry.Factories;
 using AgGateway.ADAPT.ApplicationDataModel.Representations;
 using AgGateway.ADAPT.ApplicationDataModel.Shapes;
 using System.Reflection;
@@ -20,36 +19,70 @@ using System.Text;
 using TorraNor.GIS;
 using TorraNor.FieldOps.FCD;
 using TorraNor.Utilities.UI;
-using TorraNor.Zip;
 
-namespace TorraNor.LandeFen.CardManagers.Deere
+namespace TorraNor.LandeFen.CardManager
 {
-    public class ADAPTFile : mpnCardFile
+    /// <summary>One logged data of an ADAPT model: a card file whose details read into an op region per operation.</summary>
+    public class ADAPTCardFile : mpnCardFile
     {
         protected static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        public ADAPTFile(string key, string baseFolder, LoggedData data, AgGateway.ADAPT.ApplicationDataModel.ADM.ApplicationDataModel model) : base(key)
+        private readonly bool _identifyMachine;
+
+        public ADAPTCardFile(string key, string baseFolder, LoggedData data, AgGateway.ADAPT.ApplicationDataModel.ADM.ApplicationDataModel model)
+            : this(key, baseFolder, data, model, new ADAPTResourceFactory())
+        {
+        }
+
+        /// <summary>The file of logged data at a path (a folder or a file).</summary>
+        public ADAPTCardFile(string key, string fullPath, LoggedData data, AgGateway.ADAPT.ApplicationDataModel.ADM.ApplicationDataModel model, ADAPTResourceFactory resourceFactory)
+            : this(key, fullPath, fullPath, data, model, resourceFactory, null, false)
+        {
+        }
+
+        /// <summary>The file of logged data at a file location on a card.</summary>
+        /// <param name="identifyMachine">Whether the machine gets the identifiers (make, model, serial number) of the equipment's
+        /// device elements, each as <see cref="PatchMachineIdentifier"/> gives it.</param>
+        public ADAPTCardFile(string key, string fileLocation, string cardLocation, LoggedData data, AgGateway.ADAPT.ApplicationDataModel.ADM.ApplicationDataModel model,
+            ADAPTResourceFactory resourceFactory, ADAPTCardReader reader, bool identifyMachine)
+            : base(key, reader)
         {
             Model = model;
             LoggedData = data;
+            ResourceFactory = resourceFactory ?? new ADAPTResourceFactory();
+            _identifyMachine = identifyMachine;
             PersonRoles = new List<AgGateway.ADAPT.ApplicationDataModel.Logistics.PersonRole>();
 
             // Data is Selected by Default.
             Selected = true;
 
-            FullPath = baseFolder;
-            CardID = baseFolder;
+            FullPath = fileLocation;
+            CardID = cardLocation;
 
             SetFileProperties();
         }
 
-        public DateTime? Date { get; set; }
+        public override DateTime? Date { get; set; }
         protected List<AgGateway.ADAPT.ApplicationDataModel.Logistics.PersonRole> PersonRoles { get; set; }
         protected AgGateway.ADAPT.ApplicationDataModel.Logistics.Person Person { get; set; }
-        protected LoggedData LoggedData { get; set; }
+        protected internal LoggedData LoggedData { get; set; }
         protected List<OperationData> OperationData { get; set; }
         protected AgGateway.ADAPT.ApplicationDataModel.ADM.ApplicationDataModel Model { get; set; }
-        public ADAPTMachineData Machine { get; set; }
+        protected ADAPTResourceFactory ResourceFactory { get; set; }
+        /// <summary>The equipment the data was logged with, from its equipment configurations.</summary>
+        public ADAPTImplement Machine { get; set; }
+        /// <summary>The name of the equipment the data was logged with.</summary>
+        public string ImplementName { get { return Machine?.Name; } }
+        /// <summary>The monitor that logged the data, as the reader tells it.</summary>
+        public string MonitorBrand { get; set; }
+        public string MonitorModel { get; set; }
+        public string MonitorVersion { get; set; }
+        /// <summary>The monitor's maker: its brand.</summary>
+        public string Manufacturer { get { return MonitorBrand; } set { MonitorBrand = value; } }
+        /// <summary>The monitor's model.</summary>
+        public string Version { get { return MonitorModel; } set { MonitorModel = value; } }
+        /// <summary>The name of the field the data was logged in.</summary>
+        public string FieldName { get { return Properties[FieldPropertyName]; } }
         public AgGateway.ADAPT.ApplicationDataModel.Logistics.Grower Grower { get; set; }
         public AgGateway.ADAPT.ApplicationDataModel.Logistics.Farm Farm { get; set; }
         public AgGateway.ADAPT.ApplicationDataModel.Logistics.Field Field { get; set; }
@@ -57,8 +90,16 @@ namespace TorraNor.LandeFen.CardManagers.Deere
         public Guid? SrcFieldKey { get; set; }
         public Guid? SrcGrowerKey { get; set; }
 
-        public Crop Crop { get; set; }
+        /// <summary>The crop of the data; its name is the file's <see cref="mpnCardFile.Crop"/>.</summary>
+        public Crop AdaptCrop { get; set; }
         public OperationTypeEnum OperationType { get; set; }
+
+        /// <summary>Takes the card location as the card the file is on.</summary>
+        internal void SetCardLocation(string cardLocation)
+        {
+            CardID = cardLocation;
+            Properties.Set("CardID", CardID);
+        }
         private void SetFileProperties()
         {
             // Building Filters out flag for harvest, but Operation Data says that it is actually Planting.  This can confuse Query Manager
@@ -114,12 +155,12 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                 Person = Model.Catalog.Persons.FirstOrDefault(p => p.Id.ReferenceId == PersonRoles[0].PersonId);
             }
 
-            Machine = new ADAPTMachineData(LoggedData.EquipmentConfigurationGroup, Model.Catalog);
+            Machine = new ADAPTImplement(LoggedData.EquipmentConfigurationGroup, Model.Catalog);
             Properties.Set("Machine", Machine.Name);
 
             foreach(OperationData opData in OperationData)
             {
-                IEnumerable<AgGateway.ADAPT.ApplicationDataModel.Products.Product> products = ADAPTResourceFactory.GetAdaptProducts(Model.Catalog, opData);
+                IEnumerable<AgGateway.ADAPT.ApplicationDataModel.Products.Product> products = ResourceFactory.GetAdaptProducts(Model.Catalog, opData);
                 if (products != null)
                 {
                     foreach (AgGateway.ADAPT.ApplicationDataModel.Products.Product product in products)
@@ -131,13 +172,13 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                     }
                 }
             }
-            if (Machine.Products.OfType<CropVarietyProduct>().Any())
+            if (Machine.Products.OfType<CropVarietyProduct>().Any() || Machine.Products.OfType<HarvestedCommodityProduct>().Any())
             {
-                CropVarietyProduct cropVariety = Machine.Products.OfType<CropVarietyProduct>().First();
-                Crop = Model.Catalog.Crops.FirstOrDefault(g => g.Id.ReferenceId == cropVariety.CropId);
-                if (Crop != null)
+                int cropId = Machine.Products.OfType<CropVarietyProduct>().Select(p => p.CropId).Concat(Machine.Products.OfType<HarvestedCommodityProduct>().Select(p => p.CropId)).First();
+                AdaptCrop = Model.Catalog.Crops.FirstOrDefault(g => g.Id.ReferenceId == cropId);
+                if (AdaptCrop != null)
                 {
-                    Properties.Set("Crop", Crop.Name);
+                    Properties.Set("Crop", AdaptCrop.Name);
                 }
             }
             if (LoggedData.GrowerId.HasValue)
@@ -195,7 +236,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
             bool Continue = cb.Continue;
             mpnFCDSites FCDSites = null;
             mpnCardRegions regions = new mpnCardRegions(fieldOp);
-            bool isHarvest = fieldOp.TaskType.HasFlag(mpnFieldOpTaskTypes.Harvester);
+            bool isHarvest = fieldOp.TaskType.HasFlag(mpnFieldOpTaskTypes.Harvester) || fieldOp.Task.Category == mpnTaskCategory.Harvest;
 
             try
             {
@@ -217,22 +258,31 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
                 mpnCardMachine harvester = null;
                 mpnCardProducts allProducts = new mpnCardProducts();
+                string regionKey = LoggedData.Id.ReferenceId.ToString();
                 foreach (OperationData opData in OperationData)
                 {
                     mpnCardField Field = CreateField(Properties["Grower"] as string, Properties["Farm"] as string, Properties["Field"] as string);
-                    if (Crop == null && isHarvest)
+                    if (Crop.IsNullOrEmpty())
                     {
-                        Crop = new Crop() { Name = "Unknown Crop" };
+                        Crop = "NA";
                     }
-                    if (isHarvest)
+                    PatchCropName(opData);
+                    if (AdaptCrop == null && Crop != "NA")
                     {
-                        harvester = ADAPTResourceFactory.GetHarvester(Model, Machine, harvester, allProducts, opData, Person);
+                        AdaptCrop = Model.Catalog.Crops.FirstOrDefault(c => c.Name == Crop) ?? new Crop() { Name = Crop };
                     }
-                    else
+                    if (AdaptCrop == null && isHarvest)
                     {
-                        harvester = ADAPTResourceFactory.GetApplicationMachine(Model, Machine, harvester, allProducts, opData, Person);
+                        AdaptCrop = new Crop() { Name = "Unknown Crop" };
                     }
-                    
+
+                    ADAPTImplement implement = ResourceFactory.GetADAPTImplement(Model, this, LoggedData, opData);
+                    harvester = ResourceFactory.GetMachine(Model, regionKey, implement, harvester, allProducts, opData, Person?.CombinedName, isHarvest);
+                    if (_identifyMachine)
+                    {
+                        harvester.IdentifierData = GetMachineIdentifiers(implement);
+                    }
+
                     List<AgGateway.ADAPT.ApplicationDataModel.Products.Product> adaptProducts = new List<AgGateway.ADAPT.ApplicationDataModel.Products.Product>();
                     if (harvester.Containers != null && harvester.Containers.Any())
                     {
@@ -241,7 +291,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                         {
                             if (adaptProduct is CropVarietyProduct)
                             {
-                                Crop = Model.Catalog.Crops.FirstOrDefault(g => g.Id.ReferenceId == (adaptProduct as CropVarietyProduct).CropId);
+                                AdaptCrop = Model.Catalog.Crops.FirstOrDefault(g => g.Id.ReferenceId == (adaptProduct as CropVarietyProduct).CropId) ?? AdaptCrop;
                             }
                         }
 
@@ -252,9 +302,13 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                         }
                     }
 
-                    mpnCardRegion region = regions.GetRegion(LoggedData.Id.ReferenceId.ToString(), 1, Task, Field);
+                    mpnCardRegion region = regions.GetRegion(regionKey, 1, Task, Field);
                     mpnOpRegionRow opRegion = region.OpRegionRow; 
                     opRegion.Notes = notes;
+                    opRegion.MonitorBrand = MonitorBrand;
+                    opRegion.MonitorModel = MonitorModel;
+                    opRegion.MonitorVersion = MonitorVersion;
+                    opRegion.SrcTaskName = ResourceFactory.GetTaskName(LoggedData, opData.OperationType);
                     FCDSites = region.FCDSites;
 
                     PopulateOpRegion(region, fieldOp, harvester);
@@ -264,25 +318,25 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                     region.AddTaskPropertyUse("Farm", Properties["Farm"] as string);
                     region.AddTaskPropertyUse("Field", Properties["Field"] as string);
 
-                    if (Crop == null && adaptProducts.Any())
+                    if (AdaptCrop == null && adaptProducts.Any())
                     { 
                         if (adaptProducts.First().ProductType == ProductTypeEnum.Variety)
                         {
                             CropVarietyProduct variety = adaptProducts.First() as CropVarietyProduct;
-                            Crop = Model.Catalog.Crops.FirstOrDefault(c => c.Id.ReferenceId == variety.CropId);
+                            AdaptCrop = Model.Catalog.Crops.FirstOrDefault(c => c.Id.ReferenceId == variety.CropId);
                         }
                     }
 
-                    if (Crop != null)
+                    if (AdaptCrop != null)
                     {
-                        opRegion.SrcCropName = Crop.Name;
+                        opRegion.SrcCropName = AdaptCrop.Name;
                         Guid id;
                         if (adaptProducts.Any() && adaptProducts.First() != null && adaptProducts.First().Id.UniqueIds.Count > 0
                             && Guid.TryParse(adaptProducts.First().Id.UniqueIds[0].Id, out id))
                         {
                             opRegion.CropXRef = id;
                         }
-                        region.AddTaskPropertyUse("Commodity", Crop.Name);
+                        region.AddTaskPropertyUse("Commodity", AdaptCrop.Name);
                     }
                     if (adaptProducts.Any() && adaptProducts.First() is CropVarietyProduct)
                     {
@@ -300,7 +354,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                     
                     if (Task.IsNotNullOrEmpty())
                     {
-                        region.AddTaskPropertyUse("Task", Task);
+                        region.AddTaskPropertyUse("Task", opRegion.SrcTaskName ?? Task);
                     }
                     if (Season.IsNotNullOrEmpty())
                     {
@@ -315,7 +369,8 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                     mpnFCDSites.FCDSite FCDSite = null;
                     var widths = new Dictionary<int, double>();
                     var statistic = new mpnStats();
-                    foreach (SpatialRecord sr in opData.GetSpatialRecords())
+                    IList<SpatialRecord> spatialRecords = PatchSpatialRecords(opData.GetSpatialRecords().ToList());
+                    foreach (SpatialRecord sr in spatialRecords)
                     {
                         DateTime uTime = DateTime.SpecifyKind(sr.Timestamp, DateTimeKind.Utc);
                         TimeSpan ts = uTime.Subtract(UnixEpochDate);
@@ -349,11 +404,10 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                         {
                             TimeSpan tsdiff = uTime.Subtract(lastTimeStamp);
                             double timeStampDiff = lastTimeStamp != DateTime.MinValue ? tsdiff.TotalSeconds : 0;
-                            statistic.Increment(timeStampDiff);
 
                             if (tsdiff.Seconds < 1 && uTime.Second == lastTimeStamp.Second && tsdiff.Days == 0)
                             {
-                                double? speedDistance = Machine.GetDistance(sr);
+                                double? speedDistance = implement.GetDistance(sr, timeStampDiff);
                                 if (!speedDistance.HasValue) { continue; }
 
                                 FCDSite.Distance += speedDistance.Value;
@@ -383,24 +437,10 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                                 {
                                     TimeSpan tspan = uTime - lastTimeStamp;
                                     duration = tspan.TotalSeconds;
+                                    statistic.Increment(duration);
                                 }
                                 lastTimeStamp = uTime;
                                 FCDSite.Duration = duration;
-                                double? speedDistance = Machine.GetDistance(sr);
-                                if (!speedDistance.HasValue)
-                                {
-                                    // No Source Data
-                                    speedDistance = region.GetDistanceFromPreviousSite(FCDSite.Latitude, FCDSite.Longitude);
-                                }
-                                FCDSite.Distance = speedDistance.Value;
-
-                                double? heading = Machine.GetHeading(sr);
-                                if (!heading.HasValue)
-                                {
-                                    // No Source Data
-                                    heading = region.GetHeadingFromPreviousSite();
-                                }
-                                FCDSite.Heading = heading.Value;
 
                                 if (sr.Geometry is Point)
                                 {
@@ -413,6 +453,22 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                                 {
                                     throw new NotSupportedException("ADAPT data in non-point geometries is not supported.");
                                 }
+
+                                double? speedDistance = implement.GetDistance(sr, duration);
+                                if (!speedDistance.HasValue)
+                                {
+                                    // No Source Data
+                                    speedDistance = region.GetDistanceFromPreviousSite(FCDSite.Latitude, FCDSite.Longitude);
+                                }
+                                FCDSite.Distance = speedDistance.Value;
+
+                                double? heading = implement.GetHeading(sr);
+                                if (!heading.HasValue)
+                                {
+                                    // No Source Data
+                                    heading = region.GetHeadingFromPreviousSite();
+                                }
+                                FCDSite.Heading = heading.Value;
                             }
                         }
 
@@ -420,56 +476,51 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                         widths = new Dictionary<int, double>();
                         foreach (mpnComponentUseRow componentUse in opRegion.ComponentUses)
                         {
-                            DeereADAPTSection section = componentUse.CardComponent().SrcObject as DeereADAPTSection;
+                            ADAPTSection section = componentUse.CardComponent().SrcObject as ADAPTSection;
                             if (section == null)
                             {
-                                mpnComponentUseRow[] sections = componentUse.GetChildComponentUses();
+                                IEnumerable<mpnComponentUseRow> sections = componentUse.GetChildComponentUses();
                                 foreach (mpnComponentUseRow subcomponent in sections)
                                 {
-                                    DeereADAPTSection subsection = (DeereADAPTSection)subcomponent.CardComponent().SrcObject;
-                                    width += subsection.GetEngagedWidth(sr) * 100;
+                                    ADAPTSection subsection = (ADAPTSection)subcomponent.CardComponent().SrcObject;
+                                    width += implement.GetEngagedWidth(subsection, sr, FCDSite.Distance, FCDSite.Duration) * 100;
                                 }
                                 continue;
                             }
-                            var engaged = section.GetIsEngaged(sr);
+                            var engaged = implement.GetIsEngaged(section, sr);
                             region.SetComponentUseEngaged(componentUse, FCDSite, engaged);
                             if (engaged)
                             {
                                 if (componentUse.Parent == null)
                                 {
-                                    width = Machine.GetEngagedWidth(sr) * 100;
+                                    width = implement.GetEngagedWidth(section, sr, FCDSite.Distance, FCDSite.Duration) * 100;
                                 }
                                 double acreWidth = componentUse.Width * 100;
                                 foreach (mpnSensorUseRow sensorUse in componentUse.GetSensorUses())
                                 {
-                                    if (!isHarvest && sensorUse.IsProductSensor && !DeereADAPTSection.IsApplyingDefinedProduct(sr, sensorUse)) { continue; }
+                                    if (!isHarvest && sensorUse.IsProductSensor && !ADAPTSection.IsApplyingDefinedProduct(sr, sensorUse)) { continue; }
                                     foreach (mpnSensorValueRow sensorValue in sensorUse.SensorValues)
                                     {
-                                        mpnCardSensorValue value = sensorValue.CardSensorValue();
-                                        if (value != null)
+                                        (double? dataValue, string unitCode) = ReadDataValue(sr, sensorValue, acreWidth, FCDSite.Distance, FCDSite.Duration, LoggedData.CalibrationFactors);
+                                        if (dataValue.HasValue)
                                         {
-                                            NumericWorkingData workingData = (NumericWorkingData)value.SrcSensor;
-                                            NumericRepresentationValue numericRepresentationValue = sr.GetMeterValue(workingData) as NumericRepresentationValue;
-                                            if (numericRepresentationValue != null)
+                                            double meterValue = dataValue.Value;
+                                            mpnUnits srcMeterUnits = mpnUOM.GetUnit(unitCode);
+                                            mpnUnits sensorUnits = sensorUse.CardSensor().Unit;
+                                            if (srcMeterUnits != sensorUnits)
                                             {
-                                                double meterValue = numericRepresentationValue.Value.Value;
-                                                mpnUnits srcMeterUnits = mpnUOM.GetUnit(numericRepresentationValue.Value.UnitOfMeasure.Code);
-                                                mpnUnits sensorUnits = sensorUse.CardSensor().Unit;
-                                                if (srcMeterUnits != sensorUnits)
-                                                {
-                                                    // Convert Source to Options
-                                                    meterValue = mpnUOMConverter.ConvertUnits(meterValue, srcMeterUnits, sensorUnits);
-                                                }
-                                                FCDSite[sensorValue.FCDIndex] = meterValue;
-                                                region.StatsCollection[sensorValue.FCDIndex].Increment(meterValue, acreWidth * FCDSite.Distance);
-                                                if (!widths.ContainsKey(sensorValue.FCDIndex))
-                                                {
-                                                    widths.Add(sensorValue.FCDIndex, acreWidth);
-                                                }
-                                                else
-                                                {
-                                                    widths[sensorValue.FCDIndex] = acreWidth;
-                                                }
+                                                // Convert Source to Options
+                                                meterValue = mpnUOMConverter.ConvertUnits(meterValue, srcMeterUnits, sensorUnits);
+                                            }
+                                            FCDSite[sensorValue.FCDIndex] = meterValue;
+                                            region.StatsCollection[sensorValue.FCDIndex].Increment(meterValue, acreWidth * FCDSite.Distance);
+                                            if (!widths.ContainsKey(sensorValue.FCDIndex))
+                                            {
+                                                widths.Add(sensorValue.FCDIndex, acreWidth);
+                                            }
+                                            else
+                                            {
+                                                widths[sensorValue.FCDIndex] = acreWidth;
                                             }
                                         }
                                     }
@@ -489,7 +540,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                         iFCDSite++;
                     }
                     opRegion.MergeSignature = mpnCardRegion.GetMergeSignature(opRegion, Field, this.Task, "");
-                    opRegion.Acres = mpnUOMConverter.ConvertUnits(totalArea, mpnUnits.MetersSquared, mpnUnits.Acres);
+                    opRegion.Acres = mpnUOMConverter.ConvertUnits(totalArea, mpnUnits.SquareCentimeters, mpnUnits.Acres);
 
                     opRegion.DateCreated = opRegion.StartTime ?? DateTimeOffset.MinValue;
 
@@ -536,8 +587,6 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                         containerToRemove.ToList().ForEach(k => region.OpRegionRow.ContainerUses.Remove(k));
                     }
                 }
-                LoggedData.ReleaseSpatialData();
-
                 regions.DeleteSparseRegions();
             }
             catch (OutOfMemoryException oome)
@@ -550,6 +599,72 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                 _logger.Error("Error reading ADAPT data: " + ex.Message, ex);
             }
             return Continue;
+        }
+
+        /// <summary>Mends the operation's spatial records where a monitor logs them wrongly (their times); as they are by default.</summary>
+        protected virtual IList<SpatialRecord> PatchSpatialRecords(IList<SpatialRecord> spatialRecords)
+        {
+            return spatialRecords;
+        }
+
+        /// <summary>Mends the crop name (<see cref="mpnCardFile.Crop"/>, "NA" when unknown) from the operation's data; as it is by default.</summary>
+        protected virtual void PatchCropName(OperationData operation)
+        {
+        }
+
+        /// <summary>Mends an identifier of the machine made from a device element and its model; as it is by default.</summary>
+        protected virtual mpnCardMachineIdentifier PatchMachineIdentifier(mpnCardMachineIdentifier identifier, DeviceElement det, DeviceModel dvc)
+        {
+            return identifier;
+        }
+
+        /// <summary>The identifiers of the implement's device elements: the machine's as a vehicle, the others' as implements.</summary>
+        private List<mpnCardMachineIdentifier> GetMachineIdentifiers(ADAPTImplement implement)
+        {
+            var identifiers = new List<mpnCardMachineIdentifier>();
+            for (int i = 0; i < implement.DeviceElements.Count; i++)
+            {
+                DeviceElement det = implement.DeviceElements[i];
+                if (det != null)
+                {
+                    var type = implement.DeviceElementConfigurations[i] is MachineConfiguration
+                        ? mpnCardMachineIdentifier.mpnCardMachineIdentifierType.Vehicle
+                        : mpnCardMachineIdentifier.mpnCardMachineIdentifierType.Implement;
+                    identifiers.Add(PatchMachineIdentifier(ADAPTResourceFactory.GetIdentifier(det, Model, type), det, implement.DeviceModels[i]));
+                }
+            }
+            return identifiers;
+        }
+
+        /// <summary>What the record logged for the sensor value: the working data, its value, and the derived data reckoned from it.</summary>
+        protected (WorkingData WorkingData, NumericRepresentationValue Value, ADAPTDerivedData DerivedData) ReadADAPTValue(mpnSensorValueRow sensorValue, SpatialRecord record)
+        {
+            object source = sensorValue.CardSensorValue()?.SrcSensor;
+            if (source is ADAPTDerivedData derivedData)
+            {
+                return (derivedData.Source, record.GetMeterValue(derivedData.Source) as NumericRepresentationValue, derivedData);
+            }
+            WorkingData workingData = source as WorkingData;
+            return (workingData, record.GetMeterValue(workingData) as NumericRepresentationValue, null);
+        }
+
+        /// <summary>The sensor value's value at the record and the code of its unit; null where nothing was logged.</summary>
+        /// <param name="widthCM">Centimeters of the component's width.</param>
+        /// <param name="rawDistanceCM">Centimeters traveled to the record.</param>
+        /// <param name="rawDuration">Seconds of the record.</param>
+        protected virtual (double? Value, string UnitCode) ReadDataValue(SpatialRecord record, mpnSensorValueRow sensorValue,
+            double widthCM, double rawDistanceCM, double rawDuration, List<CalibrationFactor> calibrationFactors)
+        {
+            (WorkingData workingData, NumericRepresentationValue value, ADAPTDerivedData derivedData) = ReadADAPTValue(sensorValue, record);
+            if (derivedData != null)
+            {
+                return (derivedData.GetValue(record, widthCM, rawDistanceCM, rawDuration), ((int)derivedData.Unit).ToString());
+            }
+            if (value == null)
+            {
+                return (null, null);
+            }
+            return (value.Value.Value, value.Value.UnitOfMeasure.Code);
         }
 
         private void PopulateOpRegion(mpnCardRegion region, mpnFieldOpRow fieldOp, mpnCardMachine machine)

@@ -1,12 +1,11 @@
 using AgGateway.ADAPT.ApplicationDataModel.LoggedData;
-using AgGateway.ADAPT.ApplicationDataModel.ValueLists;
+using JohnDeere.EIC.Models.GSx.Enums;
 using JohnDeere.EIC.Models.GSx.Import;
 using JohnDeere.EIC.Models.RCD.Enums;
 using JohnDeere.EIC.Models.RCD.Log;
 using JohnDeere.EIC.Models.RCD.Setup;
 using JohnDeere.RepresentationSystem;
 using TorraNor.LandeFen.CardManager;
-using TorraNor.LandeFen.CardManager.ADAPT;
 using TorraNor.FieldOps.Enumerations;
 using TorraNor.Geometry;
 using TorraNor.Utilities;

@@ -1,5 +1,5 @@
 using log4net;
-using mpnStringEx = System.mpnStringEx;
+using mpnStringEx = TorraNor.Utilities.mpnStringEx;
 using JohnDeere.EIC.Models.RCD;
 using JohnDeere.EIC.Models.RCD.Log;
 using JohnDeere.EIC.Models.RCD.Setup;
@@ -10,7 +10,6 @@ using JohnDeere.EIC.SpatialTools.Interfaces;
 using JohnDeere.RepresentationSystem;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.FieldOps;
-using TorraNor.FieldOps.Extensions;
 using TorraNor.FieldOps.FCD;
 using TorraNor.Utilities;
 using TorraNor.Utilities.Data;
@@ -105,7 +104,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
 				string targetDistanceUom = mpnUOM.GetUOM(taskRegion.SpatialLayer.DeltaDistance.SourceUnitOfMeasure.DomainID).Abbreviation;
 				string targetElevationUom = mpnUOM.GetUOM(taskRegion.SpatialLayer.Elevation.SourceUnitOfMeasure.DomainID).Abbreviation;
-				string sourceDistanceUom = 33.ToString();
+				string sourceDistanceUom = ((int)mpnUnits.Meters).ToString();
 				double scalarMetersTargetDistance = mpnUOMConverter.ConvertUnits(1, targetDistanceUom, "cm");
 				double scalarMetersSourceDistance = mpnUOMConverter.ConvertUnits(1, sourceDistanceUom, "cm");
 				double scalarTargetElevation = mpnUOMConverter.ConvertUnits(1, targetElevationUom, "cm");
@@ -333,7 +332,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 													{
 														widthInComponent = masterComponentUseTracker[masterComponentUseRow.Key];
 													}
-													else if (!machine.AreAllSectionsInline && widthInComponent < masterComponentUseTracker[masterComponentUseRow.Key])
+													else if (machine.AreAllSectionsInline && widthInComponent < masterComponentUseTracker[masterComponentUseRow.Key])
 													{
 														widthInComponent = masterComponentUseTracker[masterComponentUseRow.Key];
 													}
@@ -342,7 +341,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 										}
 									}
 									var stat = card_region.StatsCollection[SensorValuesIndex];
-									double componentAcres = widthInMeters * record.Distance;
+									double componentAcres = widthInMeters * scalarMetersSourceDistance * record.Distance;
 									stat.Increment(sensorNumber, componentAcres);
 								}
 							}
@@ -358,7 +357,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
 					record.Width = machine.WidthInMeters * scalarMetersSourceDistance;
 
-					totalAcres += widthInComponent * record.Distance;
+					totalAcres += widthInComponent * scalarMetersSourceDistance * record.Distance;
 
 					bool recorded = true;
 

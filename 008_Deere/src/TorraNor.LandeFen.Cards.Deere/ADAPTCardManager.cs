@@ -11,7 +11,6 @@ using AgGateway.ADAPT.ApplicationDataModel.Common;
 using AgGateway.ADAPT.ApplicationDataModel.Equipment;
 using AgGateway.ADAPT.ApplicationDataModel.LoggedData;
 using AgGateway.ADAPT.ApplicationDataModel.Logistics;
-using AgGateway.ADAPT.ApplicationDataModel.Prescriptions;
 using AgGateway.ADAPT.ApplicationDataModel.Representations;
 using AgGateway.ADAPT.PluginManager;
 using log4net;
@@ -26,17 +25,24 @@ using TorraNor.Utilities.UI;
 using Newtonsoft.Json;
 using Enumerations = TorraNor.FieldOps.Enumerations;
 
-namespace TorraNor.LandeFen.CardManagers.Deere
+namespace TorraNor.LandeFen.CardManager
 {
     public class ADAPTCardManager : mpnFieldOpsCardManager
     {
         protected Guid _key;
         protected string _name;
+        private readonly IPlugin _plugin;
         public ADAPTCardManager(Guid key, string name, string pluginName)
         {
             _key = key;
             _name = name;
             PluginName = pluginName;
+        }
+        /// <summary>A manager whose plugin is given rather than loaded from the plugin folder.</summary>
+        public ADAPTCardManager(Guid key, string name, string pluginName, IPlugin plugin)
+            : this(key, name, pluginName)
+        {
+            _plugin = plugin;
         }
         public override Guid Key
         {
@@ -49,8 +55,13 @@ namespace TorraNor.LandeFen.CardManagers.Deere
         public virtual string PluginName { get; private set; }
         public override Version Version { get { return Assembly.GetExecutingAssembly().GetName().Version; } }
 
-        public IPlugin GetPlugin()
+        public virtual IPlugin GetPlugin()
         {
+            if (_plugin != null)
+            {
+                InitializePlugin(_plugin);
+                return _plugin;
+            }
             var pluginFolder = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "ADAPTPlugins");
             var pluginFactory = new PluginFactory(pluginFolder);
             IPlugin plugin;
@@ -86,15 +97,35 @@ namespace TorraNor.LandeFen.CardManagers.Deere
         internal const string MachinePropertyName = "Machine";
         internal const string CardIDPropertyName = "CardID";
         mpnCardFiles _files;
-        readonly IPlugin _plugin;
+        protected IPlugin _plugin;
         protected (string, IPlugin, IList<ApplicationDataModel>) _cachedAdaptRead;
         private Farm _lastFarm;
         private Field _lastField;
+        /// <summary>The monitor's maker and model, as the reader tells them.</summary>
+        protected string _manufacturer;
+        protected string _version;
 
         protected ADAPTCardReader(Guid key, string baseFolder, mpnCardManager manager, mpnCardOptions options = null)
             : base(key, baseFolder, manager, options)
         {
             _plugin = ((ADAPTCardManager)CardManager).GetPlugin();
+            ResourceFactory = new ADAPTResourceFactory();
+        }
+
+        protected ADAPTCardReader(string baseFolder, mpnCardManager manager, Guid key, IPlugin plugin, ADAPTResourceFactory resourceFactory, mpnCardOptions options = null)
+            : base(key, baseFolder, manager, options)
+        {
+            _plugin = plugin;
+            ResourceFactory = resourceFactory;
+        }
+
+        /// <summary>Makes the machines, products and implements of the card's data.</summary>
+        public ADAPTResourceFactory ResourceFactory { get; }
+
+        /// <summary>The settings handed to the plugin; none by default.</summary>
+        protected virtual Properties PluginProperties
+        {
+            get { return null; }
         }
         public override string TypeOfFieldOps
         {
@@ -112,9 +143,26 @@ namespace TorraNor.LandeFen.CardManagers.Deere
             }
         }
 
-        protected abstract IEnumerable<string> GetCardLocations(string baseFolder);
+        /// <summary>The folders the plugin reads one by one: the card folder itself unless a reader lists its data folders.</summary>
+        protected override IEnumerable<string> GetCardLocations(string baseFolder)
+        {
+            return base.GetCardLocations(baseFolder);
+        }
 
-        protected mpnCardFiles GetFileList(string baseFolder, bool breakOnAny)
+        /// <summary>What tells the reader the card has data: the files <see cref="FindFiles"/> finds, unless a reader looks for folders.</summary>
+        protected virtual IEnumerable<string> FindData(string baseFolder)
+        {
+            return FindFiles(baseFolder);
+        }
+
+        /// <summary>The card's data files of the reader's kind; none unless the reader says.</summary>
+        protected virtual List<string> FindFiles(string baseFolder)
+        {
+            return new List<string>();
+        }
+
+        /// <summary>The list of card files with the reader's columns.</summary>
+        protected mpnCardFiles CreateCardFiles()
         {
             mpnCardFiles files = new mpnCardFiles();
             files.PropertyDefinitions.AddPropertyDefinition(DatePropertyName, typeof(string), 25, 0);
@@ -126,40 +174,41 @@ namespace TorraNor.LandeFen.CardManagers.Deere
             files.PropertyDefinitions.AddPropertyDefinition(CropZonePropertyName, typeof(string), 25, 0);
             files.PropertyDefinitions.AddPropertyDefinition(MachinePropertyName, typeof(string), 25, 0);
             files.PropertyDefinitions.AddPropertyDefinition(CardIDPropertyName, typeof(string), 25, 0);
+            return files;
+        }
+
+        protected override mpnCardFiles GetFileList(string baseFolder, bool breakOnAny)
+        {
+            mpnCardFiles files = CreateCardFiles();
 
             try
             {
-                if (Directory.Exists(baseFolder))
+                if (Directory.Exists(baseFolder) && FindData(baseFolder).Any())
                 {
                     var cardsLocations = GetCardLocations(baseFolder);
                     foreach (var cardLocation in cardsLocations)
                     {
 
-                        if (_plugin.IsDataCardSupported(cardLocation))
+                        if (_plugin.IsDataCardSupported(cardLocation, PluginProperties))
                         {
-                            if (_cachedAdaptRead.Item1 != cardLocation
-                                || _cachedAdaptRead.Item2 != _plugin
-                                || _cachedAdaptRead.Item3 == null)
-                            {
-                                var datamodels = _plugin.Import(cardLocation);
-                                _cachedAdaptRead = (cardLocation, _plugin, datamodels);
-                            }
+                            CacheADAPTData(cardLocation);
                             foreach (var dataModel in _cachedAdaptRead.Item3)
                             {
                                 foreach (var loggedData in dataModel.Documents.LoggedData)
                                 {
-                                    String loggedDataUuid = "";
-                                    if (loggedData.Id.UniqueIds.Count > 0)
-                                    {
-                                        loggedDataUuid = loggedData.Id.UniqueIds[0].Id;
-                                    }
-                                    else
+                                    String loggedDataUuid = GetFileKey(loggedData, dataModel, cardLocation);
+                                    if (loggedDataUuid.IsNullOrEmpty())
                                     {
                                         throw new ApplicationException("Unable to determine a static key to identify file.");
                                     }
                                     if (!files.Contains(loggedDataUuid))
                                     {
-                                        ADAPTFile file = new ADAPTFile(loggedDataUuid, cardLocation, loggedData, dataModel);
+                                        ADAPTCardFile file = CreateADAPTCardFile(loggedDataUuid, GetFileLocation(loggedData, dataModel, cardLocation), cardLocation, loggedData, dataModel, ResourceFactory);
+                                        if (file.MonitorBrand == null)
+                                        {
+                                            file.Manufacturer = _manufacturer;
+                                            file.Version = _version;
+                                        }
                                         files.Add(file);
                                         if (breakOnAny)
                                             return files;
@@ -177,6 +226,97 @@ namespace TorraNor.LandeFen.CardManagers.Deere
             return files;
         }
 
+        /// <summary>Imports the card location with the plugin, unless it was the last one imported, and patches what was read.</summary>
+        protected void CacheADAPTData(string cardLocation)
+        {
+            if (_cachedAdaptRead.Item1 != cardLocation
+                || _cachedAdaptRead.Item2 != _plugin
+                || _cachedAdaptRead.Item3 == null)
+            {
+                var datamodels = _plugin.Import(cardLocation, PluginProperties);
+                PatchADAPTData(datamodels);
+                _cachedAdaptRead = (cardLocation, _plugin, datamodels);
+            }
+        }
+
+        /// <summary>Mends what the plugin read where a monitor logs it wrongly; nothing by default.</summary>
+        protected virtual void PatchADAPTData(IList<ApplicationDataModel> sourceData)
+        {
+        }
+
+        /// <summary>The file's key: the logged data's first outside id, else one derived from what it logged.</summary>
+        protected virtual string GetFileKey(LoggedData loggedData, ApplicationDataModel model, string cardLocation)
+        {
+            if (loggedData.Id.UniqueIds.Count > 0)
+            {
+                return loggedData.Id.UniqueIds[0].Id;
+            }
+            return GetDerivedFileKey(model, loggedData);
+        }
+
+        /// <summary>A key of logged data without an outside id, the same each time the card is read: its field, its operations
+        /// and the time of its first record; null when it logged no record.</summary>
+        protected string GetDerivedFileKey(ApplicationDataModel model, LoggedData loggedData)
+        {
+            var operations = loggedData.OperationData.ToList();
+            DateTime? start = operations.SelectMany(o => o.GetSpatialRecords().Take(1)).Select(r => (DateTime?)r.Timestamp).Min();
+            if (!start.HasValue)
+            {
+                return null;
+            }
+            string field = loggedData.FieldId.HasValue ? model.Catalog.Fields.FirstOrDefault(f => f.Id.ReferenceId == loggedData.FieldId.Value)?.Description : null;
+            string types = string.Join("+", operations.Select(o => o.OperationType.ToString()));
+            return $"{field ?? "No Field"}_{types}_{start.Value.ToUniversalTime():yyyyMMdd'T'HHmmss}";
+        }
+
+        /// <summary>Where the logged data lies: the card location unless a reader finds its own file.</summary>
+        protected virtual string GetFileLocation(LoggedData loggedData, ApplicationDataModel model, string cardLocation)
+        {
+            return cardLocation;
+        }
+
+        /// <summary>The card file of logged data found in a card location.</summary>
+        protected virtual ADAPTCardFile CreateADAPTCardFile(string key, string fileLocation, string cardLocation, LoggedData data, ApplicationDataModel model, ADAPTResourceFactory resourceFactory)
+        {
+            ADAPTCardFile file = CreateADAPTCardFile(key, fileLocation, data, model, resourceFactory);
+            file.SetCardLocation(cardLocation);
+            return file;
+        }
+
+        /// <summary>The card file of logged data at a path.</summary>
+        protected virtual ADAPTCardFile CreateADAPTCardFile(string key, string baseFolder, LoggedData data, ApplicationDataModel model, ADAPTResourceFactory resourceFactory)
+        {
+            return new ADAPTCardFile(key, baseFolder, data, model, resourceFactory);
+        }
+
+        /// <summary>Lets go of the spatial records the file read.</summary>
+        protected virtual void ReleaseSpatialData(LoggedData loggedData)
+        {
+            loggedData.ReleaseSpatialData();
+        }
+
+        /// <summary>Reads the files as <see cref="ProcessOneFileType"/>; the monitor's maker and model go to the op regions of files
+        /// that name none, and each op region is marked as the manager's.</summary>
+        protected IEnumerable<mpnFieldOpsCardFileReadResult> ProcessStandardCard(ILog logger, ImpnCallback callback, string manufacturer, string version, Guid cardManagerKey)
+        {
+            foreach (ADAPTCardFile file in Files.OfType<ADAPTCardFile>().Where(f => f.MonitorBrand == null))
+            {
+                file.Manufacturer = manufacturer;
+                file.Version = version;
+            }
+            foreach (mpnFieldOpsCardFileReadResult result in ProcessOneFileType(callback))
+            {
+                foreach (mpnOpRegionRow opRegion in result.FieldOps.GetAllOpRegions())
+                {
+                    opRegion.CardManagerRef = cardManagerKey;
+                }
+                foreach (mpnFieldOpsCardFileReadError error in result.Errors)
+                {
+                    logger.Error($"{Name}: {result.CardFile?.Key}: {error.Exception.Message}");
+                }
+                yield return result;
+            }
+        }
 
 
 
@@ -191,7 +331,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                 foreach (var card in cards)
                 {
                     sb.Append(mpnCardSummaryFormatter.FormatCardLocation(card));
-                    var files = Files.Where(c => c.CardID == card).Cast<ADAPTFile>();
+                    var files = Files.Where(c => c.CardID == card).Cast<ADAPTCardFile>();
 
                     int selectedCount = files.Count(c => c.Selected);
                     DateTime begDate = DateTime.Now;
@@ -221,7 +361,8 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                                                 ArchiveDataSet archive,
                                                 bool onlyNewData,
                                                 string comment,
-                                                int? cropYear)
+                                                int? cropYear,
+                                                bool disableSplitting = false)
         {
             mpnCallbackForwarder cb = new mpnCallbackForwarder(callback);
 
@@ -234,7 +375,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
             {
                 if (file.Selected)
                 {
-                    var task = (file as ADAPTFile).Task;
+                    var task = (file as ADAPTCardFile).Task;
 
                     try
                     {
@@ -255,11 +396,10 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                         }
 
 
-                        Directory.CreateDirectory(archiveSet.RawFolder);
-                        mpnDirectory.CopyDirectory(file.FullPath, archiveSet.RawFolder, true, true, false);
+                        string copied = CopyArchivedFiles(file, archiveSet, fileName);
                         filesDone.Add(file.FullPath);
 
-                        long fileSize = DirectorySize(file.FullPath);
+                        long fileSize = DirectorySize(copied);
                         archiveSet.AddFile(fileName, (int)fileSize / 1024);
                     }
                     catch (Exception ex)
@@ -272,13 +412,34 @@ namespace TorraNor.LandeFen.CardManagers.Deere
             return archiveResult;
         }
 
+        /// <summary>Copies the file into the archive set's raw folder and gives the folder copied into.</summary>
+        protected virtual string CopyArchivedFiles(mpnCardFile file, ArchiveDataSet.ArchiveSetRow archiveSet, string fileKey)
+        {
+            return CopyArchivedFiles(file, archiveSet);
+        }
+
+        /// <summary>Copies the file (a folder with its subfolders, or one file) into the archive set's raw folder.</summary>
+        protected virtual string CopyArchivedFiles(mpnCardFile file, ArchiveDataSet.ArchiveSetRow archiveSet)
+        {
+            Directory.CreateDirectory(archiveSet.RawFolder);
+            if (Directory.Exists(file.FullPath))
+            {
+                mpnDirectory.CopyDirectory(file.FullPath, archiveSet.RawFolder, true, true, false);
+            }
+            else
+            {
+                File.Copy(file.FullPath, Path.Combine(archiveSet.RawFolder, Path.GetFileName(file.FullPath)), true);
+            }
+            return archiveSet.RawFolder;
+        }
+
         public override IEnumerable<mpnFieldOpsCardFileReadResult> ProcessOneFileType(ImpnCallback cb)
         {
             if (cb == null)
                 cb = new mpnCallbackForwarder(null);
 
             int index = 0;
-            foreach (ADAPTFile file in Files.Cast<ADAPTFile>().OrderBy(f => f?.Field?.Description).ThenBy(f => f?.Farm?.Description))
+            foreach (ADAPTCardFile file in Files.Cast<ADAPTCardFile>().OrderBy(f => f?.Field?.Description).ThenBy(f => f?.Farm?.Description))
             {
                 index++;
                 if (!cb.Increment())
@@ -309,6 +470,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                     }
                     finally
                     {
+                        ReleaseSpatialData(file.LoggedData);
                         _lastFarm = file.Farm;
                         _lastField = file.Field;
                     }
@@ -321,7 +483,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
             cb.EndProgress();
         }
 
-        private bool ShouldFlushFieldOps(ADAPTFile file, mpnFieldOps fieldOps)
+        private bool ShouldFlushFieldOps(ADAPTCardFile file, mpnFieldOps fieldOps)
         {
             return (fieldOps.Count > 0
                     && fieldOps.OpRegionCount > 0
@@ -335,9 +497,9 @@ namespace TorraNor.LandeFen.CardManagers.Deere
             FieldOps.Editors.mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
         }
 
-        private mpnFieldOpRow GetFieldOp(ADAPTFile file, mpnFieldOps fieldOps)
+        private mpnFieldOpRow GetFieldOp(ADAPTCardFile file, mpnFieldOps fieldOps)
         {
-            var fieldOpTask = new Enumerations.mpnFieldOpTask(Enumerations.mpnFCD.Unknown,
+            var fieldOpTask = new mpnFieldOpTask(Enumerations.mpnFCD.Unknown,
                 Enumerations.mpnTaskState.NA,
                 Enumerations.mpnTaskCategory.Unknown,
                 Enumerations.mpnTask.Unknown);
@@ -346,7 +508,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
             {
                 fieldOpTaskName = "Harvest";
                 fieldOpTask.Category = Enumerations.mpnTaskCategory.Harvest;
-                if (file.Crop != null && file.Crop.Name.ToLower()== "cotton")
+                if (file.Crop != null && file.Crop.ToLower()== "cotton")
                     fieldOpTask.Task = Enumerations.mpnTask.HarvestCotton;
                 else
                     fieldOpTask.Task = Enumerations.mpnTask.GrainHarvest;
@@ -405,14 +567,30 @@ namespace TorraNor.LandeFen.CardManagers.Deere
     }
 
 
-    class DeereADAPTSection
+    /// <summary>A device element (section) as an operation used it: its place on the implement and the data it logged.</summary>
+    public class ADAPTSection
     {
-        public DeereADAPTSection(DeviceElementUse deviceElementUse)
+        public ADAPTSection(DeviceElementUse deviceElementUse)
         {
             DeviceElementUse = deviceElementUse;
             FCDData = new Dictionary<string, WorkingData>();
             NonFCDData = new Dictionary<string, WorkingData>();
-            ChildSections = new List<DeereADAPTSection>();
+            ChildSections = new List<ADAPTSection>();
+            DerivedData = new List<ADAPTDerivedData>();
+        }
+        /// <summary>The section with its configuration, device element and device model from the catalog.</summary>
+        public ADAPTSection(DeviceElementUse deviceElementUse, Catalog catalog)
+            : this(deviceElementUse)
+        {
+            DeviceElementConfiguration = catalog.DeviceElementConfigurations.FirstOrDefault(c => c.Id.ReferenceId == deviceElementUse.DeviceConfigurationId);
+            if (DeviceElementConfiguration != null)
+            {
+                DeviceElement = catalog.DeviceElements.FirstOrDefault(d => d.Id.ReferenceId == DeviceElementConfiguration.DeviceElementId);
+            }
+            if (DeviceElement != null)
+            {
+                DeviceModel = catalog.DeviceModels.FirstOrDefault(d => d.Id.ReferenceId == DeviceElement.DeviceModelId);
+            }
         }
         public int Depth { get { return DeviceElementUse.Depth; } }
         public int Order { get { return DeviceElementUse.Order; } }
@@ -420,10 +598,25 @@ namespace TorraNor.LandeFen.CardManagers.Deere
         public double RightEdge { get; set; }
         public double CenterOffset { get; set; }
         public double Width { get; set; }
+        /// <summary>Meters ahead of the implement's reference point.</summary>
+        public double InlineOffsetAbsolute { get; set; }
 
-        public DeereADAPTSection ParentSection { get; set; }
+        public DeviceElementConfiguration DeviceElementConfiguration { get; set; }
+        public DeviceElement DeviceElement { get; set; }
+        public DeviceModel DeviceModel { get; set; }
 
-        public List<DeereADAPTSection> ChildSections { get; set; }
+        public ADAPTSection ParentSection { get; set; }
+
+        public List<ADAPTSection> ChildSections { get; set; }
+
+        /// <summary>Values the section's data give by reckoning (a flow from a mass per record, a fixed moisture).</summary>
+        public List<ADAPTDerivedData> DerivedData { get; set; }
+
+        /// <summary>Whether the section logs a moisture, or one is derived for it.</summary>
+        public bool HasMoisture
+        {
+            get { return FCDData.Keys.Any(k => k.Contains("Moisture")) || DerivedData.Any(d => d.Classification == "Moisture"); }
+        }
 
         public const string EngagedWorkingDataCode = "dtRecordingStatus";
         public const string Engaged = "On";
@@ -445,7 +638,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
         public static bool IsApplyingDefinedProduct(SpatialRecord record, mpnSensorUseRow rateSensor)
         {
             var containerCode = rateSensor.ContainerUse.CardContainer().Product.Code;
-            DeereADAPTSection section = rateSensor.ComponentUse.CardComponent().SrcObject as DeereADAPTSection;
+            ADAPTSection section = rateSensor.ComponentUse.CardComponent().SrcObject as ADAPTSection;
             if (section?.ProductIndexWorkingData != null)
             {
                 var ProductIndexValue = record.GetMeterValue(section.ProductIndexWorkingData) as NumericRepresentationValue;
@@ -476,7 +669,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                 }
                 else // Represents subsections
                 {
-                    foreach (DeereADAPTSection childSection in ChildSections)
+                    foreach (ADAPTSection childSection in ChildSections)
                     {
                         ret += childSection.GetEngagedWidth(record);
                     }
@@ -496,7 +689,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                 }
                 else // Represents subsections
                 {
-                    foreach (DeereADAPTSection childSection in ChildSections)
+                    foreach (ADAPTSection childSection in ChildSections)
                     {
                         if (childSection.GetIsEngaged(record))
                             return true;

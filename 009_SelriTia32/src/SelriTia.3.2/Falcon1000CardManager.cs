@@ -7,8 +7,6 @@ using log4net;
 
 using TorraNor.LandeFen;
 using TorraNor.LandeFen.CardManager;
-using TorraNor.LandeFen.CardManager.Files;
-using TorraNor.LandeFen.CardManager.Files.ISO;
 using TorraNor.LandeFen.CardManager.Exporter;
 using TorraNor.Geometry;
 using TorraNor.GIS;

@@ -6,13 +6,11 @@ using AgGateway.ADAPT.ApplicationDataModel.Common;
 using AgGateway.ADAPT.ApplicationDataModel.Documents;
 using AgGateway.ADAPT.ApplicationDataModel.Equipment;
 using AgGateway.ADAPT.ApplicationDataModel.LoggedData;
-using AgGateway.ADAPT.ApplicationDataModel.Prescriptions;
 using AgGateway.ADAPT.ApplicationDataModel.Representations;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.Utilities.UOM;
 using AgGateway.ADAPT.ISOv4Plugin.ExtensionMethods;
 using AgGateway.ADAPT.ISOv4Plugin;
-using AgGateway.ADAPT.ApplicationDataModel.LoggedData.AreaSummaryData;
 using static TorraNor.LandeFen.CardManager.ADAPTDerivedData;
 using static TorraNor.Utilities.UOM.mpnUOMConverter;
 

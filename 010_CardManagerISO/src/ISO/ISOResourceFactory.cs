@@ -43,7 +43,7 @@ namespace TorraNor.LandeFen.CardManagers.ISO
       LoggedData loggedData,
       OperationData operation)
     {
-      return ((ISOCardFile) cardFile).Implementation == ISOImplementation.CNH ? new ADAPTImplement(model.Catalog, operation, cardFile.ImplementName) : (ADAPTImplement) new ISOImplementData(operation, loggedData, cardFile, (ADAPTResourceFactory) this, model);
+      return ((ISOCardFile) cardFile).Implementation == ISOImplementation.CNH ? new ADAPTImplement(model.Catalog, operation, cardFile.ImplementName) : (ADAPTImplement) new ISOImplementData(operation, loggedData, cardFile, this, model);
     }
 
     public override List<string> GetRateSensorCodes()

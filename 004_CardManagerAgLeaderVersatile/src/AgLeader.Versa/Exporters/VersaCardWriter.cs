@@ -29,7 +29,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
 
 	    private readonly VersaCardExporter _versaExporter = null;
 		private readonly HashSet<string> _exportedFieldGuidancePatterns = null;
-        private readonly Utilities.Strings.mpnUniqueNameFactory _uniqueOperatorNameFactory = null;
+        private readonly Utilities.mpnUniqueNameFactory _uniqueOperatorNameFactory = null;
         //================================================================================
         #endregion Instance Variables...
         #endregion Constants and declarations.
@@ -41,7 +41,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
         {
             _exportedFieldGuidancePatterns = new HashSet<string>();
             _versaExporter = Exporter as VersaCardExporter;
-            _uniqueOperatorNameFactory = new Utilities.Strings.mpnUniqueNameFactory(int.MaxValue);
+            _uniqueOperatorNameFactory = new Utilities.mpnUniqueNameFactory(int.MaxValue);
         }
         //================================================================================
         #endregion Constructors and destructors.
@@ -470,6 +470,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
 
         private void AddOperators(Utilities.mpnDiagnostics diagnostics)
         {
+            if (_versaExporter.Card.FindListOfObjects(AgLVObjectType.MgmtPerson).Any()) return; // written once, not again for each work item
             foreach (EntityRoleActorRow ea in this.ResourceDataSet.EntityRoleActor.Rows)
             {
                 if (ea.RoleKey == Resource.Data.mpnResourceDataSet.RoleKeys.Operator)
@@ -792,7 +793,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
             }
         }
 
-        private static string GetSafeName(string name, Utilities.Strings.mpnUniqueNameFactory factory)
+        private static string GetSafeName(string name, Utilities.mpnUniqueNameFactory factory)
         {
             var adjustedName = name.Substring(0, name.Length > 20 ? 20 : name.Length);
 

@@ -6,7 +6,6 @@ using TorraNor.FieldOps.Editors;
 using TorraNor.FieldOps.Enumerations;
 using TorraNor.Utilities;
 using TorraNor.Utilities.IO;
-using TorraNor.Utilities.NumericOperations;
 using TorraNor.Utilities.UI;
 using System;
 using System.Collections.Generic;
@@ -182,7 +181,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
 
             if (alreadySeen.Contains(c.FullPath) == false) // meaning this file has not just been archived
             {
-              if (!onlyNewData || archive.HasFile(this.CardManager.Key, fileName))
+              if (!onlyNewData || !archive.HasFile(this.CardManager.Key, fileName))
               {
                 if (archiveSet == null)
                 {

@@ -2,16 +2,13 @@ using System;
 using log4net;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.LandeFen.CardManager.ISO;
-using TorraNor.LandeFen.CardManager.ISO.Objects;
 using TorraNor.Resource.Data;
 using TorraNor.Utilities.UOM;
-using TorraNor.FieldOps.Bin;
 using TorraNor.GIS.GuidancePatterns;
-using TorraNor.Utilities.Messaging;
 
 namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 {
-	internal class ISO1200Writer : CardWriter
+	internal class ISO1200Writer : TorraNor.LandeFen.CardManager.ISO.CardWriter
 	{
         #region Constants
 

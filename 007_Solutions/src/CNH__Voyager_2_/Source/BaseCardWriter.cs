@@ -9,12 +9,11 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
     using global::CNHVoyager2;
     using log4net;
     using TorraNor.UOM;
+    using mpnProductForm = TorraNor.Utilities.Data.mpnProductForm;
     using GeoAPI.Geometries;
     using TorraNor.LandeFen.CardManager;
-    using TorraNor.LandeFen.Data.Standard;
     using TorraNor.GIS.Data;
     using TorraNor.GIS.GuidancePatterns;
-    using TorraNor.GIS.SurfaceGenerator;
     using TorraNor.Resource.Data;
     using TorraNor.Resource.Interfaces.Domains;
     using TorraNor.Resource.Interfaces;
@@ -493,7 +492,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
                             //Pulled straight from CNH ProductForm and Usage to specify 2 digits past the decimal point in the terms of application (lb and oz or lt and dl)
                             mpnUnits mixRate = mpnUnits.Ounces;
                             mpnUnits formRateUnit = mpnUOM.GetUOM(formUnits, mixRate).Unit;
-                            mpnUnits lotUnits = componentProduct.QuantityUnit;
+                            mpnUnits lotUnits = mpnUOM.GetUnit(componentProduct.QuantityUnit);
                             double mixQuantityRate = mpnUOMConverter.ConvertUnits(componentProduct.Quantity, lotUnits, formRateUnit);
 
                             setupProduct.ProductMixComponentCollection.AddComponent(product, mixQuantityRate);
@@ -508,7 +507,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
             if (product.ProductCategoriesRow != null)
             {
                 // CNH has no place for micronutrients, treated differently
-                var usage = product.ProductCategoriesRow.ProductType;
+                var usage = (mpnProductType)product.ProductCategoriesRow.ProductType;
                 switch (usage)
                 {
                     case mpnProductType.Agchem:

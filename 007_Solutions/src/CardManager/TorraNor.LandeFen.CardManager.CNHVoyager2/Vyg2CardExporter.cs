@@ -7,7 +7,6 @@ using CNHVoyager2;
 using log4net;
 using TorraNor.LandeFen.CardManager.Exporter;
 using TorraNor.GIS.Data;
-using TorraNor.GIS.SurfaceGenerator;
 using TorraNor.Geometry;
 using TorraNor.Utilities;
 using TorraNor.Utilities.Data;

@@ -23,7 +23,6 @@ using TorraNor.Geometry;
 using TorraNor.Utilities.UOM;
 using TorraNor.Utilities;
 using System.Reflection;
-using TorraNor.GIS.SurfaceGenerator;
 using TorraNor.Utilities.Strings;
 
 namespace TorraNor.LandeFen.CardManagers.Deere
@@ -685,7 +684,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                     IProductMixCarrier carrier = null;
 
                     // Find the carrier as the first material where IsCarrier == true
-                    Product carrierProduct = productMix.MixComponents.FirstOrDefault(p => p.IsCarrier)?.Product;
+                    Product carrierProduct = productMix.MixComponents.FirstOrDefault(p => p.IsCarrier);
 
                     if (carrierProduct != null)
                     {
@@ -1053,7 +1052,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
             rx.Output = new RxOutput(surface);
             rx.Output.FinalRxPath = OutputPath;
 
-            string safeName = _safeProductNames.TryGetValue(rxAttribute.AttributeId, System.mpnStringEx.Left(rxAttribute.AttributeId, 20));
+            string safeName = _safeProductNames.TryGetValue(rxAttribute.AttributeId, TorraNor.Utilities.mpnStringEx.Left(rxAttribute.AttributeId, 20));
 
             bool exportSuccess = false;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using AgGateway.ADAPT.ApplicationDataModel.ADM;
 using JohnDeere.EIC.Models.GSx.Enums;
-using JohnDeere.EIC.ModelsImpl.DataModels.GSD4.DataSyncUploadPackage;
 using JohnDeere.EIC.ModelsImpl.DataModels.GSD4.GSD;
 using JohnDeere.EIC.SpatialTools;
 using JohnDeere.EIC.SpatialTools.Interfaces;
@@ -16,7 +15,6 @@ using TorraNor.Utilities;
 using TorraNor.Utilities.Data;
 using TorraNor.Utilities.UI;
 using TorraNor.Utilities.UOM;
-using AMachine = AgGateway.ADAPT.ApplicationDataModel.Equipment.Machine;
 
 namespace TorraNor.LandeFen.CardManagers.Deere.GSDApplication
 {

@@ -1,5 +1,4 @@
 using JohnDeere.EIC.Models.GSx.Enums;
-using JohnDeere.EIC.ModelsImpl.DataModels.GSD4.DataSyncUploadPackage;
 using JohnDeere.EIC.ModelsImpl.DataModels.GSD4.GSD;
 using TorraNor.LandeFen.CardManager;
 using System;

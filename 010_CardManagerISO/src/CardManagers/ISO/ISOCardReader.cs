@@ -242,7 +242,7 @@ namespace TorraNor.LandeFen.CardManagers.ISO
                     }
 
                     var currentFileFieldName = currentFile.FieldName;
-                    if (!onlyNewData || archive.HasFile(CardManager.Key, currentFile.Key))
+                    if (!onlyNewData || !archive.HasFile(CardManager.Key, currentFile.Key))
                     {
                         var op = (currentFile.Implementation == ISOImplementation.Kinze ? "Seeding" : Enum.GetName(typeof(OperationTypeEnum), currentFile.OperationType));
                         var archiveSetRow = archiveResult.ArchiveSets.FindLastByTaskNameAndSeason(op, currentFile.Season);
@@ -295,7 +295,7 @@ namespace TorraNor.LandeFen.CardManagers.ISO
                     continue;
                 }
                 
-                PatchCardFile(taskDataFile, archiveSetRow.RawFolder);
+                PatchCardFile(FindData(archiveSetRow.RawFolder).First(), archiveSetRow.RawFolder);
             }
 
             progress.EndProgress();
@@ -725,7 +725,7 @@ namespace TorraNor.LandeFen.CardManagers.ISO
                         foreach (XmlNode timeStampNode in taskNode.SelectNodes("DAN"))
                         {
                             var timestampNode = timeStampNode.SelectSingleNode("ASP");
-                            originalDVCID = timeStampNode.GetXmlAttribute("E");
+                            originalDVCID = timeStampNode.GetXmlAttribute("C");
                             var dateTime = DateTime.Parse(timestampNode.GetXmlAttribute("A"));
 
                             //timestamp and original dvc id should stay with spatial records, needed for coordinating with other files

@@ -378,7 +378,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                                 }
                             }
                         }
-                        double areaHectares = agLapLogDSSample.ActiveSwathWidth * agLapLogDSSample.Distance;
+                        double areaHectares = agLapLogDSSample.ActiveSwathWidth * agLapLogDSSample.Distance / 10000d; // m² to ha
                         totalSwathArea += areaHectares;
                         // Write values
                         fcdSite[region.AdjustmentIndex] = moisture;
@@ -427,7 +427,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                                                 }
                                                 value /= area;
                                                 fcdSite[r.FCDIndex] = value;
-                                                region.StatsCollection[r.FCDIndex].Increment(value, area);
+                                                region.StatsCollection[r.FCDIndex].Increment(value, area * 10000d); // weighed by cm², the sites' area unit
                                             }
                                         }
                                     }

@@ -3,7 +3,6 @@ using System.ComponentModel.Composition;
 using System.Reflection;
 using log4net;
 using TorraNor.LandeFen.CardManager;
-using TorraNor.LandeFen.CardManager.Writer;
 using TorraNor.Resource.Data;
 
 namespace TorraNor.LandeFen.CardManagers.CNHVoyager2

@@ -9,7 +9,6 @@ using TorraNor.UOM;
 using TorraNor.Utilities;
 using GeoAPI.Geometries;
 using TorraNor.GIS;
-using TorraNor.UOM.Helpers;
 
 namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 {

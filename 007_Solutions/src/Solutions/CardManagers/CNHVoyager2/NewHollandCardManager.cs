@@ -1,6 +1,5 @@
 using log4net;
 using TorraNor.LandeFen.CardManager;
-using TorraNor.LandeFen.CardManager.Writer;
 using TorraNor.Resource.Data;
 using System;
 using System.ComponentModel.Composition;

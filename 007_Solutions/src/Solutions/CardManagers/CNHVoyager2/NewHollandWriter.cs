@@ -2,10 +2,8 @@ using TorraNor.LandeFen.CardManager;
 using System;
 using TorraNor.Resource.Interfaces;
 using TorraNor.Resource.Data;
-using TorraNor.UOM.Helpers;
 using TorraNor.GIS.Data;
 using TorraNor.GIS;
-using TorraNor.GIS.DataProviders.GLM;
 
 namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 {

@@ -7,20 +7,12 @@ using CNHVoyager2;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.GIS;
 using TorraNor.GIS.Data;
-using TorraNor.GIS.DataProviders.CartesianBinaryRaster;
-using TorraNor.GIS.SurfaceGenerator;
 using TorraNor.Resource.Data;
 using TorraNor.UOM;
-using TorraNor.UOM.Helpers;
 using TorraNor.Utilities;
 using TorraNor.Utilities.Data;
-using TorraNor.Utilities.Filesystem;
 using GeoAPI.Geometries;
-using TorraNor.GIS.DataProviders.WhatsYourGrid;
-using TorraNor.LandeFen.CardManager.Writer;
-using TorraNor.GIS.DataProviders.ESRIShp;
 using TorraNor.GIS.DataProviders.GeoJSON;
-using TorraNor.GIS.DataProviders.GLM;
 
 namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 {

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 
 using TorraNor.LandeFen.CardManager;
-using TorraNor.LandeFen.Utilities;
 using TorraNor.FieldOps;
 using TorraNor.Geometry;
 using TorraNor.Utilities;
@@ -12,7 +11,6 @@ using TorraNor.Utilities.UI;
 
 using log4net;
 
-using JohnDeere.EIC.Models.Factories;
 using JohnDeere.EIC.Models.GSx.Import;
 using JohnDeere.EIC.Models.RCD.Log;
 using JohnDeere.EIC.ModelsImpl.DataModels.GSD4.GSD;

@@ -12,25 +12,70 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace TorraNor.LandeFen.CardManagers.Deere
+namespace TorraNor.LandeFen.CardManager
 {
 	public class ADAPTResourceFactory
 	{
-		internal static mpnUnits OffsetUnit = mpnUnits.Inch;
+		/// <summary>The unit of the implements' and sections' widths and offsets: meters, as the card files read them (times 100 to centimeters).</summary>
+		internal static mpnUnits OffsetUnit = mpnUnits.Meter;
+
+		/// <summary>The implement an operation was logged with.</summary>
+		public virtual ADAPTImplement GetADAPTImplement(ApplicationDataModel model, ADAPTCardFile cardFile, LoggedData loggedData, OperationData operation)
+		{
+			return new ADAPTImplement(model.Catalog, operation, cardFile.ImplementName);
+		}
+
+		/// <summary>The harvester or the application machine of the operation.</summary>
+		public virtual mpnCardMachine GetMachine(
+			ApplicationDataModel model,
+			string regionKey,
+			ADAPTImplement implementData,
+			mpnCardMachine existingMachine,
+			mpnCardProducts cardProducts,
+			OperationData operation,
+			string operatorName,
+			bool isHarvest)
+		{
+			return isHarvest
+				? GetHarvester(model, regionKey, implementData, existingMachine, cardProducts, operation, operatorName)
+				: GetApplicationMachine(model, regionKey, implementData, existingMachine, cardProducts, operation, operatorName);
+		}
+
+		/// <summary>The name of the task the logged data did.</summary>
+		public virtual string GetTaskName(LoggedData loggedData, OperationTypeEnum operationType)
+		{
+			return Enum.GetName(typeof(OperationTypeEnum), operationType);
+		}
+
+		/// <summary>The implement's sections at a depth, in their order.</summary>
+		protected virtual IEnumerable<ADAPTSection> GetSectionsAtDepth(ADAPTImplement adaptMachine, int depth)
+		{
+			return adaptMachine.Sections.Where(s => s.Depth == depth).OrderBy(s => s.Order);
+		}
+
+		/// <summary>The component above several sections at the top of the implement: as wide as the implement, with no sensors.</summary>
+		public virtual mpnCardComponent GetMasterComponent(mpnCardMachine machine, ADAPTImplement implementData, string name)
+		{
+			mpnCardComponent component = mpnCardComponent.GetComponent((mpnFieldOpResource)machine, name, "top");
+			component.Width = implementData.Width;
+			component.InlineOffset = implementData.InlineOffset;
+			component.WidthMode = mpnSourceModes.Specified;
+			component.EngagedMode = mpnSourceModes.HarvestStatus;
+			return component;
+		}
 
 		/// <summary>
 		/// Loads ADAPT application and associated components for a single machine represented by a specific ADAPT machine data object (ADAPTMachineData).
 		/// </summary>
-		internal static mpnCardMachine GetApplicationMachine(
+		public virtual mpnCardMachine GetApplicationMachine(
 			ApplicationDataModel model,
-			ADAPTMachineData adaptMachine,
+			string regionKey,
+			ADAPTImplement adaptMachine,
 			mpnCardMachine existingMachine,
 			mpnCardProducts cardProducts,
 			OperationData operation = null,
-			Person person = null)
+			string operatorName = null)
 		{
-			LoadMachineData(adaptMachine, operation, model);
-
 			mpnCardMachine machine = existingMachine;
 			if (machine == null)
 			{
@@ -67,11 +112,11 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 			if (adaptMachine.Sections.Count(s => s.Depth == 0) > 1)
 			{
 				startDepth = -1;
-				masterComponent = GetComponent(machine, defaultComponentName, null, masterComponent, adaptMachine, startDepth, products, cardProducts, model, rateSensors);
+				masterComponent = GetMasterComponent(machine, adaptMachine, defaultComponentName);
 			}
 			for (var depth = startDepth; depth <= operation.MaxDepth; depth++)
 			{
-				foreach (DeereADAPTSection section in adaptMachine.Sections.Where(s => s.Depth == depth).OrderBy(s => s.Order))
+				foreach (ADAPTSection section in GetSectionsAtDepth(adaptMachine, depth))
 				{
 					var componentName = defaultComponentName;
 					if (depth > startDepth)
@@ -86,9 +131,9 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 				}
 			}
 
-			if (person != null)
+			if (operatorName.IsNotNullOrEmpty())
 			{
-				machine.Operator = mpnCardOperator.CreateOperator(person.CombinedName, machine);
+				machine.Operator = mpnCardOperator.CreateOperator(operatorName, machine);
 			}
 
 			var multiVarietySensorsToRemove = new HashSet<mpnCardSensor>();
@@ -99,7 +144,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 					masterSensor.Container = null;
 				}
 				// Check if sensor is a multi variety sensor
-				if (masterSensor.Component.SrcObject is DeereADAPTSection deereADAPTSection
+				if (masterSensor.Component.SrcObject is ADAPTSection deereADAPTSection
 					&& deereADAPTSection.ProductIndexWorkingData != null
 					&& masterSensor.Container != null)
 				{
@@ -123,13 +168,14 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 			return machine;
 		}
 
-		internal static mpnCardMachine GetHarvester(
+		public virtual mpnCardMachine GetHarvester(
 			ApplicationDataModel model,
-			ADAPTMachineData adaptMachine,
+			string regionKey,
+			ADAPTImplement adaptMachine,
 			mpnCardMachine existingMachine,
 			mpnCardProducts cardProducts,
 			OperationData operation = null,
-			Person person = null)
+			string operatorName = null)
 		{
 			mpnCardMachine machine = existingMachine;
 			if (machine == null)
@@ -138,7 +184,6 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 				machine.SrcObject = adaptMachine;
 				machine.SrcKey = adaptMachine.SrcMachineKey;
 			}
-			LoadMachineData(adaptMachine, operation, model);
 
 			mpnCardComponent masterComponent = null;
 			List<string> rateSensors = GetRateSensorCodes();
@@ -149,7 +194,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 			}
 			for (int depth = 0; depth <= operation.MaxDepth; depth++)
 			{
-				foreach (DeereADAPTSection section in adaptMachine.Sections.Where(s => s.Depth == depth && s.FCDData.Any()).OrderBy(s => s.Order))
+				foreach (ADAPTSection section in GetSectionsAtDepth(adaptMachine, depth).Where(s => s.FCDData.Any() || s.DerivedData.Any()))
 				{
 					var componentName = "Separator";
 					if (depth > 0)
@@ -164,9 +209,9 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 				}
 			}
 
-			if (person != null)
+			if (operatorName.IsNotNullOrEmpty())
 			{
-				machine.Operator = mpnCardOperator.CreateOperator(person.CombinedName, machine);
+				machine.Operator = mpnCardOperator.CreateOperator(operatorName, machine);
 			}
 			foreach (var sensor in machine.AllSensors)
 			{
@@ -180,22 +225,22 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 		}
 
 
-		private static void LoadMachineData(ADAPTMachineData machineData, OperationData operation, ApplicationDataModel model)
+		internal static void LoadMachineData(ADAPTImplement machineData, OperationData operation, Catalog catalog)
 		{
-			machineData.LoadReferenceWidthsAndOffsets(model.Catalog);
+			machineData.LoadReferenceWidthsAndOffsets(catalog);
 
-			machineData.Sections = new List<DeereADAPTSection>();
+			machineData.Sections = new List<ADAPTSection>();
 			for (var depth = 0; depth <= operation.MaxDepth; depth++)
 			{
 				double totalWidth = 0d;
 
-				List<DeereADAPTSection> sections = new List<DeereADAPTSection>();
+				List<ADAPTSection> sections = new List<ADAPTSection>();
 				foreach (DeviceElementUse deviceElementUse in operation.GetDeviceElementUses(depth).OrderBy(s => s.Order))
 				{
 					// Create section
-					DeereADAPTSection theSection = new DeereADAPTSection(deviceElementUse);
+					ADAPTSection theSection = new ADAPTSection(deviceElementUse, catalog);
 					// Find section width
-					var deviceElementConfiguration = model.Catalog.DeviceElementConfigurations.FirstOrDefault(c => c.Id.ReferenceId == deviceElementUse.DeviceConfigurationId);
+					var deviceElementConfiguration = theSection.DeviceElementConfiguration;
 					if (deviceElementConfiguration is ImplementConfiguration implement)
 					{
 						if (implement.PhysicalWidth != null)
@@ -286,7 +331,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 			machineData.Sections.ForEach(section => section.ChildSections.AddRange(machineData.Sections.Where(s => s.ParentSection != null && s.ParentSection.Equals(section))));
 		}
 
-		private static List<mpnCardMachineIdentifier> GetIdentifierData(ADAPTMachineData machineData, ApplicationDataModel adm)
+		private static List<mpnCardMachineIdentifier> GetIdentifierData(ADAPTImplement machineData, ApplicationDataModel adm)
 		{
 			var identfiers = new List<mpnCardMachineIdentifier>();
 			foreach (DeviceElementConfiguration deviceElementConfiguration in machineData.DeviceElementConfigurations)
@@ -312,7 +357,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 			return identfiers;
 		}
 
-		private static mpnCardMachineIdentifier GetIdentifier(DeviceElement det, ApplicationDataModel adm, mpnCardMachineIdentifier.mpnCardMachineIdentifierType type)
+		internal static mpnCardMachineIdentifier GetIdentifier(DeviceElement det, ApplicationDataModel adm, mpnCardMachineIdentifier.mpnCardMachineIdentifierType type)
 		{
 			var id = new mpnCardMachineIdentifier(type);
 			id.EquipmentType = det.DeviceClassification?.Value?.Value;
@@ -330,7 +375,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 			return id;
 		}
 
-		private static bool IncludeDataOnSection(WorkingData workingData, DeereADAPTSection section)
+		internal static bool IncludeDataOnSection(WorkingData workingData, ADAPTSection section)
 		{
 			if (workingData.Representation == null)
 			{
@@ -346,7 +391,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 			}
 			else
 			{
-				for (DeereADAPTSection parentSection = section.ParentSection; parentSection != null; parentSection = parentSection.ParentSection)
+				for (ADAPTSection parentSection = section.ParentSection; parentSection != null; parentSection = parentSection.ParentSection)
 				{
 					if (parentSection.FCDData.ContainsKey(workingData.Representation.Code) || parentSection.NonFCDData.ContainsKey(workingData.Representation.Code))
 					{
@@ -359,9 +404,9 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
 		private static mpnCardComponent GetComponent(mpnCardMachine machine,
 			string componentName,
-			DeereADAPTSection section,
+			ADAPTSection section,
 			mpnCardComponent masterComponent,
-			ADAPTMachineData machineData,
+			ADAPTImplement machineData,
 			int depth,
 			IEnumerable<Product> operationProducts,
 			mpnCardProducts cardProducts,
@@ -430,7 +475,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 			return component;
 		}
 
-		private static List<string> GetRateSensorCodes()
+		public virtual List<string> GetRateSensorCodes()
 		{
 			return new List<string>() {
 				// Deere Seed Rate Sensor Codes
@@ -460,7 +505,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 		}
 
 		private static void AddSensors(
-			DeereADAPTSection section,
+			ADAPTSection section,
 			mpnCardComponent component,
 			mpnCardProducts cardProducts,
 			mpnCardMachine machine,
@@ -545,6 +590,33 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
 						GetSensor(fcdMeter, container, masterCode, sensorRef, mpnSensorType.Measured);
 					}
+				}
+			}
+
+			// Values derived from the section's data: a sensor of their classification; a derived flow fills the operation's product
+			// containers in the place of the data it is derived from
+			foreach (ADAPTDerivedData derivedData in section.DerivedData)
+			{
+				var containers = new List<mpnCardContainer>();
+				if (derivedData.Classification == "GrainFlow" || derivedData.Classification == "MassFlow")
+				{
+					foreach (Product product in operationProducts)
+					{
+						var container = GetContainer(machine, GetCardProduct(cardProducts, product, catalog, derivedData.Unit, isHarvest));
+						if (container != null)
+						{
+							containers.Add(container);
+						}
+					}
+					foreach (var sourceSensor in component.Sensors.Where(s => s.SensorValues.Any(v => (object)v.SrcSensor == derivedData.Source)))
+					{
+						sourceSensor.Container = null;
+					}
+				}
+				foreach (var container in containers.DefaultIfEmpty())
+				{
+					var sensor = mpnCardSensor.GetCardSensor(component, container, derivedData.Name, derivedData.Name + (container == null ? string.Empty : "_" + container.Name), derivedData.Classification, derivedData.Unit, null);
+					sensor.AddSensorValue(derivedData.Name, mpnSensorType.Measured, derivedData);
 				}
 			}
 
@@ -641,7 +713,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 			return catalog.Products.FirstOrDefault(p => p.Id.ReferenceId == id);
 		}
 
-		internal static IEnumerable<Product> GetAdaptProducts(Catalog catalog, OperationData operationDatum)
+		public virtual IEnumerable<Product> GetAdaptProducts(Catalog catalog, OperationData operationDatum)
 		{
 			if (operationDatum.ProductIds.Any())
 			{

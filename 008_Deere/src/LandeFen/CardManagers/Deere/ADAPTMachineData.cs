@@ -10,9 +10,10 @@ using AgGateway.ADAPT.ApplicationDataModel.Common;
 using AgGateway.ADAPT.ApplicationDataModel.ADM;
 using AgGateway.ADAPT.ApplicationDataModel.Products;
 
-namespace TorraNor.LandeFen.CardManagers.Deere
+namespace TorraNor.LandeFen.CardManager
 {
-    public class ADAPTMachineData
+    /// <summary>The implement an operation was logged with: its device elements, widths and offsets, and its sections.</summary>
+    public class ADAPTImplement
     {
         #region Data
 
@@ -26,7 +27,25 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
         #region Constructor
 
-        public ADAPTMachineData(EquipmentConfigurationGroup equipConfigGroup, Catalog catalog)
+        /// <summary>An implement a derived class fills itself.</summary>
+        public ADAPTImplement()
+        {
+            DeviceElementConfigurations = new List<DeviceElementConfiguration>();
+            DeviceElements = new List<DeviceElement>();
+            DeviceModels = new List<DeviceModel>();
+            Products = new List<Product>();
+            Sections = new List<ADAPTSection>();
+        }
+
+        /// <summary>The implement of the operation's equipment, named as given, with its sections and their data.</summary>
+        public ADAPTImplement(Catalog catalog, OperationData operation, string machineName)
+            : this(new EquipmentConfigurationGroup { EquipmentConfigurations = catalog.EquipmentConfigurations.Where(e => operation.EquipmentConfigurationIds.Contains(e.Id.ReferenceId)).ToList() }, catalog)
+        {
+            _name = machineName;
+            ADAPTResourceFactory.LoadMachineData(this, operation, catalog);
+        }
+
+        public ADAPTImplement(EquipmentConfigurationGroup equipConfigGroup, Catalog catalog)
         {
             DeviceElementConfigurations = new List<DeviceElementConfiguration>();
             DeviceElements = new List<DeviceElement>();
@@ -118,7 +137,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
             }
         }
 
-        private Guid? GetDeviceElementKey(DeviceElement deviceElement)
+        protected Guid? GetDeviceElementKey(DeviceElement deviceElement)
         {
             if (deviceElement != null && deviceElement.Id.UniqueIds.Count > 0 && 
                 deviceElement.Id.UniqueIds[0].IdType == IdTypeEnum.UUID)
@@ -220,13 +239,14 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
                 return _name;
             }
+            set { _name = value; }
         }
 
         public string SerialNumber
         {
             get
             {
-                if (DeviceElements[0] != null)
+                if (DeviceElements.Count > 0 && DeviceElements[0] != null)
                 {
                     return DeviceElements[0].SerialNumber;
                 }
@@ -235,9 +255,12 @@ namespace TorraNor.LandeFen.CardManagers.Deere
             }
         }
 
-        internal List<DeereADAPTSection> Sections { get; set; }
+        internal List<ADAPTSection> Sections { get; set; }
 
         internal List<Product> Products { get; set; }
+
+        /// <summary>Whether a section's width was reckoned from the data rather than given.</summary>
+        public bool WidthsAreDerived { get; set; }
 
         #endregion
 
@@ -247,7 +270,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
         {
             NumericRepresentationValue numericValue = null;
             // Find any section that has distance data
-            DeereADAPTSection section = Sections.FirstOrDefault(s => s.DistanceData != null);
+            ADAPTSection section = Sections.FirstOrDefault(s => s.DistanceData != null);
             if (section != null)
             {
                 // Get the value from the section
@@ -272,7 +295,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
         {
             NumericRepresentationValue numericValue = null;
             // Find any section that has heading data
-            DeereADAPTSection section = Sections.FirstOrDefault(s => s.HeadingData != null);
+            ADAPTSection section = Sections.FirstOrDefault(s => s.HeadingData != null);
             if (section != null && section.HeadingData != null)
             {
                 // Get the value from the section
@@ -293,7 +316,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
             {
                 if (Sections.Where(s => s.Depth == depth).Any(s => s.EngagedData != null))
                 {
-                    foreach (DeereADAPTSection section in Sections.Where(s => s.Depth == depth))
+                    foreach (ADAPTSection section in Sections.Where(s => s.Depth == depth))
                     {
                         retVal += section.GetEngagedWidth(record);
                     }
@@ -304,6 +327,40 @@ namespace TorraNor.LandeFen.CardManagers.Deere
             }
 
             return retVal;
+        }
+
+        /// <summary>Centimeters traveled to the record: the distance the sections log, else null.</summary>
+        public virtual double? GetDistance(SpatialRecord record, double rawDuration)
+        {
+            double? meters = GetDistance(record);
+            return meters.HasValue ? meters.Value * 100 : (double?)null;
+        }
+
+        /// <summary>Whether the section was working at the record: by its own recording status, else by its sections' when
+        /// <paramref name="evaluateChildren"/>; without a status, not.</summary>
+        public virtual bool GetIsEngaged(ADAPTSection section, SpatialRecord record, bool evaluateChildren = true)
+        {
+            if (section.EngagedData != null)
+            {
+                return section.GetIsEngaged(record);
+            }
+            return evaluateChildren && section.ChildSections.Any(child => GetIsEngaged(child, record, true));
+        }
+
+        /// <summary>Meters of the section working at the record: by its own recording status, else the sum of its sections'.</summary>
+        public virtual double GetEngagedWidth(ADAPTSection section, SpatialRecord record, double distanceCM, double durationSec)
+        {
+            if (section.EngagedData != null)
+            {
+                return section.GetEngagedWidth(record);
+            }
+            return section.ChildSections.Sum(child => GetEngagedWidth(child, record, distanceCM, durationSec));
+        }
+
+        /// <summary>Whether the working data belongs on the section rather than on a section above it.</summary>
+        protected static bool IncludeDataOnSection(WorkingData workingData, ADAPTSection section)
+        {
+            return ADAPTResourceFactory.IncludeDataOnSection(workingData, section);
         }
 
         #endregion

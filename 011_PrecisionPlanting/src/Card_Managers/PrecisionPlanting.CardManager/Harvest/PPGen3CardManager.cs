@@ -26,7 +26,7 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting
                                                                                     mpnProductDataSet productDataSet,
                                                                                     TorraNor.LandeFen.CardManager.mpnVRAWriterConfiguration configuration)
         {
-            return new ShapefileCardWriter(baseFolder, configuration, resources, productDataSet, this);
+            return new Writer.ShapefileCardWriter(baseFolder, configuration, resources, productDataSet, this);
         }
 
         public override ICardExporter CreateCardExporter(string outputPath, Export export, int? version)

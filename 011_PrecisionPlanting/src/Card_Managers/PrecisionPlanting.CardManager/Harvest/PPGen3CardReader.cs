@@ -76,7 +76,7 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting
                         break;
 
                     string copyFilename = file.FullPath;
-                    if (!onlyNewData || archive.HasFile(CardManager.Key, copyFilename))
+                    if (!onlyNewData || !archive.HasFile(CardManager.Key, copyFilename))
                     {
                         ArchiveDataSet.ArchiveSetRow archiveSet = CreateArchiveSet(archive, file, cropYear, file.Task, comment);
                         archiveResult.ArchiveSets.Add(archiveSet);

@@ -4,9 +4,7 @@ using System.Reflection;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.Utilities;
 using PrecisionPlanting.ADAPT;
-using TorraNor.Resources;
 using TorraNor.Resource.Data;
-using TorraNor.Resource.Data.Domain;
 using log4net.Repository.Hierarchy;
 using TorraNor.LandeFen.CardManager.Exporter;
 using ApplicationDataModel = AgGateway.ADAPT.ApplicationDataModel;
@@ -90,7 +88,7 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting.Writer
             try
             {
                 _resourceWriter.AddResources(diagnostics, item);
-                base.PublishWorkItemCore(item);
+                diagnostics.Add(base.PublishWorkItemCore(item));
             }catch(Exception ex)
             {
                 diagnostics.Add(mpnDiagnosticType.Error, ex.Message, GetDiagnosticContextFromWorkItem(item), MethodBase.GetCurrentMethod().Name, ex);

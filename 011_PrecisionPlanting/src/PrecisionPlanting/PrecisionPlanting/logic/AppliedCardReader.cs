@@ -8,6 +8,7 @@ using TorraNor.FieldOps.Enumerations;
 using TorraNor.FieldOps.Patches;
 using TorraNor.Resource.Data;
 using TorraNor.Utilities.COM;
+using TorraNor.Utilities.Data;
 using TorraNor.Utilities.IO;
 using TorraNor.Utilities.Logging;
 using TorraNor.Utilities.UI;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using JohnDeere.EIC.Interfaces;
 using System.IO;
 using log4net;
 using TorraNor.LandeFen.CardManager;
@@ -14,12 +13,11 @@ using TorraNor.Utilities.UOM;
 using JohnDeere.EIC.SpatialTools.Interfaces;
 using TorraNor.Utilities;
 using TorraNor.Utilities.UI;
-using JohnDeere.EIC.Models.DataModels;
-using JohnDeere.EIC.Models.DataModels.RCD.Displays.Common;
 using JohnDeere.EIC.ModelsImpl.DataModels.RCD.Displays.Common;
 using JohnDeere.EIC.Models.RCD.Enums;
 using JohnDeere.RepresentationSystem;
 using TorraNor.FieldOps.Enumerations;
+using TorraNor.Utilities.Data;
 using JohnDeere.EIC.Models.RCD;
 
 namespace TorraNor.LandeFen.CardManagers.Deere
@@ -549,7 +547,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
                     // Product use
                     mpnProductUseRow productUse = opRegion.ProductUses[0];
-                    productUse.SrcQuantity = cardRegion.FlowStats.Sum;
+                    productUse.SrcQuantity = cardRegion.FlowStats.WeightedSum;
                     productUse.Acres = mpnUOMConverter.ConvertUnits(cardRegion.FlowStats.Weight, massPerAreaUom, mpnUnits.ACRES);
                     productUse.SrcArea = cardRegion.FlowStats.Weight;
                     productUse.SrcAreaUnit = massPerAreaUom;

@@ -14,6 +14,10 @@ using TorraNor.Resource.Data;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.LandeFen.CardManager.Exporter;
 
+using TorraNor.LandeFen.CardManagers.PrecisionPlanting;
+using Farm = TorraNor.LandeFen.CardManagers.PrecisionPlanting.Farm;
+using Field = TorraNor.LandeFen.CardManagers.PrecisionPlanting.Field;
+
 using CDDomains = ClimateADAPT.Setup.Domains;
 using ResDomains = TorraNor.Resource.Interfaces.Domains;
 

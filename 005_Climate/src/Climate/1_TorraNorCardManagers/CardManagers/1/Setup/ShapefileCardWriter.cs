@@ -92,7 +92,7 @@ namespace TorraNor.LandeFen.CardManagers.Climate
       try
       {
         this._resourceWriter.AddResources(ret, item);
-        base.PublishWorkItemCore(item);
+        ret.Add(base.PublishWorkItemCore(item));
       }
       catch (Exception ex)
       {

@@ -8,7 +8,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
     /// <summary>
     /// ISO Card writer for CNH.
     /// </summary>
-    internal class ISO700Writer : CardWriter
+    internal class ISO700Writer : TorraNor.LandeFen.CardManager.ISO.CardWriter
     {
         #region Constructors and Initialization
 
