@@ -50,7 +50,7 @@ namespace TorraNor.LandeFen.Host
                 case "write" when rest.Count >= 3:
                     return Write(managers, rest[0], rest[1], rest[2]);
                 case "export" when rest.Count >= 3:
-                    return Export(managers, rest[0], rest[1], rest[2]);
+                    return Export(managers, rest[0], rest[1], rest[2], Version(args));
                 default:
                     Console.WriteLine("usage: list");
                     Console.WriteLine("       read <card folder> [manager name]");
@@ -58,7 +58,7 @@ namespace TorraNor.LandeFen.Host
                     Console.WriteLine("       split <card folder> <out folder> [manager name]");
                     Console.WriteLine("       resources <card folder> [manager name]");
                     Console.WriteLine("       write <manager name> <setup file> <out folder>");
-                    Console.WriteLine("       export <manager name> <setup file> <out folder>");
+                    Console.WriteLine("       export <manager name> <setup file> <out folder> [--version=<n>]");
                     return 1;
             }
         }
@@ -227,10 +227,17 @@ namespace TorraNor.LandeFen.Host
         }
 
         /// <summary>Runs the manager's exporter on an export filled from the setup.</summary>
-        private static int Export(IEnumerable<mpnCardManager> managers, string name, string setupFile, string folder)
+        /// <summary>The card format version the user chose (--version=n, as a GreenStar card's 2 or 3), or null.</summary>
+        private static int? Version(string[] args)
+        {
+            string option = args.FirstOrDefault(a => a.StartsWith("--version="));
+            return option != null && int.TryParse(option.Substring("--version=".Length), out int version) ? version : null;
+        }
+
+        private static int Export(IEnumerable<mpnCardManager> managers, string name, string setupFile, string folder, int? version = null)
         {
             Setup setup = Setup.Load(setupFile);
-            ICardExporter exporter = CardManagerCatalog.Select(managers, name).Select(m => m.CreateCardExporter(folder, setup.ToExport(), null)).FirstOrDefault(e => e != null);
+            ICardExporter exporter = CardManagerCatalog.Select(managers, name).Select(m => m.CreateCardExporter(folder, setup.ToExport(), version)).FirstOrDefault(e => e != null);
             if (exporter == null)
             {
                 Console.WriteLine($"No card manager '{name}' offers an exporter");

@@ -217,7 +217,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere.GSDApplication
 
                     double acres = distance * width;
 
-                    opRegion.Acres += acres.ConvertUnits(acreAbbreviation, mpnUnits.SqrMeter);
+                    opRegion.Acres += acres.ConvertUnits(acreAbbreviation, mpnUnits.Acres);
 
                     foreach (JohnDeere.EIC.Models.GSx.Import.Operation operation in taskRegion.Operation)
                     {
@@ -243,7 +243,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere.GSDApplication
                                         foreach (mpnSensorValueRow sensorValue in sensorUse.SensorValues)
                                         {
                                             if (sensorValue.SensorType == mpnSensorType.RateApplied &&
-                                                sectionRate.Representation.DomainID == "vrSeedRateSeedsTarget")
+                                                sectionRate.Representation.DomainID == "vrSeedRateSeedsActual")
                                             {
                                                 site[sensorValue.FCDIndex] = rate;
                                                 cardRegion.StatsCollection[sensorValue.FCDIndex].Increment(rate, acres);
@@ -265,7 +265,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere.GSDApplication
                                                 }
                                             }
                                             else if (sensorValue.SensorType == mpnSensorType.RateDesired &&
-                                                sectionRate.Representation.DomainID == "vrSeedRateSeedsActual")
+                                                sectionRate.Representation.DomainID == "vrSeedRateSeedsTarget")
                                             {
                                                 site[sensorValue.FCDIndex] = rate;
                                                 cardRegion.StatsCollection[sensorValue.FCDIndex].Increment(rate, acres);

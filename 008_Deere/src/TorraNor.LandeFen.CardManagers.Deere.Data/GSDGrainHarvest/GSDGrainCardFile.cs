@@ -300,12 +300,12 @@ namespace TorraNor.LandeFen.CardManagers.Deere.GSDGrainHarvest
 
                     double convWidth = mpnUOMConverter.ConvertUnits(taskRegion.Width.SourceValue, mpnUOM.GetUOM(taskRegion.Width.SourceUnitOfMeasure.DomainID).Unit, uomDistanceAbbr);
                     if (maxMachWidth < convWidth) maxMachWidth = convWidth;
-                    fcdSite.Width = mpnUOMConverter.ConvertUnits(convWidth, uomDistanceAbbr, mpnUnits.M);
+                    fcdSite.Width = mpnUOMConverter.ConvertUnits(convWidth, uomDistanceAbbr, mpnUnits.Centimeter);
 
                     fcdSite.Duration = duration; //Sec
 
                     var distance = taskRegion.SpatialLayer.Distance.SourceValue;
-                    fcdSite.Distance = mpnUOMConverter.ConvertUnits(distance, mpnUOM.GetUOM(taskRegion.SpatialLayer.Distance.SourceUnitOfMeasure.DomainID).Unit, mpnUnits.M);
+                    fcdSite.Distance = mpnUOMConverter.ConvertUnits(distance, mpnUOM.GetUOM(taskRegion.SpatialLayer.Distance.SourceUnitOfMeasure.DomainID).Unit, mpnUnits.Centimeter);
 
                     fcdSite.Heading = taskRegion.SpatialLayer.Heading.SourceValue;
                     fcdSite.Elevation = taskRegion.SpatialLayer.Elevation.TargetValue * 10;
@@ -333,7 +333,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere.GSDGrainHarvest
                 fieldOpRegion.ComponentUses[0].Width = maxMachWidth; // Set to max machine width
 
                 var sensorRow = cardRegion.GetSensorValue(cardRegion.AdjustmentIndex);
-                sensorRow.Value = cardRegion.FlowStats.WeightedAverage;
+                sensorRow.Value = cardRegion.MoistureStats.WeightedAverage;
                 sensorRow.SrcValue = cardRegion.MoistureStats.WeightedAverage;
 
                 var sensorRow2 = cardRegion.GetSensorValue(cardRegion.FlowIndex);
@@ -341,7 +341,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere.GSDGrainHarvest
                 sensorRow2.SrcValue = cardRegion.FlowStats.WeightedAverage;
 
                 var productRow = fieldOpRegion.ProductUses[0];
-                productRow.SrcQuantity = cardRegion.FlowStats.Sum;
+                productRow.SrcQuantity = cardRegion.FlowStats.WeightedSum;
                 productRow.Acres = mpnUOMConverter.ConvertUnits(cardRegion.FlowStats.Weight, uomAreaAbbr, mpnUnits.Acres);
                 productRow.SrcArea = cardRegion.FlowStats.Weight;
                 productRow.SrcAreaUnit = uomAreaAbbr;

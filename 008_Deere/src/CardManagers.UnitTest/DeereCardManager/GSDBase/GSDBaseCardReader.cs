@@ -109,7 +109,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 			            try
 			            {
 			                // Load stream list
-			            	var model = GSD4ModelFactory.Create(rootFolder, _hostID, true, false);
+			            	var model = GSD4ModelFactory.Create(gsdFolder, _hostID, true, false);
 			                var streams = model.CreateModel().GetStreams(TargetStreamType.GSY16);
 
 			                if (streams != null)
@@ -261,7 +261,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 					{
 						String fileName = Path.GetFileName(f.FullPath);
 
-						if (!onlyNewData || archive.HasFile(CardManager.Key, fileName))
+						if (!onlyNewData || !archive.HasFile(CardManager.Key, fileName))
 						{
 							//Find or create the archive set and save the selected files
 							archiveSet = result.ArchiveSets.FindLastByTaskNameAndSeason(task, season);

@@ -622,18 +622,18 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
 				while (!rcdSubfolder.StartsWith("GS3_2630"))
 				{
-					var thishierarchy = rcdSubfolder.Split('\\');
+					var thishierarchy = rcdSubfolder.Split(Path.DirectorySeparatorChar);
 					rcdSubfolder = rcdSubfolder.Remove(0, thishierarchy[0].Length + 1);
 				}
 
-				var machineFolderHierarchy = rcdSubfolder.Split('\\');
+				var machineFolderHierarchy = rcdSubfolder.Split(Path.DirectorySeparatorChar);
 				var taskDirectory = rcdSubfolder.Remove(0, machineFolderHierarchy[0].Length + 1);
 
 				while (taskDirectory.StartsWith("GS3_2630"))
 				{
 					rcdSubfolder = taskDirectory;
 
-					machineFolderHierarchy = taskDirectory.Split('\\');
+					machineFolderHierarchy = taskDirectory.Split(Path.DirectorySeparatorChar);
 					taskDirectory = taskDirectory.Remove(0, machineFolderHierarchy[0].Length + 1);
 				}
 			}
