@@ -64,6 +64,8 @@ namespace TorraNor.LandeFen.CardManager
             ProductIdentificationNumber,
             Machine,
             Implement,
+            /// <summary>The name the monitor gives the machine.</summary>
+            Name,
             SerialNumber = Serial,
             Vehicle = Machine,
         }

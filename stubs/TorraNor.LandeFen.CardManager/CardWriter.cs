@@ -215,6 +215,7 @@ namespace TorraNor.LandeFen.CardManager
         TrueRasterOnly = Required,
         VectorAndRaster = eWriterDecidesVectorVSRaster,
         PrescriptionDelegatesRasterization = eWriterDecidesVectorVSRaster,
+        RasterizeAll = Required,
     }
 
     /// <summary>Where a writer property is offered (the writers' spellings).</summary>
@@ -230,6 +231,7 @@ namespace TorraNor.LandeFen.CardManager
         Card = RxCard,
         Rx = RxFiles,
         PerSession = RxFiles,
+        Global = All,
     }
 
     public class mpnCardWriterCapabilities

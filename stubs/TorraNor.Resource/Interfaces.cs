@@ -48,5 +48,7 @@ namespace TorraNor.Resource.Interfaces.Domains
 
     public interface ImpnCropZoneRow : ImpnCropZone, ImpnDomainRow
     {
+        /// <summary>The key of the business crop year (the season) of the crop zone; empty when none.</summary>
+        Guid CropYearKey { get; }
     }
 }

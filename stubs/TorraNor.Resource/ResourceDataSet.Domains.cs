@@ -116,7 +116,7 @@ namespace TorraNor.Resource.Data
             }
         }
 
-        public class CropZoneRow : mpnDataRow, ImpnCropZone, ImpnDomainRow, ImpnCropZoneRow
+        public partial class CropZoneRow : mpnDataRow, ImpnCropZone, ImpnDomainRow, ImpnCropZoneRow
         {
             public Guid Key { get; set; }
             public Guid CropZoneKey => Key;

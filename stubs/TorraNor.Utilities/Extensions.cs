@@ -209,5 +209,15 @@ namespace TorraNor
         {
             return text.Length > length ? text.Substring(0, length) : text;
         }
+
+        public static bool IsNullOrWhiteSpace(this string text)
+        {
+            return string.IsNullOrWhiteSpace(text);
+        }
+
+        public static bool IsNotNullOrWhiteSpace(this string text)
+        {
+            return !string.IsNullOrWhiteSpace(text);
+        }
     }
 }
