@@ -214,7 +214,7 @@ namespace TorraNor.LandeFen.Host
             }
             Setup setup = Setup.Load(setupFile);
             Directory.CreateDirectory(folder); // the card the user picks
-            mpnCardWriter writer = manager.GetCardWriter(folder, setup.Resources, setup.Products, new mpnVRAWriterConfiguration());
+            mpnCardWriter writer = manager.GetCardWriter(folder, setup.Resources, setup.Products, new mpnVRAWriterConfiguration { ExportVarietyLayers = setup.Resources.Layer.Count > 0 });
             Console.WriteLine($"== {manager.Name}: writer '{writer.Capabilities.WriterName}'");
             mpnDiagnostics diagnostics = setup.Publish(writer);
             foreach (mpnVRAPrescription prescription in setup.WorkItems.SelectMany(i => i.Prescriptions))

@@ -124,6 +124,14 @@ namespace TorraNor.LandeFen.Host
                 row.OwnerDomainKey = row.RelatedDomainKey = field.Key;
                 row.GuidancePattern = pattern;
             }
+            if (entry.Varieties.Count > 0)
+            {
+                var varieties = new mpnGISVectorFeatureSet();
+                varieties.Attributes.AddGroupAttribute("Variety", 40);
+                foreach (VarietyEntry variety in entry.Varieties)
+                    varieties.AddFeature(FromWkt(variety.Polygon))["Variety"] = variety.Variety;
+                Resources.Layer.Add(new mpnResourceDataSet.LayerRow { DomainKey = field.Key, Name = entry.Name + " varieties", GISFeatureSet = varieties });
+            }
         }
 
         /// <summary>The prescription's zones with a rate column per product (named as a dBase column, in the product's rate unit) on the field or crop zone.</summary>
@@ -256,6 +264,14 @@ namespace TorraNor.LandeFen.Host
             public string Boundary { get; set; }
             public List<CropZoneEntry> CropZones { get; set; } = new List<CropZoneEntry>();
             public List<GuidanceEntry> Guidance { get; set; } = new List<GuidanceEntry>();
+            public List<VarietyEntry> Varieties { get; set; } = new List<VarietyEntry>();
+        }
+
+        /// <summary>A zone of a field planted with a variety (a seed product's name).</summary>
+        private class VarietyEntry
+        {
+            public string Polygon { get; set; }
+            public string Variety { get; set; }
         }
 
         private class CropZoneEntry
