@@ -14,7 +14,6 @@ namespace JohnDeere.EIC.Models.RCD.Enums
         Unknown,
         Liquid,
         Solid,
-        Gas,
         Dry = Solid,
     }
 
@@ -27,7 +26,6 @@ namespace JohnDeere.EIC.Models.RCD.Enums
     public enum BoundaryType
     {
         FieldBoundary,
-        InteriorBoundary,
     }
 
     /// <summary>The columns of a boundary's shapes.</summary>
@@ -55,7 +53,6 @@ namespace JohnDeere.EIC.Models.GSx.Enums
     /// <summary>The operation types of a GreenStar 1 task region, as the GSD stream names them.</summary>
     public enum OperType
     {
-        Unknown,
         AerialHarvest,
         Approach,
         Planting,

@@ -18,7 +18,6 @@ namespace JohnDeere.EIC.ModelsImpl.Factories
 {
     public enum TargetStreamType
     {
-        Setup,
         Log,
         FieldFlags,
         GSY16,
@@ -59,8 +58,6 @@ namespace JohnDeere.EIC.ModelsImpl.Factories
                         return Directory.Exists(SetupFolder)
                             ? Directory.GetFiles(SetupFolder, "*.fdl", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal).Select(f => new RCDLogFile(f, CardPath)).ToList()
                             : new List<RCDLogFile>();
-                    case TargetStreamType.Setup:
-                        return File.Exists(Path.Combine(SetupFolder, "setup.fds")) ? new List<ISetupStream> { CreateSetupStream() } : new List<ISetupStream>();
                     case TargetStreamType.FieldFlags:
                         return new List<IFieldFlagStream>();
                     default:

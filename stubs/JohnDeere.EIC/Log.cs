@@ -163,8 +163,6 @@ namespace JohnDeere.EIC.Models.RCD.Log
     public static class OperationType
     {
         public static readonly EnumerationMember SeedingOperation = EnumerationMember.Get("dtiSeedingOperation");
-        public static readonly EnumerationMember SprayingOperation = EnumerationMember.Get("dtiSprayingOperation");
-        public static readonly EnumerationMember FertilizingOperation = EnumerationMember.Get("dtiFertilizingOperation");
     }
 }
 

@@ -66,8 +66,7 @@ namespace JohnDeere.RepresentationSystem
 
         public Dictionary<int, Representation> Representations { get; } = new Dictionary<int, Representation>
         {
-            [1028] = new DefinedRepresentation("dtSignalType", 1028,
-                EnumerationMember.Get("dtiSignalTypeUnknown", 5129), EnumerationMember.Get("dtiSignalTypeGPS", 5130), EnumerationMember.Get("dtiSignalTypeRTK", 5131)),
+            [1028] = new DefinedRepresentation("dtSignalType", 1028, EnumerationMember.Get("dtiSignalTypeRTK", 5131)),
         };
     }
 

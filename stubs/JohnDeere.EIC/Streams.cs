@@ -52,7 +52,6 @@ namespace JohnDeere.EIC.Models.RCD.Spatial
     {
         public enum FlagType
         {
-            FlagLowPriority,
             FlagHighPriority,
         }
     }

@@ -54,8 +54,6 @@ namespace JohnDeere.UnitSystem
             }
         }
 
-        public bool Contains(string domainID) => IsKnown(domainID);
-
         private static bool IsKnown(string code)
         {
             if (string.IsNullOrEmpty(code))
