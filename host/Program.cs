@@ -226,7 +226,6 @@ namespace TorraNor.LandeFen.Host
             return 0;
         }
 
-        /// <summary>Runs the manager's exporter on an export filled from the setup.</summary>
         /// <summary>The card format version the user chose (--version=n, as a GreenStar card's 2 or 3), or null.</summary>
         private static int? Version(string[] args)
         {
@@ -234,7 +233,8 @@ namespace TorraNor.LandeFen.Host
             return option != null && int.TryParse(option.Substring("--version=".Length), out int version) ? version : null;
         }
 
-        private static int Export(IEnumerable<mpnCardManager> managers, string name, string setupFile, string folder, int? version = null)
+        /// <summary>Runs the manager's exporter on an export filled from the setup.</summary>
+        private static int Export(IEnumerable<mpnCardManager> managers, string name, string setupFile, string folder, int? version)
         {
             Setup setup = Setup.Load(setupFile);
             ICardExporter exporter = CardManagerCatalog.Select(managers, name).Select(m => m.CreateCardExporter(folder, setup.ToExport(), version)).FirstOrDefault(e => e != null);

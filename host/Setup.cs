@@ -5,7 +5,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using NetTopologySuite.IO;
 using TorraNor.Geometry;
 using TorraNor.GIS.Data;
 using TorraNor.GIS.GuidancePatterns;
@@ -14,7 +13,6 @@ using TorraNor.LandeFen.CardManager.Exporter;
 using TorraNor.Resource.Data;
 using TorraNor.Utilities;
 using TorraNor.Utilities.Data;
-using NtsGeometry = NetTopologySuite.Geometries.Geometry;
 
 namespace TorraNor.LandeFen.Host
 {
@@ -24,13 +22,11 @@ namespace TorraNor.LandeFen.Host
         public mpnResourceDataSet Resources { get; } = new mpnResourceDataSet();
         public mpnProductDataSet Products { get; } = new mpnProductDataSet();
         public List<mpnVRAWorkItem> WorkItems { get; } = new List<mpnVRAWorkItem>();
-        /// <summary>Operators' names; they are also in the resources as people in the operator role.</summary>
-        public List<string> Operators { get; private set; }
 
         public static Setup Load(string path)
         {
             var file = JsonSerializer.Deserialize<SetupFile>(File.ReadAllText(path), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-            var setup = new Setup { Operators = file.Operators };
+            var setup = new Setup();
             setup.Fill(file);
             return setup;
         }
@@ -212,27 +208,7 @@ namespace TorraNor.LandeFen.Host
         /// <summary>A polygon, multi polygon or line string from its WKT (longitude latitude).</summary>
         private static mpnGeometry FromWkt(string wkt)
         {
-            return Convert(new WKTReader().Read(wkt));
-        }
-
-        private static mpnGeometry Convert(NtsGeometry geometry)
-        {
-            switch (geometry)
-            {
-                case NetTopologySuite.Geometries.Polygon polygon:
-                    return mpnGeometry.CreatePolygon(mpnGeometry.CreateLinearRing(Points(polygon.Shell)), polygon.Holes.Select(h => mpnGeometry.CreateLinearRing(Points(h))));
-                case NetTopologySuite.Geometries.MultiPolygon polygons:
-                    return mpnGeometry.CreateMultiPolygon(polygons.Geometries.Select(p => (mpnRegion)Convert(p)));
-                case NetTopologySuite.Geometries.LineString line:
-                    return mpnGeometry.CreateLineString(Points(line));
-                default:
-                    throw new NotSupportedException($"{geometry.GeometryType} in the setup file");
-            }
-        }
-
-        private static IEnumerable<mpnPoint> Points(NtsGeometry geometry)
-        {
-            return geometry.Coordinates.Select(c => mpnGeometry.CreatePoint(c.X, c.Y));
+            return mpnGeometry.FromWkt(wkt);
         }
 
         #region The file

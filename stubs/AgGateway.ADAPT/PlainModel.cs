@@ -1,11 +1,12 @@
 // Stand-in for the AgGateway ADAPT plugins' readers (not served here): the one plain JSON form of the ApplicationDataModel
-// that the plugin stand-ins (Plugins.cs) read from a card. The form is described in the README ("The ADAPT plain form").
+// that the plugin stand-ins (Plugins.cs) read from a card, read with the JSON reading the plain forms share (stubs/PlainJson.cs).
+// The form is described in the README ("The ADAPT card framework and plain form").
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
+using System.Text.Json.Nodes;
 using AgGateway.ADAPT.ApplicationDataModel.ADM;
 using AgGateway.ADAPT.ApplicationDataModel.Common;
 using AgGateway.ADAPT.ApplicationDataModel.Documents;
@@ -16,6 +17,7 @@ using AgGateway.ADAPT.ApplicationDataModel.Notes;
 using AgGateway.ADAPT.ApplicationDataModel.Products;
 using AgGateway.ADAPT.ApplicationDataModel.Representations;
 using AgGateway.ADAPT.ApplicationDataModel.Shapes;
+using TorraNor.Stubs;
 using Model = AgGateway.ADAPT.ApplicationDataModel.ADM.ApplicationDataModel;
 
 namespace AgGateway.ADAPT.PlainForm
@@ -28,9 +30,7 @@ namespace AgGateway.ADAPT.PlainForm
         {
             try
             {
-                using JsonDocument document = JsonDocument.Parse(File.ReadAllText(file));
-                return document.RootElement.ValueKind == JsonValueKind.Object
-                       && (document.RootElement.TryGetProperty("catalog", out _) || document.RootElement.TryGetProperty("loggedData", out _));
+                return JsonNode.Parse(File.ReadAllText(file)) is JsonObject root && (root.ContainsKey("catalog") || root.ContainsKey("loggedData"));
             }
             catch (Exception)
             {
@@ -40,114 +40,109 @@ namespace AgGateway.ADAPT.PlainForm
 
         public static Model Read(string file)
         {
-            JsonElement root;
-            using (JsonDocument document = JsonDocument.Parse(File.ReadAllText(file)))
-                root = document.RootElement.Clone();
+            var root = (JsonObject)JsonNode.Parse(File.ReadAllText(file));
 
             var model = new Model();
-            foreach (JsonElement value in Array(root, "proprietaryValues"))
-                model.ProprietaryValues.Add(new ProprietaryValue { Key = Int(value, "key") ?? 0, Value = Text(value, "value") });
+            foreach (JsonObject value in root.Array("proprietaryValues"))
+                model.ProprietaryValues.Add(new ProprietaryValue { Key = value.Int("key"), Value = value.Text("value") });
 
-            JsonElement catalogElement = root.TryGetProperty("catalog", out JsonElement c) ? c : default;
+            JsonObject catalogElement = root.Object("catalog");
             Catalog catalog = model.Catalog;
-            foreach (JsonElement e in Array(catalogElement, "growers"))
-                catalog.Growers.Add(new Grower { Id = Id(e), Name = Text(e, "name") });
-            foreach (JsonElement e in Array(catalogElement, "farms"))
-                catalog.Farms.Add(new Farm { Id = Id(e), Description = Text(e, "name"), GrowerId = Int(e, "growerId") });
-            foreach (JsonElement e in Array(catalogElement, "fields"))
-                catalog.Fields.Add(new Field { Id = Id(e), Description = Text(e, "name"), FarmId = Int(e, "farmId") });
-            foreach (JsonElement e in Array(catalogElement, "cropZones"))
-                catalog.CropZones.Add(new CropZone { Id = Id(e), Description = Text(e, "name"), FieldId = Int(e, "fieldId") ?? 0 });
-            foreach (JsonElement e in Array(catalogElement, "crops"))
-                catalog.Crops.Add(new Crop { Id = Id(e), Name = Text(e, "name") });
-            foreach (JsonElement e in Array(catalogElement, "products"))
+            foreach (JsonObject e in catalogElement.Array("growers"))
+                catalog.Growers.Add(new Grower { Id = Id(e), Name = e.Text("name") });
+            foreach (JsonObject e in catalogElement.Array("farms"))
+                catalog.Farms.Add(new Farm { Id = Id(e), Description = e.Text("name"), GrowerId = Ref(e, "growerId") });
+            foreach (JsonObject e in catalogElement.Array("fields"))
+                catalog.Fields.Add(new Field { Id = Id(e), Description = e.Text("name"), FarmId = Ref(e, "farmId") });
+            foreach (JsonObject e in catalogElement.Array("cropZones"))
+                catalog.CropZones.Add(new CropZone { Id = Id(e), Description = e.Text("name"), FieldId = e.Int("fieldId") });
+            foreach (JsonObject e in catalogElement.Array("crops"))
+                catalog.Crops.Add(new Crop { Id = Id(e), Name = e.Text("name") });
+            foreach (JsonObject e in catalogElement.Array("products"))
                 catalog.Products.Add(ReadProduct(e));
-            foreach (JsonElement e in Array(catalogElement, "persons"))
-                catalog.Persons.Add(new Person { Id = Id(e), CombinedName = Text(e, "name") });
-            foreach (JsonElement e in Array(catalogElement, "manufacturers"))
-                catalog.Manufacturers.Add(new Manufacturer { Id = Id(e), Description = Text(e, "name") });
-            foreach (JsonElement e in Array(catalogElement, "deviceModels"))
-                catalog.DeviceModels.Add(new DeviceModel { Id = Id(e), Description = Text(e, "name") });
-            foreach (JsonElement e in Array(catalogElement, "deviceElements"))
+            foreach (JsonObject e in catalogElement.Array("persons"))
+                catalog.Persons.Add(new Person { Id = Id(e), CombinedName = e.Text("name") });
+            foreach (JsonObject e in catalogElement.Array("manufacturers"))
+                catalog.Manufacturers.Add(new Manufacturer { Id = Id(e), Description = e.Text("name") });
+            foreach (JsonObject e in catalogElement.Array("deviceModels"))
+                catalog.DeviceModels.Add(new DeviceModel { Id = Id(e), Description = e.Text("name") });
+            foreach (JsonObject e in catalogElement.Array("deviceElements"))
             {
                 catalog.DeviceElements.Add(new DeviceElement
                 {
                     Id = Id(e),
-                    Description = Text(e, "name"),
-                    SerialNumber = Text(e, "serialNumber"),
-                    DeviceModelId = Int(e, "modelId") ?? 0,
-                    ManufacturerId = Int(e, "manufacturerId") ?? 0,
-                    ParentDeviceId = Int(e, "parentId") ?? 0,
-                    DeviceElementType = Enum.Parse<DeviceElementTypeEnum>(Text(e, "type") ?? "Machine", true),
+                    Description = e.Text("name"),
+                    SerialNumber = e.Text("serialNumber"),
+                    DeviceModelId = e.Int("modelId"),
+                    ManufacturerId = e.Int("manufacturerId"),
+                    ParentDeviceId = e.Int("parentId"),
+                    DeviceElementType = Enum.Parse<DeviceElementTypeEnum>(e.Text("type") ?? "Machine", true),
                 });
             }
-            foreach (JsonElement e in Array(catalogElement, "configurations"))
+            foreach (JsonObject e in catalogElement.Array("configurations"))
                 catalog.DeviceElementConfigurations.Add(ReadConfiguration(e));
 
             var loggedData = new List<LoggedData>();
-            foreach (JsonElement e in Array(root, "loggedData"))
+            foreach (JsonObject e in root.Array("loggedData"))
                 loggedData.Add(ReadLoggedData(e, catalog));
             model.Documents.LoggedData = loggedData;
 
             var summaries = new List<Summary>();
-            foreach (JsonElement e in Array(root, "summaries"))
+            foreach (JsonObject e in root.Array("summaries"))
             {
                 var data = new StampedMeteredValues();
-                foreach (JsonElement v in Array(e, "values"))
-                    data.Values.Add(new MeteredValue { Value = Numeric(Text(v, "code"), v) });
+                foreach (JsonObject v in e.Array("values"))
+                    data.Values.Add(new MeteredValue { Value = Numeric(v.Text("code"), v) });
                 summaries.Add(new Summary { Id = Id(e), SummaryData = { data } });
             }
             model.Documents.Summaries = summaries;
             return model;
         }
 
-        private static Product ReadProduct(JsonElement e)
+        private static Product ReadProduct(JsonObject e)
         {
             Product product;
-            switch ((Text(e, "kind") ?? "generic").ToLowerInvariant())
+            switch ((e.Text("kind") ?? "generic").ToLowerInvariant())
             {
                 case "variety":
-                    product = new CropVarietyProduct { CropId = Int(e, "cropId") ?? 0 };
+                    product = new CropVarietyProduct { CropId = e.Int("cropId") };
                     break;
                 case "commodity":
-                    product = new HarvestedCommodityProduct { CropId = Int(e, "cropId") ?? 0 };
+                    product = new HarvestedCommodityProduct { CropId = e.Int("cropId") };
                     break;
                 case "mix":
-                    product = new MixProduct { TotalQuantity = e.TryGetProperty("totalQuantity", out JsonElement total) ? Numeric(null, total) : null };
+                    product = new MixProduct { TotalQuantity = Value(e, "totalQuantity", null) };
                     break;
                 default:
                     product = new GenericProduct();
                     break;
             }
             product.Id = Id(e);
-            product.Description = Text(e, "name");
-            if (Text(e, "type") is string type)
+            product.Description = e.Text("name");
+            if (e.Text("type") is string type)
                 product.ProductType = Enum.Parse<ProductTypeEnum>(type, true);
-            if (Text(e, "category") is string category)
+            if (e.Text("category") is string category)
                 product.Category = Enum.Parse<CategoryEnum>(category, true);
-            if (Text(e, "form") is string form)
+            if (e.Text("form") is string form)
                 product.Form = Enum.Parse<ProductFormEnum>(form, true);
-            if (e.TryGetProperty("context", out JsonElement context))
-            {
-                foreach (JsonProperty item in context.EnumerateObject())
-                    product.ContextItems.Add(new ContextItem { Code = item.Name, Value = item.Value.ToString() });
-            }
-            foreach (JsonElement component in Array(e, "components"))
+            foreach (KeyValuePair<string, JsonNode> item in e.Object("context") ?? new JsonObject())
+                product.ContextItems.Add(new ContextItem { Code = item.Key, Value = item.Value?.ToString() });
+            foreach (JsonObject component in e.Array("components"))
             {
                 product.ProductComponents.Add(new ProductComponent
                 {
-                    IngredientId = Int(component, "productId") ?? 0,
-                    IsCarrier = component.TryGetProperty("carrier", out JsonElement carrier) && carrier.GetBoolean(),
-                    Quantity = component.TryGetProperty("quantity", out JsonElement quantity) ? Numeric(null, quantity) : null,
+                    IngredientId = component.Int("productId"),
+                    IsCarrier = component.Bool("carrier", false),
+                    Quantity = Value(component, "quantity", null),
                 });
             }
             return product;
         }
 
-        private static DeviceElementConfiguration ReadConfiguration(JsonElement e)
+        private static DeviceElementConfiguration ReadConfiguration(JsonObject e)
         {
             DeviceElementConfiguration configuration;
-            switch ((Text(e, "kind") ?? "machine").ToLowerInvariant())
+            switch ((e.Text("kind") ?? "machine").ToLowerInvariant())
             {
                 case "implement":
                     var implement = new ImplementConfiguration
@@ -155,7 +150,7 @@ namespace AgGateway.ADAPT.PlainForm
                         Width = Value(e, "width", "vrEquipmentWidth"),
                         PhysicalWidth = Value(e, "physicalWidth", "vrEquipmentWidth"),
                     };
-                    if (e.TryGetProperty("controlPoint", out JsonElement point))
+                    if (e.Object("controlPoint") is JsonObject point)
                         implement.ControlPoint = new Offset { XOffset = Value(point, "x", "vrInlineOffset"), YOffset = Value(point, "y", "vrLateralOffset") };
                     if (Value(e, "inlineOffset", "vrInlineOffset") is NumericRepresentationValue inline)
                         implement.Offsets.Add(inline);
@@ -176,41 +171,41 @@ namespace AgGateway.ADAPT.PlainForm
                     break;
             }
             configuration.Id = Id(e);
-            configuration.DeviceElementId = Int(e, "deviceElementId") ?? 0;
-            configuration.Description = Text(e, "name");
+            configuration.DeviceElementId = e.Int("deviceElementId");
+            configuration.Description = e.Text("name");
             return configuration;
         }
 
-        private static LoggedData ReadLoggedData(JsonElement e, Catalog catalog)
+        private static LoggedData ReadLoggedData(JsonObject e, Catalog catalog)
         {
             var loggedData = new LoggedData
             {
                 Id = Id(e),
-                Description = Text(e, "description"),
-                GrowerId = Int(e, "growerId"),
-                FarmId = Int(e, "farmId"),
-                FieldId = Int(e, "fieldId"),
-                CropZoneId = Int(e, "cropZoneId"),
-                SummaryId = Int(e, "summaryId"),
+                Description = e.Text("description"),
+                GrowerId = Ref(e, "growerId"),
+                FarmId = Ref(e, "farmId"),
+                FieldId = Ref(e, "fieldId"),
+                CropZoneId = Ref(e, "cropZoneId"),
+                SummaryId = Ref(e, "summaryId"),
             };
-            if (Date(e, "season") is DateTime season)
+            if (e.Time("season") is DateTime season)
                 loggedData.TimeScopes.Add(new TimeScope { DateContext = DateContextEnum.Season, TimeStamp1 = season });
-            if (Date(e, "transferred") is DateTime transferred)
+            if (e.Time("transferred") is DateTime transferred)
                 loggedData.TimeScopes.Add(new TimeScope { DateContext = DateContextEnum.DataTransfer, TimeStamp1 = transferred });
-            if (Int(e, "personId") is int personId)
+            if (Ref(e, "personId") is int personId)
             {
                 var role = new PersonRole { PersonId = personId };
                 catalog.PersonRoles.Add(role);
                 loggedData.PersonRoleIds.Add(role.Id.ReferenceId);
             }
-            foreach (JsonElement note in Array(e, "notes"))
-                loggedData.Notes.Add(new Note { Description = Text(note, "description"), Value = new EnumeratedValue { Value = new EnumerationMember { Value = Text(note, "value") } } });
+            foreach (JsonObject note in e.Array("notes"))
+                loggedData.Notes.Add(new Note { Description = note.Text("description"), Value = new EnumeratedValue { Value = new EnumerationMember { Value = note.Text("value") } } });
 
             // Each configuration of the equipment is the root of an equipment configuration, through a connector.
             var equipment = new List<int>();
-            foreach (JsonElement id in Array(e, "equipment"))
+            foreach (JsonNode id in e.Array("equipment", nodes: true))
             {
-                var connector = new Connector { DeviceElementConfigurationId = id.GetInt32() };
+                var connector = new Connector { DeviceElementConfigurationId = id.GetValue<int>() };
                 var configuration = new EquipmentConfiguration { Connector1Id = connector.Id.ReferenceId };
                 catalog.Connectors.Add(connector);
                 catalog.EquipmentConfigurations.Add(configuration);
@@ -219,45 +214,44 @@ namespace AgGateway.ADAPT.PlainForm
             }
 
             var operations = new List<OperationData>();
-            foreach (JsonElement o in Array(e, "operations"))
+            foreach (JsonObject o in e.Array("operations"))
                 operations.Add(ReadOperation(o, equipment));
             loggedData.OperationData = operations;
             return loggedData;
         }
 
-        private static OperationData ReadOperation(JsonElement o, List<int> equipment)
+        private static OperationData ReadOperation(JsonObject o, List<int> equipment)
         {
             var operation = new OperationData
             {
                 Id = Id(o),
-                OperationType = Enum.Parse<OperationTypeEnum>(Text(o, "type") ?? "Unknown", true),
-                LoadId = Int(o, "loadId"),
+                OperationType = Enum.Parse<OperationTypeEnum>(o.Text("type") ?? "Unknown", true),
+                LoadId = Ref(o, "loadId"),
                 EquipmentConfigurationIds = equipment.ToList(),
             };
-            operation.ProductIds.AddRange(Array(o, "productIds").Select(p => p.GetInt32()));
-            operation.CoincidentOperationDataIds.AddRange(Array(o, "coincidentIds").Select(p => p.GetInt32()));
+            operation.ProductIds.AddRange(o.Array("productIds", nodes: true).Select(p => p.GetValue<int>()));
+            operation.CoincidentOperationDataIds.AddRange(o.Array("coincidentIds", nodes: true).Select(p => p.GetValue<int>()));
 
             var uses = new List<DeviceElementUse>();
             var workingData = new Dictionary<string, WorkingData>();
-            foreach (JsonElement u in Array(o, "deviceElementUses"))
+            foreach (JsonObject u in o.Array("deviceElementUses"))
             {
                 var use = new DeviceElementUse
                 {
                     Id = Id(u),
-                    Depth = Int(u, "depth") ?? 0,
-                    Order = Int(u, "order") ?? 0,
-                    DeviceConfigurationId = Int(u, "configurationId") ?? 0,
+                    Depth = u.Int("depth"),
+                    Order = u.Int("order"),
+                    DeviceConfigurationId = u.Int("configurationId"),
                 };
                 var data = new List<WorkingData>();
-                foreach (JsonElement w in Array(u, "data"))
+                foreach (JsonObject w in u.Array("data"))
                 {
-                    var representation = new Representation { Code = Text(w, "code"), Description = Text(w, "description") ?? Text(w, "code") };
-                    WorkingData item = Text(w, "unit") is string unit
+                    var representation = new Representation { Code = w.Text("code"), Description = w.Text("description") ?? w.Text("code") };
+                    WorkingData item = w.Text("unit") is string unit
                         ? new NumericWorkingData { UnitOfMeasure = new UnitOfMeasure { Code = unit } }
                         : new EnumeratedWorkingData();
                     item.Id = Id(w);
                     item.Representation = representation;
-                    item.DeviceElementUseId = use.Id.ReferenceId;
                     data.Add(item);
                     workingData[item.Id.ReferenceId.ToString(CultureInfo.InvariantCulture)] = item;
                 }
@@ -268,40 +262,35 @@ namespace AgGateway.ADAPT.PlainForm
             operation.GetDeviceElementUses = depth => uses.Where(u => u.Depth == depth).ToList();
 
             // Records are made each time they are asked for (deferred), so a reader that changes them changes its own copy.
-            JsonElement records = o.TryGetProperty("records", out JsonElement r) ? r.Clone() : default;
+            List<JsonObject> records = o.Array("records").ToList();
             operation.GetSpatialRecords = () => ReadRecords(records, workingData);
             return operation;
         }
 
-        private static IEnumerable<SpatialRecord> ReadRecords(JsonElement records, Dictionary<string, WorkingData> workingData)
+        private static IEnumerable<SpatialRecord> ReadRecords(List<JsonObject> records, Dictionary<string, WorkingData> workingData)
         {
-            if (records.ValueKind != JsonValueKind.Array)
-                yield break;
-            foreach (JsonElement r in records.EnumerateArray())
+            foreach (JsonObject r in records)
             {
                 var record = new SpatialRecord
                 {
-                    Timestamp = DateTime.Parse(Text(r, "time"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal),
-                    Geometry = new Point { Y = Number(r, "lat") ?? 0, X = Number(r, "lon") ?? 0, Z = Number(r, "elevation") },
+                    Timestamp = r.Time("time") ?? throw new InvalidDataException("A record has no time."),
+                    Geometry = new Point { Y = r.Number("lat") ?? 0, X = r.Number("lon") ?? 0, Z = r.Number("elevation") },
                 };
-                if (r.TryGetProperty("values", out JsonElement values))
+                foreach (KeyValuePair<string, JsonNode> value in r.Object("values") ?? new JsonObject())
                 {
-                    foreach (JsonProperty value in values.EnumerateObject())
+                    if (!workingData.TryGetValue(value.Key, out WorkingData data))
+                        throw new InvalidDataException($"A record has a value of working data {value.Key}, which no device element use logs.");
+                    if (data is NumericWorkingData numeric)
                     {
-                        if (!workingData.TryGetValue(value.Name, out WorkingData data))
-                            throw new InvalidDataException($"A record has a value of working data {value.Name}, which no device element use logs.");
-                        if (data is NumericWorkingData numeric)
+                        record.SetMeterValue(data, new NumericRepresentationValue
                         {
-                            record.SetMeterValue(data, new NumericRepresentationValue
-                            {
-                                Representation = data.Representation,
-                                Value = new NumericValue(numeric.UnitOfMeasure, value.Value.GetDouble()),
-                            });
-                        }
-                        else
-                        {
-                            record.SetMeterValue(data, new EnumeratedValue { Representation = data.Representation, Value = new EnumerationMember { Value = value.Value.GetString() } });
-                        }
+                            Representation = data.Representation,
+                            Value = new NumericValue(numeric.UnitOfMeasure, value.Value.GetValue<double>()),
+                        });
+                    }
+                    else
+                    {
+                        record.SetMeterValue(data, new EnumeratedValue { Representation = data.Representation, Value = new EnumerationMember { Value = value.Value.GetValue<string>() } });
                     }
                 }
                 yield return record;
@@ -309,18 +298,18 @@ namespace AgGateway.ADAPT.PlainForm
         }
 
         /// <summary>The reference id ("id") and the outside ids ("ids": text, or objects of "id" and "source") of an object.</summary>
-        private static CompoundIdentifier Id(JsonElement e)
+        private static CompoundIdentifier Id(JsonObject e)
         {
             var id = new CompoundIdentifier();
-            if (Int(e, "id") is int referenceId)
+            if (Ref(e, "id") is int referenceId)
                 id.ReferenceId = referenceId;
-            foreach (JsonElement u in Array(e, "ids"))
+            foreach (JsonNode u in e.Array("ids", nodes: true))
             {
-                string text = u.ValueKind == JsonValueKind.String ? u.GetString() : Text(u, "id");
+                string text = u is JsonObject uo ? uo.Text("id") : u.GetValue<string>();
                 id.UniqueIds.Add(new UniqueId
                 {
                     Id = text,
-                    Source = u.ValueKind == JsonValueKind.Object ? Text(u, "source") : null,
+                    Source = (u as JsonObject)?.Text("source"),
                     IdType = Guid.TryParse(text, out _) ? IdTypeEnum.UUID : long.TryParse(text, out _) ? IdTypeEnum.LongInt : IdTypeEnum.String,
                 });
             }
@@ -328,45 +317,24 @@ namespace AgGateway.ADAPT.PlainForm
         }
 
         /// <summary>A value of the form {"value": 9.144, "unit": "m"}, or null.</summary>
-        private static NumericRepresentationValue Value(JsonElement e, string name, string representation)
+        private static NumericRepresentationValue Value(JsonObject e, string name, string representation)
         {
-            return e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out JsonElement v) ? Numeric(representation, v) : null;
+            return e.Object(name) is JsonObject v ? Numeric(representation, v) : null;
         }
 
-        private static NumericRepresentationValue Numeric(string representation, JsonElement v)
+        private static NumericRepresentationValue Numeric(string representation, JsonObject v)
         {
             return new NumericRepresentationValue
             {
-                Representation = new Representation { Code = representation ?? Text(v, "code"), Description = representation ?? Text(v, "code") },
-                Value = new NumericValue(new UnitOfMeasure { Code = Text(v, "unit") }, Number(v, "value") ?? 0),
+                Representation = new Representation { Code = representation ?? v.Text("code"), Description = representation ?? v.Text("code") },
+                Value = new NumericValue(new UnitOfMeasure { Code = v.Text("unit") }, v.Number("value") ?? 0),
             };
         }
 
-        private static IEnumerable<JsonElement> Array(JsonElement e, string name)
+        /// <summary>A number that is a reference id, or null.</summary>
+        private static int? Ref(JsonObject e, string name)
         {
-            return e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out JsonElement a) && a.ValueKind == JsonValueKind.Array
-                ? a.EnumerateArray().ToList()
-                : Enumerable.Empty<JsonElement>();
-        }
-
-        private static string Text(JsonElement e, string name)
-        {
-            return e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out JsonElement v) && v.ValueKind != JsonValueKind.Null ? v.ToString() : null;
-        }
-
-        private static int? Int(JsonElement e, string name)
-        {
-            return e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out JsonElement v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : null;
-        }
-
-        private static double? Number(JsonElement e, string name)
-        {
-            return e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out JsonElement v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : null;
-        }
-
-        private static DateTime? Date(JsonElement e, string name)
-        {
-            return Text(e, name) is string text ? DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal) : null;
+            return (int?)e.Number(name);
         }
     }
 }

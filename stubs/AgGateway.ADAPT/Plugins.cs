@@ -1,7 +1,7 @@
 // Stand-in for the AgGateway ADAPT plugins (not served here): ADMPlugin, ISOv4Plugin (with its extension methods),
 // ClimateADAPT (with its setup constants), Precision Planting's 2020 plugin and the PluginManager's PluginFactory.
-// Each plugin reads the plain JSON form (PlainModel.cs) from the files of its card kind; it answers IsDataCardSupported
-// and Import from what those files hold.
+// Each plugin reads the plain JSON form (PlainModel.cs) from the files of its card kind (found as the host's card readers find
+// files, mpnCardReader.EnumerateValidFiles); it answers IsDataCardSupported and Import from what those files hold.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,6 +12,7 @@ using AgGateway.ADAPT.ApplicationDataModel.ADM;
 using AgGateway.ADAPT.ApplicationDataModel.Representations;
 using AgGateway.ADAPT.PlainForm;
 using AdmModel = AgGateway.ADAPT.ApplicationDataModel.ADM.ApplicationDataModel;
+using mpnCardReader = TorraNor.LandeFen.CardManager.mpnCardReader;
 
 namespace AgGateway.ADAPT.PlainForm
 {
@@ -42,13 +43,6 @@ namespace AgGateway.ADAPT.PlainForm
         {
             return model;
         }
-
-        protected static IEnumerable<string> Files(string path, string pattern, SearchOption option)
-        {
-            return Directory.Exists(path)
-                ? Directory.EnumerateFiles(path, pattern, new EnumerationOptions { RecurseSubdirectories = option == SearchOption.AllDirectories, MatchCasing = MatchCasing.CaseInsensitive, IgnoreInaccessible = true }).OrderBy(f => f, StringComparer.Ordinal)
-                : Enumerable.Empty<string>();
-        }
     }
 }
 
@@ -61,12 +55,10 @@ namespace AgGateway.ADAPT.ADMPlugin
 
         protected override IEnumerable<string> FindModelFiles(string path)
         {
-            if (!Directory.Exists(path))
-                return Enumerable.Empty<string>();
-            IEnumerable<string> folders = Directory.EnumerateDirectories(path, "adm", new EnumerationOptions { RecurseSubdirectories = true, MatchCasing = MatchCasing.CaseInsensitive, IgnoreInaccessible = true });
-            if (string.Equals(Path.GetFileName(Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar)), "adm", StringComparison.OrdinalIgnoreCase))
+            IEnumerable<string> folders = mpnCardReader.EnumerateValidDirectories(path, "adm", SearchOption.AllDirectories);
+            if (Directory.Exists(path) && string.Equals(Path.GetFileName(Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar)), "adm", StringComparison.OrdinalIgnoreCase))
                 folders = folders.Prepend(path);
-            return folders.SelectMany(f => Files(f, "*.json", SearchOption.TopDirectoryOnly)).ToList();
+            return folders.SelectMany(f => mpnCardReader.EnumerateValidFiles(f, "*.json", SearchOption.TopDirectoryOnly)).ToList();
         }
     }
 }
@@ -77,13 +69,13 @@ namespace AgGateway.ADAPT.ISOv4Plugin
     /// description is the path of the TASKDATA.XML, as the plugin gives it.</summary>
     public class Plugin : PlainFormPlugin
     {
-        public const string PlainFormFileName = "TASKDATA.json";
+        private const string PlainFormFileName = "TASKDATA.json";
 
         public override string Name => "ISO v4 Plugin";
 
         protected override IEnumerable<string> FindModelFiles(string path)
         {
-            return TaskDataFile(path) != null ? Files(path, PlainFormFileName, SearchOption.TopDirectoryOnly) : Enumerable.Empty<string>();
+            return TaskDataFile(path) != null ? mpnCardReader.EnumerateValidFiles(path, PlainFormFileName, SearchOption.TopDirectoryOnly) : Enumerable.Empty<string>();
         }
 
         protected override AdmModel Complete(AdmModel model, string file)
@@ -94,7 +86,7 @@ namespace AgGateway.ADAPT.ISOv4Plugin
 
         private static string TaskDataFile(string folder)
         {
-            return Files(folder, "TASKDATA.XML", SearchOption.TopDirectoryOnly).FirstOrDefault();
+            return mpnCardReader.EnumerateValidFiles(folder, "TASKDATA.XML", SearchOption.TopDirectoryOnly).FirstOrDefault();
         }
     }
 }
@@ -140,7 +132,7 @@ namespace ClimateADAPT
 
         protected override IEnumerable<string> FindModelFiles(string path)
         {
-            return Files(path, "*.dat", SearchOption.AllDirectories);
+            return mpnCardReader.EnumerateValidFiles(path, "*.dat", SearchOption.AllDirectories);
         }
     }
 }
@@ -152,7 +144,6 @@ namespace ClimateADAPT.Setup.Domains
         /// <summary>The product types of a setup, numbered as the host's product categories (ImpnProduct.mpnProductType).</summary>
         public enum ProductType
         {
-            Unspecified = 0,
             Seed = 1,
         }
     }
@@ -168,7 +159,7 @@ namespace PrecisionPlanting.ADAPT._2020
 
         protected override IEnumerable<string> FindModelFiles(string path)
         {
-            return Files(path, "*.2020", SearchOption.AllDirectories);
+            return mpnCardReader.EnumerateValidFiles(path, "*.2020", SearchOption.AllDirectories);
         }
 
         protected override AdmModel Complete(AdmModel model, string file)

@@ -13,8 +13,6 @@ namespace AgLeader.VersaComponent
         ActualHarvest,
         Forage,
         Application,
-        Spraying,
-        AppliedSolution,
     }
 
     /// <summary>How a data stream's linked object is linked.</summary>

@@ -12,22 +12,16 @@ namespace GeoAPI.Geometries
         ILineString[] InteriorRings { get; }
     }
 
-    /// <summary>A geometry's bounding box.</summary>
+    /// <summary>A geometry's bounding box: its width and height, as the writers take it.</summary>
     public class Envelope
     {
         public Envelope(double minX, double maxX, double minY, double maxY)
         {
-            MinX = minX;
-            MaxX = maxX;
-            MinY = minY;
-            MaxY = maxY;
+            Width = maxX - minX;
+            Height = maxY - minY;
         }
 
-        public double MinX { get; }
-        public double MaxX { get; }
-        public double MinY { get; }
-        public double MaxY { get; }
-        public double Width => MaxX - MinX;
-        public double Height => MaxY - MinY;
+        public double Width { get; }
+        public double Height { get; }
     }
 }

@@ -13,13 +13,9 @@ namespace JohnDeere.CommonDataFramework.Plugins.Protobuf.GS4_4600Plugin
 
         public string Name => "GS4_4600Plugin";
 
-        /// <summary>False until a key is accepted; no key is.</summary>
-        public bool IsLicensed { get; private set; }
-
         /// <summary>Checks the licence key: every key is refused, so the plugin stays unlicensed.</summary>
         public void Initialize(string args = null)
         {
-            IsLicensed = false;
             _refusedKey = args ?? string.Empty;
         }
 

@@ -108,7 +108,8 @@ namespace JohnDeere.EIC.ModelsImpl.Factories
 
         public IBoundary CreateBoundary(BoundaryType type, Guid domainID, IMBR mbr) => new RcdBoundary(type, domainID, mbr);
 
-        public IBoundaryAttribute CreateBoundaryAttribute(bool isExterior) => new RcdBoundaryAttribute { IsExterior = isExterior };
+        /// <summary>The attributes of a boundary's ring; the plain form does not keep whether it is the exterior one.</summary>
+        public IBoundaryAttribute CreateBoundaryAttribute(bool isExterior) => new RcdBoundaryAttribute();
 
         public IFieldExportStream CreateFieldExportStream(Guid fieldID) => new RcdFieldExportStream(SetupFolder, fieldID);
 

@@ -15,6 +15,7 @@ using JohnDeere.EIC.SpatialTools;
 using JohnDeere.EIC.SpatialTools.Interfaces;
 using JohnDeere.RepresentationSystem;
 using JohnDeere.UnitSystem;
+using TorraNor.Stubs;
 
 namespace JohnDeere.EIC.Models.GSx.Import
 {

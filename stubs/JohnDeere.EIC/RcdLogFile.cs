@@ -3,7 +3,6 @@
 // farm, field, machines and implements, and blocks, each a task region with its operations, meters, sections and records).
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -14,6 +13,7 @@ using JohnDeere.EIC.ModelsImpl.DataModels;
 using JohnDeere.EIC.SpatialTools.Interfaces;
 using JohnDeere.RepresentationSystem;
 using JohnDeere.UnitSystem;
+using TorraNor.Stubs;
 
 namespace JohnDeere.EIC.ModelsImpl.DataModels.RCD.Displays.Common
 {
@@ -284,26 +284,9 @@ namespace JohnDeere.EIC.ModelsImpl.DataModels.RCD.Displays.Common
         }
     }
 
-    /// <summary>Reading the plain JSON form.</summary>
+    /// <summary>Reading the EIC's plain JSON form (beside the JSON reading all plain forms share, TorraNor.Stubs.PlainJson).</summary>
     internal static class PlainForm
     {
-        public static IEnumerable<JsonObject> Array(this JsonObject json, string name) => (json?[name] as JsonArray)?.OfType<JsonObject>() ?? Enumerable.Empty<JsonObject>();
-
-        public static IEnumerable<JsonNode> Array(this JsonObject json, string name, bool nodes) => (json?[name] as JsonArray)?.Where(n => n != null) ?? Enumerable.Empty<JsonNode>();
-
-        public static JsonObject Object(this JsonObject json, string name) => json?[name] as JsonObject;
-
-        public static string Text(this JsonObject json, string name) => json?[name] is JsonValue value ? value.ToString() : null;
-
-        public static double? Number(this JsonObject json, string name) => json?[name] is JsonValue value && value.TryGetValue(out double number) ? number : null;
-
-        public static int Int(this JsonObject json, string name) => (int)(json.Number(name) ?? 0);
-
-        public static bool Bool(this JsonObject json, string name, bool otherwise) => json?[name] is JsonValue value && value.TryGetValue(out bool b) ? b : otherwise;
-
-        public static DateTime? Time(this JsonObject json, string name) =>
-            json.Text(name) is string text ? DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal) : null;
-
         /// <summary>The "id" (or other) GUID; one made from the name when there is none.</summary>
         public static Guid Id(this JsonObject json, string name = "id") => json.Text(name) is string id ? Guid.Parse(id) : IdOf(json.Text("name") ?? "");
 

@@ -132,13 +132,11 @@ namespace JohnDeere.EIC.SpatialTools
     {
         private readonly Func<int> _position;
 
-        public Int32Column(Func<int> position, bool isIndexColor)
+        public Int32Column(Func<int> position)
         {
             _position = position;
-            IsIndexColor = isIndexColor;
         }
 
-        public bool IsIndexColor { get; }
         public List<int> Values { get; } = new List<int>();
 
         public int Value
@@ -160,21 +158,18 @@ namespace JohnDeere.EIC.SpatialTools
         private readonly List<PartShape> _shapes = new List<PartShape>();
         private readonly List<Int32Column> _columns = new List<Int32Column>();
 
+        /// <summary>A layer of coordinates in those units; the plain form keeps them as given.</summary>
         protected DefShapeLayerBase(UnitOfMeasure xUnit, UnitOfMeasure yUnit)
         {
-            XUnit = xUnit;
-            YUnit = yUnit;
         }
 
-        public UnitOfMeasure XUnit { get; }
-        public UnitOfMeasure YUnit { get; }
         public GeographicProjection SourceProjection { get; set; }
         public IShape CurrentShape => _shapes.LastOrDefault();
 
-        public ISpatialValueInt32 AddSpatialValueInt32() => AddColumn(false);
+        public ISpatialValueInt32 AddSpatialValueInt32() => AddColumn();
 
-        /// <summary>An index-color column.</summary>
-        public ISpatialValueInt32 AddSpatialICValueInt32() => AddColumn(true);
+        /// <summary>An index-color column; the plain form keeps it as any other.</summary>
+        public ISpatialValueInt32 AddSpatialICValueInt32() => AddColumn();
 
         /// <summary>A new shape, which becomes the current one.</summary>
         public IShape NewShape()
@@ -184,9 +179,9 @@ namespace JohnDeere.EIC.SpatialTools
             return shape;
         }
 
-        private ISpatialValueInt32 AddColumn(bool indexColor)
+        private ISpatialValueInt32 AddColumn()
         {
-            var column = new Int32Column(() => _shapes.Count - 1, indexColor);
+            var column = new Int32Column(() => _shapes.Count - 1);
             _columns.Add(column);
             return column;
         }
@@ -244,7 +239,7 @@ namespace JohnDeere.EIC.SpatialTools
 
         public ISpatialValueInt32 AddSpatialValueInt32()
         {
-            var column = new Int32Column(() => _cell, false);
+            var column = new Int32Column(() => _cell);
             _columns.Add(column);
             return column;
         }

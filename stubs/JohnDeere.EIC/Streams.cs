@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using JohnDeere.EIC.Models.RCD;
 using JohnDeere.EIC.Models.RCD.Enums;
@@ -17,6 +16,7 @@ using JohnDeere.EIC.SpatialTools;
 using JohnDeere.EIC.SpatialTools.Interfaces;
 using JohnDeere.RepresentationSystem;
 using JohnDeere.UnitSystem;
+using TorraNor.Stubs;
 
 namespace JohnDeere.EIC.Models.RCD
 {
@@ -174,7 +174,6 @@ namespace JohnDeere.EIC.ModelsImpl.DataModels
         public string Name { get; set; }
         public bool IsPassable { get; set; }
         public bool IsDrivenHeadland { get; set; }
-        public bool IsExterior { get; set; }
     }
 
     public class RcdBoundary : IBoundary
@@ -194,8 +193,6 @@ namespace JohnDeere.EIC.ModelsImpl.DataModels
         public IDictionary<BoundaryColumnType, ISpatialValueInt32> SpatialColumns { get; set; }
         public DefShapeLayerBase ShapeLayer { get; set; }
         public IList<IBoundaryAttribute> InteriorBoundaryAttributes { get; } = new List<IBoundaryAttribute>();
-        /// <summary>The shapes read back: each ring's [x, y] points.</summary>
-        public JsonArray Shapes { get; internal set; }
     }
 
     public class RcdPrescriptionData : IPrescriptionData
@@ -323,7 +320,7 @@ namespace JohnDeere.EIC.ModelsImpl.DataModels
         public void Export()
         {
             Directory.CreateDirectory(_folder);
-            File.WriteAllText(FilePath, SetupJson.Write(Setup).ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(FilePath, SetupJson.Write(Setup).ToJsonString(PlainJson.Indented));
             File.WriteAllText(Path.Combine(_folder, "global.ver"), new JsonObject { ["version"] = "3.0", ["sourceNode"] = _sourceNode.ToString() }.ToJsonString());
         }
 
@@ -377,7 +374,7 @@ namespace JohnDeere.EIC.ModelsImpl.DataModels
                 };
             }
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-            File.WriteAllText(FilePath, json.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(FilePath, json.ToJsonString(PlainJson.Indented));
         }
 
         /// <summary>Reads the field's file back: boundary, prescription layers (rates and raster) and variety locator.</summary>
@@ -390,7 +387,6 @@ namespace JohnDeere.EIC.ModelsImpl.DataModels
                 {
                     GeometryType = Enum.Parse<GeometryType>(boundary.Text("geometryType")),
                     SignalType = boundary.Text("signalType") is string signal ? new DefinedTypeValue(signal) : null,
-                    Shapes = (JsonArray)boundary["shapes"]?.DeepClone(),
                 };
             }
             PrescriptionLayers.Clear();

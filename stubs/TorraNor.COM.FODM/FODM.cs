@@ -55,7 +55,7 @@ namespace TorraNor.COM.FODM
     }
 
     /// <summary>The regions of a summary, from 1.</summary>
-    public interface IfoRegions : IEnumerable<IfoRegion>
+    public interface IfoRegions
     {
         int Count { get; }
         IfoRegion this[int index] { get; }
@@ -63,10 +63,6 @@ namespace TorraNor.COM.FODM
 
     public interface IfoRegion
     {
-        UnitConstants.Constants Total1Unit { get; }
-        double Total1Value { get; }
-        double TotalYield { get; }
-        double TotalDistance { get; }
         IfoProperties DeviceProperties { get; }
     }
 
@@ -78,16 +74,5 @@ namespace TorraNor.COM.FODM
         FODM_SC_ALL = All,
         FODM_Full = All,
         ALLHEADERCONTENTS = All,
-    }
-
-    /// <summary>The driver's unit constants.</summary>
-    public interface UnitConstants
-    {
-        public enum Constants
-        {
-            cts_Acre,
-            cts_Hectare,
-            cts_Square_Meter,
-        }
     }
 }

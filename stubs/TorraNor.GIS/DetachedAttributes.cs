@@ -22,7 +22,7 @@ namespace TorraNor.GIS.Data
         public new void AddRange(IEnumerable<mpnGISFeatureAttribute> attributes)
         {
             foreach (mpnGISFeatureAttribute attribute in attributes)
-                Add(attribute.Name, attribute.Type, attribute.MaxLength, attribute.Decimals, attribute.Unit);
+                Import(attribute);
         }
     }
 }

@@ -210,11 +210,10 @@ namespace TorraNor.GIS.Data
         }
     }
 
-    /// <summary>Fills a surface from a feature set: each cell whose centre lies in the constraint takes the values of the feature that holds its centre.</summary>
+    /// <summary>Fills a surface from a feature set: each cell of the surface's grid whose centre lies in the constraint takes the values of the feature that holds its
+    /// centre (the selected attributes, or all when none is selected).</summary>
     public class mpnGISSpatialMerger
     {
-        private const double MetersPerDegree = 6371008.8 * Math.PI / 180;
-
         public mpnGISSpatialMerger(mpnGeometry constraint)
         {
             Constraint = constraint;
@@ -225,10 +224,10 @@ namespace TorraNor.GIS.Data
         public void Merge(mpnGISEditableFeatureSet target, mpnGISFeatureSet source)
         {
             var surface = (mpnGISSurfaceFeatureSet)target;
-            mpnGISFeatureAttribute[] attributes = source.Attributes.Select(a => surface.Attributes[a.Name] ?? surface.Attributes.Import(a)).ToArray();
+            mpnGISFeatureAttribute[] taken = source.Attributes.Any(a => a.Selected) ? source.Attributes.Where(a => a.Selected).ToArray() : source.Attributes.ToArray();
+            mpnGISFeatureAttribute[] attributes = taken.Select(a => surface.Attributes[a.Name] ?? surface.Attributes.Import(a)).ToArray();
             mpnExtent extent = Constraint.Extent;
-            double dy = surface.CellSize / MetersPerDegree;
-            double dx = dy / Math.Cos((extent.MinY + extent.MaxY) / 2 * Math.PI / 180);
+            double dx = surface.CellWidth, dy = surface.CellHeight;
             for (double y = extent.MinY; y < extent.MaxY; y += dy)
             {
                 for (double x = extent.MinX; x < extent.MaxX; x += dx)
@@ -239,15 +238,14 @@ namespace TorraNor.GIS.Data
                         continue;
                     mpnGISVectorFeature cell = surface.AddFeature(mpnGeometry.CreatePolygon(new[] { new mpnPoint(x, y), new mpnPoint(x + dx, y), new mpnPoint(x + dx, y + dy), new mpnPoint(x, y + dy) }, false));
                     for (int i = 0; i < attributes.Length; i++)
-                        cell[attributes[i]] = zone.GetRawValue(source.Attributes[i]);
+                        cell[attributes[i]] = zone.GetRawValue(taken[i]);
                 }
             }
         }
 
         private static bool Holds(mpnGeometry area, mpnPoint point)
         {
-            mpnExtent extent = area?.Extent;
-            return area is mpnRegion region && point.X >= extent.MinX && point.X <= extent.MaxX && point.Y >= extent.MinY && point.Y <= extent.MaxY && region.GetPolygons().Any(p => p.Shell.Contains(point) && !p.Holes.Any(h => h.Contains(point)));
+            return area is mpnRegion && area.Nts.Contains(point.Nts);
         }
     }
 }

@@ -48,7 +48,7 @@ namespace TorraNor.GIS.GuidancePatterns
         /// <summary>The circle through the three points (worked out in meters about the first): its center and radius, from the first point to the last.</summary>
         public static mpnPivotGuidancePattern CreateFromThreePoints(mpnPoint a, mpnPoint b, mpnPoint c)
         {
-            const double metersPerDegree = 6371008.8 * System.Math.PI / 180;
+            const double metersPerDegree = mpnGeometry.MetersPerDegree;
             double xScale = metersPerDegree * System.Math.Cos(a.Y * System.Math.PI / 180);
             double bx = (b.X - a.X) * xScale, by = (b.Y - a.Y) * metersPerDegree;
             double cx = (c.X - a.X) * xScale, cy = (c.Y - a.Y) * metersPerDegree;

@@ -11,7 +11,6 @@ namespace TorraNor.GIS.GuidancePatterns
         public const int Undefined = None;
         public const int Clockwise = 1;
         public const int Counterclockwise = 2;
-        public const int FullCircle = 3;
         /// <summary>Counter-clockwise, turning back at an obstacle.</summary>
         public const int CCWAvoidObstacle = 4;
     }

@@ -3,7 +3,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using NetTopologySuite.Geometries;
 using NetTopologySuite.IO.Esri;
 using NetTopologySuite.IO.Esri.Dbf.Fields;
 using NetTopologySuite.IO.Esri.Shapefiles.Writers;
@@ -15,7 +14,6 @@ namespace TorraNor.GIS.DataProviders.Shapefile
     public static class mpnShapefileWriter
     {
         private const string Wgs84 = "GEOGCS[\"GCS_WGS_1984\",DATUM[\"D_WGS_1984\",SPHEROID[\"WGS_1984\",6378137.0,298.257223563]],PRIMEM[\"Greenwich\",0.0],UNIT[\"Degree\",0.0174532925199433]]";
-        private static readonly GeometryFactory Factory = new GeometryFactory();
 
         /// <summary>Writes the features with their attributes; the shape type is that of the first geometry (polygon when there is none).</summary>
         public static bool Write(string path, mpnGISFeatureSet featureSet)
@@ -29,7 +27,7 @@ namespace TorraNor.GIS.DataProviders.Shapefile
             {
                 foreach (mpnGISFeature feature in features)
                 {
-                    writer.Geometry = ToNts(feature.Geometry);
+                    writer.Geometry = feature.Geometry?.Nts;
                     for (int i = 0; i < fields.Length; i++)
                         writer.Fields[i].Value = ToValue(feature.GetRawValue(featureSet.Attributes[i]), fields[i]);
                     writer.Write();
@@ -72,46 +70,6 @@ namespace TorraNor.GIS.DataProviders.Shapefile
                 default:
                     return ShapeType.Polygon;
             }
-        }
-
-        private static NetTopologySuite.Geometries.Geometry ToNts(mpnGeometry geometry)
-        {
-            switch (geometry)
-            {
-                case null:
-                    return null;
-                case mpnPoint p:
-                    return Factory.CreatePoint(ToCoordinate(p));
-                case mpnMultiPoint points:
-                    return Factory.CreateMultiPointFromCoords(points.Select(ToCoordinate).ToArray());
-                case mpnLineSegment segment:
-                    return Factory.CreateLineString(new[] { ToCoordinate(segment.A), ToCoordinate(segment.B) });
-                case mpnLineString line:
-                    return Factory.CreateLineString(line.Select(ToCoordinate).ToArray());
-                case mpnCurve curve:
-                    return Factory.CreateMultiLineString(curve.GetLineStrings().Select(l => Factory.CreateLineString(l.Select(ToCoordinate).ToArray())).ToArray());
-                case mpnPolygon polygon:
-                    return ToPolygon(polygon);
-                case mpnRegion region:
-                    return Factory.CreateMultiPolygon(region.GetPolygons().Select(ToPolygon).ToArray());
-                default:
-                    throw new NotSupportedException(geometry.GetType().Name);
-            }
-        }
-
-        private static Polygon ToPolygon(mpnPolygon polygon)
-        {
-            return Factory.CreatePolygon(ToRing(polygon.Shell), polygon.Holes.Select(ToRing).ToArray());
-        }
-
-        private static LinearRing ToRing(mpnLinearRing ring)
-        {
-            return Factory.CreateLinearRing(ring.Select(ToCoordinate).ToArray());
-        }
-
-        private static Coordinate ToCoordinate(mpnPoint point)
-        {
-            return new Coordinate(point.X, point.Y);
         }
     }
 }

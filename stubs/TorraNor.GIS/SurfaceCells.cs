@@ -18,15 +18,14 @@ namespace TorraNor.GIS.Data
 
     public abstract partial class mpnGISSurfaceFeatureSet
     {
-        private const double MetersPerDegree = 6371008.8 * Math.PI / 180;
         private Dictionary<(int, int), mpnGISFeature> _cells;
         private int _cellsIndexed = -1;
 
         /// <summary>Cell height in degrees of latitude.</summary>
-        private double CellHeight => CellSize / MetersPerDegree;
+        internal double CellHeight => CellSize / mpnGeometry.MetersPerDegree;
 
         /// <summary>Cell width in degrees of longitude, at the middle latitude of the constraint.</summary>
-        private double CellWidth => CellHeight / Math.Cos((Constraint.Extent.MinY + Constraint.Extent.MaxY) / 2 * Math.PI / 180);
+        internal double CellWidth => CellHeight / Math.Cos((Constraint.Extent.MinY + Constraint.Extent.MaxY) / 2 * Math.PI / 180);
 
         public int NumXCells => (int)Math.Ceiling(Constraint.Extent.XSpan / CellWidth - 1e-9);
         public int NumYCells => (int)Math.Ceiling(Constraint.Extent.YSpan / CellHeight - 1e-9);
@@ -72,7 +71,7 @@ namespace TorraNor.GIS.Data
                 if (!(FeatureSet is mpnGISSurfaceFeatureSet surface) || Geometry == null)
                     return mpnSurfaceCellType.InField;
                 mpnPoint centre = Geometry.Centroid;
-                return surface.Constraint.Nts.Covers(new Point(centre.X, centre.Y)) ? mpnSurfaceCellType.InField : mpnSurfaceCellType.OutOfField;
+                return surface.Constraint.Nts.Covers(centre.Nts) ? mpnSurfaceCellType.InField : mpnSurfaceCellType.OutOfField;
             }
         }
     }

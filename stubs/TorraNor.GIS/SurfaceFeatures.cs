@@ -1,6 +1,5 @@
 // Stand-in for the LandeFen host: TorraNor.GIS.Data, a surface's cell as the writers take it by column and row (mpnGISSurfaceFeature), the extent of a feature set, attributes added to a set that has features, and the selection of attributes.
 using System;
-using System.Linq;
 using TorraNor.Geometry;
 
 namespace TorraNor.GIS.Data
@@ -16,7 +15,6 @@ namespace TorraNor.GIS.Data
         }
 
         public mpnSurfaceCellType CellType => _cell.CellType;
-        public mpnGeometry Geometry => _cell.Geometry;
         public object this[string name] => _cell[name];
 
         /// <summary>The cell a surface gives by column and row; null where it has none.</summary>
@@ -54,13 +52,6 @@ namespace TorraNor.GIS.Data
         public mpnGISFeatureAttribute Add(string name)
         {
             return Add(name, null, 0, 0);
-        }
-
-        /// <summary>Clears the selection of attributes.</summary>
-        public void PopSelected()
-        {
-            foreach (mpnGISFeatureAttribute attribute in this.Where(a => a.Selected))
-                attribute.Selected = false;
         }
     }
 }

@@ -17,12 +17,14 @@ namespace TorraNor.Geometry
         MultiPolygon
     }
 
-    public abstract class mpnGeometry
+    public abstract partial class mpnGeometry
     {
         /// <summary>Square meters: holes smaller than this are left out of a region.</summary>
         public const double MinRegionResultM2 = 1.0;
 
         internal const double EarthRadiusMeters = 6371008.8;
+        /// <summary>Meters along a meridian per degree of latitude.</summary>
+        internal const double MetersPerDegree = EarthRadiusMeters * Math.PI / 180;
         private const double SquareMetersPerAcre = 4046.8564224;
         internal static readonly GeometryFactory Factory = new GeometryFactory();
         private NetTopologySuite.Geometries.Geometry _nts;
@@ -47,13 +49,13 @@ namespace TorraNor.Geometry
         /// <summary>Well-known text.</summary>
         public string AsText() => Nts.AsText();
 
-        /// <summary>Meters between the nearest points of the two geometries (haversine).</summary>
         /// <summary>Whether the geometries have a point in common.</summary>
         public bool Intersects(mpnGeometry other)
         {
             return Nts.Intersects(other.Nts);
         }
 
+        /// <summary>Meters between the nearest points of the two geometries (haversine).</summary>
         public double Distance(mpnGeometry other)
         {
             Coordinate[] nearest = NetTopologySuite.Operation.Distance.DistanceOp.NearestPoints(Nts, other.Nts);
@@ -74,8 +76,7 @@ namespace TorraNor.Geometry
 
         internal static double SquareMeters(NetTopologySuite.Geometries.Geometry g)
         {
-            double metersPerDegree = EarthRadiusMeters * Math.PI / 180;
-            return g.IsEmpty ? 0d : g.Area * metersPerDegree * metersPerDegree * Math.Cos(g.Centroid.Y * Math.PI / 180);
+            return g.IsEmpty ? 0d : g.Area * MetersPerDegree * MetersPerDegree * Math.Cos(g.Centroid.Y * Math.PI / 180);
         }
 
         internal static mpnGeometry FromNts(NetTopologySuite.Geometries.Geometry g)
@@ -189,13 +190,5 @@ namespace TorraNor.Geometry
 
         /// <summary>The extent as a polygon.</summary>
         public mpnGeometry Geometry => mpnGeometry.CreatePolygon(new[] { new mpnPoint(MinX, MinY), new mpnPoint(MaxX, MinY), new mpnPoint(MaxX, MaxY), new mpnPoint(MinX, MaxY) }, false);
-    }
-
-    public static class mpnGeometryExtensions
-    {
-        public static IEnumerable<T> ToEnumerable<T>(this T item)
-        {
-            yield return item;
-        }
     }
 }

@@ -21,7 +21,7 @@ namespace TorraNor.Geometry
                     continue;
                 }
                 Coordinate[] nearest = DistanceOp.NearestPoints(combined, polygon.Nts);
-                double halfWidthDegrees = bridgeWidthMeters / 2 / (EarthRadiusMeters * System.Math.PI / 180);
+                double halfWidthDegrees = bridgeWidthMeters / 2 / MetersPerDegree;
                 NetTopologySuite.Geometries.Geometry bridge = Factory.CreateLineString(nearest).Buffer(halfWidthDegrees);
                 combined = combined.Union(polygon.Nts).Union(bridge);
             }

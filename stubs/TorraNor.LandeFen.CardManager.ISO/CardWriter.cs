@@ -101,12 +101,6 @@ namespace TorraNor.LandeFen.CardManager.ISO
             Export = export ?? new Export();
         }
 
-        public ISOCardExporter(string outputPath, ISOCompatibility compatibility, Export export = null)
-            : this(outputPath, export)
-        {
-            Compatibility = compatibility;
-        }
-
         public string OutputPath { get; }
         public ISOCompatibility Compatibility { get; set; }
         public Export Export { get; }
@@ -137,7 +131,7 @@ namespace TorraNor.LandeFen.CardManager.ISO
                     foreach (Field field in farm.Fields)
                     {
                         fieldFarms[field.Key] = (grower, farm);
-                        double area = field.BoundaryGeometry == null ? 0 : field.BoundaryGeometry.Acres * 4046.8564224;
+                        double area = field.BoundaryGeometry == null ? 0 : mpnGeometry.SquareMeters(field.BoundaryGeometry.Nts);
                         root.Add(new XElement("PFD", new XAttribute("A", Id("PFD", field.Key)), new XAttribute("C", field.Name), new XAttribute("D", (long)Math.Round(area)),
                             new XAttribute("E", Id("CTR", grower.Key)), new XAttribute("F", Id("FRM", farm.Key)), Polygons(field.BoundaryGeometry, 1)));
                     }

@@ -390,16 +390,11 @@ namespace TorraNor.LandeFen.CardManager.ISO.TaskData
         }
     }
 
-    /// <summary>TIM D, in order: planned (1), preliminary (2), effective (4), ineffective (5), repair (6), clearing (7), powered down (8).</summary>
+    /// <summary>TIM D: A3 is effective (4), the time in work; the other types (planned 1, preliminary 2, ineffective 5, repair 6, clearing 7,
+    /// powered down 8) are kept as their numbers.</summary>
     public enum TimeType
     {
-        A1 = 1,
-        A2 = 2,
         A3 = 4,
-        A4 = 5,
-        A5 = 6,
-        A6 = 7,
-        A7 = 8,
     }
 
     /// <summary>A TIM: start, type, its position (PTN) and data log values (DLV); in a time log's header the values with no B are logged in the binary file.</summary>

@@ -93,7 +93,7 @@ namespace TorraNor.LandeFen.CardManager
         /// <summary>The grower, farm and field of the file's properties.</summary>
         protected mpnCardField CreateFieldFromGFFProperties()
         {
-            return new mpnCardField { Grower = Grower, Farm = Farm, Field = Field };
+            return CreateField(Grower, Farm, Field);
         }
 
         /// <summary>The grower of that name in the resources, added the first time.</summary>

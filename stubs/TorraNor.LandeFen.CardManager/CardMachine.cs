@@ -122,12 +122,6 @@ namespace TorraNor.LandeFen.CardManager
 
         internal IEnumerable<mpnCardComponent> SelfAndDescendants => new[] { this }.Concat(ChildComponents.SelectMany(c => c.SelfAndDescendants));
 
-        /// <summary>The machine's component of that code, added the first time.</summary>
-        public static mpnCardComponent GetComponent(mpnCardMachine machine, string name, string code)
-        {
-            return GetOrAdd(machine, name, code);
-        }
-
         /// <summary>The component of that code on the machine, or a section of that code on the component, added the first time.</summary>
         public static mpnCardComponent GetComponent(mpnFieldOpResource parent, string name, string code, double width, double lateralOffset, double inlineOffset, double verticalOffset, bool isFixed, object tag)
         {
@@ -135,6 +129,7 @@ namespace TorraNor.LandeFen.CardManager
             component.Width = width;
             component.LateralOffset = lateralOffset;
             component.InlineOffset = inlineOffset;
+            component.VerticalOffset = verticalOffset;
             component.Tag = tag;
             return component;
         }

@@ -107,15 +107,7 @@ namespace TorraNor.LandeFen.CardManager
         {
             if (!Directory.Exists(folder))
                 return Enumerable.Empty<string>();
-
-            var options = new EnumerationOptions
-            {
-                RecurseSubdirectories = searchOption == SearchOption.AllDirectories,
-                IgnoreInaccessible = true,
-                MatchCasing = MatchCasing.CaseInsensitive,
-                AttributesToSkip = FileAttributes.Hidden | FileAttributes.System,
-            };
-            return Directory.EnumerateFiles(folder, searchPattern, options).OrderBy(f => f, StringComparer.Ordinal);
+            return Directory.EnumerateFiles(folder, searchPattern, ValidEntryOptions(searchOption)).OrderBy(f => f, StringComparer.Ordinal);
         }
 
         /// <summary>The folders under a folder that match the pattern, without hidden or system folders and unreadable ones.</summary>
@@ -123,15 +115,18 @@ namespace TorraNor.LandeFen.CardManager
         {
             if (!Directory.Exists(folder))
                 return Enumerable.Empty<string>();
+            return Directory.EnumerateDirectories(folder, searchPattern, ValidEntryOptions(searchOption)).OrderBy(f => f, StringComparer.Ordinal);
+        }
 
-            var options = new EnumerationOptions
+        private static EnumerationOptions ValidEntryOptions(SearchOption searchOption)
+        {
+            return new EnumerationOptions
             {
                 RecurseSubdirectories = searchOption == SearchOption.AllDirectories,
                 IgnoreInaccessible = true,
                 MatchCasing = MatchCasing.CaseInsensitive,
                 AttributesToSkip = FileAttributes.Hidden | FileAttributes.System,
             };
-            return Directory.EnumerateDirectories(folder, searchPattern, options).OrderBy(f => f, StringComparer.Ordinal);
         }
 
         /// <summary>The folders of the card that hold its data: the card folder itself, where a reader looks no further.</summary>
@@ -288,7 +283,6 @@ namespace TorraNor.LandeFen.CardManager
     {
         public mpnFieldOpsCardFileReadResult(mpnFieldOpsCardReader reader, mpnCardFile cardFile, mpnFieldOps fieldOps, IEnumerable<mpnFieldOpsCardFileReadError> errors)
         {
-            Reader = reader;
             CardFile = cardFile;
             FieldOps = fieldOps;
             Errors = errors.ToList();
@@ -300,7 +294,6 @@ namespace TorraNor.LandeFen.CardManager
         {
         }
 
-        public mpnFieldOpsCardReader Reader { get; }
         public mpnCardFile CardFile { get; }
         public mpnFieldOps FieldOps { get; }
         public List<mpnFieldOpsCardFileReadError> Errors { get; }
@@ -354,12 +347,11 @@ namespace TorraNor.LandeFen.CardManager
 
     public class mpnArchiveResult
     {
+        /// <summary>A result of archiving into the archive; the reader adds the archive sets it fills.</summary>
         public mpnArchiveResult(ArchiveDataSet archive)
         {
-            Archive = archive;
         }
 
-        public ArchiveDataSet Archive { get; }
         public mpnArchiveSets ArchiveSets { get; } = new mpnArchiveSets();
 
         /// <summary>Adds a message to the archive set of that key in the archive.</summary>
@@ -377,11 +369,8 @@ namespace TorraNor.LandeFen.CardManager
         }
     }
 
-    public class mpnArchiveSets : List<ArchiveDataSet.ArchiveSetRow>
+    /// <summary>The archive sets of an archive result: a list of archive sets under the name the result gives it.</summary>
+    public class mpnArchiveSets : mpnArchiveSetList
     {
-        public ArchiveDataSet.ArchiveSetRow FindLastByTaskNameAndSeason(string taskName, string season)
-        {
-            return this.LastOrDefault(set => set.TaskName == taskName && set.Season == season);
-        }
     }
 }

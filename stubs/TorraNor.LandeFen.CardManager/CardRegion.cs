@@ -1,4 +1,5 @@
-// Stand-in for the LandeFen host: TorraNor.LandeFen.CardManager card regions, the op regions a card file reader fills site by site.
+// Stand-in for the LandeFen host: TorraNor.LandeFen.CardManager card regions, the op regions a card file reader fills site by site,
+// and the card resources (components, containers, products, sensors) behind an op region's uses, and finding uses by them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,14 +32,14 @@ namespace TorraNor.LandeFen.CardManager
             }
         }
 
-        /// <summary>The region of that key, made with a new op region in the field op the first time.</summary>
+        /// <summary>The region of that key, made with a new op region in the field op the first time (the index and field are not kept).</summary>
         public mpnCardRegion GetRegion(string key, int index, string taskName, object field = null)
         {
             if (!_regions.TryGetValue(key, out mpnCardRegion region))
             {
                 var opRegion = new mpnOpRegionRow(key, taskName);
                 _fieldOp.OpRegions.Add(opRegion);
-                region = new mpnCardRegion(opRegion) { CardField = field };
+                region = new mpnCardRegion(opRegion);
                 _regions.Add(key, region);
             }
             return region;
@@ -65,8 +66,6 @@ namespace TorraNor.LandeFen.CardManager
         public mpnFCDSites FCDSites => OpRegionRow.FCD;
         /// <summary>The op region's sensor values by their site column.</summary>
         public Dictionary<int, mpnSensorValueRow> SensorValues { get; } = new Dictionary<int, mpnSensorValueRow>();
-        /// <summary>The grower, farm and field the region was logged in, or null.</summary>
-        public object CardField { get; set; }
         /// <summary>The running statistics of each sensor value column.</summary>
         public mpnStatsCollection StatsCollection { get; } = new mpnStatsCollection();
 
@@ -162,13 +161,13 @@ namespace TorraNor.LandeFen.CardManager
                 site.EngagedComponents.Remove(use);
         }
 
-        /// <summary>Sets the product use's rate (the area-weighted average of its sensor, times the factor), area and quantity.</summary>
-        /// <summary>As the five-argument form, with factor 1; the area unit is that of the sites (square centimeters).</summary>
+        /// <summary>As the five-argument form, with factor 1; the area unit (in TorraNor.UOM's enumeration) is that of the sites (square centimeters).</summary>
         public void SetProductUseValues(mpnCardProduct product, bool allSectionsInline, bool isMix, TorraNor.UOM.mpnUnits areaUnit)
         {
             SetProductUseValues(product, allSectionsInline, isMix, mpnUnits.Custom, 1d);
         }
 
+        /// <summary>Sets the product use's rate (the area-weighted average of its sensor, times the factor), area and quantity.</summary>
         public void SetProductUseValues(mpnCardProduct product, bool allSectionsInline, bool isMix, mpnUnits applicationUnit, double factor)
         {
             mpnProductUseRow productUse = OpRegionRow.ProductUses.FirstOrDefault(p => p.Resource == product);
@@ -214,7 +213,6 @@ namespace TorraNor.LandeFen.CardManager
             return OpRegionRow.SensorValues.FirstOrDefault(sv => sv.FCDIndex == index);
         }
 
-        /// <summary>Heading in degrees from the last site to the newest one.</summary>
         /// <summary>Heading in degrees from the last site to the position.</summary>
         public double GetHeadingFromPreviousSite(double latitude, double longitude)
         {
@@ -225,16 +223,13 @@ namespace TorraNor.LandeFen.CardManager
             return (Math.Atan2(Math.Sin(dLon) * Math.Cos(lat2), Math.Cos(lat1) * Math.Sin(lat2) - Math.Sin(lat1) * Math.Cos(lat2) * Math.Cos(dLon)) * 180 / Math.PI + 360) % 360;
         }
 
+        /// <summary>Heading in degrees from the last site to the newest one.</summary>
         public double GetHeadingFromPreviousSite()
         {
-            if (!_hasLastSite || FCDSites.Count == 0)
+            if (FCDSites.Count == 0)
                 return 0d;
             mpnFCDSites.FCDSite site = FCDSites[FCDSites.Count - 1];
-            double lat1 = ToRadians(LastLatitude), lat2 = ToRadians(site.Latitude);
-            double dLon = ToRadians(site.Longitude - LastLongitude);
-            double y = Math.Sin(dLon) * Math.Cos(lat2);
-            double x = Math.Cos(lat1) * Math.Sin(lat2) - Math.Sin(lat1) * Math.Cos(lat2) * Math.Cos(dLon);
-            return (Math.Atan2(y, x) * 180 / Math.PI + 360) % 360;
+            return GetHeadingFromPreviousSite(site.Latitude, site.Longitude);
         }
 
         /// <summary>Great-circle distance in centimeters from the last site.</summary>
@@ -302,7 +297,7 @@ namespace TorraNor.LandeFen.CardManager
         }
     }
 
-    /// <summary>The card resources behind an op region's uses.</summary>
+    /// <summary>The card resources behind an op region's uses, and finding uses by them.</summary>
     public static class mpnCardUseExtensions
     {
         public static mpnCardProduct CardProduct(this mpnProductUseRow use)
@@ -325,10 +320,33 @@ namespace TorraNor.LandeFen.CardManager
             return row?.Resource as mpnCardSensorValue;
         }
 
+        public static mpnCardSensor CardSensor(this mpnSensorUseRow use)
+        {
+            return use?.Resource as mpnCardSensor;
+        }
+
         /// <summary>The use of the first sensor that matches.</summary>
         public static mpnSensorUseRow FindByResource(this List<mpnSensorUseRow> uses, Func<mpnCardSensor, bool> match)
         {
             return uses.FirstOrDefault(u => u.Resource is mpnCardSensor sensor && match(sensor));
+        }
+
+        /// <summary>The use of the first component that matches.</summary>
+        public static mpnComponentUseRow FindByResource(this List<mpnComponentUseRow> uses, Func<mpnCardComponent, bool> match)
+        {
+            return uses.FirstOrDefault(u => u.Resource is mpnCardComponent component && match(component));
+        }
+
+        /// <summary>The use of the first product that matches.</summary>
+        public static mpnProductUseRow FindByResource(this List<mpnProductUseRow> uses, Func<mpnCardProduct, bool> match)
+        {
+            return uses.FirstOrDefault(u => u.Resource is mpnCardProduct product && match(product));
+        }
+
+        /// <summary>The uses of the products that match.</summary>
+        public static IEnumerable<mpnProductUseRow> AllByResource(this List<mpnProductUseRow> uses, Func<mpnCardProduct, bool> match)
+        {
+            return uses.Where(u => u.Resource is mpnCardProduct product && match(product)).ToList();
         }
     }
 }

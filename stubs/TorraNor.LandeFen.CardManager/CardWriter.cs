@@ -1,4 +1,4 @@
-// Stand-in for the LandeFen host: TorraNor.LandeFen.CardManager card writers: the writer base class (publishing resources and prescription work items to a card through its exporter, and its helpers), its capabilities and configuration, and the work items.
+// Stand-in for the LandeFen host: TorraNor.LandeFen.CardManager card writers: the writer base class (publishing resources and prescription work items to a card through its exporter, and its helpers, such as the variety layer of a crop zone), its capabilities and configuration, and the work items.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,10 +20,9 @@ namespace TorraNor.LandeFen.CardManager
             Name,
             /// <summary>"Field - Crop zone".</summary>
             Product,
-            /// <summary>"Field - Crop zone".</summary>
-            ProductName,
             /// <summary>The field's name.</summary>
             FieldOnly,
+            ProductName = Product,
             FieldName = FieldOnly,
             CropOnly = Name,
             FieldDashCrop = Product,
@@ -34,19 +33,19 @@ namespace TorraNor.LandeFen.CardManager
         }
 
         protected mpnCardWriter(Guid key, ICardExporter exporter, mpnVRAWriterConfiguration configuration, mpnResourceDataSet resourceDataSet, mpnProductDataSet productDataSet, mpnCardManager manager)
+            : this(key, exporter, null, configuration, resourceDataSet, productDataSet, manager)
+        {
+        }
+
+        protected mpnCardWriter(Guid key, ICardExporter exporter, string outputPath, mpnVRAWriterConfiguration configuration, mpnResourceDataSet resourceDataSet, mpnProductDataSet productDataSet, mpnCardManager manager)
         {
             Key = key;
             Exporter = exporter;
+            _outputPath = outputPath;
             Configuration = configuration ?? new mpnVRAWriterConfiguration();
             ResourceDataSet = resourceDataSet ?? new mpnResourceDataSet();
             ProductDataSet = productDataSet ?? new mpnProductDataSet();
             CardManager = manager;
-        }
-
-        protected mpnCardWriter(Guid key, ICardExporter exporter, string outputPath, mpnVRAWriterConfiguration configuration, mpnResourceDataSet resourceDataSet, mpnProductDataSet productDataSet, mpnCardManager manager)
-            : this(key, exporter, configuration, resourceDataSet, productDataSet, manager)
-        {
-            _outputPath = outputPath;
         }
 
         /// <summary>A writer without an exporter: it writes the card itself.</summary>
@@ -126,10 +125,26 @@ namespace TorraNor.LandeFen.CardManager
             return resources.Layer.FirstOrDefault(l => l.DomainKey == domainKey && l.GISFeatureSet != null && l.GISFeatureSet.Attributes.Contains("Variety"));
         }
 
-        /// <summary>The crop zone's variety layer for the exporter (see <see cref="mpnCardWriterVarietyLayers.CreateVarietyLayerForExport"/>).</summary>
+        /// <summary>The crop zone's variety layer for the exporter, or null when it has none: the crop zone's layer with a "Variety" column,
+        /// its variety names turned into the keys of the crop's products of those names; zones of a variety not in the products are left out with a warning.</summary>
         protected VarietyLayer CreateVarietyLayerForExport(mpnResourceDataSet.CropZoneRow cropZone, mpnDiagnostics diagnostics)
         {
-            return mpnCardWriterVarietyLayers.CreateVarietyLayerForExport(this, cropZone, diagnostics);
+            mpnResourceDataSet.LayerRow layer = GetVarietyLayerForDomain(cropZone.Key, ResourceDataSet);
+            if (layer == null)
+                return null;
+            var varieties = new mpnGISVectorFeatureSet();
+            varieties.Attributes.Add("Variety", typeof(string), 36, 0);
+            foreach (mpnGISFeature zone in layer.GISFeatureSet)
+            {
+                string name = zone["Variety"] as string;
+                mpnProductDataSet.ProductsRow product = ProductDataSet.Products.FirstOrDefault(p => p.Name == name && p.CropKey == cropZone.CropKey);
+                if (product == null)
+                    diagnostics.Add(mpnDiagnosticType.Warning, $"Variety '{name}' was not found in the product list", cropZone.GetContext(), nameof(CreateVarietyLayerForExport));
+                else
+                    varieties.AddFeature(zone.Geometry)["Variety"] = product.ProductKey.ToString();
+            }
+            Field field = Exporter?.Export.ResourceCatalog.GetFieldByKey(cropZone.Key);
+            return new VarietyLayer { FieldKey = cropZone.Key, Field = field, SourceFeatureSet = varieties, DesiredCellSizeInMeters = Configuration.CellSizeMeters };
         }
 
         protected bool IsSurfaceCellSizeOutOfBounds(mpnGISSurfaceFeatureSet surface)

@@ -54,12 +54,7 @@ namespace TorraNor.LandeFen.CardManager.Exporter
         /// <summary>The field of the catalog with the field's key, added with its farm and grower when not there yet.</summary>
         public Field GetOrAddField(Field field, Farm farm, Grower grower)
         {
-            Grower catalogGrower = ResourceCatalog.Growers.FirstOrDefault(g => g.Key == grower.Key);
-            if (catalogGrower == null)
-                ResourceCatalog.Growers.Add(catalogGrower = grower);
-            Farm catalogFarm = catalogGrower.Farms.FirstOrDefault(f => f.Key == farm.Key);
-            if (catalogFarm == null)
-                catalogGrower.Farms.Add(catalogFarm = farm);
+            Farm catalogFarm = GetOrAddFarm(farm, grower);
             Field catalogField = catalogFarm.Fields.FirstOrDefault(f => f.Key == field.Key);
             if (catalogField == null)
                 catalogFarm.Fields.Add(catalogField = field);

@@ -19,7 +19,6 @@ namespace TorraNor.Resource.Interfaces.Domains
     public interface ImpnDomain
     {
         Guid Key { get; }
-        string Name { get; }
         TorraNor.Resource.Interfaces.mpnResourceType ResourceType { get; }
         /// <summary>The domain above this one; null for a business.</summary>
         ImpnDomain Parent { get; }

@@ -14,7 +14,6 @@ namespace TorraNor.Resource.Data
         public class BusinessCropYearRow : mpnDataRow
         {
             public Guid BusinessCropYearKey { get; set; }
-            public Guid BusinessKey { get; set; }
             public int CropYear { get; set; }
         }
 

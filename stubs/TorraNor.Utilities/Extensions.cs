@@ -1,4 +1,4 @@
-// Stand-in for the LandeFen host: TorraNor.Utilities string, parse and exception helpers.
+// Stand-in for the LandeFen host: TorraNor.Utilities string, parse, sequence, dictionary and exception helpers.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -49,27 +49,6 @@ namespace TorraNor.Utilities
         public static string Right(this string text, int length)
         {
             return text.Substring(Math.Max(0, text.Length - length));
-        }
-
-        /// <summary>The path relative to this folder.</summary>
-        public static string GetRelativePath(this string folder, string path)
-        {
-            return System.IO.Path.GetRelativePath(folder, path);
-        }
-
-        public static bool IsNullOrEmpty(this string text)
-        {
-            return string.IsNullOrEmpty(text);
-        }
-
-        public static bool IsNotNullOrEmpty(this string text)
-        {
-            return !string.IsNullOrEmpty(text);
-        }
-
-        public static bool IsNotNullOrWhiteSpace(this string text)
-        {
-            return !string.IsNullOrWhiteSpace(text);
         }
 
         /// <summary>The text as a file or folder name: the characters a Windows name cannot hold are replaced by '_', or left out when <paramref name="replace"/> is false.</summary>
@@ -153,22 +132,23 @@ namespace TorraNor.Utilities
         }
     }
 
+    /// <summary>The root namespace's string extensions (<see cref="TorraNorExtensions"/>) as static calls.</summary>
     public static class mpnStringEx
     {
         public static bool IsNullOrEmpty(string text)
         {
-            return string.IsNullOrEmpty(text);
+            return text.IsNullOrEmpty();
         }
 
         public static bool IsNotNullOrEmpty(string text)
         {
-            return !string.IsNullOrEmpty(text);
+            return text.IsNotNullOrEmpty();
         }
 
         /// <summary>The first <paramref name="length"/> characters (all when fewer).</summary>
         public static string Left(string text, int length)
         {
-            return text.Length > length ? text.Substring(0, length) : text;
+            return text.Left(length);
         }
     }
 
@@ -191,7 +171,7 @@ namespace TorraNor.Utilities
 
 namespace TorraNor
 {
-    /// <summary>The host's extensions in its root namespace, as the TaskData-era ISO files call them.</summary>
+    /// <summary>The host's string extensions in its root namespace, so that code in any TorraNor namespace finds them without a using.</summary>
     public static class TorraNorExtensions
     {
         public static bool IsNullOrEmpty(this string text)

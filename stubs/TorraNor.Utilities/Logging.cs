@@ -18,11 +18,6 @@ namespace TorraNor.Utilities.Logging
 
     public static class mpnLogExtensions
     {
-        public static void Error(this ILog logger, string message, mpnLogMsgType type, Exception ex)
-        {
-            logger.Error(message, ex);
-        }
-
         public static void Info(this ILog logger, string message, mpnLogMsgType type, Exception ex)
         {
             logger.Info(message, ex);
@@ -45,7 +40,7 @@ namespace TorraNor.Utilities.Logging
 
 namespace TorraNor
 {
-    /// <summary>The host's log extension as the TaskData-era ISO files call it, from the root namespace.</summary>
+    /// <summary>The host's Error log extension, in the root namespace so that code in any TorraNor namespace finds it.</summary>
     public static class TorraNorLogExtensions
     {
         public static void Error(this ILog logger, string message, TorraNor.Utilities.Logging.mpnLogMsgType type, Exception ex)

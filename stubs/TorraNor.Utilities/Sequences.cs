@@ -1,4 +1,4 @@
-// Stand-in for the LandeFen host: its sequence and path helpers in the root namespace TorraNor, as the ADAPT card managers call them.
+// Stand-in for the LandeFen host: its sequence and path helpers in the root namespace TorraNor, so that the card managers find them without a using.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -35,8 +35,8 @@ namespace TorraNor
 
     public static class PathExtensions
     {
-        /// <summary>The path relative to the folder.</summary>
-        public static string GetRelativePath(string relativeTo, string path)
+        /// <summary>The path relative to the folder (called as PathExtensions.GetRelativePath(folder, path) and as folder.GetRelativePath(path)).</summary>
+        public static string GetRelativePath(this string relativeTo, string path)
         {
             return System.IO.Path.GetRelativePath(relativeTo, path);
         }

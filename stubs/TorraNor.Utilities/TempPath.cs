@@ -29,9 +29,7 @@ namespace TorraNor.Utilities.IO
         /// <summary>The name with each character a Windows file name cannot hold replaced by '_'.</summary>
         public static string MakeValidFilename(string name)
         {
-            foreach (char c in "\"<>|:*?\\/")
-                name = name.Replace(c, '_');
-            return name;
+            return name.AsValidFilename(true);
         }
     }
 

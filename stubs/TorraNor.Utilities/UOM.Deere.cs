@@ -1,5 +1,6 @@
 // Stand-in for the LandeFen host: TorraNor.Utilities.UOM, continued: a unit's abbreviation, the unit codes Deere and ADAPT write
-// ("m2", "prcnt", "gal1ac-1": a numerator, '1', a denominator and "-1"), and the unit extensions of texts and units.
+// ("m2", "prcnt", "gal1ac-1": a numerator, '1', a denominator and "-1"), and the unit extensions of texts and units (those of
+// values are in UOMExtensions.cs).
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
@@ -47,7 +48,5 @@ namespace TorraNor.Utilities.UOM
 
         /// <summary>The unit of this one per the other (see <see cref="mpnUOM.GetUOM(mpnUnits, mpnUnits)"/>).</summary>
         public static mpnUOM GetUOM(this mpnUnits numerator, mpnUnits denominator) => mpnUOM.GetUOM(numerator, denominator);
-
-        public static double ConvertUnits(this double value, mpnUnits from, string to) => mpnUOMConverter.ConvertUnits(value, from, to);
     }
 }

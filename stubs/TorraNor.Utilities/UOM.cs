@@ -125,7 +125,6 @@ namespace TorraNor.Utilities.UOM
         METERS = Meters,
         CENTIMETERS = Centimeters,
         Centimeter = Centimeters,
-        SqrMeter = SquareMeters,
         MassMetricTonnes = MetricTons,
         Area_ha = Hectares,
         VolumeMetric = Liter,

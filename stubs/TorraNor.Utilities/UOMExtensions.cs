@@ -13,6 +13,11 @@ namespace TorraNor.Utilities.UOM
             return mpnUOMConverter.ConvertUnits(value, from, to);
         }
 
+        public static double ConvertUnits(this double value, mpnUnits from, string to)
+        {
+            return mpnUOMConverter.ConvertUnits(value, from, to);
+        }
+
         /// <summary>An area in acres, the unit the program reports areas in (as a field's ReportedAcres), in another area unit.</summary>
         public static double ConvertUnits(this double acres, mpnUnits to)
         {

@@ -5,12 +5,6 @@ namespace TorraNor.Utilities.Xml
 {
     public static class mpnXmlDocUtils
     {
-        /// <summary>The attribute's value, or <paramref name="defaultValue"/> when the element has none.</summary>
-        public static string GetAttributeValue(XmlElement element, string name, string defaultValue)
-        {
-            return element != null && element.HasAttribute(name) ? element.GetAttribute(name) : defaultValue;
-        }
-
         /// <summary>The attribute's value, or <paramref name="defaultValue"/> when the node has none.</summary>
         public static string GetAttributeValue(XmlNode node, string name, string defaultValue)
         {

@@ -52,7 +52,7 @@ namespace TorraNor.LandeFen.CardManagers.Raven
             }
         }
 
-        private mpnCardFiles GetFileList(string rootFolder, bool breakOnAny)
+        protected override mpnCardFiles GetFileList(string rootFolder, bool breakOnAny)
         {
             mpnCardFiles files = new mpnCardFiles();
             files.PropertyDefinitions.AddPropertyDefinition(GrowerPropertyName, typeof(string), 25);
