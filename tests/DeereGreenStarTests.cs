@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using JohnDeere.CommonDataFramework.Plugins.Protobuf.GS4_4600Plugin;
 using JohnDeere.EIC.Models.RCD;
 using JohnDeere.EIC.Models.RCD.Setup;
@@ -61,6 +62,29 @@ namespace TorraNor.LandeFen.Tests
             mpnOpRegionRow[] modules = Regions("Deere GS3 Cotton Harvest", "DeereGS3");
             Assert.Equal(new[] { "M001", "M002", "M003" }, modules.Select(r => Property(r, "ModuleID")));
             Assert.Equal(new[] { 8, 7, 5 }, modules.Select(r => r.FCD.Count));
+        }
+
+        [Fact]
+        public void ForageMoistureAndLengthOfCutKeepTheirOwnColumns()
+        {
+            // The grain log of Bottom as a forage harvester's (its machine type) with a length of cut of 0.019 m beside the moisture.
+            string card = Cards.Copy("DeereGS2");
+            string log = Path.Combine(card, "RCD", "Harvest_Bottom");
+            File.WriteAllText(log + ".fdl", File.ReadAllText(log + ".fdl").Replace("D8DCE5B0-CC8D-4C34-AFAC-27D93793BD86", "99EDF0E0-4ABB-42D3-9798-327439A39C38"));
+            JsonNode fdd = JsonNode.Parse(File.ReadAllText(log + ".fdd"));
+            foreach (JsonNode block in fdd["blocks"].AsArray())
+            {
+                block["operations"][0]["meters"].AsArray().Add(JsonNode.Parse("{ \"id\": 3, \"sections\": [1], \"measured\": { \"representation\": \"vrLengthOfCut\", \"unit\": \"m\", \"column\": \"cut\" } }"));
+                foreach (JsonNode record in block["records"].AsArray())
+                    record["values"]["cut"] = 0.019;
+            }
+            File.WriteAllText(log + ".fdd", fdd.ToJsonString());
+
+            mpnOpRegionRow load = Cards.Read(Cards.Manager("Deere GS2 Forage Harvest").GetFieldOpsCardReader(card)).SelectMany(f => f.OpRegions).First();
+            mpnSensorValueRow moisture = load.SensorValues.Single(v => v.Name == "Moisture");
+            mpnSensorValueRow lengthOfCut = load.SensorValues.Single(v => v.Name == "LengthOfCut");
+            Assert.Equal((17.5, 1.9), (load.FCD[0][moisture.FCDIndex], load.FCD[0][lengthOfCut.FCDIndex]));
+            Assert.Equal((17.81, 1.9), (Math.Round(moisture.Value, 6), Math.Round(lengthOfCut.Value, 6)));
         }
 
         [Fact]

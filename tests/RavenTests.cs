@@ -49,6 +49,20 @@ namespace TorraNor.LandeFen.Tests
         }
 
         [Fact]
+        public void GrainRowsLoggedEvery2sLast2s()
+        {
+            string card = Cards.Copy("RavenGrain");
+            string tab = Path.Combine(card, "Harvest1", "Harvest1.tab");
+            File.WriteAllLines(tab, File.ReadAllLines(tab).Take(3).Select((row, i) => row.Replace($"14:30:0{i}", $"14:30:0{2 * i}")));
+            mpnOpRegionRow region = Assert.Single(Assert.Single(Cards.Read(Cards.Manager(Grain).GetFieldOpsCardReader(card))).OpRegions);
+
+            // At 2 m/s: the first row has no row before it and keeps 1 s.
+            Assert.Equal(new double[] { 1, 2, 2 }, region.FCD.Select(s => s.Duration));
+            Assert.Equal(new double[] { 200, 400, 400 }, region.FCD.Select(s => s.Distance));
+            Assert.Equal(914.4 * 1000 / 1e4 / 4046.8564224, region.Acres, 6);
+        }
+
+        [Fact]
         public void ArchiveCopiesEachDataFileWithItsAdvancedXmlOnce()
         {
             Assert.Equal((2, 0), Cards.ArchiveTwice(Cards.Manager(Applied).GetFieldOpsCardReader(Cards.Copy("RavenApplied")), Directory.CreateTempSubdirectory().FullName));

@@ -57,6 +57,8 @@ namespace TorraNor.LandeFen.Tests
             mpnFieldOpRow application = results.SelectMany(r => r.FieldOps).Single(f => f.Name == "Application");
             Assert.Equal(new[] { "UAN 28", "Potash" }, application.OpRegions.Select(r => r.ProductUses.Single().Name));
             Assert.Equal(new[] { 15d, 100d }, application.OpRegions.Select(r => Math.Round(r.ProductUses.Single().SrcRate)));
+            // The rates are gal/ac and lb/ac: the quantity is the rate times the acres, not the hectares.
+            Assert.All(application.OpRegions.Select(r => r.ProductUses.Single()), p => Assert.Equal(p.SrcRate * p.Acres, p.SrcQuantity, 9));
             Assert.Equal(new[] { "Implement", "Left", "Right" }, application.OpRegions[0].ComponentUses.Select(c => c.Name));
             Assert.Equal(5, application.OpRegions[0].FCD.Count(s => s.Mappable));
         }

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Xml.Linq;
 using TorraNor.Geometry;
 using TorraNor.GIS.Data;
@@ -64,6 +65,21 @@ namespace TorraNor.LandeFen.Tests
             Assert.Equal(setup.Resources.Field[0].Boundary.Geometry.Acres, zones.Sum(f => f.Geometry.Acres), 6);
             Assert.Equal("Jones", mpnShapefileReader.ReadIntoGISVectorFeatureSet(Path.Combine(rx, "North 40 - Corn 2025_Boundary.shp")).Single()["Grower"]);
             Assert.Contains(diagnostics, d => d.Type == mpnDiagnosticType.Warning && d.Message.Contains("'Starter' has no rate unit"));
+        }
+
+        [Fact]
+        public void ShapefileWritersWriteEachFieldsBoundaryOnceWhateverItsPrescriptions()
+        {
+            // setup.json with a second prescription on Bottom: a work item more on the field.
+            JsonNode json = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "Setup", "setup.json")));
+            JsonNode second = json["prescriptions"][1].DeepClone();
+            second["name"] = "Bottom starter 2";
+            json["prescriptions"].AsArray().Add(second);
+            string file = Path.Combine(Directory.CreateDirectory(Cards.NewFolder()).FullName, "setup.json");
+            File.WriteAllText(file, json.ToJsonString());
+            var (folder, _) = Write("AgLeader Shapefile", Setup.Load(file));
+
+            Assert.Equal(new[] { "Bottom_Boundary.shp", "North 40 - Corn 2025_Boundary.shp" }, Directory.GetFiles(folder, "*_Boundary*.shp").Select(Path.GetFileName).Order());
         }
 
         [Theory]

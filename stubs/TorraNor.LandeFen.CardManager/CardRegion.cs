@@ -121,10 +121,10 @@ namespace TorraNor.LandeFen.CardManager
                     sensorUse.SensorValues.Add(valueRow);
                     valueRow.SensorUse = sensorUse;
 
-                    // A sensor that fills a container measures the flow, one that does not adjusts it.
+                    // A sensor that fills a container measures the flow, one that does not adjusts it; a moisture sensor is the adjustment where there is one.
                     if (sensor.Container != null && FlowIndex < 0)
                         FlowIndex = valueRow.FCDIndex;
-                    else if (sensor.Container == null && AdjustmentIndex < 0)
+                    else if (sensor.Container == null && (AdjustmentIndex < 0 || sensor.Classification?.Contains("Moisture") == true))
                         AdjustmentIndex = valueRow.FCDIndex;
                 }
             }
@@ -167,7 +167,8 @@ namespace TorraNor.LandeFen.CardManager
             SetProductUseValues(product, allSectionsInline, isMix, mpnUnits.Custom, 1d);
         }
 
-        /// <summary>Sets the product use's rate (the area-weighted average of its sensor, times the factor), area and quantity.</summary>
+        /// <summary>Sets the product use's rate (the area-weighted average of its sensor, times the factor), area and quantity (the rate times
+        /// the area in the area unit of the sensor's rate; in hectares where the rate is not per area).</summary>
         public void SetProductUseValues(mpnCardProduct product, bool allSectionsInline, bool isMix, mpnUnits applicationUnit, double factor)
         {
             mpnProductUseRow productUse = OpRegionRow.ProductUses.FirstOrDefault(p => p.Resource == product);
@@ -186,7 +187,8 @@ namespace TorraNor.LandeFen.CardManager
             productUse.SrcRate = stats.WeightedAverage * factor;
             productUse.SrcArea = mpnUOMConverter.ConvertUnits(stats.Weight, mpnUnits.SquareCentimeters, mpnUnits.Hectares);
             productUse.SrcAreaUnit = "ha";
-            productUse.SrcQuantity = productUse.SrcRate * productUse.SrcArea;
+            mpnUnits rateArea = mpnUOM.GetUOM(((mpnCardSensorValue)values[0].Resource).Sensor.Unit).Denominator;
+            productUse.SrcQuantity = productUse.SrcRate * mpnUOMConverter.ConvertUnits(stats.Weight, mpnUnits.SquareCentimeters, mpnUOMConverter.GetDimensionName(rateArea) == "area" ? rateArea : mpnUnits.Hectares);
             productUse.Acres = mpnUOMConverter.ConvertUnits(stats.Weight, mpnUnits.SquareCentimeters, mpnUnits.Acres);
         }
 

@@ -1,5 +1,6 @@
 // Stand-in for the LandeFen host: TorraNor.LandeFen.CardManager.Exporter.ShapefileExporter, the exporter of the shapefile card writers: it writes an export's prescriptions and field boundaries as shapefiles (through mpnShapefileWriter).
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using TorraNor.GIS.Data;
@@ -12,6 +13,8 @@ namespace TorraNor.LandeFen.CardManager.Exporter
     public class ShapefileExporter : ICardExporter
     {
         private readonly mpnUniqueNameFactory _fileNames = new mpnUniqueNameFactory(int.MaxValue);
+        /// <summary>The fields whose boundary was written: each once, however many work items are executed.</summary>
+        private readonly HashSet<Guid> _boundariesWritten = new HashSet<Guid>();
 
         public ShapefileExporter(string outputPath, Export export = null)
         {
@@ -38,7 +41,7 @@ namespace TorraNor.LandeFen.CardManager.Exporter
             {
                 foreach (Farm farm in grower.Farms)
                 {
-                    foreach (Field field in farm.Fields.Where(f => f.BoundaryGeometry != null))
+                    foreach (Field field in farm.Fields.Where(f => f.BoundaryGeometry != null && _boundariesWritten.Add(f.Key)))
                         WriteBoundary(grower, farm, field);
                 }
             }

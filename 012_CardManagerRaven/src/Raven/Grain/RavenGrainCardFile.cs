@@ -94,7 +94,7 @@ namespace TorraNor.LandeFen.CardManagers.Raven
                     double elevationMultiplier = mpnUOMConverter.ConvertUnits(1.0, "m", "cm");
                     Dictionary<double, int> uniqueUTCs = new Dictionary<double, int>();
                     DateTime lastTime = DateTime.MinValue;
-                    int numSites = -1;
+                    int numSites = 0;
                     foreach (TabFileRow row in implement.GetSitesForRegion(avpRegion.SegmentID))
                     {
                         if (row.LegacyOpRegionKey == "\u001a" || row.LegacyOpRegionKey == "")
