@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using Lanvolio.Shapefile.Net;
 using TorraNor.FieldOps;
 using TorraNor.FieldOps.FCD;
 using TorraNor.LandeFen.CardManager;
@@ -31,6 +33,17 @@ namespace TorraNor.LandeFen.Tests
         }
 
         [Fact]
+        public void HarvestGivesTheLastSiteItsPositionOnAShapefileWrittenNewestFirst()
+        {
+            string source = Cards.Copy("DeereFieldOps"), card = Directory.CreateTempSubdirectory().FullName;
+            File.Copy(Path.Combine(source, "Harvest-Deere-Metadata.json"), Path.Combine(card, "Harvest-Deere-Metadata.json"));
+            using (var shapefile = new Shapefile(Path.Combine(source, "Harvest.shp")))
+                Shapefile.Write(Path.Combine(card, "Harvest.shp"), shapefile.Reverse().Select((f, i) => Shapefile.Feature.Create(shapefile.Attributes, i, f.ToList(), f.Shape)).ToList(), shapefile.Attributes);
+            mpnFCDSites.FCDSite last = Assert.Single(Cards.Read(Cards.Manager(Harvest).GetFieldOpsCardReader(card))).OpRegions.Last().FCD.Last();
+            Assert.Equal((42.03, -93.599918), (Math.Round(last.Latitude, 6), Math.Round(last.Longitude, 6)));
+        }
+
+        [Fact]
         public void AppliedUnzipsTheDfoAndGroupsSectionFeaturesIntoSitesOfOneMachine()
         {
             mpnFieldOpsCardReader reader = Cards.Manager(Applied).GetFieldOpsCardReader(Cards.Copy("DeereFieldOps"));
@@ -51,6 +64,17 @@ namespace TorraNor.LandeFen.Tests
             string card = Cards.Copy("DeereFieldOps");
             Assert.NotEqual(0, Cards.ArchiveTwice(Cards.Manager(Applied).GetFieldOpsCardReader(card), Directory.CreateTempSubdirectory().FullName).First);
             Assert.NotEqual(0, Cards.ArchiveTwice(Cards.Manager(Harvest).GetFieldOpsCardReader(card), Directory.CreateTempSubdirectory().FullName).First);
+        }
+
+        [Fact]
+        public void ArchiveCopiesAShapefileAtTheRootAfterOneInASubfolder()
+        {
+            string card = Cards.Copy("DeereFieldOps"), archive = Directory.CreateTempSubdirectory().FullName;
+            Cards.Manager(Applied).GetFieldOpsCardReader(card); // unzips Application.dfo
+            foreach (string file in Directory.GetFiles(Path.Combine(card, "Application.dfo")))
+                File.Copy(file, Path.Combine(card, Path.GetFileName(file).Replace("Application", "Strip")));
+            Cards.ArchiveTwice(Cards.Manager(Applied).GetFieldOpsCardReader(card), archive);
+            Assert.Equal(4, Directory.GetFiles(archive, "Strip*", SearchOption.AllDirectories).Length);
         }
     }
 }

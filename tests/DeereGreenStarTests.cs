@@ -78,6 +78,22 @@ namespace TorraNor.LandeFen.Tests
         }
 
         [Theory]
+        [InlineData("Deere GS2 Grain Harvest", "DeereGS2", 183.7)]
+        [InlineData("Deere GS3 Cotton Harvest", "DeereGS3", 3129.5)]
+        [InlineData("Deere GSD Grain Harvest", "DeereGSD", 161.5)]
+        public void HarvestQuantityIsInTheYieldsUnitSoThatPerAcreItIsTheAverageYield(string manager, string card, double yield)
+        {
+            mpnProductUseRow product = Regions(manager, card)[0].ProductUses[0];
+            Assert.Equal(yield, product.SrcQuantity / product.Acres, 6);
+        }
+
+        [Fact]
+        public void GSHarvestHeaderWidthIsInMeters()
+        {
+            Assert.All(Regions("Deere GS2 Grain Harvest", "DeereGS2"), r => Assert.Equal(9.144, r.ComponentUses[0].Width, 6));
+        }
+
+        [Theory]
         [InlineData("Deere GS2 Application", "DeereGS2")]
         [InlineData("Deere GS3 Cotton Harvest", "DeereGS3")]
         [InlineData("Deere GSD Grain Harvest", "DeereGSD")]

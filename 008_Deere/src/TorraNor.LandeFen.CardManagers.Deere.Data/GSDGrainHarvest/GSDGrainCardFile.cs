@@ -341,13 +341,13 @@ namespace TorraNor.LandeFen.CardManagers.Deere.GSDGrainHarvest
                 sensorRow2.SrcValue = cardRegion.FlowStats.WeightedAverage;
 
                 var productRow = fieldOpRegion.ProductUses[0];
-                productRow.SrcQuantity = cardRegion.FlowStats.WeightedSum;
+                productRow.SrcQuantity = mpnUOMConverter.ConvertUnits(cardRegion.FlowStats.WeightedSum, uomAreaAbbr, mpnUnits.Acres);
                 productRow.Acres = mpnUOMConverter.ConvertUnits(cardRegion.FlowStats.Weight, uomAreaAbbr, mpnUnits.Acres);
                 productRow.SrcArea = cardRegion.FlowStats.Weight;
                 productRow.SrcAreaUnit = uomAreaAbbr;
                 if (productRow.SrcArea > 0)
                 {
-                    var quantityPerAreaAcums = productRow.SrcQuantity/productRow.SrcArea;
+                    var quantityPerAreaAcums = productRow.SrcQuantity/productRow.Acres;
                     productRow.SrcRate = quantityPerAreaAcums;
                 }
             }

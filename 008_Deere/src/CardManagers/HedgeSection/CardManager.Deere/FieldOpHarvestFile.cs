@@ -98,6 +98,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                     // write out status of file conversion to console, set up update to log statement every 20 seconds
                     Stopwatch statusTimer = Stopwatch.StartNew();
                     int previousPercentage = 0;
+                    int featureNumber = 0; // the feature's place in the sorted order
                     foreach (var feature in shapefile.Where(f => f.Geometry != null))
                     {
                         int currentPercentage = feature.Index * 100 / shapefile.Count;
@@ -142,7 +143,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                         }
 
                         // Create FCD Sites
-                        CreateOrUpdateSite(ref site, ref previousTimestamp, ref siteGeometry, opRegion, feature, feature.Index, shapefile.Count, machineInformation.WidthInMeters * 100, isHarvest: true);
+                        CreateOrUpdateSite(ref site, ref previousTimestamp, ref siteGeometry, opRegion, feature, featureNumber++, shapefile.Count, machineInformation.WidthInMeters * 100, isHarvest: true);
 
                         // Set data related values
                         double workRateSquareMeters = GetWidth(feature) * _widthConversion * site.Distance; // convert widths from inches to centimeters

@@ -522,7 +522,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
                     opRegion.Acres = mpnUOMConverter.ConvertUnits(cardRegion.FlowStats.Weight, massPerAreaUom, mpnUnits.ACRES);
                     opRegion.DateCreated = opRegion.StartTime ?? DateTimeOffset.MinValue;
-                    opRegion.ComponentUses[0].Width = mpnUOMConverter.ConvertUnits(maximumWidth, areaUnit, mpnUnits.FEET);
+                    opRegion.ComponentUses[0].Width = mpnUOMConverter.ConvertUnits(maximumWidth, areaUnit, mpnUnits.METERS);
 
                     // Yield Moisture
                     mpnSensorValueRow sensoreValue = cardRegion.GetSensorValue(cardRegion.AdjustmentIndex);
@@ -547,14 +547,14 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
                     // Product use
                     mpnProductUseRow productUse = opRegion.ProductUses[0];
-                    productUse.SrcQuantity = cardRegion.FlowStats.WeightedSum;
+                    productUse.SrcQuantity = mpnUOMConverter.ConvertUnits(cardRegion.FlowStats.WeightedSum, massPerAreaUom, mpnUnits.ACRES);
                     productUse.Acres = mpnUOMConverter.ConvertUnits(cardRegion.FlowStats.Weight, massPerAreaUom, mpnUnits.ACRES);
                     productUse.SrcArea = cardRegion.FlowStats.Weight;
                     productUse.SrcAreaUnit = massPerAreaUom;
                     productUse.SrcRateUnit = mpnUOMConverter.CreateCompositeUnit(mpnUnits.BUSHELS, mpnUnits.ACRES).ToString();
                     if (productUse.SrcArea > 0)
                     {
-                        double avgYield = productUse.SrcQuantity / productUse.SrcArea;
+                        double avgYield = productUse.SrcQuantity / productUse.Acres;
 
                         productUse.SrcRate = avgYield;
                     }

@@ -242,7 +242,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                             Directory.CreateDirectory(rawFolder);
                         }
 
-                        if (!Directory.GetDirectories(rawFolder).Any())
+                        if (!File.Exists(Path.Combine(rawFolder, fileName)))
                         {
                             mpnDirectory.CopyDirectory(Path.GetDirectoryName(file.FullPath), rawFolder, true, true, true);
                         }
