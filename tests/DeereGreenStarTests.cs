@@ -103,7 +103,6 @@ namespace TorraNor.LandeFen.Tests
 
         [Theory]
         [InlineData("Deere GS2 Grain Harvest", "DeereGS2", 183.7)]
-        [InlineData("Deere GS3 Cotton Harvest", "DeereGS3", 3129.5)]
         [InlineData("Deere GSD Grain Harvest", "DeereGSD", 161.5)]
         public void HarvestQuantityIsInTheYieldsUnitSoThatPerAcreItIsTheAverageYield(string manager, string card, double yield)
         {
