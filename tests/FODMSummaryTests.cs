@@ -26,6 +26,17 @@ namespace TorraNor.LandeFen.Tests
         }
 
         [Fact]
+        public void ReadDropsTheOpRegionsWithoutSitesOfEveryFile()
+        {
+            string card = Cards.Copy("FODM");
+            foreach (string name in new[] { "Harvest.xml", "Planting.xml" })
+                File.WriteAllText(Path.Combine(card, name), File.ReadAllText(Path.Combine(card, name)).Replace("</FODM>", @"<OpRegion Name=""Empty"" /></FODM>"));
+
+            mpnFieldOps fieldOps = Cards.Read(Cards.Manager(ManagerName).GetFieldOpsCardReader(card));
+            Assert.Equal(new[] { "Corn P1197", "Load 1" }, fieldOps.SelectMany(f => f.OpRegions).Select(r => r.Name).OrderBy(n => n));
+        }
+
+        [Fact]
         public void ArchiveCopiesEachFileOnce()
         {
             mpnFieldOpsCardReader reader = Cards.Manager(ManagerName).GetFieldOpsCardReader(Cards.Copy("FODM"));

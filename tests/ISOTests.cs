@@ -73,6 +73,16 @@ namespace TorraNor.LandeFen.Tests
         }
 
         [Fact]
+        public void ArchiveKeepsEachTaskDataFolderUnderItsOwnPath()
+        {
+            // 2024/TASKDATA and 2025/TASKDATA: both archived, each in its own folder (5 files each).
+            string card = Card(), other = Card();
+            Directory.Move(Path.Combine(card, "TASKDATA"), Path.Combine(Directory.CreateDirectory(Path.Combine(card, "2024")).FullName, "TASKDATA"));
+            Directory.Move(Path.Combine(other, "TASKDATA"), Path.Combine(Directory.CreateDirectory(Path.Combine(card, "2025")).FullName, "TASKDATA"));
+            Assert.Equal((10, 0), Cards.ArchiveTwice(Cards.Manager(Application).GetFieldOpsCardReader(card), Directory.CreateTempSubdirectory().FullName));
+        }
+
+        [Fact]
         public void ResourcesReadTheGuidanceGroupOfEachTypeIntoItsPattern()
         {
             // Added to the group: an A+ line, a pivot and a spiral.
@@ -106,6 +116,20 @@ namespace TorraNor.LandeFen.Tests
         {
             string card = Card(x => x.Replace(@"VersionMajor=""4""", @"VersionMajor=""3""").Replace("CNH Industrial", manufacturer));
             Assert.Equal(cardFile, Assert.Single(Cards.Manager(manager).GetFieldOpsCardReader(card).Files).GetType().Name);
+        }
+
+        [Theory]
+        [InlineData("Trimble")]
+        [InlineData("AGCO GmbH / Fendt")]
+        [InlineData("AGCO")]
+        [InlineData("CCI")]
+        [InlineData("Claas")]
+        public void EachBrandsHarvestCardFileGivesTheWorkingWidthInCentimeters(string manufacturer)
+        {
+            string card = Card(x => x.Replace(@"VersionMajor=""4""", @"VersionMajor=""3""").Replace("CNH Industrial", manufacturer));
+            mpnOpRegionRow region = Assert.Single(Assert.Single(Cards.Read(Cards.Manager(Harvest).GetFieldOpsCardReader(card))).OpRegions);
+            // 0043 is 9144 mm: 914.4 cm, as the plain HarvestCardFile gives.
+            Assert.Equal(914.4, region.FCD[1].Width, 6);
         }
 
         [Fact]

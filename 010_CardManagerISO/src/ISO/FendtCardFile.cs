@@ -82,7 +82,7 @@ namespace TorraNor.LandeFen.CardManagers.ISO
                         {
                             widthUnit = mpnUnits.Feet;
                         }
-                        coverage.Width = mpnUOMConverter.ConvertUnits(dlv.Value, widthUnit, mpnUnits.Feet);
+                        coverage.Width = mpnUOMConverter.ConvertUnits(dlv.Value, widthUnit, mpnUnits.Cm);
                         break;
 
                     case "0063": //Crop Moisture (%)

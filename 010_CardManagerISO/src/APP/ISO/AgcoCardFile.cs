@@ -87,7 +87,7 @@ namespace TorraNor.LandeFen.CardManagers.ISO
                 switch (dataDDI)
                 {
                     case "0043":
-                        coverage.Width = mpnUOMConverter.ConvertUnits(dlv.Value, dlv.SourceUnits, mpnUnits.Feet);
+                        coverage.Width = mpnUOMConverter.ConvertUnits(dlv.Value, dlv.SourceUnits, mpnUnits.Cm);
                         break;
 
                     case "0063": //Crop Moisture (%)

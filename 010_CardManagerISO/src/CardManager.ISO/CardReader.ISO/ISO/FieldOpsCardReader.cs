@@ -162,13 +162,13 @@ namespace TorraNor.LandeFen.CardManagers.ISO
                                 archiveResult.ArchiveSets.Add(archiveSet);
                             }
 
-                            var dir = BaseFolder.Length > 3 ? Path.GetDirectoryName(file.FullPath.Substring(BaseFolder.Length + 1)) : Path.GetDirectoryName(file.FullPath.Substring(BaseFolder.Length));
+                            var dir = Path.GetDirectoryName(Path.GetRelativePath(BaseFolder, file.FullPath));
                             var dest = Path.Combine(archiveSet.RawFolder, dir);
                             if (!Directory.Exists(dest))
                                 Directory.CreateDirectory(dest);
 
                             if ((Directory.GetDirectories(dest)).Count() == 0)
-                                mpnFileUtilities.CopyFolder(Path.GetDirectoryName(file.FullPath), archiveSet.RawFolder, true, true, true);
+                                mpnFileUtilities.CopyFolder(Path.GetDirectoryName(file.FullPath), dest, true, true, false);
 
                             var fileSize = (int)(new FileInfo(file.FullPath).Length / 1024);
                             archiveSet.AddFile(file.Key, fileSize);

@@ -289,7 +289,7 @@ namespace TorraNor.LandeFen.CardManagers.FODMSummary
 
             if (fieldOp != null)
             {
-                PostProcessOpRegions(fieldOp);
+                PostProcessOpRegions(fieldOps);
                 mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
                 if (fieldOps.GetAllOpRegions().Any())
                     yield return new mpnFieldOpsCardFileReadResult(this, file, fieldOps, errors);

@@ -48,7 +48,7 @@ namespace TorraNor.LandeFen.CardManagers.ISO
         switch (ddi)
         {
           case "0043":
-            hd.Width = mpnUOMConverter.ConvertUnits(dataValue.Value, dataValue.SourceUnits, mpnUnits.M);
+            hd.Width = mpnUOMConverter.ConvertUnits(dataValue.Value, dataValue.SourceUnits, mpnUnits.Cm);
             break;
 
           case "0063":
