@@ -86,6 +86,17 @@ namespace TorraNor.LandeFen.Tests
         }
 
         [Fact]
+        public void ClimateFileWithoutAMonitorValueAfterThe2020ModelIsNotLabelledA2020()
+        {
+            string card = Cards.Copy("Climate");
+            string planting = Path.Combine(card, "Drive", "planting.dat");
+            File.WriteAllText(planting, File.ReadAllText(planting).Replace(@"""proprietaryValues"": [{""key"": 0, ""value"": ""DRIVE""}],", ""));
+
+            mpnOpRegionRow planted = Cards.Manager(Climate).GetFieldOpsCardReader(card).Process(null).SelectMany(r => r.FieldOps.GetAllOpRegions()).First();
+            Assert.Equal(("Climate", "Unknown"), (planted.MonitorBrand, planted.MonitorModel));
+        }
+
+        [Fact]
         public void PPGen3ReadsThePlanterAndItsRowUnitsAndLeavesOutAFileThatIsNotAModel()
         {
             mpnCardFile file = Assert.Single(Cards.Manager(PP).GetFieldOpsCardReader(Cards.Copy("PP2020")).Files);
@@ -96,6 +107,16 @@ namespace TorraNor.LandeFen.Tests
             Assert.Equal(2, region.SensorUses.Count(u => u.IsProductSensor && u.Classification == "Seed"));
             Assert.Equal("P1197AM", region.ProductUses.Single().Name);
             Assert.Equal(6, region.FCD.Count);
+        }
+
+        [Fact]
+        public void PPGen3SiteIsAsWideAsTheRowsOnThoughThePlanterLogsItselfOn()
+        {
+            mpnOpRegionRow region = Assert.Single(Regions(PP, "PP2020"));
+
+            // Row 2 is off at the fourth record: one 0.762 m row of two.
+            Assert.Equal(new[] { 152.4, 152.4, 152.4, 76.2, 152.4, 152.4 }, region.FCD.Select(s => Math.Round(s.Width, 1)));
+            Assert.Equal(138.99 * (4 * 152.4 + 76.2) / 40468564.224, region.Acres, 5);
         }
 
         [Theory]

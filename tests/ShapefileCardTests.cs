@@ -40,6 +40,16 @@ namespace TorraNor.LandeFen.Tests
         }
 
         [Fact]
+        public void SstArchiveCopiesTheMetadataSoTheArchivedCardReadsBack()
+        {
+            string card = Cards.Copy("SST"), archiveFolder = Directory.CreateTempSubdirectory().FullName;
+            File.Delete(Path.Combine(card, "North40.txt"));
+            Assert.Equal((4, 0), Cards.ArchiveTwice(Cards.Manager(Sst).GetFieldOpsCardReader(card), archiveFolder));
+            mpnFieldOpsCardReader archived = Cards.Manager(Sst).GetFieldOpsCardReader(Path.Combine(archiveFolder, "Raw"));
+            Assert.Equal(new[] { 3, 2 }, Assert.Single(Cards.Read(archived)).OpRegions.Select(r => r.FCD.Count));
+        }
+
+        [Fact]
         public void TrimbleMergesFeaturesClosedTogetherAndCutsSlowSpansIntoSecondlySites()
         {
             mpnFieldOpsCardReader reader = Cards.Manager(Trimble).GetFieldOpsCardReader(Cards.Copy("Trimble"));

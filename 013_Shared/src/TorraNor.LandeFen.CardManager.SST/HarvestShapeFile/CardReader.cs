@@ -288,7 +288,7 @@ namespace TorraNor.LandeFen.CardManagers.SST.HarvestShapefile
                     File.Copy(path, newFileBase + ".shp", true);
                     File.Copy(Path.ChangeExtension(path, ".shx"), newFileBase + ".shx", true);
                     File.Copy(Path.ChangeExtension(path, ".dbf"), newFileBase + ".dbf", true);
-                    File.Copy(Path.ChangeExtension(path, ".txt"), newFileBase + ".txt", true);
+                    File.Copy(MetadataFile(path), newFileBase + "-SST-Metadata.json", true);
                     string prjPath = Path.ChangeExtension(path, ".prj");
                     if (File.Exists(prjPath))
                     {

@@ -57,6 +57,8 @@ namespace TorraNor.LandeFen.CardManagers.Climate
 
                     foreach (var model in _cachedAdaptRead.Item3)
                     {
+                        _manufacturer = "Climate";
+                        _version = "Unknown";
                         if (model.ProprietaryValues != null)
                         {
                             var proprietaryValue = model.ProprietaryValues.FirstOrDefault(v => v.Key == 0);
