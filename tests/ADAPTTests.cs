@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Xml.Linq;
 using TorraNor.FieldOps;
 using TorraNor.FieldOps.FCD;
@@ -117,6 +118,22 @@ namespace TorraNor.LandeFen.Tests
             // Row 2 is off at the fourth record: one 0.762 m row of two.
             Assert.Equal(new[] { 152.4, 152.4, 152.4, 76.2, 152.4, 152.4 }, region.FCD.Select(s => Math.Round(s.Width, 1)));
             Assert.Equal(138.99 * (4 * 152.4 + 76.2) / 40468564.224, region.Acres, 5);
+        }
+
+        [Fact]
+        public void IsoCombineWithoutAStatusIsAsWideAsTheWorkingWidthItLogs()
+        {
+            // The ISOXML harvest with its recording status replaced by a working width of 6096 mm.
+            string card = Cards.Copy("ISOXML"), file = Path.Combine(card, "TASKDATA", "TASKDATA.json");
+            JsonNode json = JsonNode.Parse(File.ReadAllText(file)), harvest = json["loggedData"][1]["operations"][0];
+            harvest["deviceElementUses"][0]["data"][2]["code"] = "vrWorkingWidthActual";
+            harvest["deviceElementUses"][0]["data"][2]["unit"] = "mm";
+            foreach (JsonNode record in harvest["records"].AsArray())
+                record["values"]["203"] = 6096;
+            File.WriteAllText(file, json.ToJsonString());
+
+            mpnOpRegionRow region = Cards.Manager(IsoXml).GetFieldOpsCardReader(card).Process(null).SelectMany(r => r.FieldOps.GetAllOpRegions()).Last();
+            Assert.All(region.FCD, s => Assert.Equal(609.6, s.Width, 6));
         }
 
         [Theory]

@@ -493,7 +493,7 @@ namespace TorraNor.LandeFen.CardManager
                             {
                                 if (componentUse.Parent == null)
                                 {
-                                    width = implement.GetEngagedWidth(sr) * 100;
+                                    width = (section.EngagedData != null ? implement.GetEngagedWidth(sr) : implement.GetEngagedWidth(section, sr, FCDSite.Distance, FCDSite.Duration)) * 100;
                                 }
                                 double acreWidth = componentUse.Width * 100;
                                 foreach (mpnSensorUseRow sensorUse in componentUse.GetSensorUses())
