@@ -59,11 +59,23 @@ namespace TorraNor.LandeFen.Tests
         }
 
         [Fact]
-        public void ArchiveCopiesEachOperationOnce()
+        public void ArchiveCopiesEachOperationOnceIntoTheSameFilesWhetherTheCardFolderIsGivenInFullOrRelative()
         {
-            string card = Cards.Copy("DeereFieldOps");
-            Assert.NotEqual(0, Cards.ArchiveTwice(Cards.Manager(Applied).GetFieldOpsCardReader(card), Directory.CreateTempSubdirectory().FullName).First);
-            Assert.NotEqual(0, Cards.ArchiveTwice(Cards.Manager(Harvest).GetFieldOpsCardReader(card), Directory.CreateTempSubdirectory().FullName).First);
+            string card = Cards.Copy("DeereFieldOps"), relative = Path.GetRelativePath(Environment.CurrentDirectory, card);
+            foreach (string manager in new[] { Applied, Harvest })
+            {
+                string full = Directory.CreateTempSubdirectory().FullName, fromRelative = Directory.CreateTempSubdirectory().FullName;
+                Assert.NotEqual(0, Cards.ArchiveTwice(Cards.Manager(manager).GetFieldOpsCardReader(card), full).First);
+                Cards.ArchiveTwice(Cards.Manager(manager).GetFieldOpsCardReader(relative), fromRelative);
+                Assert.Equal(SetFiles(full), SetFiles(fromRelative));
+            }
+        }
+
+        /// <summary>The files archived, relative to their archive set's raw folder.</summary>
+        private static string[] SetFiles(string archive)
+        {
+            return Directory.GetFiles(Path.Combine(archive, "Raw"), "*", SearchOption.AllDirectories)
+                .Select(f => Path.GetRelativePath(Path.Combine(archive, "Raw"), f).Split(Path.DirectorySeparatorChar, 2)[1]).OrderBy(f => f).ToArray();
         }
 
         [Fact]

@@ -233,9 +233,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                         }
 
                         //Retain folder structure, if applicable
-                        var dirWithin = BaseFolder.Length > 3
-                            ? Path.GetDirectoryName(file.FullPath.Substring(BaseFolder.Length + 1))
-                            : Path.GetDirectoryName(file.FullPath.Substring(BaseFolder.Length));
+                        var dirWithin = Path.GetDirectoryName(Path.GetRelativePath(BaseFolder, file.FullPath));
                         var rawFolder = Path.Combine(archiveSet.RawFolder, dirWithin);
                         if (!Directory.Exists(rawFolder))
                         {
