@@ -324,11 +324,13 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 				{
 					filesKeep.Add(file.Key);
 				}
+			}
 
 				foreach (var fileKeep in filesKeep)
 				{
 					try
 					{
+						_device.Folder = Path.GetDirectoryName(Files[fileKeep].FullPath);
 						// select only this file so the summary holds a single file
 						foreach (IfoFile devFile in _device.Files)
 						{
@@ -350,7 +352,6 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 						_logger.Error(ex.Message);
 					}
 				}
-			}
 			_device = null;
 
 			// parse temp files and extract field ops from them
