@@ -178,9 +178,10 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 											mapFile.Properties.Set("Units", xmlReader.ReadElementText);
 											break;
 										case "TIME":
+											DateTime m3TimeInfo;
 											DateTime.TryParseExact(xmlReader.CurrentNodeText, "h:mm tt", CultureInfo.CurrentCulture,
-												DateTimeStyles.AllowWhiteSpaces, out m3DateInfo);
-											mapFile.Date = m3DateInfo.Date.Add(m3DateInfo.TimeOfDay);
+												DateTimeStyles.AllowWhiteSpaces, out m3TimeInfo);
+											mapFile.Date = m3DateInfo.Date.Add(m3TimeInfo.TimeOfDay);
 
 											if ((mapFile.Date.Value.AddDays(1) >= DateTime.Now) || (mapFile.Date.Value.AddDays(-1) <= DateTime.MinValue))
 											{
@@ -298,7 +299,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 						try
 						{
 							string fileName = Path.GetFileName(file.FullPath);
-							if (!onlyNewData || archive.HasFile(CardManager.Key, fileName))
+							if (!onlyNewData || !archive.HasFile(CardManager.Key, fileName))
 							{
 								archiveSetRow = archiveSets.FindLastByTaskNameAndSeason(taskName, season);
 
@@ -456,7 +457,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 					filesKeep.Add(file.Key);
 				}
 
-				foreach (var fileKeep in filesKeep)
+				foreach (var fileKeep in filesKeep.Where(k => k == file.Key))
 				{
 					decimal harvestedValue = 0;
 					try
