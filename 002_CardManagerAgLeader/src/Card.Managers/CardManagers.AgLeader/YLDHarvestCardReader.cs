@@ -231,7 +231,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
                         try
                         {
                             var fileName = Path.GetFileName(cardFile.FullPath);
-                            if (!onlyNewData || !archive.HasFile(this.CardManager.Key, fileName))
+                            if (cardFile.Selected && (!onlyNewData || !archive.HasFile(this.CardManager.Key, fileName)))
                             {
                                 currentArchiveSet = archiveSets.FindLastByTaskNameAndSeason(taskName, cropYearFixed);
 
