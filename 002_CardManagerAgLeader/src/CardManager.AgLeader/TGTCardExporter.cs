@@ -174,7 +174,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 
                 Directory.CreateDirectory(Path.GetDirectoryName(fullpath));
 
-                if (File.Exists(rxAttribute.DesiredFileName))
+                if (File.Exists(fullpath))
                     fullpath = Path.GetFullPath(fullpath).Replace(".tgt", ++_duplicateFileIndex + ".tgt");
 
                 var fieldNameForTgtExport = field.Name.Left(8);
