@@ -250,6 +250,10 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
                         }
                         catch (Exception ex) {
                             _logger.Error("ILF Harvest Archive: " + ex.Message);
+                            if (arc != null)
+                            {
+                                result.AddArchiveSetMessage(archive, arc.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, string.Format("{0} could not be archived: {1}", cardFile.Name, ex.Message), "");
+                            }
                         }
                     }
 
