@@ -6,6 +6,6 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
     public enum avtHarvestTypes
     {
         /// <summary>A harvest whose crop the file does not tell.</summary>
-        Unknown = mpnFieldOpTaskTypes.Harvest,
+        Unknown = (int)mpnFieldOpTaskTypes.Harvest,
     }
 }
