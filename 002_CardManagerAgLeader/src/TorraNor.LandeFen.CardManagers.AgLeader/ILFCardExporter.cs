@@ -183,6 +183,10 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
             var fileName = ilfBoundary.FarmName.Replace(" ", "_") + "_" + ilfBoundary.FieldName + ".iby";
 
             var validFileName = mpnFile.MakeValidFilename(fileName);
+            if (_boundaryFileNames.ContainsValue(validFileName))
+            {
+                validFileName = validFileName.Insert(validFileName.Length - 4, "_" + field.Key.ToString("N"));
+            }
 
             // keep track so we can reference in MSF file
             _boundaryFileNames.Add(field.Key, validFileName);
