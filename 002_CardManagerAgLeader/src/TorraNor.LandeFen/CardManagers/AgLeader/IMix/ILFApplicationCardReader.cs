@@ -126,7 +126,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 
                   foreach (IfoFile file in _device.Files)
                   {
-                     var task = file.Properties["Task"]?.Value;
+                     var task = file.Properties["Task"]?.Value ?? string.Empty;
                      if (!task.ToLower().Contains("harvest"))
                      {
                         var fi = new FileInfo(file.FullPath);
@@ -350,6 +350,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 
                foreach (var fodmFileKey in selectedFileKeys)
                {
+                  _device.Folder = Path.GetDirectoryName(Files.First(f => f.Key == fodmFileKey).FullPath);
                   foreach (IfoFile fodmFile in _device.Files)
                   {
                      fodmFile.Selected = fodmFile.Key.Equals(fodmFileKey);
