@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using TorraNor.Utilities;
 using TorraNor.Utilities.UOM;
@@ -152,35 +153,35 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderAscii
             else
                 return false;
 
-            if ( !double.TryParse(values[0], out _longitude) )
+            if ( !double.TryParse(values[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _longitude) )
                 return false;
 
-            if ( !double.TryParse(values[1], out _latitude) )
+            if ( !double.TryParse(values[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _latitude) )
                 return false;
 
             //Flow in MT/hr
             //Default Flow Units for Harvest on File Properties Task Tray
-            if ( !double.TryParse(values[2], out _flow) )
+            if ( !double.TryParse(values[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _flow) )
                 return false;
 
             //Column3 = "1337195380"
-            if ( !double.TryParse(values[3], out _time) )
+            if ( !double.TryParse(values[3], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _time) )
                 return false;
 
             //Column4 = "0"
-            if ( !double.TryParse(values[4], out _cycles) )
+            if ( !double.TryParse(values[4], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _cycles) )
                 return false;
 
             //Column5 = "0"
-            if ( !double.TryParse(values[5], out _distance) )
+            if ( !double.TryParse(values[5], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _distance) )
                 return false;
 
             //Column6 = "9.0907"
-            if ( !double.TryParse(values[6], out _swath) )
+            if ( !double.TryParse(values[6], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _swath) )
                 return false;
 
             //Column7 = "12.9965"
-            if ( !double.TryParse(values[7], out _moisture) )
+            if ( !double.TryParse(values[7], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _moisture) )
                 return false;
 
             //Column8 = "0"
@@ -225,7 +226,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderAscii
             }
 
             //Column16 = "1580.0"
-            if ( !double.TryParse(values[values.Length - 1], out _elevation))
+            if ( !double.TryParse(values[values.Length - 1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _elevation))
                 return false;
 
             return true;
