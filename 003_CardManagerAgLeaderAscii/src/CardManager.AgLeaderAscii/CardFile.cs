@@ -56,6 +56,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderAscii
         {
             bool success = true;
             mpnFCDSites fcd = null;
+            List<mpnFCDSites> fcdList = new List<mpnFCDSites>();
             mpnCardRegions regions = new mpnCardRegions(fieldOp);
             List<AsciiSite> list = new List<AsciiSite>();
 
@@ -117,6 +118,8 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderAscii
                     region.SmallAreaQualifierDistance = 30.48;
 
                     fcd = region.FCDSites;
+                    if (!fcdList.Contains(fcd))
+                        fcdList.Add(fcd);
 
                     mpnOpRegionRow operRow = region.OpRegionRow;
 
@@ -220,10 +223,10 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderAscii
             }//end catch
             finally
             {
-                if (fcd != null)
+                foreach (mpnFCDSites sites in fcdList)
                 {
-                    fcd.AcceptChanges();
-                    ResetFCDMappableState(fcd);
+                    sites.AcceptChanges();
+                    ResetFCDMappableState(sites);
                 }
             }//end finally
 
