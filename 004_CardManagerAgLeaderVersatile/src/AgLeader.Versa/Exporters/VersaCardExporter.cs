@@ -242,7 +242,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
             mpnGISSurfaceFeatureSet surface = rx.SourceFeatureSet as mpnGISSurfaceFeatureSet;
             if (surface == null)
             {
-                surface = new mpnGISCartesianSurfaceFeatureSet(rx.Field.BoundaryGeometry, DefaultCellSizeInMeters);
+                surface = new mpnGISCartesianSurfaceFeatureSet((rx.Field ?? Export.ResourceCatalog.GetFieldByKey(rx.FieldKey)).BoundaryGeometry, DefaultCellSizeInMeters);
                 new mpnGISSpatialMerger(surface.Constraint).Merge(surface, rx.SourceFeatureSet);
             }
 
