@@ -709,6 +709,8 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
             {
                  AddGuidancePatternForField(groupPatterns, objField, guidancePatternRow, diagnostics);
             }
+
+            _versaExporter.Card.AddPatternGroupFile(groupPatterns, _versaExporter.ErrorList);
         }
 
         private static string GetGuidanceFieldKey(mpnResourceDataSet.GuidancePatternRow guidance, AgLVObjMgmtField versaField)
@@ -740,7 +742,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                         break;
                     case mpnGuidancePatternType.APlus:
                         diagnostics.Add(Utilities.mpnDiagnosticType.Information, "Pattern Type A Plus is not supported on AgLeader Versa: " + guidancePatternRow.Name, string.Empty, string.Empty);
-                        break;
+                        return;
                     case mpnGuidancePatternType.Curve:
                         AgLVSetupPatternDataCurve curve = new AgLVSetupPatternDataCurve();
                         var curvePoints = (guidancePattern as mpnCurveGuidancePattern).Curve.ToList();
@@ -782,7 +784,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                         break;
                     case mpnGuidancePatternType.Spiral:
                         diagnostics.Add(Utilities.mpnDiagnosticType.Information, "Pattern Type Spiral is not supported on AgLeader Versa: " + guidancePatternRow.Name, string.Empty, string.Empty);
-                        break;
+                        return;
                 }
 
                 var addedPatternFile = _versaExporter.Card.AddPatternFile(patternFile, _versaExporter.ErrorList);
