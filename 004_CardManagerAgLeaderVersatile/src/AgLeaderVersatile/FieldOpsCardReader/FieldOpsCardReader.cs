@@ -140,7 +140,11 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
 			AgLeaderReader reader = null;
 			mpnCardProducts products = null;
 			LogCardFile file = null;
+			var errors = new List<mpnFieldOpsCardFileReadError>();
+			var regionsByTask = new Dictionary<mpnFieldOpRow, mpnCardRegions>();
 
+			try
+				{
 			foreach (LogCardFile cardFile in Files)
 				{
 				if (!cb.Increment())
@@ -150,7 +154,6 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
 					continue;
 
 				file = cardFile;
-				var errors = new List<mpnFieldOpsCardFileReadError>();
 
 				if (reader == null)
 					{
@@ -212,7 +215,10 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
 							task.GrowerXRef = cardFile.SrcGrowerKey;
 							returnValue.Add(task);
 							cardRegions = new mpnCardRegions(task);
+							regionsByTask[task] = cardRegions;
 							}
+						else
+							cardRegions = regionsByTask[task];
 
 						if (cardFile is AppliedCardFile)
 							{
@@ -258,16 +264,22 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
 					returnValue = new mpnFieldOps();
 					directoryIndex++;
 					Area = 0;
+					errors = new List<mpnFieldOpsCardFileReadError>();
 					}
 				}
 
 			if (!returnValue.IsNullOrEmpty())
 				{
 				FixupFieldOps(returnValue);
-				yield return new mpnFieldOpsCardFileReadResult(me, file, returnValue, new List<mpnFieldOpsCardFileReadError>());
+				yield return new mpnFieldOpsCardFileReadResult(me, file, returnValue, errors);
 				}
 
 			cb.EndProgress();
+				}
+			finally
+				{
+				reader?.Dispose();
+				}
 			}
 
 		private void FixupFieldOps(mpnFieldOps fieldOps)
