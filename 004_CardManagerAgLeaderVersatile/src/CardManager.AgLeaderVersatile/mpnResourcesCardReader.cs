@@ -66,7 +66,8 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                         var fi = new FileInfo(fileName);
                         
 
-                        FileStream fs = new FileStream(fi.FullName, FileMode.Open, FileAccess.Read, FileShare.Read);
+                        using (FileStream fs = new FileStream(fi.FullName, FileMode.Open, FileAccess.Read, FileShare.Read))
+                        {
 
                         string repositoryFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
                         AgLeaderRepository = new AgLVRepository(repositoryFolder);
@@ -93,6 +94,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                                     return files;
                                 }
                             }
+                        }
                         }
                     }
                 }
