@@ -364,7 +364,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                 // Overwrite the rates for the product to be calculated based on SensorValue = 0 as the reference value for area.
                 if (product != null)
                 {
-                    foreach (var productUse in opRegion.ProductUses.AllByResource((p => p.Code == product.Code || product.MixElements.EmptyIfNull().Any(e => e.MixElementProduct.Code == p.Code))))
+                    foreach (var productUse in opRegion.ProductUses.AllByResource((p => p.Code == product.Code || product.MixElements.EmptyIfNull().Any(e => e.MixElementProduct != null && e.MixElementProduct.Code == p.Code))))
                     {
                         productUse.Acres = 0;
                         productUse.SrcArea = 0;
@@ -424,6 +424,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
              }
 
             // Add section (property) and section (attribute) dependent info from the log file
+             if (logDataStream.LoadDataObject != null)
              foreach (var property in logDataStream.LoadDataObject.ObjectProperties.Values.ToList())
              {
                  region.AddTaskPropertyUse(property.Description, property.PropValue.ValueAsString);
