@@ -33,6 +33,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
         private readonly VersaCardExporter _versaExporter;
         private readonly HashSet<string> _exportedFieldGuidancePatterns;
         private readonly mpnUniqueNameFactory _uniqueOperatorNameFactory;
+        private bool _operatorsExported;
         #endregion
 
         #region Constructors
@@ -141,7 +142,10 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                     AddRx(rx, item.DomainKey, diag);
                 }
 
-                AddOperators(diag);
+                if (!_operatorsExported)
+                {
+                    AddOperators(diag);
+                }
             }
             catch (Exception e)
             {
@@ -446,6 +450,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
 
         private void AddOperators(mpnDiagnostics diagnostics)
         {
+            _operatorsExported = true;
             foreach (mpnResourceDataSet.EntityRoleActorRow entityRoleActor in ResourceDataSet.EntityRoleActor.Rows)
             {
                 if (entityRoleActor.RoleKey == mpnResourceDataSet.RoleKeys.Operator && entityRoleActor.EntityRow.Name.IsNotNullOrEmpty())
@@ -566,7 +571,8 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
             HashSet<string> varieties = new HashSet<string>();
             foreach (var feature in layer.GISFeatureSet)
             {
-                varieties.Add((string)feature["Variety"]);
+                if (feature["Variety"] != null)
+                    varieties.Add((string)feature["Variety"]);
             }
             Dictionary<string, AgLVIObjMgmtReferencePltProduct> exportedVarieties = new Dictionary<string, AgLVIObjMgmtReferencePltProduct>(); ;
             List<AgLVObjBase> planted = _versaExporter.Card.FindListOfObjects(AgLVObjectType.ObjMgmtProductPlanted);
@@ -786,6 +792,8 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
             {
                 AddGuidancePatternForField(versaGroupFile, versaFieldObj, guidancePatternRow, diagnostics);
             }
+
+            _versaExporter.Card.AddPatternGroupFile(versaGroupFile, _versaExporter.ErrorList);
         }
 
         private string GetGuidanceFieldKey(mpnResourceDataSet.GuidancePatternRow guidance, AgLVObjMgmtField versaField)
