@@ -77,6 +77,8 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
           foreach (var agDataFile in agdataFiles)
           {
             _logger.Debug("GetFileList: agDataFile = '" + agDataFile + "'");
+            try
+            {
             using (var reader = new AgLeaderReaderWrapper(agDataFile, unpackFolder))
             {
               var logFiles = reader.FileReader.LogFileList;
@@ -113,6 +115,11 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                   }
                 }
               }
+            }
+            }
+            catch (Exception ex)
+            {
+              _logger.Error("Error reading AgLeader Versatile file '" + agDataFile + "': " + ex.Message, ex);
             }
           }
         }
