@@ -201,7 +201,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                     break;
 
                 case DimensionType.SeedCountPerTime:
-                    retUnits = "seeds/acre";
+                    retUnits = "seeds/sec";
                     break;
 
                 case DimensionType.SeedCountPerArea:
@@ -272,7 +272,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                     else
                     {
                         retVal = mksValue * 0.224809;
-                        retUnits = "ftlbsec";
+                        retUnits = "lbf";
                     }
                     break;
                 case DimensionType.ForcePerTime:
@@ -283,7 +283,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                     else
                     {
                         retVal = mksValue * 0.224809;
-                        retUnits = "ftlbsec";
+                        retUnits = "lbf/sec";
                     }
                     break;
 
