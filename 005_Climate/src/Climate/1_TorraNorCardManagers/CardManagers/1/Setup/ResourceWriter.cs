@@ -49,6 +49,8 @@ namespace TorraNor.LandeFen.CardManagers.Climate
     private readonly mpnUniqueNameFactory _uniqueFieldNameFactory;
     private readonly mpnUniqueNameFactory _uniqueProductNameFactory;
 
+    private int _fieldNumber;
+
     #region Constructor
 
     public ResourceWriter(mpnCardWriter writer)
@@ -257,7 +259,7 @@ namespace TorraNor.LandeFen.CardManagers.Climate
     {
       if (!this._fields.Contains(field.Key))
       {
-        fieldNumber++;
+        fieldNumber = ++this._fieldNumber;
         string name = field.Name;
         name = GetSafeName(name, this._uniqueFieldNameFactory);
 
@@ -293,7 +295,7 @@ namespace TorraNor.LandeFen.CardManagers.Climate
             {
               if (!this._fields.Contains(cropzone.Key))
               {
-                fieldNumber++;
+                fieldNumber = ++this._fieldNumber;
                 string cropZoneName = cropzone.FieldRow.Name + "_" + cropzone.Name;
                 cropZoneName = GetSafeName(cropZoneName, this._uniqueFieldNameFactory);
 
