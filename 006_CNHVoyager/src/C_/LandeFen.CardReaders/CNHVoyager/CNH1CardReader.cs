@@ -229,6 +229,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager
                         withoutAcres++;
                         total--;
                         file.Selected = false;
+                        continue;
                     }
 
                     if (!cb.Increment()) break;
