@@ -123,8 +123,8 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 								else
 									site.Distance = mpnUOMConverter.ConvertUnits(smp.Distance, mpnUnits.CNHFeet, mpnUnits.Feet);
 
-								if(width2 < smp.Width)
-									width2 = smp.Width;
+								if(width2 < site.Width)
+									width2 = site.Width;
 
 								double sampleArea = site.Distance * site.Width;
 
@@ -224,6 +224,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 			catch (Exception initException)
 			{
 				_logger.Error("Error reading CNH Harvest data: " + initException.Message, initException);
+				throw;
 			}
 			finally
 			{
