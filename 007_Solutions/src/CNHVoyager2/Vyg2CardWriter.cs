@@ -29,6 +29,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 
         private mpnUniqueNameFactory _uniqueGuidanceNameFactory;
         private mpnUniqueNameFactory _uniqueOperatorNameFactory;
+        private bool _operatorsAdded;
 
         private readonly Vyg2CardExporter _cnhExporter;
 
@@ -100,6 +101,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 
             _uniqueGuidanceNameFactory = new mpnUniqueNameFactory(18);
             _uniqueOperatorNameFactory = new mpnUniqueNameFactory(18);
+            _operatorsAdded = false;
 
             return Exporter.Initialize(false);
         }
@@ -150,7 +152,10 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
                     AddRx(rx, item.DomainKey, diagnostics);
                 }
 
-                AddOperators();
+                if ((Configuration.ExportResourceTypes & mpnVRAExportResourceTypes.Operator) == mpnVRAExportResourceTypes.Operator)
+                {
+                    AddOperators();
+                }
             }
             catch (Exception ex)
             {
@@ -329,7 +334,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
                 var cropZone = domain as mpnResourceDataSet.CropZoneRow;
                 fieldName = BuildFieldName(fieldNameRule, parentFieldRow.Name, cropZone.Name);
 
-                field = new Field(cropZone, fieldName, domain.Boundary?.Geometry);
+                field = new Field(cropZone, fieldName, geometry as mpnRegion);
 
                 // For a Multi Crop field this will create a setup field and not repeat the crop  setup jobs
                 field = Exporter.Export.GetOrAddField(field, farm, grower);
@@ -416,6 +421,12 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 
         private void AddOperators()
         {
+            if (_operatorsAdded)
+            {
+                return;
+            }
+            _operatorsAdded = true;
+
             var cnhOperators = this._cnhExporter.Card.SetupOperatorCollection;
             ICNHV2SetupOperator cnhOperator = null;
 
