@@ -72,7 +72,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
             _crops.Add(new Crop(0, "Beans-Soybeans", "Beans", "Low", 13, 60));
             _crops.Add(new Crop(1, "Corn", "Corn", "High", 15.5, 56));
             _crops.Add(new Crop(2, "Wheat", "Cereal", "Low", 13.5, 60));
-            _crops.Add(new Crop(3, "Oats", "Cereal", "Low", 4, 32));
+            _crops.Add(new Crop(3, "Oats", "Cereal", "Low", 14, 32));
             _crops.Add(new Crop(4, "Rye-Winter", "Cereal", "Low", 14, 56));
             _crops.Add(new Crop(5, "Barley-Winter", "Cereal", "Low", 14.5, 48));
             _crops.Add(new Crop(6, "Sorghum", "Cereal", "Low", 15.5, 56));
