@@ -35,6 +35,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
         private mpnUniqueNameFactory _uniqueGuidanceNameFactory;
         private mpnUniqueNameFactory _uniqueOperatorNameFactory;
         private bool _hasSomethingToExport;
+        private bool _operatorsAdded;
 
         public BaseCardWriter(Guid key, string outputPath, mpnVRAWriterConfiguration configuration, mpnResourceDataSet resourceDataSet, mpnProductDataSet productDataSet, mpnCardManager manager) : base(key, outputPath, configuration, resourceDataSet, productDataSet, manager)
         {
@@ -130,7 +131,10 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
                     AddRx(vraRx, item.DomainKey, diagnostics);
                 }
 
-                AddOperators();
+                if (Configuration.ExportResourceTypes.HasFlag(mpnVRAExportResourceTypes.Operators))
+                {
+                    AddOperators();
+                }
 
                 _hasSomethingToExport = true;
             }
@@ -364,11 +368,13 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
                 {
                     // go through the product in the resource database and find those that are runnable agchem and runnable variety
                     if (Configuration.ExportResourceTypes.HasFlag(mpnVRAExportResourceTypes.AgChem) &&
+                        productsRow.ProductCategoriesRow != null &&
                         productsRow.ProductCategoriesRow.ProductType == mpnProductType.Agchem)
                     {
                         desiredProductRows.Add(productsRow);
                     }
                     else if (Configuration.ExportResourceTypes.HasFlag(mpnVRAExportResourceTypes.Variety) &&
+                             productsRow.ProductCategoriesRow != null &&
                              productsRow.ProductCategoriesRow.ProductType == mpnProductType.Variety)
                     {
                         desiredProductRows.Add(productsRow);
@@ -401,6 +407,11 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
                 }
 
                 // add the products to the CNH card
+                if (_cnhProducts.ContainsKey(prodRow.ProductKey))
+                {
+                    continue;
+                }
+
                 ICNHV2SetupProduct setupProduct = null;
                 var SUID = V2_SUID.GenerateSUID();
                 cnhProducts.NewSetupProduct(ref setupProduct, SUID);
@@ -459,7 +470,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
                     : string.Empty;
                 setupProduct.Form = GetCNHProductForm(mixProduct);
                 setupProduct.IsMix = true;
-                if (mixProduct.EPARegistrationID.IsNotNullOrEmpty())
+                if (!mixProduct.IsEPARegistrationIDNull() && mixProduct.EPARegistrationID.IsNotNullOrEmpty())
                 {
                     setupProduct.EPANumber = mixProduct.EPARegistrationID;
                 }
@@ -898,6 +909,12 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 
         private void AddOperators()
         {
+            if (_operatorsAdded)
+            {
+                return;
+            }
+            _operatorsAdded = true;
+
             var operators = _card.SetupOperatorCollection;
             ICNHV2SetupOperator soperator = null;
 
