@@ -816,7 +816,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
         {
             var cnhRx = cnhRxs.NewTypedPrescription(CNHV2PrescriptionType.ProductPrescription);
             var attributeStats = dstFeatureSet.Attributes[attribute].GetStats();
-            cnhRx.Name = GetSafeName(rxAttribute.Product.Name, null);
+            cnhRx.Name = GetSafeName(rxAttribute.Product?.Name ?? attribute, null);
 
             if (rxAttribute.DefaultRate.HasValue)
             {
