@@ -100,7 +100,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 						Directory.CreateDirectory(splitDirectory);
 						list.Add(splitDirectory);
 					}
-					CopyFilesForArchive(dirKey, dirName, srcFolder, splitDirectory);
+					CopyFilesForArchive(dirKey, dirName, srcFolder, Path.Combine(splitDirectory, $"{cardLocations.IndexOf(cardLocation)}_{srcFolder.Name}"));
 				}
 			}
 			return list;
@@ -440,6 +440,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 				cb = new mpnCallbackForwarder(null);
 			}
 			mpnCardRegions cardRegions = null;
+			Dictionary<mpnFieldOpRow, mpnCardRegions> regionsByOp = new Dictionary<mpnFieldOpRow, mpnCardRegions>();
 			mpnCardProducts cardProducts = new mpnCardProducts();
 			bool keepProcessing = true;
 			Dictionary<mpnCardFile, IEnumerable<mpnFieldOpsCardFileReadError>> fileReadErrorLists = new Dictionary<mpnCardFile, IEnumerable<mpnFieldOpsCardFileReadError>>();
@@ -504,8 +505,9 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 								SrcName = cardFile.CNHTask.OperationName
 							};
 							fieldOps.Add(fieldOp);
-							cardRegions = new mpnCardRegions(fieldOp);
+							regionsByOp[fieldOp] = new mpnCardRegions(fieldOp);
 						}
+						cardRegions = regionsByOp[fieldOp];
 						if (this is HarvestCardReader) { keepProcessing = (cardFile as HarvestCardFile).ReadAsHarvest(cb, fieldOp, cardRegions); }
 						else { keepProcessing = (cardFile as AppliedCardFile).ReadAsApplied(cb, fieldOp, cardRegions, cardProducts); }
 					}
@@ -526,9 +528,9 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 				PostProcessOpRegions(fieldOps);
 				mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
         	}
-			if (cardRegions is not null)
+			foreach (mpnCardRegions regions in regionsByOp.Values)
 			{
-				cardRegions.DeleteSparseRegions();
+				regions.DeleteSparseRegions();
 			}
 			if (fieldOps?.GetAllOpRegions()?.Count() > 0)
 			{
