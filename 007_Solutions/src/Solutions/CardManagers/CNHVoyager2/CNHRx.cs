@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Globalization;
 
 namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 {
@@ -82,7 +83,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
             StringBuilder JSON = new StringBuilder();
 
             JSON.AppendLine("     \"" + this.Name + "\": {");
-            JSON.AppendLine("        \"value\": " + this.Value);
+            JSON.AppendLine("        \"value\": " + this.Value.ToString(CultureInfo.InvariantCulture));
             if (this.RasterIndices != null)
             {
                 JSON.AppendLine(",       \"index\": [" + String.Join(",", this.RasterIndices) + "]");
@@ -119,9 +120,9 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
             JSON.AppendLine("    \"grids\": {");
             JSON.AppendLine("        \"ncols\": " + this.ColumnCount + ",");
             JSON.AppendLine("        \"nrows\": " + this.RowCount + ",");
-            JSON.AppendLine("        \"refgridcoordinates\": [" + this.ReferenceLongitude + "," + this.ReferenceLatitude + "],");
-            JSON.AppendLine("        \"colwidth\": " + this.ColumnWidth + ",");
-            JSON.AppendLine("        \"rowwidth\": " + this.RowHeight );
+            JSON.AppendLine("        \"refgridcoordinates\": [" + this.ReferenceLongitude.ToString(CultureInfo.InvariantCulture) + "," + this.ReferenceLatitude.ToString(CultureInfo.InvariantCulture) + "],");
+            JSON.AppendLine("        \"colwidth\": " + this.ColumnWidth.ToString(CultureInfo.InvariantCulture) + ",");
+            JSON.AppendLine("        \"rowwidth\": " + this.RowHeight.ToString(CultureInfo.InvariantCulture) );
             JSON.AppendLine("    }");
 
 
