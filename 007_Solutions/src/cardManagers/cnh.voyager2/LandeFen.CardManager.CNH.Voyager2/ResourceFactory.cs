@@ -462,7 +462,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
                         cardProduct.Form = mpnProductForm.Seed;
                         break;
                     case CNHV2ProductForm.Mass:
-                        cardProduct.AppUnit = mpnUOM.GetUOM(mpnUnits.LiquidOunce, mpnUnits.Acre).Unit;
+                        cardProduct.AppUnit = mpnUOM.GetUOM(mpnUnits.SolidPound, mpnUnits.Acre).Unit;
                         cardProduct.Form = mpnProductForm.Seed;
                         break;
                     default:
@@ -488,9 +488,9 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
                 case CNHV2ProductUsage.ApplyGroundInoculant:
                     return mpnProductType.FertilizerWet;
                 case CNHV2ProductUsage.ApplySeeding:
-                    return mpnProductType.FertilizerDry;
-                case CNHV2ProductUsage.ApplyTreatmentMix:
                     return mpnProductType.Seed;
+                case CNHV2ProductUsage.ApplyTreatmentMix:
+                    return mpnProductType.FertilizerDry;
                 case CNHV2ProductUsage.ApplyBlank:
                 case CNHV2ProductUsage.Unknown:
                 default:
