@@ -105,7 +105,9 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
                                 if (sites.ContainsKey(sample.ID))
                                 {
                                     site = sites[sample.ID];
-                                    site.Width = Math.Max(site.Width, sample.Width*100);
+                                    site.Width = Math.Max(site.Width,
+                                        mpnUOMConverter.ConvertUnits(sample.Width, mpnUnits.uomInchesSurvey,
+                                                                     mpnUnits.uomCentimeters));
                                 }else
                                 {
                                     site = fcdSites.NewSite();
@@ -189,6 +191,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
             catch (Exception e)
             {
                 _logger.Error("Error reading CNH Application data: " + e.Message, e);
+                throw;
             }
             finally
             {
