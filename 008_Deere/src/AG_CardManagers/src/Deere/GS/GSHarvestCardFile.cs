@@ -599,10 +599,10 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                 this.PopulateOpRegion(region, mpnCardMachine, parameters.DeereCrop, parameters.Field);
 
                 region.AddTaskPropertyUse("SerialNumber", parameters.SerialNumber, false);
-                region.AddTaskPropertyUse("Grower", parameters.DeereGrower.Name, false);
+                region.AddTaskPropertyUse("Grower", parameters.DeereGrower?.Name, false);
                 region.AddTaskPropertyUse("Farm", LogFile.Field.Farm.Name, false);
                 region.AddTaskPropertyUse("Field", LogFile.Field.Name, false);
-                region.AddTaskPropertyUse("GrowerKey", parameters.DeereGrower.ID.ToString(), false);
+                region.AddTaskPropertyUse("GrowerKey", parameters.DeereGrower?.ID.ToString(), false);
                 region.AddTaskPropertyUse("FarmKey", LogFile.Field.Farm.ID.ToString(), false);
                 region.AddTaskPropertyUse("FieldKey", LogFile.Field.ID.ToString(), false);
 
