@@ -175,7 +175,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere.ApexHarvestShapefile
 						var productUseRow = opRegionRow.ProductUses[0];
 						productUseRow.SrcQuantity = region.FlowStats.Sum; 
 						productUseRow.Acres = mpnUOMConverter.ConvertUnits(region.FlowStats.Weight,
-							mpnUnits.SqInches.ToString(), mpnUnits.Acres.ToString()); //converting area in SqInches to acres
+							_fileDistanceUOM + 2, mpnUnits.Acres.ToString()); //converting area in file units squared to acres
 						productUseRow.SrcArea = region.FlowStats.Weight;
 
 						if (productUseRow.Acres > 0)
