@@ -108,7 +108,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere.ApexHarvestShapefile
 
 							foreach (var line in File.ReadAllLines(textPath))
 							{
-								if (line.IndexOf("Apex") > 0 || line.IndexOf("Deere") > 0 || line.IndexOf("Descriptions and Units") > 0)
+								if (line.IndexOf("Apex") >= 0 || line.IndexOf("Deere") >= 0 || line.IndexOf("Descriptions and Units") >= 0)
 								{
 									isApexShapefile = true;
 									break;
@@ -123,7 +123,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere.ApexHarvestShapefile
 
 							foreach (var line in File.ReadAllLines(textPath))
 							{
-								if (line.IndexOf("Yield") > 0)
+								if (line.IndexOf("Yield") >= 0)
 								{
 									printRate = true;
 									break;
