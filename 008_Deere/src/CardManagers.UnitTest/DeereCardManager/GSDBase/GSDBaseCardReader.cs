@@ -245,6 +245,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 			mpnArchiveResult result = new mpnArchiveResult(archive);
 			ArchiveDataSet.ArchiveSetRow archiveSet = null;
 			List<String> subFolders = new List<string>();
+			List<ArchiveDataSet.ArchiveSetRow> usedSets = new List<ArchiveDataSet.ArchiveSetRow>();
 			forwarder.ShowProgress(0, Files.Count, "Copying GSD files");
 
 			foreach (var f in Files)
@@ -281,6 +282,9 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 							if (!subFolders.Contains(subFolder))
 								subFolders.Add(subFolder);
 
+							if (!usedSets.Contains(archiveSet))
+								usedSets.Add(archiveSet);
+
 							int sizeKb = (int)(new FileInfo(f.FullPath).Length / 1024L);
 							archiveSet.AddFile(fileName, sizeKb);
 						}
@@ -294,8 +298,9 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
 			forwarder.EndProgress();
 
-			if (archiveSet != null)
+			foreach (var usedSet in usedSets)
 			{
+				archiveSet = usedSet;
 				try
 				{
 					//Copy the stuff in the subfolders...
