@@ -26,13 +26,14 @@ namespace TorraNor.LandeFen.CardManagers.Deere
         /// </summary>
         public static double Bearing(double lon1, double lat1, double lon2, double lat2)
         {
-            double dLon = (lat2 - lat1) * System.Math.PI / 180;
+            double dLon = (lon2 - lon1) * System.Math.PI / 180;
 
-            lon2 = lon2 * System.Math.PI / 180;
-            var tmp = System.Math.Cos(lon2);
+            lat1 = lat1 * System.Math.PI / 180;
+            lat2 = lat2 * System.Math.PI / 180;
+            var tmp = System.Math.Cos(lat2);
 
             double y = System.Math.Sin(dLon) * tmp;
-            double x = System.Math.Cos(lon1) * System.Math.Sin(lon2) - System.Math.Sin(lon1) * tmp * System.Math.Cos(dLon);
+            double x = System.Math.Cos(lat1) * System.Math.Sin(lat2) - System.Math.Sin(lat1) * tmp * System.Math.Cos(dLon);
 
             return FixLon(System.Math.Atan2(y, x));
         }
@@ -77,17 +78,18 @@ namespace TorraNor.LandeFen.CardManagers.Deere
         /// </summary>
         public static (double lon, double lat) Midpoint(double lon1, double lat1, double lon2, double lat2)
         {
-            var dlat = (lat2 - lat1) * System.Math.PI / 180;
+            var dlat = (lon2 - lon1) * System.Math.PI / 180;
 
             lon1 = lon1 * System.Math.PI / 180;
-            lon2 = lon2 * System.Math.PI / 180;
+            lat1 = lat1 * System.Math.PI / 180;
+            lat2 = lat2 * System.Math.PI / 180;
 
-            var tmp1 = System.Math.Cos(lon1);
-            var tmp2 = System.Math.Cos(lon2);
+            var tmp1 = System.Math.Cos(lat1);
+            var tmp2 = System.Math.Cos(lat2);
             var tmp3 = tmp2 * System.Math.Cos(dlat);
             var tmp4 = tmp2 * System.Math.Sin(dlat);
 
-            return FixLonLat(System.Math.Atan2(System.Math.Sin(lon1) + System.Math.Sin(lon2), System.Math.Sqrt((tmp1 + tmp3) * (tmp1 + tmp3) + tmp4 * tmp4)), lat1 + System.Math.Atan2(tmp4, tmp1 + tmp3));
+            return FixLonLat(lon1 + System.Math.Atan2(tmp4, tmp1 + tmp3), System.Math.Atan2(System.Math.Sin(lat1) + System.Math.Sin(lat2), System.Math.Sqrt((tmp1 + tmp3) * (tmp1 + tmp3) + tmp4 * tmp4)));
         }
 
         /// <summary>
