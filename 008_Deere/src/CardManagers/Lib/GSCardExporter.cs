@@ -1397,9 +1397,9 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
                 IMBR deereExtent = Factory.CreateMBR(surface.Extent.MaxY, surface.Extent.MinY, surface.Extent.MaxX, surface.Extent.MinX);
                 IVarietyData deereVarietyData = Factory.CreateVarietyData(varietyIndices);
-                deereVarietyData.DataPlaneID = "VarietyLocatorLookup";
                 if (deereVarietyData != null)
                 {
+                    deereVarietyData.DataPlaneID = "VarietyLocatorLookup";
                     var deereVarietyRaster = GetDeereVarietyRaster(deereVarietyData, surface, varietyIndices);
 
                     if (deereVarietyRaster != null)
