@@ -239,7 +239,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 					return GetOrAddSensor(cardComponent1, GetContainer());
 				}
 
-				mpnCardSensor cardSensor = cardComponent.Sensors?.TryGetValue(cardComponent.Code);
+				mpnCardSensor cardSensor = cardComponent.Sensors?.FirstOrDefault();
 				if (cardSensor != null)
 				{
 					if (cardSensor.Container.Code == product.Code)
@@ -297,7 +297,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 					: "AppliedRate";
 				return mpnCardSensor.GetCardSensor(component, container, component.Name, sensorKey,
 					mpnCardProduct.GetSensorClassification(product),
-					machineData.Metadata.DataAttributes[attributeName].Unit);
+					machineData.Metadata.DataAttributes[attributeName]?.Unit ?? product.AppUnit);
 			}
 		}
 
