@@ -242,7 +242,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                                 //copy pfsetup files
                                 var outPath = Path.Combine(archiveSet.RawFolder, "pfsetup");
                                 var inPath = Path.Combine(BaseFolder, "pfsetup");
-                                foreach (var sourceFile in Directory.GetFiles(inPath))
+                                foreach (var sourceFile in Directory.Exists(inPath) ? Directory.GetFiles(inPath) : new string[0])
                                 {
                                     var info = new FileInfo(sourceFile);
                                     Directory.CreateDirectory(outPath);
