@@ -73,7 +73,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                     var fileInfo = new FileInfo(file.FullPath);
                     if (fileInfo.Length <= 0x2800) continue;
 
-                    if (onlyNewData && !archive.HasFile(CardManager.Key, file.Key)) continue;
+                    if (onlyNewData && archive.HasFile(CardManager.Key, file.Key)) continue;
 
                     var archiveSet = archiveSets.FindLastByTaskNameAndSeason(file.Task, file.Season);
 
