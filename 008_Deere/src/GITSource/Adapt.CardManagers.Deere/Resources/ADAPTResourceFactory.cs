@@ -252,7 +252,7 @@ namespace TorraNor.LandeFen.CardManager
 					{
 						if (sectionConfiguration.SectionWidth != null)
 						{
-							theSection.Width = mpnUOMConverter.ConvertUnits(sectionConfiguration.SectionWidth.Value.Value, sectionConfiguration.SectionWidth.UserProvidedUnitOfMeasure.Code, OffsetUnit);
+							theSection.Width = mpnUOMConverter.ConvertUnits(sectionConfiguration.SectionWidth.Value.Value, sectionConfiguration.SectionWidth.Value.UnitOfMeasure.Code, OffsetUnit);
 						}
 					}
 					// The eclipse datafile does not have section widths specified for some fields under the master section
