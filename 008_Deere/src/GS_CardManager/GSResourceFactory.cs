@@ -419,7 +419,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
             subComponent = mpnCardComponent.GetComponent(component, cmptName, cmptName, nWidth, nOffset, 0, 0, false, meter);
             var contName = "Container" + logOperation.ID.ToString() + ":" + meter.ID.ToString();
-            subContainer = mpnCardContainer.GetContainer(container, container.Product, contName, contName);
+            subContainer = container != null ? mpnCardContainer.GetContainer(container, container.Product, contName, contName) : null;
         }
 
         private static void AddSectionComponents(ILogMeter meter, IEquipmentElement element, mpnCardComponent subComponent, mpnCardContainer subContainer, mpnCardSensor sensor, ILogOperation logOperation, mpnCardMachine machine)
@@ -702,7 +702,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                     mpnCardComponent comp = null;
                     foreach (var rate in operation.SectionRate)
                     {
-                        if ((card.Components == null) || (card.Components.Count == 0))
+                        if (comp == null)
                         {
                             comp = AddComponent(card, rate, "Seeding");
                         }
