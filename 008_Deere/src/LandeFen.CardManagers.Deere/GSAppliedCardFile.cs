@@ -162,10 +162,12 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 						if (mpnStringEx.IsNotNullOrEmpty(serialNumber)) card_region.AddTaskPropertyUse("SerialNumber", serialNumber);
 					}
 					
-					card_region.AddTaskPropertyUse("Business", client.Name);
+					if (client != null)
+						card_region.AddTaskPropertyUse("Business", client.Name);
 					card_region.AddTaskPropertyUse("Farm", LogFile.Field.Farm.Name);
 					card_region.AddTaskPropertyUse("Field", LogFile.Field.Name);
-					card_region.AddTaskPropertyUse("GrowerKey", client.ID.ToString());
+					if (client != null)
+						card_region.AddTaskPropertyUse("GrowerKey", client.ID.ToString());
 					card_region.AddTaskPropertyUse("FarmKey", LogFile.Field.Farm.ID.ToString());
 					card_region.AddTaskPropertyUse("FieldKey", LogFile.Field.ID.ToString());
 
