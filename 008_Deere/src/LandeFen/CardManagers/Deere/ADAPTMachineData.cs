@@ -51,6 +51,7 @@ namespace TorraNor.LandeFen.CardManager
             DeviceElements = new List<DeviceElement>();
             DeviceModels = new List<DeviceModel>();
             Products = new List<Product>();
+            Sections = new List<ADAPTSection>();
 
             foreach (EquipmentConfiguration equipConfig in equipConfigGroup.EquipmentConfigurations)
             {
@@ -109,20 +110,20 @@ namespace TorraNor.LandeFen.CardManager
                 // If PhysicalWidth is set, we prefer to use that over Width.
                 if (implementConfig.PhysicalWidth != null)
                 {
-                    this.Width = mpnUOMConverter.ConvertUnits(implementConfig.PhysicalWidth.Value.Value, implementConfig.PhysicalWidth.UserProvidedUnitOfMeasure.Code, ADAPTResourceFactory.OffsetUnit.ToString());
+                    this.Width = mpnUOMConverter.ConvertUnits(implementConfig.PhysicalWidth.Value.Value, implementConfig.PhysicalWidth.Value.UnitOfMeasure.Code, ADAPTResourceFactory.OffsetUnit.ToString());
                 }
                 else if (implementConfig.Width != null)
                 {
-                    this.Width = mpnUOMConverter.ConvertUnits(implementConfig.Width.Value.Value, implementConfig.Width.UserProvidedUnitOfMeasure.Code, ADAPTResourceFactory.OffsetUnit.ToString());
+                    this.Width = mpnUOMConverter.ConvertUnits(implementConfig.Width.Value.Value, implementConfig.Width.Value.UnitOfMeasure.Code, ADAPTResourceFactory.OffsetUnit.ToString());
                 }
 
                 if (implementConfig.ControlPoint != null)
                 {
                     this.CenterOffset = mpnUOMConverter.ConvertUnits(implementConfig.ControlPoint.YOffset.Value.Value,
-                        implementConfig.ControlPoint.YOffset.UserProvidedUnitOfMeasure.Code, ADAPTResourceFactory.OffsetUnit.ToString());
+                        implementConfig.ControlPoint.YOffset.Value.UnitOfMeasure.Code, ADAPTResourceFactory.OffsetUnit.ToString());
 
                     this.InlineOffset = mpnUOMConverter.ConvertUnits(implementConfig.ControlPoint.XOffset.Value.Value,
-                        implementConfig.ControlPoint.XOffset.UserProvidedUnitOfMeasure.Code, ADAPTResourceFactory.OffsetUnit.ToString());
+                        implementConfig.ControlPoint.XOffset.Value.UnitOfMeasure.Code, ADAPTResourceFactory.OffsetUnit.ToString());
                 }
 
                 DeviceElement implementRoot = catalog.DeviceElements.FirstOrDefault(det => det.Id.ReferenceId == implementConfig.DeviceElementId);
