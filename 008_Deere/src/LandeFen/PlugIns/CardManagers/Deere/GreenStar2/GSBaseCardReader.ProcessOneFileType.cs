@@ -122,7 +122,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 			// Clean up
 			mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
 
-			if (fieldOps?.GetAllOpRegions()?.Count() > 0)
+			if (fieldOps?.GetAllOpRegions()?.Count() > 0 || errors.Count > 0)
 			{
 				result = new mpnFieldOpsCardFileReadResult(this, lastFile, fieldOps, errors);
 				yield return result;
