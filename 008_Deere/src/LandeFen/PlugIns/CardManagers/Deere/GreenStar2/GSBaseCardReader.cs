@@ -413,7 +413,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
 							if (archiveSet != null)
 							{
-								if (!disableSplit && ShouldSplitArchive(archiveSet))
+								if (!disableSplit && !disableSplitting && ShouldSplitArchive(archiveSet))
 								{
 									disableSplit = true;
 								}
@@ -451,7 +451,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
 							string fddFile = Path.ChangeExtension(fdlFile, ".fdd");
 
-							int fileSize = (int)(new FileInfo(fdlFile).Length / 1024 + new FileInfo(fddFile).Length / 1024);
+							int fileSize = (int)(new FileInfo(fdlFile).Length / 1024 + (File.Exists(fddFile) ? new FileInfo(fddFile).Length / 1024 : 0));
 
 							if (!archiveSet.ContainsFile(archiveSet.ArchiveSetKey, fileKey))
 							{
