@@ -77,7 +77,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                     !Directory.GetFiles(path, "*.shp", SearchOption.TopDirectoryOnly).Any())
                 {
                     Directory.CreateDirectory(path);
-                    ZipFile.ExtractToDirectory(dfoFile, path);
+                    ZipFile.ExtractToDirectory(dfoFile, path, true);
                 }
             }
 
