@@ -199,7 +199,8 @@ namespace TorraNor.LandeFen.CardManager
                                     String loggedDataUuid = GetFileKey(loggedData, dataModel, cardLocation);
                                     if (loggedDataUuid.IsNullOrEmpty())
                                     {
-                                        throw new ApplicationException("Unable to determine a static key to identify file.");
+                                        _logger.Error("Unable to determine a static key to identify file.");
+                                        continue;
                                     }
                                     if (!files.Contains(loggedDataUuid))
                                     {
