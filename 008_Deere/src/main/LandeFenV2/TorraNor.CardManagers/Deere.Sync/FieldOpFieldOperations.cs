@@ -127,6 +127,12 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                             nextMachine = currentMachineIndex + 1 < machines.Count ? machines[currentMachineIndex + 1].StartingSiteIndex : int.MaxValue;
                             if (region != null)
                             {
+                                foreach (var lastValue in lastMachine.AllSensorValues)
+                                {
+                                    if (emptyStats.TryGetValue((lastValue.Sensor, lastValue.Type), out mpnStats lastStats))
+                                        region.StatsCollection[region.GetSensorValue(lastValue).FCDIndex].Increment(lastStats);
+                                }
+                                emptyStats.Clear();
                                 PopulateOpRegion(region, lastMachine);
                                 region.UpdateAsAppliedFieldOpByProductPrecedence(lastMachine.Products, fieldOp);
                                 UpdateOpRegionTotals(region, lastMachine, area);
