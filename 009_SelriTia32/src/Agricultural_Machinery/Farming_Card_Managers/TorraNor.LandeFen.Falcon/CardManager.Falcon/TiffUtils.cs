@@ -97,7 +97,7 @@ namespace TorraNor.LandeFen.CardManagers.Falcon
             try
             {
                 if (defaultValue is Enum)
-                    return (T)Enum.Parse(defaultValue.GetType(), values[1].ToShortArray()[0].ToString());
+                    return (T)Enum.Parse(defaultValue.GetType(), (values.Length == 1 ? values[0].ToShort() : values[1].ToShortArray()[0]).ToString());
                 else if (defaultValue is short)
                 {
                     if (values.Length == 1)
