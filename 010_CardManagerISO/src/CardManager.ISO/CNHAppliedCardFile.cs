@@ -41,6 +41,7 @@ namespace TorraNor.LandeFen.CardManagers.ISO
             double widthOfHeads = 0;
             bool hasOffsets = region.OpRegionRow.ComponentUses.Any(item => item.OffsetLateral != 0);
             double factor = 1;
+            bool hasWidth = false;
             foreach (var cu in region.OpRegionRow.ComponentUses)
             {
                 var id = ((DeviceElement)((mpnCardComponent)cu.ResourceObject).SrcObject).DeviceElementId;
@@ -50,22 +51,27 @@ namespace TorraNor.LandeFen.CardManagers.ISO
                 {
                     factor = UOM.mpnUOMConverter.ConvertUnits(1, dataValue.SourceUnits, mpnUnits.Millimeters);
                     engagedComponent = dataValue.Value > 0;
+                    hasWidth = true;
                     if (hasOffsets)
                     {
-                        widthOfHeads += dataValue.Value;
+                        widthOfHeads += dataValue.Value * factor;
                     }
                     else
                     {
-                        widthOfHeads = dataValue.Value;
+                        widthOfHeads = dataValue.Value * factor;
                     }
                 }
-                else
+                else if (!hasOffsets)
                 {
                     widthOfHeads = site.Width;
                 }
                 region.SetComponentUseEngaged(cu, site, engagedComponent);
             }
-            double engagedArea = widthOfHeads * factor * site.Distance;
+            if (hasOffsets && !hasWidth)
+            {
+                widthOfHeads = site.Width;
+            }
+            double engagedArea = widthOfHeads * site.Distance;
 
             foreach (var dlv in isoSite.DataValues)
             {
