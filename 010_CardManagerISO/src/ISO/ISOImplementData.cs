@@ -397,6 +397,7 @@ namespace TorraNor.LandeFen.CardManagers.ISO
                 {
                     massFlowVal = (NumericRepresentationValue)record.GetMeterValue(section.FCDData[YieldByTimeCodeAlt]);
                 }
+                if (areaVal?.Value == null || massFlowVal?.Value == null) { return base.GetEngagedWidth(section, record, distanceCM, durationSec); }
                 var massFlow = mpnUOMConverter.ConvertUnits(massFlowVal.Value.Value, massFlowVal.Value.UnitOfMeasure.Code, _mgPerSecond);
                 var area = mpnUOMConverter.ConvertUnits(areaVal.Value.Value, areaVal.Value.UnitOfMeasure.Code, _mgPerM2);
                 var widthM = massFlow * durationSec / (area * (distanceCM/100));
