@@ -70,6 +70,8 @@ namespace TorraNor.LandeFen.CardManagers.ISO
                     if (cropData != null)
                     {
                         var spatialRecord = operation.GetSpatialRecords().FirstOrDefault(s => s.GetMeterValue(cropData) != null);
+                        if (spatialRecord == null)
+                            return;
                         var rep = (NumericRepresentationValue)(object)spatialRecord.GetMeterValue(cropData);
                         var cropCode = (int)rep.Value.Value;
                         if (cropCode == 34)
