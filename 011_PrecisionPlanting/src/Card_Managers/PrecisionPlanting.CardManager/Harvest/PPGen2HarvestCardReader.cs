@@ -176,7 +176,7 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting {
 					}
 					try {
 						string copyFilename = Path.GetFileName(file.FullPath);
-						if (!onlyNewData || archive.HasFile(CardManager.Key, copyFilename)) {
+						if (!onlyNewData || !archive.HasFile(CardManager.Key, copyFilename)) {
 							bool createNewArchiveRecord = false;
 							LandeFen.Data.ArchiveDataSet.ArchiveSetRow archiveSet =
 							   archiveResult.ArchiveSets.FindLastByTaskNameAndSeason(taskName, season);
