@@ -101,7 +101,7 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting
                         FileInfo info = new FileInfo(ifoFile.FullPath);
                         HarvestCardFile cardFile = new HarvestCardFile(ifoFile.Key, info);
                         cardFile.Season = "0";
-                        cardFile.Date = DateTime.Parse(ifoFile.Properties[DatePropertyName].Value);
+                        cardFile.Date = (ifoFile.Properties[DatePropertyName] != null && DateTime.TryParse(ifoFile.Properties[DatePropertyName].Value, out DateTime parsedDate)) ? parsedDate : info.LastWriteTime;
                         cardFile.Task= ifoFile.Properties["Task"] is null ? string.Empty : ifoFile.Properties["Task"].Value;
                         foreach (IfoProperty property in ifoFile.Properties)
                         {
@@ -386,6 +386,7 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting
                 catch (Exception exception)
                 {
                     logger.Error(exception.Message);
+                    throw;
                 }
             }
             
