@@ -218,7 +218,7 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting
         {
             if ( ! _fields.Contains( field.Key ) )
             {
-                fieldNumber++;
+                fieldNumber = _fields.Count() + 1;
                 string fieldName = field.Name;
                 fieldName = GetSafeName( fieldName, _uniqueFieldNameFactory );
                 bool nameWasModified = false;
