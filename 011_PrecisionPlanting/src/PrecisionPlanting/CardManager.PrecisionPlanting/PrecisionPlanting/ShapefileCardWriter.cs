@@ -102,7 +102,7 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting
             {
                 _resourceWriter.AddResources( diagnostics, item );
                 this.RxOutputPathOverride = Path.Combine( this.OutputPath, ResourceWriter.DATA_FOLDER_NAME );
-                base.PublishWorkItemCore( item );
+                diagnostics.Add( base.PublishWorkItemCore( item ) );
             }
             catch ( Exception e )
             {
