@@ -158,7 +158,7 @@ namespace TorraNor.LandeFen.CardManagers.Raven
                                 lastUTC = workWidth;
                             }
                             double duration = 1;
-                            if (fcdSites.RecordCount == numSites)
+                            if (timeStamp > lastTime)
                             {
                                 if (lastTime != DateTime.MinValue)
                                 {
