@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 namespace TorraNor.LandeFen.CardManagers.Raven
 {
     public class TabFileRow
@@ -11,7 +12,7 @@ namespace TorraNor.LandeFen.CardManagers.Raven
         #region Interface
         public double GetRowValueAsDouble(int columnIndex)
         {
-            return double.Parse(_row[columnIndex]);
+            return double.Parse(_row[columnIndex], CultureInfo.InvariantCulture);
         }
         public int GetRowValueAsInt(int columnIndex)
         {
@@ -37,35 +38,35 @@ namespace TorraNor.LandeFen.CardManagers.Raven
         {
             get
             {
-                return double.Parse(_row[3]);
+                return double.Parse(_row[3], CultureInfo.InvariantCulture);
             }
         }
         public double Latitude
         {
             get
             {
-                return double.Parse(_row[2]);
+                return double.Parse(_row[2], CultureInfo.InvariantCulture);
             }
         }
         public double Elevation
         {
             get
             {
-                return double.Parse(_row[4]);
+                return double.Parse(_row[4], CultureInfo.InvariantCulture);
             }
         }
         public double Heading
         {
             get
             {
-                return double.Parse(_row[5]);
+                return double.Parse(_row[5], CultureInfo.InvariantCulture);
             }
         }
         public double Speed
         {
             get
             {
-                return double.Parse(_row[6]);
+                return double.Parse(_row[6], CultureInfo.InvariantCulture);
             }
         }
         public string this[int index]
