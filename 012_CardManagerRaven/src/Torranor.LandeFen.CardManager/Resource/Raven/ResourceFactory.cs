@@ -127,7 +127,7 @@ namespace TorraNor.LandeFen.CardManagers.Raven
 						}
 						else if (column.Key == "R11")
 						{
-							int? targetIndex = implementSegment.Columns.FirstOrDefault(c => c.Key == "D10")?.TabIndex;
+							int? targetIndex = implementSegment.Columns.FirstOrDefault(c => c.Key == "R10")?.TabIndex;
 							if (component.Name.ToLower().Contains("seeding"))
 							{
 								implementRateSensor = GetSensor(implementSegment, component, null, productIndex, mpnUOM.GetUOM(mpnUnits.KilogramsPerSecond, mpnUnits.Hectares).Unit, column, 1.0, targetIndex);
@@ -233,7 +233,8 @@ namespace TorraNor.LandeFen.CardManagers.Raven
 		private static mpnCardSensor GetSensor(ImplementSegment implementSegment, mpnCardComponent component, mpnCardContainer container, int? productTabIndex, mpnUnits defaultUnit, Column column, double ddiValueMultiplier = 1.0, int? targetIndex = null)
 		{
 			string sensorClassification = "UnknownRate";
-			foreach (mpnCardProduct cardProduct in implementSegment.Products)
+			IEnumerable<mpnCardProduct> classifiedProducts = container?.Product != null ? new[] { container.Product } : (IEnumerable<mpnCardProduct>)implementSegment.Products;
+			foreach (mpnCardProduct cardProduct in classifiedProducts)
 			{
 				cardProduct.AppUnitFactor = ddiValueMultiplier;
 				sensorClassification = mpnCardProduct.GetSensorClassification(cardProduct);
@@ -314,7 +315,7 @@ namespace TorraNor.LandeFen.CardManagers.Raven
 				cardProduct.SrcObject = ravenProduct;
 				if (cardProduct.Type == mpnProductType.TankMix)
 				{
-					cardProduct.AppUnit = mpnUOMConverter.CreateCompositeUnit(cardProduct.Form == mpnProductForm.Volumetric ? mpnUnits.Liters : mpnUnits.Kilograms, mpnUnits.Hectares);
+					cardProduct.AppUnit = mpnUOMConverter.CreateCompositeUnit((cardProduct.Form == mpnProductForm.Volumetric || cardProduct.Form == mpnProductForm.Liquid) ? mpnUnits.Liters : mpnUnits.Kilograms, mpnUnits.Hectares);
 					if (cardProduct.Form == mpnProductForm.Liquid)
 					{
 						if (!ravenProduct.Ingredients.Any(i=>i.MixRatio > 0.9))
