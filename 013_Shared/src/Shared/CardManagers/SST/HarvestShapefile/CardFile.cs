@@ -137,7 +137,7 @@ namespace TorraNor.LandeFen.CardManagers.SST.HarvestShapefile
 								continue;
 							}
 
-							string variety = feature[HarvestVarietyColumn].ToString();
+							string variety = feature.Attributes.Contains(HarvestVarietyColumn) ? feature[HarvestVarietyColumn].ToString() : string.Empty;
 							string load = feature[LoadColumn].ToString();
 							string regionKey = Metadata.FieldOperationId + load + variety;
 							if (load != lastLoad || variety != lastVariety || region == null)
