@@ -81,6 +81,8 @@ namespace TorraNor.LandeFen.CardManagers.SST.HarvestShapefile
                 {
                     foreach (string f in EnumerateValidFiles(BaseFolder, "*.shp", SearchOption.AllDirectories))
                     {
+                        try
+                        {
                         string metaFile = MetadataFile(f);
                         if (File.Exists(metaFile))
                         {
@@ -156,6 +158,11 @@ namespace TorraNor.LandeFen.CardManagers.SST.HarvestShapefile
                                     }
                                 }
                             }
+                        }
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.Error("Error reading shapefile " + f + ": " + ex.Message, ex);
                         }
                     }
                 }
