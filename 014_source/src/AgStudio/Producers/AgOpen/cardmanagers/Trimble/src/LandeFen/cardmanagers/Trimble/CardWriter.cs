@@ -313,7 +313,7 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
                                 if( !filteredCropZones.Any() )
                                 {
                                     Field fieldCard =
-                                        new Field( field, field.Name, field.Boundary.Geometry );
+                                        new Field( field, field.Name, field.Boundary?.Geometry );
 
                                     fieldCards.Add( fieldCard );
                                 }
@@ -973,7 +973,7 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
 
                     Product exportProduct =
                         this.Exporter.Export.ResourceCatalog.Products.
-                            FirstOrDefault( p => p.Key == productRow.ProductKey );
+                            FirstOrDefault( p => p.Key == productRow?.ProductKey );
 
                     exportProducts.Add( exportProduct );
 
@@ -1013,7 +1013,7 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
                         Rx exportRx = new()
                         {
                             SourceFeatureSet = dstFeatureSet,
-                            TaskKey = task.TaskKey,
+                            TaskKey = task?.TaskKey,
                             FieldKey = field.FieldKey,
                             DesiredFileName = file,
                         };
@@ -1082,7 +1082,7 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
                 Rx exportRx = new()
                 {
                     SourceFeatureSet = dstFeatureSet,
-                    TaskKey = task.TaskKey,
+                    TaskKey = task?.TaskKey,
                     FieldKey = field.FieldKey,
                     DesiredFileName = file,
                 };
