@@ -107,11 +107,11 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
                 }
             }
 
-            c = lr[0];
-            b = lr[lr.Count - 2];
-            a = lr[1];
+            c = points[0];
+            b = points[points.Count - 2];
+            a = points[1];
 
-            if (GetVertexAngle(a, c, b) > maximumAngle)
+            if (points.Count >= 5 && GetVertexAngle(a, c, b) > maximumAngle)
             {
                 if (points == lr)
                 {
