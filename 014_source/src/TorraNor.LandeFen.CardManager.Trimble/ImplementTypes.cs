@@ -18,20 +18,20 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
             foreach (XmlNode node in d.DocumentElement.ChildNodes)
             {
                 var imp = new TrimbleImplement();
-                var widthNode = node.SelectSingleNode("//item[@name='width']");
+                var widthNode = node.SelectSingleNode(".//item[@name='width']");
                 if (widthNode != null && widthNode.InnerText.Length > 0)
                     imp.Width = double.Parse(widthNode.InnerText);
-                var nameNode = node.SelectSingleNode("//item[@name='name']");
+                var nameNode = node.SelectSingleNode(".//item[@name='name']");
                 if (nameNode!=null && nameNode.InnerText.Length>0)
                     imp.Name = nameNode.InnerText;
 
                 // Setup offsets based on cross-track values for rows
-                var rowsNode = node.SelectSingleNode("//item[@name='row_numbering']");
+                var rowsNode = node.SelectSingleNode(".//item[@name='row_numbering']");
                 if (rowsNode != null)
                 {
                     // Fill Rows list
                     var idx = 1;
-                    foreach (var row in rowsNode.SelectNodes("//item[@name='row_number']"))
+                    foreach (var row in rowsNode.SelectNodes(".//item[@name='row_number']"))
                     {
                         var rowNum = (row as XmlNode).InnerText;
                         imp.Rows.Add(new TrimbleRow() { RowIndex = idx, RowNumber = rowNum });
@@ -40,12 +40,12 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
                 }
 
                 // Sections
-                var sectsNode = node.SelectSingleNode("//item[@name='sections']");
+                var sectsNode = node.SelectSingleNode(".//item[@name='sections']");
                 if (sectsNode != null)
                 {
                     // Fill Sections collection
                     var idx = 0;
-                    foreach (var sect in sectsNode.SelectNodes("//item[@name='section']"))
+                    foreach (var sect in sectsNode.SelectNodes(".//item[@name='section']"))
                     {
                         var w = double.Parse((sect as XmlNode).InnerText);
                         imp.Sections.Add(new TrimbleImplementSection() { Width = w, SectionIndex = idx });
@@ -91,7 +91,7 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
                 }
 
                 // Hitch to Drag Offset (Inline)
-                var hitchNode = node.SelectSingleNode("//item[@name='hitch_to_drag']");
+                var hitchNode = node.SelectSingleNode(".//item[@name='hitch_to_drag']");
                 if (hitchNode != null && hitchNode.InnerText.Length > 0)
                     imp.InlineOffset = double.Parse(hitchNode.InnerText);
 
