@@ -210,7 +210,7 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
 			var width = p1.Distance(p2);
 
 			// calculate times
-			var hypotenuse = width / feature.Speed;
+			var hypotenuse = feature.Speed != 0 ? width / feature.Speed : 0d;
 			var heading = p1.Heading(p2);
 
 			// divvy up into secondly sites
@@ -269,7 +269,7 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
 					}
 				}
 
-				hasMaterial = appliedRateFromProduct > 0;
+				hasMaterial |= appliedRateFromProduct > 0;
 				double appliedRate = appliedRateFromProduct * unitFactor1;
 				mpnSensorUseRow sensorUse = region.OpRegionRow.SensorUses.FirstOrDefault(s => s.MasterUse == null && s.ContainerUse?.CardContainer()?.Product == product);
 				if (sensorUse != null)
