@@ -129,7 +129,7 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
             mpnShapefileWriter.Write(Path.Combine(folder, "Boundary.shp"), fs);
 
             var centroid = geometry?.Centroid ?? mpnGeometry.CreatePoint(0, 0);
-            string inPath = string.Format("{0:F9}E{1:F9}N0H.pos", centroid.Longitude, centroid.Latitude);
+            string inPath = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F9}E{1:F9}N0H.pos", centroid.Longitude, centroid.Latitude);
             using (File.Create(Path.Combine(folder, inPath)))
             { }
         }
