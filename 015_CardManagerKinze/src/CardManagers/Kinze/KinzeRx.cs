@@ -217,7 +217,7 @@ namespace TorraNor.LandeFen.CardManagers.Kinze
                 new XElement("LinearRing",
                     new XElement("coordinates",
                         string.Join(string.Empty,
-                            ring.Select(pt => string.Format("{0},{1},0 ", pt.X, pt.Y))
+                            ring.Select(pt => string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0},{1},0 ", pt.X, pt.Y))
                         )
                     )
                 )
