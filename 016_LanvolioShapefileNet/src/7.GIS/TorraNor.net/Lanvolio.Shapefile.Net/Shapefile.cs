@@ -648,7 +648,7 @@ namespace Lanvolio.Shapefile.Net
 
     public class BoundingBox
     {
-        public const int Length = sizeof(double) * 2;
+        public const int Length = sizeof(double) * 4;
         public static BoundingBox Empty => new BoundingBox(
             double.MaxValue, double.MaxValue, double.MinValue, double.MinValue);
 
@@ -761,7 +761,7 @@ namespace Lanvolio.Shapefile.Net
 
     public class Range
     {
-        public const int Length = sizeof(double);
+        public const int Length = sizeof(double) * 2;
         public static Range Empty => new Range(double.MaxValue, double.MinValue);
 
         public static Range Read(Stream r)
