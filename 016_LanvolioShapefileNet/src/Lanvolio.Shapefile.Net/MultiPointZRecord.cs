@@ -41,7 +41,7 @@ namespace Lanvolio.Shapefile.Net
 						var numPoints = StreamUtils.ReadInt32(data, offset);
 						offset += sizeof(int);
 
-						var xy = data.ReadCoords(offset);
+						var xy = data.ReadCoords(32);
 						offset += 8 * 2 * numPoints + 8 * 2;
 
 						var z = data.ReadDoubles(offset, numPoints);
