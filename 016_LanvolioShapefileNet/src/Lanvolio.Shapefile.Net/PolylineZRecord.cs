@@ -76,7 +76,8 @@ namespace Lanvolio.Shapefile.Net {
             get  {
                 if (zRange == null) {
                     if (this.data.IsNullOrEmpty()) {
-                        zRange = new Range(0, 0);
+                        var zs = Coords.SelectMany(part => part).Select(pt => pt.Z).ToList();
+                        zRange = zs.Count == 0 ? new Range(0, 0) : new Range(zs.Min(), zs.Max());
                     } else {
                         zRange = ShapeUtil.ReadFirstRange(this.data);
                     }
