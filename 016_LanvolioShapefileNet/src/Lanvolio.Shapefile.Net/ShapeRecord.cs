@@ -102,7 +102,7 @@ namespace Lanvolio.Shapefile.Net
 		public virtual void Write(Stream w)
 		{
 			StreamUtils.WriteBE(w, RecordNumber);
-			StreamUtils.WriteBE(w, Length - 4);
+			StreamUtils.WriteBE(w, Length);
 			StreamUtils.Write(w, (int)ShapeType);
 		}
 	}
