@@ -31,7 +31,7 @@ namespace Lanvolio.Shapefile.Net
                 {
                     if(point != null)
                     {
-                        coords = (point.X, point.Y, (double)z);
+                        coords = (point.X, point.Y, z ?? StreamUtils.ReadDouble(data, 16));
                     }
                     else
                     {
