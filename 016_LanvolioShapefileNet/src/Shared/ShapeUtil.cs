@@ -479,13 +479,14 @@ namespace Lanvolio.Shapefile.Net
 
         public static void WriteMValues(Stream w, IEnumerable<double> mValues, int numPoints)
         {
-            var list = mValues.Where(m => !(double.IsInfinity(m) || double.IsNaN(m))).ToList();
+            var list = mValues.Select(ValidMeasure).ToList();
             if (list.Count < numPoints)
                 list.AddRange(Enumerable.Repeat(0.0, numPoints - list.Count));
             else if (list.Count > numPoints)
                 list.RemoveRange(numPoints, list.Count - numPoints);
 
-            new Range(list.Min(), list.Max()).Write(w);
+            var measured = list.Where(m => m != NoValue).ToList();
+            (measured.Count > 0 ? new Range(measured.Min(), measured.Max()) : NoRange).Write(w);
             foreach (var m in list)
                 StreamUtils.Write(w, m);
         }
