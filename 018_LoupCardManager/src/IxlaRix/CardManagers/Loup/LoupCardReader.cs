@@ -89,7 +89,7 @@ namespace TorraNor.LandeFen.CardManagers.Loup
 					{
 						foreach (var seFile in seFiles)
 						{
-							using (FileStream fs = new FileStream(seFile, FileMode.Open))
+							using (FileStream fs = new FileStream(seFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 							{
 								using (StreamReader reader = new StreamReader(fs, System.Text.Encoding.ASCII))
 								{
