@@ -76,7 +76,14 @@ namespace TorraNor.LandeFen.CardManagers.Loup
                                 }
                             }
                             else if (line.StartsWith("ZN"))
+                            {
+                                if (region != null)
+                                {
+                                    region.OpRegionRow.FCD.AcceptChanges();
+                                    ResetFCDMappableState(region.OpRegionRow.FCD);
+                                }
                                 region = CreateOpRegion(cardRegions, harvester);
+                            }
                         }
                     }
                 }
