@@ -221,9 +221,9 @@ namespace TorraNor.LandeFen.CardManagers.FODMSummary
             mpnCardFile file = Files.FirstOrDefault();
             string opRegionKey = null;
             var errors = new List<mpnFieldOpsCardFileReadError>();
-            try
+            foreach (FODMSummaryCardFile summaryFile in this.Files)
             {
-                foreach (FODMSummaryCardFile summaryFile in this.Files)
+                try
                 {
                     if (this.GetShouldProcessFile(summaryFile))
                     {
@@ -264,9 +264,15 @@ namespace TorraNor.LandeFen.CardManagers.FODMSummary
                                         taskName = "Unknown";
                                 }
                             }
-                            fieldOp.Name = taskName;
-                            fieldOp.SrcName = taskName;
-                            fieldOps.Add(fieldOp);
+                            var existingOp = fieldOps.Find(item => item.Name == taskName);
+                            if (existingOp != null)
+                                fieldOp = existingOp;
+                            else
+                            {
+                                fieldOp.Name = taskName;
+                                fieldOp.SrcName = taskName;
+                                fieldOps.Add(fieldOp);
+                            }
                         }
 
                         foreach (var opRegion in newOp.OpRegions)
@@ -280,18 +286,19 @@ namespace TorraNor.LandeFen.CardManagers.FODMSummary
                         opRegionKey = null;
                     }
                 }
-            }
-            catch (Exception ex)
-            {
-                errors.Add(new mpnFieldOpsCardFileReadError(ex, opRegionKey));
-                _logger.Error(ex.Message);
+                catch (Exception ex)
+                {
+                    errors.Add(new mpnFieldOpsCardFileReadError(ex, opRegionKey));
+                    _logger.Error(ex.Message);
+                    opRegionKey = null;
+                }
             }
 
-            if (fieldOp != null)
+            if (fieldOp != null || errors.Any())
             {
                 PostProcessOpRegions(fieldOps);
                 mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
-                if (fieldOps.GetAllOpRegions().Any())
+                if (fieldOps.GetAllOpRegions().Any() || errors.Any())
                     yield return new mpnFieldOpsCardFileReadResult(this, file, fieldOps, errors);
             }
             cb.EndProgress();
