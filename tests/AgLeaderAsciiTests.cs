@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using TorraNor.FieldOps;
@@ -49,6 +50,12 @@ namespace TorraNor.LandeFen.Tests
             Assert.Equal(1580.0, AsciiSite.CreateAsciiSite(Row15).Elevation);
             AsciiSite verbose = AsciiSite.CreateAsciiSite(Row17);
             Assert.Equal((2, 1, 1580.0, "Load 1"), (verbose.GPSStatus, verbose.PDOP, verbose.Elevation, verbose.LoadID));
+
+            // dotted decimals read the same where the decimal separator is a comma
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { AsciiSite comma = AsciiSite.CreateAsciiSite(Row15); Assert.Equal((-93.62, 9.0907), (comma.Longitude, comma.Swath)); }
+            finally { CultureInfo.CurrentCulture = culture; }
 
             Assert.Null(AsciiSite.CreateAsciiSite(Row15 + ",0"));
             Assert.Null(AsciiSite.CreateAsciiSite("x" + Row15));
