@@ -34,6 +34,11 @@ namespace TorraNor.LandeFen.Tests
             Assert.Equal("Corn", load.ProductUses[0].Name);
             Assert.Equal(12.5 + 13.1 + 600, load.ProductUses[0].SrcQuantity, 6);
             Assert.Equal((1.5 + 1.6 + 1.5) * 9.0907 / 4046.8564224, load.Acres, 9);
+
+            // a file of two loads: the first load's site without a position is not mappable either
+            string twoLoads = Row15.Replace("-93.62,42.03", "0,0") + "\n" + Row15.Replace("1337195380", "1337195381").Replace("Load 1", "Load 2");
+            mpnFieldOpRow both = Assert.Single(Cards.Read(Cards.Manager(ManagerName).GetFieldOpsCardReader(Cards.NewFolder(("yield.txt", twoLoads)))));
+            Assert.False(both.OpRegions[0].FCD[0].Mappable);
         }
 
         [Fact]
