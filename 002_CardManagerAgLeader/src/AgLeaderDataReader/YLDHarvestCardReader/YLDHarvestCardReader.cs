@@ -462,6 +462,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 					decimal harvestedValue = 0;
 					try
 					{
+						_device.Folder = Path.GetDirectoryName(Files[fileKeep].FullPath);
 						// select only this file so the summary holds a single file
 						foreach (IfoFile devFile in _device.Files)
 						{
