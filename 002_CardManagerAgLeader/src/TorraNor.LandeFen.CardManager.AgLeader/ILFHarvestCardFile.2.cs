@@ -336,6 +336,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 
                 foreach (var key in fileKeys)
                 {
+                    _device.Folder = Path.GetDirectoryName(Files.First(f => f.Key == key).FullPath);
                     foreach (IfoFile fodmFile in _device.Files)
                     {
                         fodmFile.Selected = fodmFile.Key.Equals(key);
