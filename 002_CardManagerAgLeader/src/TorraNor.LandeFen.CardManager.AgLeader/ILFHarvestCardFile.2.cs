@@ -214,7 +214,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 
                         try {
                             string fileName = Path.GetFileName(cardFile.FullPath);
-                            if (!onlyNewData || !archive.HasFile(this.CardManager.Key, fileName))
+                            if (cardFile.Selected && (!onlyNewData || !archive.HasFile(this.CardManager.Key, fileName)))
                             {
                                 arc = recordsInTable.FindLastByTaskNameAndSeason(task, season);
                                 // if it wasn't in the dataset already or this is a different field than previous files
