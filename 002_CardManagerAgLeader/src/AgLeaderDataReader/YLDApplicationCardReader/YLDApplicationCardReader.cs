@@ -228,7 +228,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 						try
 						{
 							string fileName = Path.GetFileName(file.FullPath);
-							if (!onlyNewData || !archive.HasFile(CardManager.Key, fileName))
+							if (file.Selected && (!onlyNewData || !archive.HasFile(CardManager.Key, fileName)))
 							{
 								archiveSetRow = archiveSets.FindLastByTaskNameAndSeason(taskName, season);
 
