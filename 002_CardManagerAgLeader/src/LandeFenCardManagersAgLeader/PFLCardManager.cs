@@ -279,7 +279,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 					{
 						string sourceFilename = Path.GetFileName(file.FullPath);
 
-						if (!onlyNewData || !archive.HasFile(CardManager.Key, sourceFilename))
+						if (file.Selected && (!onlyNewData || !archive.HasFile(CardManager.Key, sourceFilename)))
 						{
 							ArchiveSet = retval.ArchiveSets.FindLastByTaskNameAndSeason(seasonTaskFolder, seasonFolder);
 							if (ArchiveSet == null)
