@@ -268,6 +268,10 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 						catch (Exception ex)
 						{
 							_logger.Error("YLD Application Archive: " + ex.Message);
+							if (archiveSetRow != null)
+							{
+								result.AddArchiveSetMessage(archive, archiveSetRow.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, string.Format("{0} could not be archived: {1}", file.Name, ex.Message));
+							}
 						}
 					}
 					result.ArchiveSets.AddRange(archiveSets);
