@@ -344,6 +344,10 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 						catch (Exception ex)
 						{
 							_logger.Error("YLD archive: " + ex.Message);
+							if (archiveSetRow != null)
+							{
+								result.AddArchiveSetMessage(archive, archiveSetRow.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, string.Format("{0} could not be archived: {1}", file.Name, ex.Message));
+							}
 						}
 					}
 					result.ArchiveSets.AddRange(archiveSets);
