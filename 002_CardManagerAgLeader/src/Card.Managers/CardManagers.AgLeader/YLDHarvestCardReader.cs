@@ -272,6 +272,10 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
                         catch (Exception ex)
                         {
                             _logger.Error("YLD Harvest Archive: " + ex.Message);
+                            if (currentArchiveSet != null)
+                            {
+                                result.AddArchiveSetMessage(archive, currentArchiveSet.ArchiveSetKey, string.Empty, ArchiveDataSet.MessageType.Warning, $"{cardFile.Name} could not be archived: {ex.Message}", string.Empty);
+                            }
                         }
                     }
 
