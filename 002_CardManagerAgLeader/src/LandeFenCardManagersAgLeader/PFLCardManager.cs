@@ -315,6 +315,11 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 					catch (Exception e)
 					{
 						_logger.Error("PFL Archive: " + e.Message);
+						if (ArchiveSet != null)
+						{
+							retval.AddArchiveSetMessage(archive, ArchiveSet.ArchiveSetKey, "",
+								ArchiveDataSet.MessageType.Warning, $"{file.Name} could not be archived: {e.Message}", "");
+						}
 					}
 				}
 			}
