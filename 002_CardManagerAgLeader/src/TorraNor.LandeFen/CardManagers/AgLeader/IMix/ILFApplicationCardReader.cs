@@ -266,6 +266,10 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
                   catch (Exception ex)
                   {
                      _logger.Error("ILF Application Archive: " + ex.Message);
+                     if (archiveSet != null)
+                     {
+                        archiveResult.AddArchiveSetMessage(archive, archiveSet.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, $"{file.Name} could not be archived: {ex.Message}");
+                     }
                   }
                }
 
