@@ -229,6 +229,8 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderAscii
                 catch (Exception ex)
                 {
                     _logger.Error(ex.GetMessage(), ex);
+                    if (archiveSetRow != null)
+                        result.AddArchiveSetMessage(archive, archiveSetRow.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, string.Format("{0} could not be archived: {1}", file.Name, ex.Message));
                 }//end catch
             }//end foreach
 
