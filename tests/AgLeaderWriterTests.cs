@@ -50,6 +50,13 @@ namespace TorraNor.LandeFen.Tests
             // a code decodes to code × slope + offset: 12, 15 and 18 gal/ac
             Assert.Equal(new[] { 12d, 15, 18 }, new[] { 1, 128, 255 }.Select(c => Math.Round((c * tgt.EncodedSlope + tgt.EncodedOffset) * 1e-4)));
             Assert.Contains(diagnostics, d => d.Type == mpnDiagnosticType.Warning && d.Message.Contains("'Starter' has no rate unit"));
+
+            // a prescription of the same name as one written is written beside it, not over it
+            Setup twice = Load();
+            twice.WorkItems.Add(twice.WorkItems[0]);
+            string again = Directory.CreateDirectory(Cards.NewFolder()).FullName;
+            twice.Publish(Cards.Manager("AgLeader TGT").GetCardWriter(again, twice.Resources, twice.Products, new mpnVRAWriterConfiguration()));
+            Assert.Equal(5, Directory.GetFiles(again).Length);
         }
 
         [Fact]
