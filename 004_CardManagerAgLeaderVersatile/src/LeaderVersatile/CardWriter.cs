@@ -828,7 +828,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                         break;
                     case mpnGuidancePatternType.ABPlus:
                         diagnostics.Add(mpnDiagnosticType.Information, "Pattern Type A Plus is not supported on AgLeader Versa: " + guidancePatternRow.Name);
-                        break;
+                        return;
                     case mpnGuidancePatternType.Curve:
                         AgLVSetupPatternDataCurve curve = new AgLVSetupPatternDataCurve();
 
@@ -871,7 +871,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                         break;
                     case mpnGuidancePatternType.Spiral:
                         diagnostics.Add(mpnDiagnosticType.Information, "Pattern Type Spiral is not supported on AgLeader Versa: " + guidancePatternRow.Name);
-                        break;
+                        return;
                     default:
                         break;
                 }
