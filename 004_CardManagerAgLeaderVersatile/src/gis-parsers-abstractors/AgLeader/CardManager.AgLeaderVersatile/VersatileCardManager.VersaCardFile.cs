@@ -514,7 +514,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                 else if (product != null)
                 {
                     //same thing as xcards zero out the product use row first, so we lose of the ones we ignored, as they are no longer part of the op
-                    foreach (var zero in opRow.ProductUses.AllByResource(p => p.Code == product.Code || product.MixElements.EmptyIfNull().Any(e=>e.MixElementProduct.Code == p.Code)))
+                    foreach (var zero in opRow.ProductUses.AllByResource(p => p.Code == product.Code || product.MixElements.EmptyIfNull().Any(e=>e.MixElementProduct != null && e.MixElementProduct.Code == p.Code)))
                     {
                         zero.Acres = 0;
                         zero.SrcArea = 0;
