@@ -82,7 +82,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                 {
                     foreach (AgLVLogDataStream logDataStream in logContext.LogDataStreamList)
                     {
-                        if (string.IsNullOrEmpty(logDataStream.LoadDataObject.Name) && logDataStream.StreamObjectsValid)
+                        if (string.IsNullOrEmpty(logDataStream.LoadDataObject?.Name) && logDataStream.StreamObjectsValid)
                         {
                             Date = logDataStream.LogContext.StartTime;
                             var device = logDataStream.FindLinkedObject(AgLVLogDataStreamObjectType.MgmtDevice);
@@ -621,6 +621,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                 region.AddTaskPropertyUse(attribute.AttrType.ToString(), attribute.AttrValue.ValueAsString, false);
             }
 
+            if (logDataStream.LoadDataObject != null)
             foreach (AgLVProperty prop in logDataStream.LoadDataObject.ObjectProperties.Values.ToList())
             {
                 region.AddTaskPropertyUse(prop.Description, prop.PropValue.ValueAsString, false);
