@@ -64,6 +64,15 @@ namespace TorraNor.LandeFen.Tests
         }
 
         [Fact]
+        public void ReadListsTheLogsOfTheOtherFilesWhenAnAgdataFileCannotBeOpened()
+        {
+            string card = Cards.Copy("Versa");
+
+            using (File.Open(Path.Combine(card, "Harvest.agdata"), FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.Equal(new[] { "Application" }, Cards.Manager(ManagerName).GetFieldOpsCardReader(card).Files.Select(f => f.Name));
+        }
+
+        [Fact]
         public void HarvestTakesTheFlowFromDdi87AndTheMoistureFromDdi99()
         {
             mpnFieldOpsCardReader reader = Cards.Manager(ManagerName).GetFieldOpsCardReader(Cards.Copy("Versa"));
