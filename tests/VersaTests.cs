@@ -130,6 +130,17 @@ namespace TorraNor.LandeFen.Tests
             Assert.Equal(new[] { "North 40 planting", "Bottom starter" }, card.ReferenceFileList.Select(r => r.Description));
         }
 
+        [Fact]
+        public void ExportFindsTheFieldOfAPrescriptionGivenOnlyByItsKey()
+        {
+            var export = LoadSetup().ToExport();
+            export.Prescriptions.ForEach(rx => rx.Field = null);
+            string folder = Directory.CreateDirectory(Cards.NewFolder()).FullName;
+            Assert.Empty(Setup.Run(Cards.Manager(ManagerName).CreateCardExporter(folder, export, null)));
+
+            Assert.Equal(new[] { "North 40 planting", "Bottom starter" }, ReadCard(folder).ReferenceFileList.Select(r => r.Description));
+        }
+
         [Theory]
         [InlineData(null, AgLVMonitorCompatibilityType._10_1)]
         [InlineData("Integra_V4", AgLVMonitorCompatibilityType._10_4)]
