@@ -398,10 +398,10 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
             {
                 foreach (var product in ProductDataSet.Products.Rows.Cast<mpnProductDataSet.ProductsRow>())
                 {
-                    if (product.ProductCategoriesRow.ProductType == (byte)ProductType.ArbitraryProduct)
+                    if (product.ProductCategoriesRow != null && product.ProductCategoriesRow.ProductType == (byte)ProductType.ArbitraryProduct)
                         continue;
-                    if ((Configuration.ExportResourceTypes & mpnVRAExportResourceTypes.Applicant) == mpnVRAExportResourceTypes.Applicant && product.ProductCategoriesRow.ProductType == (byte)ProductType.Applicant ||
-                        (Configuration.ExportResourceTypes & mpnVRAExportResourceTypes.Planter) == mpnVRAExportResourceTypes.Planter && product.ProductCategoriesRow.ProductType == (byte)ProductType.Planter ||
+                    if ((Configuration.ExportResourceTypes & mpnVRAExportResourceTypes.Applicant) == mpnVRAExportResourceTypes.Applicant && product.ProductCategoriesRow != null && product.ProductCategoriesRow.ProductType == (byte)ProductType.Applicant ||
+                        (Configuration.ExportResourceTypes & mpnVRAExportResourceTypes.Planter) == mpnVRAExportResourceTypes.Planter && product.ProductCategoriesRow != null && product.ProductCategoriesRow.ProductType == (byte)ProductType.Planter ||
                         (Configuration.ExportResourceTypes & mpnVRAExportResourceTypes.Fertilizer) == mpnVRAExportResourceTypes.Fertilizer)
                     {
                         var p = new Product(product, null);
