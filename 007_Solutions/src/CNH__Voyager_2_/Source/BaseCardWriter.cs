@@ -28,6 +28,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
         private Dictionary<Guid, ICNHV2SetupFarm> _cnhFarms;
         private Dictionary<Guid, ICNHV2SetupField> _cnhFields;
         protected Dictionary<Guid, ICNHV2SetupProduct> _cnhProducts;
+        private readonly HashSet<Guid> _cnhProductMixes = new HashSet<Guid>();
         private mpnUniqueNameFactory _uniqueGrowerNameFactory;
         private mpnUniqueNameFactory _uniqueFarmNameFactory;
         private mpnUniqueNameFactory _uniqueFieldNameFactory;
@@ -460,6 +461,11 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
             ICNHV2SetupProduct setupProduct = null;
             foreach (var mixProduct in productMixes)
             {
+                if (!_cnhProductMixes.Add(mixProduct.ProductKey))
+                {
+                    continue;
+                }
+
                 //put product mix on card first
                 // add the products to the CNH card
                 var SUID = V2_SUID.GenerateSUID();
