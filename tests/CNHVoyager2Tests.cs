@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -202,6 +203,19 @@ namespace TorraNor.LandeFen.Tests
             var zones = rx.GetProperty("zones").EnumerateObject().ToDictionary(z => z.Value.GetProperty("value").GetDouble(), z => z.Value.GetProperty("index").EnumerateArray().Select(i => i.GetInt32()).ToList());
             Assert.Equal(Enumerable.Range(1, cells.NumXCells * cells.NumYCells), zones.Values.SelectMany(i => i).OrderBy(i => i));
             Assert.All(new[] { 12d, 15d, 18d }, rate => Assert.Equal(cells.Count(c => (double)c["UAN"] == rate), zones[rate].Count));
+
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                JsonElement german = new Writer(Directory.CreateDirectory(Cards.NewFolder()).FullName).Json(Surface(Zones(12.5, 15, 18), 4)).GetProperty("prescription");
+                Assert.Contains(12.5, german.GetProperty("zones").EnumerateObject().Select(z => z.Value.GetProperty("value").GetDouble()));
+                Assert.Equal(grid.GetProperty("colwidth").GetDouble(), german.GetProperty("grids").GetProperty("colwidth").GetDouble());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
