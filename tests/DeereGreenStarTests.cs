@@ -11,6 +11,7 @@ using TorraNor.FieldOps;
 using TorraNor.GIS.DataProviders.Shapefile;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.LandeFen.CardManagers.Deere;
+using TorraNor.LandeFen.Data;
 using TorraNor.LandeFen.Host;
 using TorraNor.Utilities;
 using TorraNor.Utilities.UOM;
@@ -64,6 +65,32 @@ namespace TorraNor.LandeFen.Tests
             Assert.Equal(new[] { 8, 7, 5 }, modules.Select(r => r.FCD.Count));
         }
 
+        [Theory]
+        [InlineData("Deere GS2 Application", "Spraying_North40")]
+        [InlineData("Deere GS2 Grain Harvest", "Harvest_Bottom")]
+        public void ALogWhoseSetupHasNoClientIsStillRead(string manager, string log)
+        {
+            string card = Cards.Copy("DeereGS2");
+            string fdd = Path.Combine(card, "RCD", log + ".fdd");
+            JsonObject json = JsonNode.Parse(File.ReadAllText(fdd)).AsObject();
+            json.Remove("client");
+            File.WriteAllText(fdd, json.ToJsonString());
+            Assert.NotEmpty(Cards.Read(Cards.Manager(manager).GetFieldOpsCardReader(card)).SelectMany(f => f.OpRegions));
+        }
+
+        [Fact]
+        public void GS2ReadsATillageWithTwoRatedMeters()
+        {
+            string card = Cards.Copy("DeereGS2");
+            string log = Path.Combine(card, "RCD", "Spraying_North40.fdd");
+            JsonNode fdd = JsonNode.Parse(File.ReadAllText(log));
+            JsonNode operation = fdd["blocks"][0]["operations"][0];
+            operation["class"] = "dtiTillage";
+            operation["meters"].AsArray().Add(JsonNode.Parse(operation["meters"][0].ToJsonString().Replace("\"id\":1", "\"id\":2")));
+            File.WriteAllText(log, fdd.ToJsonString());
+            Assert.Single(Cards.Read(Cards.Manager("Deere GS2 Application").GetFieldOpsCardReader(card)).SelectMany(f => f.OpRegions));
+        }
+
         [Fact]
         public void ForageMoistureAndLengthOfCutKeepTheirOwnColumns()
         {
@@ -101,6 +128,15 @@ namespace TorraNor.LandeFen.Tests
             Assert.Equal(161.5, harvest.ProductUses[0].SrcRate, 6);
         }
 
+        [Fact]
+        public void GSDReadsAPlantingOfTwoSowingOperations()
+        {
+            string card = Cards.Copy("DeereGSD");
+            string gsd = Path.Combine(card, "Jones", "pfdata", "North40_2009.gsd");
+            File.WriteAllText(gsd, File.ReadAllText(gsd).Replace("\"type\": \"Product\"", "\"type\": \"Sowing\""));
+            Assert.Single(Cards.Read(Cards.Manager("Deere GSD Application").GetFieldOpsCardReader(card)).SelectMany(f => f.OpRegions));
+        }
+
         [Theory]
         [InlineData("Deere GS2 Grain Harvest", "DeereGS2", 183.7)]
         [InlineData("Deere GSD Grain Harvest", "DeereGSD", 161.5)]
@@ -125,6 +161,17 @@ namespace TorraNor.LandeFen.Tests
             string archive = Directory.CreateTempSubdirectory().FullName;
             Assert.Equal(0, Cards.ArchiveTwice(Reader(manager, card), archive).Second);
             Assert.NotEmpty(Directory.GetFiles(archive, manager.Contains("GSD") ? "clnt5_0.gsx" : "global.ver", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public void GSDArchiveCopiesTheClientFilesIntoTheSetOfEachSeason()
+        {
+            string card = Cards.Copy("DeereGSD");
+            string pfdata = Path.Combine(card, "Jones", "pfdata");
+            File.WriteAllText(Path.Combine(pfdata, "North40_2010.gsd"), File.ReadAllText(Path.Combine(pfdata, "North40_2009.gsd")).Replace("2009-", "2010-"));
+            var archive = new ArchiveDataSet(Directory.CreateTempSubdirectory().FullName);
+            Assert.Equal(2, Cards.Manager("Deere GSD Application").GetFieldOpsCardReader(card).Archive(null, archive, false, "test", null).ArchiveSets.Count);
+            Assert.Equal(2, Directory.GetFiles(archive.Folder, "clnt5_0.gsx", SearchOption.AllDirectories).Length);
         }
 
         [Fact]
