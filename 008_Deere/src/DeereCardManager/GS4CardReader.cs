@@ -77,7 +77,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
                     var archiveSet = archiveSets.FindLastByTaskNameAndSeason(file.Task, file.Season);
 
-                    if (archiveSet == null || ShouldSplitArchive(archiveSet))
+                    if (archiveSet == null || !disableSplitting && ShouldSplitArchive(archiveSet))
                     {
                         archiveSet = CreateArchiveSet(archive, file, cropYear, file.Task, comment);
                         archiveSets.Add(archiveSet);
