@@ -427,7 +427,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
 			mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
 			
-			if (fieldOps?.GetAllOpRegions()?.Count() > 0)
+			if (fieldOps?.GetAllOpRegions()?.Count() > 0 || errors.Count > 0)
 		    {
 		        var result = new mpnFieldOpsCardFileReadResult(this, firstFile, fieldOps, errors);
 		        yield return result;
