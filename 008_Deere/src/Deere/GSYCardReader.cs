@@ -397,7 +397,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                 mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
 
 
-                if (fieldOps.GetAllOpRegions().Any())
+                if (fieldOps.GetAllOpRegions().Any() || errors.Any())
                     yield return new mpnFieldOpsCardFileReadResult(this, Files[kvp.Key], fieldOps, errors);
 
             }
