@@ -201,7 +201,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
             var callbackForwarder = new mpnCallbackForwarder(callback);
 
             var result = new mpnArchiveResult(archive);
-            bool foundFDD = false;
+            var usedSets = new List<ArchiveDataSet.ArchiveSetRow>();
             ArchiveDataSet.ArchiveSetRow archiveSet = null;
             var rawFolders = new List<string>();
             callbackForwarder.ShowProgress(0, Files.Count, "Copying files");
@@ -237,7 +237,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                             if (!rawFolders.Contains(subFolder))
                                 rawFolders.Add(subFolder);
 
-                            if (!foundFDD)
+                            if (!usedSets.Contains(archiveSet))
                             {
                                 //copy pfsetup files
                                 var outPath = Path.Combine(archiveSet.RawFolder, "pfsetup");
@@ -248,7 +248,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                                     Directory.CreateDirectory(outPath);
                                     File.Copy(sourceFile, Path.Combine(outPath, info.Name),true);
                                 }
-                                foundFDD=true;
+                                usedSets.Add(archiveSet);
                             }
                             var kb = (int)(new FileInfo(sourceXmlFile.FullPath).Length / 1024);
                             archiveSet.AddFile(fileName, kb);
@@ -261,8 +261,9 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                 }
             }
             callbackForwarder.EndProgress();
-            if (archiveSet != null)
+            foreach (var usedSet in usedSets)
             {
+                archiveSet = usedSet;
                 try
                 {
                     foreach(var subFolder in rawFolders)
