@@ -119,6 +119,23 @@ namespace TorraNor.LandeFen.Tests
         }
 
         [Theory]
+        [InlineData("CNH Industrial")]
+        [InlineData("AGCO")]
+        public void ApplicationAreaIsAsWideAsTheSectionsThatLogAWorkingWidth(string manufacturer)
+        {
+            // Sections 1 and 2 (offset -3 m and 3 m) log 0043 in the time log's header, the boom logs none.
+            double Acres(string widths)
+            {
+                string card = Card(x => x.Replace(@"VersionMajor=""4""", @"VersionMajor=""3""").Replace("CNH Industrial", manufacturer));
+                string tlg = Path.Combine(card, "TASKDATA", "TLG00001.XML");
+                File.WriteAllText(tlg, File.ReadAllText(tlg).Replace("</TIM>", widths + "</TIM>"));
+                return Assert.Single(Assert.Single(Cards.Read(Cards.Manager(Application).GetFieldOpsCardReader(card))).OpRegions).Acres;
+            }
+            string section1 = @"<DLV A=""0043"" B=""6000"" C=""DET3""/>", section2 = @"<DLV A=""0043"" B=""6000"" C=""DET4""/>";
+            Assert.Equal(2, Acres(section1 + section2) / Acres(section1), 6);
+        }
+
+        [Theory]
         [InlineData("Trimble")]
         [InlineData("AGCO GmbH / Fendt")]
         [InlineData("AGCO")]
