@@ -120,7 +120,7 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting
                         FileInfo file = new FileInfo(fodmFile.FullPath);
                         ApplicationCardFile appliedFile = new ApplicationCardFile(fodmFile.Key, file);
                         appliedFile.Season = "0"; // This is just a filler
-                        appliedFile.Date = DateTime.Parse(fodmFile.Properties[AppliedCardReader.DatePropertyName].Value);
+                        appliedFile.Date = (fodmFile.Properties[AppliedCardReader.DatePropertyName] != null && DateTime.TryParse(fodmFile.Properties[AppliedCardReader.DatePropertyName].Value, out DateTime parsedDate)) ? parsedDate : file.LastWriteTime;
                         appliedFile.Task = fodmFile.Properties["Task"] == null ? string.Empty : fodmFile.Properties["Task"].Value;
                         foreach (IfoProperty property in fodmFile.Properties)
                         {
@@ -477,6 +477,7 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting
                 catch (Exception ex)
                 {
                     logger.Error(ex.Message);
+                    throw;
                 }
             }
 
