@@ -80,7 +80,7 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting {
 							fodmFile.Key,
 							sysFile) {
 							Season = "0", //We don't know the season from this makeup.
-							Date = DateTime.Parse(fodmFile.Properties[DatePropertyName].Value),
+							Date = (fodmFile.Properties[DatePropertyName] != null && DateTime.TryParse(fodmFile.Properties[DatePropertyName].Value, out DateTime parsedDate)) ? parsedDate : sysFile.LastWriteTime,
 							Task = (fodmFile.Properties["Task"] != null) ? fodmFile.Properties["Task"].Value : string.Empty,
 						};
 						foreach (COM.FODM.IfoProperty prop in fodmFile.Properties) {
