@@ -118,7 +118,7 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting
                             FileInfo fileInfo = new FileInfo(file.FullPath);
                             ApplicationCardFile sdc = new ApplicationCardFile(file.Key, fileInfo);
                             sdc.Season = "0";
-                            sdc.Date = DateTime.Parse(file.Properties[DatePropertyName].Value);
+                            sdc.Date = (file.Properties[DatePropertyName] != null && DateTime.TryParse(file.Properties[DatePropertyName].Value, out DateTime parsedDate)) ? parsedDate : fileInfo.LastWriteTime;
                             sdc.Task = file.Properties["Task"] != null ? file.Properties["Task"].Value : string.Empty;
                             foreach (IfoProperty prop in file.Properties)
                             {
