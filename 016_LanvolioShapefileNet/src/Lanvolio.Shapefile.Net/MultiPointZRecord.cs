@@ -106,7 +106,7 @@ namespace Lanvolio.Shapefile.Net
 						zRange = Range.Read(data, offset);
 					}
 					else
-						zRange = new Range(0.0, 0.0);
+						zRange = Coords.Count == 0 ? new Range(0.0, 0.0) : new Range(Coords.Min(pt => pt.Item3), Coords.Max(pt => pt.Item3));
 				return zRange;
 			}
 		}
