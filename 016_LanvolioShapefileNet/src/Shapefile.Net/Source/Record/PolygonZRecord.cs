@@ -62,7 +62,9 @@ namespace Lanvolio.Shapefile.Net
             zRange ?? ( zRange =
                 !data.IsNullOrEmpty () ?
                     ShapeUtil.ReadFirstRange ( data ) :
-                    new Range ( 0.0, 0.0 )
+                !Coords.SelectMany ( list => list ).Any () ?
+                    new Range ( 0.0, 0.0 ) :
+                    new Range ( Coords.SelectMany ( list => list ).Min ( pt => pt.Z ), Coords.SelectMany ( list => list ).Max ( pt => pt.Z ) )
             );
         
         private Range mRange;
