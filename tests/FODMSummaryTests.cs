@@ -37,6 +37,25 @@ namespace TorraNor.LandeFen.Tests
         }
 
         [Fact]
+        public void ReadPutsTheFilesOfOneTaskInOneFieldOp()
+        {
+            string card = Cards.Copy("FODM");
+            File.Copy(Path.Combine(card, "Harvest.xml"), Path.Combine(card, "Harvest2.xml"));
+
+            mpnFieldOps fieldOps = Cards.Read(Cards.Manager(ManagerName).GetFieldOpsCardReader(card));
+            Assert.Equal(2, fieldOps.Single(f => f.Name == "Harvest").OpRegions.Count);
+        }
+
+        [Fact]
+        public void ReadReportsEveryFileThatFailsToImport()
+        {
+            string card = Cards.NewFolder(("A.xml", "<FODM version=\"1\">"), ("B.xml", "<FODM version=\"1\">"));
+
+            mpnFieldOpsCardFileReadResult result = Assert.Single(Cards.Manager(ManagerName).GetFieldOpsCardReader(card).Process(null));
+            Assert.Equal(2, result.Errors.Count);
+        }
+
+        [Fact]
         public void ArchiveCopiesEachFileOnce()
         {
             mpnFieldOpsCardReader reader = Cards.Manager(ManagerName).GetFieldOpsCardReader(Cards.Copy("FODM"));
