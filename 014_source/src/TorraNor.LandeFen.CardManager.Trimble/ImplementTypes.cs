@@ -1,5 +1,6 @@
 using TorraNor.LandeFen.CardManager;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 
@@ -20,7 +21,7 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
                 var imp = new TrimbleImplement();
                 var widthNode = node.SelectSingleNode(".//item[@name='width']");
                 if (widthNode != null && widthNode.InnerText.Length > 0)
-                    imp.Width = double.Parse(widthNode.InnerText);
+                    imp.Width = double.Parse(widthNode.InnerText, CultureInfo.InvariantCulture);
                 var nameNode = node.SelectSingleNode(".//item[@name='name']");
                 if (nameNode!=null && nameNode.InnerText.Length>0)
                     imp.Name = nameNode.InnerText;
@@ -47,7 +48,7 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
                     var idx = 0;
                     foreach (var sect in sectsNode.SelectNodes(".//item[@name='section']"))
                     {
-                        var w = double.Parse((sect as XmlNode).InnerText);
+                        var w = double.Parse((sect as XmlNode).InnerText, CultureInfo.InvariantCulture);
                         imp.Sections.Add(new TrimbleImplementSection() { Width = w, SectionIndex = idx });
                         idx++;
                     }
@@ -93,7 +94,7 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
                 // Hitch to Drag Offset (Inline)
                 var hitchNode = node.SelectSingleNode(".//item[@name='hitch_to_drag']");
                 if (hitchNode != null && hitchNode.InnerText.Length > 0)
-                    imp.InlineOffset = double.Parse(hitchNode.InnerText);
+                    imp.InlineOffset = double.Parse(hitchNode.InnerText, CultureInfo.InvariantCulture);
 
                 impls.Add(imp);
             }
