@@ -180,13 +180,13 @@ namespace TorraNor.LandeFen.CardManagers.Kinze
                     SimpleDataNode("Product", ProductName),
                     SimpleDataNode("Year", Year == null ? string.Empty : Year.ToString()),
                     SimpleDataNode("Operation", TaskName),
-                    SimpleDataNode("TargetRate", feature[LayerAttribute].ToString()),
+                    SimpleDataNode("TargetRate", Convert.ToString(feature[LayerAttribute], System.Globalization.CultureInfo.InvariantCulture)),
                     SimpleDataNode("Units", GetKinzeUnitString(Units))
                 );
             else
                 return new XElement("SchemaData",
                     new XAttribute("schemaUrl", "schema1"),
-                    SimpleDataNode("TargetRate", feature[LayerAttribute].ToString())
+                    SimpleDataNode("TargetRate", Convert.ToString(feature[LayerAttribute], System.Globalization.CultureInfo.InvariantCulture))
                 );
         }
 
