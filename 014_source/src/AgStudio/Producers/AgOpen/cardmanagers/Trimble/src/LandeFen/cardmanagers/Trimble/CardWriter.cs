@@ -328,14 +328,14 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
                                     Field fieldCard =
                                         new Field( cropZone, formattedName,
                                             cropZone.Boundary?.Geometry ??
-                                            field.Boundary.Geometry );
+                                            field.Boundary?.Geometry );
 
                                     fieldCards.Add( fieldCard );
                                 }
                                 else
                                 {
                                     Field fieldCard =
-                                        new Field( field, field.Name, field.Boundary.Geometry );
+                                        new Field( field, field.Name, field.Boundary?.Geometry );
 
                                     fieldCards.Add( fieldCard );
 
@@ -348,7 +348,7 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
                             else if( this.Configuration.PublishFieldRule == FieldRules.PublishFields )
                             {
                                 Field fieldCard =
-                                    new Field( field, field.Name, field.Boundary.Geometry );
+                                    new Field( field, field.Name, field.Boundary?.Geometry );
 
                                 fieldCards.Add( fieldCard );
                             }
