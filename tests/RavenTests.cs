@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using TorraNor.FieldOps;
@@ -60,6 +61,38 @@ namespace TorraNor.LandeFen.Tests
             Assert.Equal(new double[] { 1, 2, 2 }, region.FCD.Select(s => s.Duration));
             Assert.Equal(new double[] { 200, 400, 400 }, region.FCD.Select(s => s.Distance));
             Assert.Equal(914.4 * 1000 / 1e4 / 4046.8564224, region.Acres, 6);
+        }
+
+        [Fact]
+        public void GrainRowLoggedTwiceKeepsTheDurationsOfTheRowsAfterIt()
+        {
+            string card = Cards.Copy("RavenGrain");
+            string tab = Path.Combine(card, "Harvest1", "Harvest1.tab");
+            string[] rows = File.ReadAllLines(tab);
+            File.WriteAllLines(tab, new[] { rows[0], rows[1], rows[1], rows[2].Replace("14:30:02", "14:30:03") });
+            mpnOpRegionRow region = Assert.Single(Assert.Single(Cards.Read(Cards.Manager(Grain).GetFieldOpsCardReader(card))).OpRegions);
+
+            // The second row's repeat adds to its site; the third row comes 2 s after it.
+            Assert.Equal(new double[] { 1, 1, 2 }, region.FCD.Select(s => s.Duration));
+            Assert.Equal(new double[] { 200, 200, 400 }, region.FCD.Select(s => s.Distance));
+        }
+
+        [Fact]
+        public void GrainReadsPointDecimalsOnAMachineWithCommaDecimals()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+            try
+            {
+                mpnOpRegionRow region = Assert.Single(Assert.Single(Cards.Read(Cards.Manager(Grain).GetFieldOpsCardReader(Cards.Copy("RavenGrain")))).OpRegions);
+
+                Assert.Equal((44.510018, -96.71), (region.FCD[1].Latitude, region.FCD[1].Longitude));
+                Assert.Equal(21, region.FCD[1][region.SensorValues.Single(v => v.Name == "GrainFlow").FCDIndex]);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
