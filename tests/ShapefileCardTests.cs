@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text;
 using TorraNor.FieldOps;
 using TorraNor.GIS.GuidancePatterns;
 using TorraNor.LandeFen.CardManager;
@@ -30,6 +31,24 @@ namespace TorraNor.LandeFen.Tests
             Assert.Equal(1012.5 * 30.48, load1.FCD[1].Elevation, 6);
             Assert.Equal((9.1, 18.0), (load1.FCD[1][0], load1.FCD[1][1]));
             Assert.Equal(8.5 + 9.1 + 8.8, load1.ProductUses[0].SrcQuantity, 6);
+        }
+
+        [Fact]
+        public void SstReadsAShapefileWithoutTheOptionalVarietyColumn()
+        {
+            string card = Cards.Copy("SST"), dbf = Path.Combine(card, "North40.dbf");
+            File.WriteAllText(dbf, File.ReadAllText(dbf, Encoding.Latin1).Replace("Variety", "Remarks"), Encoding.Latin1);
+
+            Assert.Equal(new[] { 3, 2 }, Assert.Single(Cards.Read(Cards.Manager(Sst).GetFieldOpsCardReader(card))).OpRegions.Select(r => r.FCD.Count));
+        }
+
+        [Fact]
+        public void SstListsTheShapefilesAfterOneWithUnreadableMetadata()
+        {
+            string card = Cards.Copy("SST");
+            File.WriteAllText(Path.Combine(card, "NoSwath-SST-Metadata.json"), "{");
+
+            Assert.Equal("North40.shp", Assert.Single(Cards.Manager(Sst).GetFieldOpsCardReader(card).Files).Key);
         }
 
         [Fact]
@@ -66,6 +85,17 @@ namespace TorraNor.LandeFen.Tests
             Assert.Equal(1219, region.FCD[0].Width, 6);
             Assert.Equal(98.5, region.FCD[0][region.SensorValues.Single(v => v.Name == "Singulation").FCDIndex]);
             Assert.Equal("Seeding", region.ComponentUses[0].Name);
+        }
+
+        [Fact]
+        public void TrimbleTakesTheWidestOfTheImplements()
+        {
+            string card = Cards.Copy("Trimble");
+            string xml = Path.Combine(card, "AgGPS", "Data", "Jones", "Home", "North 40", "Planting", "implement.xml");
+            File.WriteAllText(xml, File.ReadAllText(xml).Replace("</implements>", "<implement><item name=\"name\">Drill</item><item name=\"width\">18.29</item></implement></implements>"));
+
+            mpnOpRegionRow region = Assert.Single(Assert.Single(Cards.Read(Cards.Manager(Trimble).GetFieldOpsCardReader(card))).OpRegions);
+            Assert.Equal(1829, region.FCD[0].Width, 6);
         }
 
         [Fact]
