@@ -113,6 +113,23 @@ namespace TorraNor.LandeFen.Tests
         }
 
         [Fact]
+        public void KinzeWritesPointDecimalsOnAMachineWithCommaDecimals()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+            try
+            {
+                string kml = Path.Combine(Write("Kinze Blue Vantage").Folder, "UAN 28.kml");
+
+                Assert.StartsWith("-93.624,42.03,0 ", XDocument.Load(kml).Descendants("coordinates").First().Value.Trim());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void TrimbleExportsProductsBoundariesAndEachPrescriptionAsItIs()
         {
             var (folder, diagnostics) = Export("Trimble FMD Application");
@@ -121,6 +138,17 @@ namespace TorraNor.LandeFen.Tests
             Assert.Equal(new[] { "[Material]", "Corn Seed", "UAN 28", "Starter" }, File.ReadAllLines(Path.Combine(folder, "Data Dictionary", "Products.txt")));
             Assert.True(File.Exists(Path.Combine(folder, "AgGPS", "Data", "Smith", "River", "Bottom", "Boundary.shp")));
             Assert.Equal(UanRates, Rates(Path.Combine(folder, "AgGPS", "Prescriptions", "North 40 planting.shp"), "UAN_28"));
+        }
+
+        [Fact]
+        public void TrimbleWritesThePrescriptionOfAWorkItemWithoutTask()
+        {
+            Setup setup = Load();
+            setup.WorkItems[0].WorkOrder.TaskKey = null;
+
+            string folder = Write("Trimble FMD Application", setup).Folder;
+
+            Assert.Equal(UanRates, Rates(Path.Combine(folder, "AgGPS", "Prescriptions", "Corn Seed_UAN 28.shp"), "UAN_28"));
         }
 
         [Fact]
