@@ -27,7 +27,7 @@ namespace TorraNor.GIS.DataProviders.Shapefile
             {
                 foreach (mpnGISFeature feature in features)
                 {
-                    writer.Geometry = feature.Geometry?.Nts;
+                    writer.Geometry = feature.Geometry?.Nts ?? NetTopologySuite.Geometries.Polygon.Empty;
                     for (int i = 0; i < fields.Length; i++)
                         writer.Fields[i].Value = ToValue(feature.GetRawValue(featureSet.Attributes[i]), fields[i]);
                     writer.Write();
