@@ -64,7 +64,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                 if (implementConfig.PhysicalWidth != null)
                 {
                     Width = mpnUOMConverter.ConvertUnits(implementConfig.PhysicalWidth.Value.Value,
-                                                         implementConfig.PhysicalWidth.UserProvidedUnitOfMeasure.Code,
+                                                         implementConfig.PhysicalWidth.Value.UnitOfMeasure.Code,
                                                          ADAPTResourceFactory.OffsetUnit.ToString());
                 }
                 else
@@ -72,7 +72,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                     if (implementConfig.Width != null)
                     {
                         Width = mpnUOMConverter.ConvertUnits(implementConfig.Width.Value.Value,
-                                                             implementConfig.Width.UserProvidedUnitOfMeasure.Code,
+                                                             implementConfig.Width.Value.UnitOfMeasure.Code,
                                                              ADAPTResourceFactory.OffsetUnit.ToString());
                     }
                 }
