@@ -219,7 +219,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere.ApexHarvestShapefile
 				foreach (string line in File.ReadAllLines(fileName))
 				{
 					var valueIndex = line.IndexOf(findMe);
-					if (valueIndex > 0)
+					if (valueIndex >= 0)
 					{
 						if (onFirstMatch)
 						{
