@@ -48,6 +48,15 @@ namespace TorraNor.LandeFen.Tests
         }
 
         [Fact]
+        public void ListsTheShapefileWhoseTextBeginsWithApex()
+        {
+            string card = Cards.Copy("Apex");
+            string text = Path.Combine(card, "North40.txt");
+            File.WriteAllText(text, File.ReadAllText(text).Replace("John Deere Apex - Shapefile Descriptions and Units", "Apex Shapefile"));
+            Assert.Equal("North40.shp", Assert.Single(Cards.Manager(Apex).GetFieldOpsCardReader(card).Files).Key);
+        }
+
+        [Fact]
         public void ArchiveCopiesTheShapefileWithItsSidecarsAndTextOnce()
         {
             mpnFieldOpsCardReader reader = Cards.Manager(Apex).GetFieldOpsCardReader(Cards.Copy("Apex"));
