@@ -59,6 +59,44 @@ namespace TorraNor.LandeFen.Tests
         }
 
         [Fact]
+        public void AppliedUnzipsOverWhatAnInterruptedUnzipLeft()
+        {
+            string card = Cards.Copy("DeereFieldOps");
+            Directory.CreateDirectory(Path.Combine(card, "Application.dfo"));
+            File.WriteAllText(Path.Combine(card, "Application.dfo", "Application.shx"), "");
+            Assert.Equal("Application.dfo/Application.shp", Assert.Single(Cards.Manager(Applied).GetFieldOpsCardReader(card).Files).Key);
+        }
+
+        [Fact]
+        public void AppliedReadsAnOperationWhoseMetadataNamesNoAppliedRate()
+        {
+            string card = Cards.Copy("DeereFieldOps"), metadata = Path.Combine(card, "Application.dfo", "Application-Deere-Metadata.json");
+            Cards.Manager(Applied).GetFieldOpsCardReader(card); // unzips Application.dfo
+            File.WriteAllText(metadata, File.ReadAllText(metadata).Replace("{ \"Name\": \"AppliedRate\", \"Unit\": \"l/ha\" },", ""));
+            mpnOpRegionRow region = Assert.Single(Assert.Single(Cards.Read(Cards.Manager(Applied).GetFieldOpsCardReader(card))).OpRegions);
+            Assert.Equal(141, (double)region.SensorValues.First(v => v.Name == "AppliedRate").Value, 6);
+        }
+
+        [Fact]
+        public void AppliedCountsAMissingRateAsZeroInTheAverageOfAMachineBeforeTheLast()
+        {
+            string source = Cards.Copy("DeereFieldOps"), card = Directory.CreateTempSubdirectory().FullName, dfo = Path.Combine(source, "Application.dfo");
+            Cards.Manager(Applied).GetFieldOpsCardReader(source); // unzips Application.dfo
+            File.Copy(Path.Combine(dfo, "Application-Deere-Metadata.json"), Path.Combine(card, "Application-Deere-Metadata.json"));
+            using (var shapefile = new Shapefile(Path.Combine(dfo, "Application.shp")))
+                Shapefile.Write(Path.Combine(card, "Application.shp"), shapefile.Select((f, i) =>
+                {
+                    var feature = Shapefile.Feature.Create(shapefile.Attributes, i, f.ToList(), f.Shape);
+                    if (i == 0) feature["AppliedRate"] = null; // section 1 of the first site logged no rate
+                    if (i >= 9) feature["Machine"] = 2; // the last site is another machine's
+                    return feature;
+                }).ToList(), shapefile.Attributes);
+            mpnOpRegionRow region = Assert.Single(Assert.Single(Cards.Read(Cards.Manager(Applied).GetFieldOpsCardReader(card))).OpRegions);
+            // Section 1 of machine 1: its rate averaged with the site that logged none.
+            Assert.Equal((0 + 141 + 141) / 3d, region.SensorValues.Where(v => v.Name == "AppliedRate").Min(v => (double)v.Value), 6);
+        }
+
+        [Fact]
         public void ArchiveCopiesEachOperationOnceIntoTheSameFilesWhetherTheCardFolderIsGivenInFullOrRelative()
         {
             string card = Cards.Copy("DeereFieldOps"), relative = Path.GetRelativePath(Environment.CurrentDirectory, card);
