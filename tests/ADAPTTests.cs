@@ -111,6 +111,16 @@ namespace TorraNor.LandeFen.Tests
         }
 
         [Fact]
+        public void PPGen3ListsTheLoggedDataAfterOneWithoutAnIdOrARecord()
+        {
+            string card = Cards.Copy("PP2020"), file = Path.Combine(card, "2020", "planting.2020");
+            JsonNode json = JsonNode.Parse(File.ReadAllText(file));
+            json["loggedData"].AsArray().Insert(0, new JsonObject { ["id"] = 59, ["fieldId"] = 3, ["equipment"] = new JsonArray(32) });
+            File.WriteAllText(file, json.ToJsonString());
+            Assert.Equal("planting.2020", Path.GetFileName(Assert.Single(Cards.Manager(PP).GetFieldOpsCardReader(card).Files).FullPath));
+        }
+
+        [Fact]
         public void PPGen3SiteIsAsWideAsTheRowsOnThoughThePlanterLogsItselfOn()
         {
             mpnOpRegionRow region = Assert.Single(Regions(PP, "PP2020"));
