@@ -133,6 +133,8 @@ namespace TorraNor.LandeFen.Tests
             }
             string section1 = @"<DLV A=""0043"" B=""6000"" C=""DET3""/>", section2 = @"<DLV A=""0043"" B=""6000"" C=""DET4""/>";
             Assert.Equal(2, Acres(section1 + section2) / Acres(section1), 6);
+            // The two 6 m sections logged are as wide as the 12 m boom.
+            Assert.Equal(Acres(""), Acres(section1 + section2), 6);
         }
 
         [Theory]

@@ -49,7 +49,7 @@ namespace TorraNor.LandeFen.CardManagers.ISO
                 var dataValue = isoSite.DataValues.FirstOrDefault(val => val.ProcessDataDDI == "0043" && val.DeviceElementIdRef == id);
                 if (dataValue != null)
                 {
-                    factor = UOM.mpnUOMConverter.ConvertUnits(1, dataValue.SourceUnits, mpnUnits.Millimeters);
+                    factor = UOM.mpnUOMConverter.ConvertUnits(1, dataValue.SourceUnits, mpnUnits.Cm);
                     engagedComponent = dataValue.Value > 0;
                     hasWidth = true;
                     if (hasOffsets)
