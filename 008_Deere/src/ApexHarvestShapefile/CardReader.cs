@@ -388,7 +388,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere.ApexHarvestShapefile
 
 			mpnHarvestFieldOpCleaner.FixHarvestFieldOps(clusterhelpers);
 
-			if (clusterhelpers.GetAllOpRegions().Any())
+			if (clusterhelpers.GetAllOpRegions().Any() || outputFiles.Any())
 			{
 				yield return new mpnFieldOpsCardFileReadResult(
 					this, firstFile, clusterhelpers, outputFiles);
