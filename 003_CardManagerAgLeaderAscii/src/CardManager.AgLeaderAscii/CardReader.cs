@@ -296,7 +296,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderAscii
             PostProcessOpRegions(fieldOps);
             mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
 
-            if (fieldOps.GetAllOpRegions().Any())
+            if (fieldOps.GetAllOpRegions().Any() || errors.Any())
             {
                 yield return new mpnFieldOpsCardFileReadResult(this, failFile, fieldOps, errors);
             }//end if
