@@ -403,7 +403,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager
 
                 mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
 
-                if (fieldOps.GetAllOpRegions().Any())
+                if (fieldOps.GetAllOpRegions().Any() || readErrors.Any())
                 {
                     mpnCardFile file_ = Files[kvp.Key];
 
