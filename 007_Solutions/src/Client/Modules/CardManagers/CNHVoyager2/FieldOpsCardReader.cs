@@ -532,7 +532,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 			{
 				regions.DeleteSparseRegions();
 			}
-			if (fieldOps?.GetAllOpRegions()?.Count() > 0)
+			if (fieldOps?.GetAllOpRegions()?.Count() > 0 || fileReadErrorLists.Values.Any(e => e.Any()))
 			{
 				yield return new mpnFieldOpsCardFileReadResult(this, fieldOps, fileReadErrorLists);
 			}
