@@ -198,7 +198,7 @@ namespace TorraNor.LandeFen.CardManagers.Raven
 
             PostProcessOpRegions(fieldOps);
             mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
-            if (fieldOps.GetAllOpRegions().Any())
+            if (fieldOps.GetAllOpRegions().Any() || errors.Any())
             {
                 yield return new mpnFieldOpsCardFileReadResult(this, firstFile, fieldOps, errors);
             }
