@@ -360,7 +360,7 @@ namespace TorraNor.LandeFen.CardManagers.SST.HarvestShapefile
 
             mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
 
-            if (fieldOps.GetAllOpRegions()?.Count() > 0)
+            if (fieldOps.GetAllOpRegions()?.Count() > 0 || errors.Count > 0)
                 yield return new mpnFieldOpsCardFileReadResult(this, forYield, fieldOps, errors);
             cb.EndProgress();
 
