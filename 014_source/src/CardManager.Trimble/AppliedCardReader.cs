@@ -376,7 +376,7 @@ namespace TorraNor.LandeFen.CardManagers.Trimble
             var opregions = fieldOps.GetAllOpRegions();
             int opRegionCount = opregions == null ? 0 : opregions.Count();
 
-            if (opRegionCount > 0)
+            if (opRegionCount > 0 || excludedFiles.Count > 0)
             {
                 yield return new mpnFieldOpsCardFileReadResult(this, lsf, fieldOps, excludedFiles);
             }
