@@ -327,7 +327,7 @@ namespace TorraNor.LandeFen.CardManagers.Loup
 			PostProcessOpRegions(mpnFieldOps);
 			mpnHarvestFieldOpCleaner.FixHarvestFieldOps(mpnFieldOps);
 
-			if (mpnFieldOps?.GetAllOpRegions()?.Count() > 0)
+			if (mpnFieldOps?.GetAllOpRegions()?.Count() > 0 || errors.Count > 0)
 			{
 				yield return new mpnFieldOpsCardFileReadResult(this, cnt, mpnFieldOps, errors);
 			}
