@@ -391,7 +391,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 					PostProcessOpRegions(fieldOp);
 				}
 				TorraNor.FieldOps.Editors.mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
-				if (fieldOps.GetAllOpRegions().Any())
+				if (fieldOps.GetAllOpRegions().Any() || readerErrors.Any())
 				{
 					var cardFile = Files[kvp.Key];
 					yield return new mpnFieldOpsCardFileReadResult(this, cardFile, fieldOps, readerErrors);
