@@ -550,7 +550,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 					_logger.Error($"YLD Harvest Importer: Unable to run field op cleaner: {fieldOpCleanerResult.Issue}");
 				}
 
-				if (fieldOps.GetAllOpRegions().Any())
+				if (fieldOps.GetAllOpRegions().Any() || readerErrors.Any())
 				{
 					var cardFile = Files[kvp.Key];
 					yield return new mpnFieldOpsCardFileReadResult(this, cardFile, fieldOps, readerErrors);
