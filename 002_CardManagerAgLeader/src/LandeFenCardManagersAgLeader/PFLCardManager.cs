@@ -430,7 +430,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 				}
 
 				mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
-				if (fieldOps.GetAllOpRegions().Any())
+				if (fieldOps.GetAllOpRegions().Any() || errors.Any())
 				{
 					mpnCardFile file = this.Files[readFile.Key];
 					yield return new mpnFieldOpsCardFileReadResult(this, file, fieldOps, errors);
