@@ -399,7 +399,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
             }
 
             mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
-            if (fieldOps.GetAllOpRegions().Any())
+            if (fieldOps.GetAllOpRegions().Any() || errors.Any())
             {
                 yield return new mpnFieldOpsCardFileReadResult(this, file, fieldOps, errors);
             }
