@@ -459,7 +459,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 
          mpnHarvestFieldOpCleaner.FixHarvestFieldOps(opRows);
 
-         if (opRows.GetAllOpRegions().Any())
+         if (opRows.GetAllOpRegions().Any() || errors.Any())
          {
             yield return new mpnFieldOpsCardFileReadResult(this, file, opRows, errors);
          }
