@@ -248,7 +248,7 @@ namespace TorraNor.LandeFen.CardManagers.ISO
                         var archiveSetRow = archiveResult.ArchiveSets.FindLastByTaskNameAndSeason(op, currentFile.Season);
 
                         //start a new archive if we don't have one, or if we need to split because of size, or if it's new Kinze data and a new field was created
-                        if (archiveSetRow == null || ShouldSplitArchive(archiveSetRow) && (currentFile.Implementation != ISOImplementation.Kinze || previousFilename != currentFileFieldName))
+                        if (archiveSetRow == null || !disableSplitting && ShouldSplitArchive(archiveSetRow) && (currentFile.Implementation != ISOImplementation.Kinze || previousFilename != currentFileFieldName))
                         {
                             archiveSetRow = CreateArchiveSet(archive, currentFile, cropYear, op, comment);
                             archiveResult.ArchiveSets.Add(archiveSetRow);
