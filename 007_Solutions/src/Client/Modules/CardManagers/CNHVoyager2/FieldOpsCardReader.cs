@@ -168,7 +168,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 								{
 									break;
 								}
-								this.ArchiveCardFile(file, archive, cardArchiveSetList, onlyNewData, comment, cropYear);
+								this.ArchiveCardFile(file, archive, cardArchiveSetList, onlyNewData, comment, cropYear, disableSplitting);
 							}
 						}
 						finally
@@ -181,7 +181,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 						string cnhExportDirectory = mpnTempPath.CreateTorraNorTempFolder("CNH Archive");
 						try
 						{
-							this.ArchivePartialCard(cb, archive, cardArchiveSetList, files, cnhExportDirectory, onlyNewData, comment, cropYear);
+							this.ArchivePartialCard(cb, archive, cardArchiveSetList, files, cnhExportDirectory, onlyNewData, comment, cropYear, disableSplitting);
 						}
 						finally
 						{
@@ -202,7 +202,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 			return result;
 		}
 
-		private void ArchivePartialCard(mpnCallbackForwarder cb, ArchiveDataSet archive, mpnArchiveSetList cardArchiveSetList, IEnumerable<mpnCardFile> files, string cnhExportDirectory, bool onlyNewData, string comment, int? cropYear)
+		private void ArchivePartialCard(mpnCallbackForwarder cb, ArchiveDataSet archive, mpnArchiveSetList cardArchiveSetList, IEnumerable<mpnCardFile> files, string cnhExportDirectory, bool onlyNewData, string comment, int? cropYear, bool disableSplitting)
 		{
 			string exportPath = Path.Combine(cnhExportDirectory, V2_SUID.GenerateSUID() + ".cn1");
 			FieldOpsCardReader.ExportPartialCard(cb, files, exportPath);
@@ -212,7 +212,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 				{
 					return;
 				}
-				this.ArchiveCardFile(file, archive, cardArchiveSetList, onlyNewData, comment, cropYear);
+				this.ArchiveCardFile(file, archive, cardArchiveSetList, onlyNewData, comment, cropYear, disableSplitting);
 			}
 		}
 
@@ -274,7 +274,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 			exportCard.WriteCard();
 		}
 
-		private void ArchiveCardFile(LogCardFile file, ArchiveDataSet archive, mpnArchiveSetList cardArchiveSetList, bool onlyNewData, string comment, int? cropYear)
+		private void ArchiveCardFile(LogCardFile file, ArchiveDataSet archive, mpnArchiveSetList cardArchiveSetList, bool onlyNewData, string comment, int? cropYear, bool disableSplitting)
 		{
 			string fileKey = file.CNHFarm.SUID;
 			_logger.Debug("fileKey = " + fileKey);
@@ -283,7 +283,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 				return;
 			}
 			ArchiveDataSet.ArchiveSetRow archiveSet = cardArchiveSetList.FindLastByTaskNameAndSeason(file.Task, file.Season);
-			if (archiveSet is null || base.ShouldSplitArchive(archiveSet))
+			if (archiveSet is null || !disableSplitting && base.ShouldSplitArchive(archiveSet))
 			{
 				archiveSet = base.CreateArchiveSet(archive, file, cropYear, file.Task, comment);
 				cardArchiveSetList.Add(archiveSet);
