@@ -276,6 +276,10 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager
                     catch(Exception ex)
                     {
                         _logger.Error("CNH Voyager Archive: " + ex.Message);
+                        if (archiveSet != null)
+                        {
+                            result.AddArchiveSetMessage(archive, archiveSet.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, $"{file.Name} could not be archived: {ex.Message}", "");
+                        }
                     }
                 }
             }
