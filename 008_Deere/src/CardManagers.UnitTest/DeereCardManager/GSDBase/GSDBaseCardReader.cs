@@ -292,6 +292,10 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 					catch (Exception e)
 					{
 						_logger.Error("GSD Archive: " + e.Message);
+						if (archiveSet != null)
+						{
+							result.AddArchiveSetMessage(archive, archiveSet.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, $"{f.Name} could not be archived: {e.Message}", "");
+						}
 					}
 				}
 			}
