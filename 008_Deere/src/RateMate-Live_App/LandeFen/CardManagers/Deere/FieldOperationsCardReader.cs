@@ -252,6 +252,10 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                 catch (Exception e)
                 {
                     _logger.Error($"Deere Field Operations Card Manager Archive: " + e.Message);
+                    if (archiveSet != null)
+                    {
+                        result.AddArchiveSetMessage(archive, archiveSet.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, $"{file.Name} could not be archived: {e.Message}", "");
+                    }
                     continue;
                 }
             }
