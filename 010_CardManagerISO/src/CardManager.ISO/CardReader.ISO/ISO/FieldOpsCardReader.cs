@@ -177,6 +177,8 @@ namespace TorraNor.LandeFen.CardManagers.ISO
                     catch (Exception e)
                     {
                         logger.Error("ISO Card Reader Archive: " + e.Message);
+                        if (archiveSet != null)
+                            archiveResult.AddArchiveSetMessage(archive, archiveSet.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, $"{file.Name} could not be archived: {e.Message}", "");
                     }
                 }
             }
