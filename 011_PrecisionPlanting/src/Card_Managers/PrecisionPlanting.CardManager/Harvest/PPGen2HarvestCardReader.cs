@@ -174,12 +174,12 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting {
 					if (!progress.Increment()) {
 						break;
 					}
+					LandeFen.Data.ArchiveDataSet.ArchiveSetRow archiveSet = null;
 					try {
 						string copyFilename = Path.GetFileName(file.FullPath);
 						if (!onlyNewData || !archive.HasFile(CardManager.Key, copyFilename)) {
 							bool createNewArchiveRecord = false;
-							LandeFen.Data.ArchiveDataSet.ArchiveSetRow archiveSet =
-							   archiveResult.ArchiveSets.FindLastByTaskNameAndSeason(taskName, season);
+							archiveSet = archiveResult.ArchiveSets.FindLastByTaskNameAndSeason(taskName, season);
 							if (archiveSet != null) {
 								LandeFen.Data.ArchiveDataSet.DataFileRow[] dataFiles = archiveSet.GetDataFileRows();
 								int numDataFiles = 0;
@@ -224,6 +224,9 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting {
 						}
 					} catch (Exception e) {
 						logger.Error("Precision Planting Harvest Archive: " + e.Message);
+						if (archiveSet != null) {
+							archiveResult.AddArchiveSetMessage(archive, archiveSet.ArchiveSetKey, "", LandeFen.Data.ArchiveDataSet.MessageType.Warning, $"{file.Name} could not be archived: {e.Message}", "");
+						}
 					}
 				}
 			}
