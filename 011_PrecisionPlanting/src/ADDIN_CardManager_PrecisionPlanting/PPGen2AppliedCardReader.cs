@@ -309,6 +309,10 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting
                     catch (Exception ex)
                     {
                         logger.Error("Precision Planting Application Archive: " + ex.Message);
+                        if (archiveSet != null)
+                        {
+                            result.AddArchiveSetMessage(archive, archiveSet.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, $"{file.Name} could not be archived: {ex.Message}", "");
+                        }
                     }
                 }
             }
