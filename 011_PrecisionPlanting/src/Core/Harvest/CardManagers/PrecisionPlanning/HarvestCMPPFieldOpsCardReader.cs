@@ -266,6 +266,10 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting
                     catch (Exception e)
                     {
                         logger.Error("Precision Planting Harvest Archive: " + e.Message);
+                        if (archiveSet != null)
+                        {
+                            result.AddArchiveSetMessage(archive, archiveSet.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, $"{cardFile.Name} could not be archived: {e.Message}", "");
+                        }
                     }
                 }
             }
