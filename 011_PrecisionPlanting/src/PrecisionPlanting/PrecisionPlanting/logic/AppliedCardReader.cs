@@ -335,6 +335,10 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting
                     catch (Exception ex)
                     {
                         logger.Error("Precision Planting Application Archive: " + ex.Message);
+                        if (archiveSet != null)
+                        {
+                            result.AddArchiveSetMessage(archive, archiveSet.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, $"{vrFile.Name} could not be archived: {ex.Message}", "");
+                        }
                     }
                 }
             }
