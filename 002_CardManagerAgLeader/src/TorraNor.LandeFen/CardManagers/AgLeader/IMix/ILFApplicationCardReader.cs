@@ -132,7 +132,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
                         var fi = new FileInfo(file.FullPath);
                         var cardFile = new ILFApplicationCardFile(file.Key, fi, this);
                         cardFile.Season = file.Properties["Season"].Value;
-                        cardFile.Date = DateTime.Parse(file.Properties["Date"].Value);
+                        cardFile.Date = (file.Properties["Date"] != null && DateTime.TryParse(file.Properties["Date"].Value, out DateTime parsedDate)) ? parsedDate : fi.LastWriteTime;
                         cardFile.Task = file.Properties["Task"] != null ? file.Properties["Task"].Value : string.Empty;
                         foreach (IfoProperty property in file.Properties)
                         {
