@@ -64,6 +64,15 @@ namespace TorraNor.LandeFen.Tests
         }
 
         [Fact]
+        public void ReadListsTheLogsOfTheOtherFilesWhenAnAgdataFileCannotBeOpened()
+        {
+            string card = Cards.Copy("Versa");
+
+            using (File.Open(Path.Combine(card, "Harvest.agdata"), FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.Equal(new[] { "Application" }, Cards.Manager(ManagerName).GetFieldOpsCardReader(card).Files.Select(f => f.Name));
+        }
+
+        [Fact]
         public void HarvestTakesTheFlowFromDdi87AndTheMoistureFromDdi99()
         {
             mpnFieldOpsCardReader reader = Cards.Manager(ManagerName).GetFieldOpsCardReader(Cards.Copy("Versa"));
@@ -119,6 +128,17 @@ namespace TorraNor.LandeFen.Tests
             Assert.Equal(new[] { "North 40", "Bottom" }, Names(card, AgLVObjectType.Field));
             Assert.Equal(new[] { "UAN 28", "Starter" }, Names(card, AgLVObjectType.MgmtProductApplied));
             Assert.Equal(new[] { "North 40 planting", "Bottom starter" }, card.ReferenceFileList.Select(r => r.Description));
+        }
+
+        [Fact]
+        public void ExportFindsTheFieldOfAPrescriptionGivenOnlyByItsKey()
+        {
+            var export = LoadSetup().ToExport();
+            export.Prescriptions.ForEach(rx => rx.Field = null);
+            string folder = Directory.CreateDirectory(Cards.NewFolder()).FullName;
+            Assert.Empty(Setup.Run(Cards.Manager(ManagerName).CreateCardExporter(folder, export, null)));
+
+            Assert.Equal(new[] { "North 40 planting", "Bottom starter" }, ReadCard(folder).ReferenceFileList.Select(r => r.Description));
         }
 
         [Theory]

@@ -279,7 +279,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 					{
 						string sourceFilename = Path.GetFileName(file.FullPath);
 
-						if (!onlyNewData || !archive.HasFile(CardManager.Key, sourceFilename))
+						if (file.Selected && (!onlyNewData || !archive.HasFile(CardManager.Key, sourceFilename)))
 						{
 							ArchiveSet = retval.ArchiveSets.FindLastByTaskNameAndSeason(seasonTaskFolder, seasonFolder);
 							if (ArchiveSet == null)
@@ -315,6 +315,11 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 					catch (Exception e)
 					{
 						_logger.Error("PFL Archive: " + e.Message);
+						if (ArchiveSet != null)
+						{
+							retval.AddArchiveSetMessage(archive, ArchiveSet.ArchiveSetKey, "",
+								ArchiveDataSet.MessageType.Warning, $"{file.Name} could not be archived: {e.Message}", "");
+						}
 					}
 				}
 			}
@@ -425,7 +430,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 				}
 
 				mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
-				if (fieldOps.GetAllOpRegions().Any())
+				if (fieldOps.GetAllOpRegions().Any() || errors.Any())
 				{
 					mpnCardFile file = this.Files[readFile.Key];
 					yield return new mpnFieldOpsCardFileReadResult(this, file, fieldOps, errors);

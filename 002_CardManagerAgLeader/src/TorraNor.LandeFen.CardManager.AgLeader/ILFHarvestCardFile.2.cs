@@ -214,7 +214,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 
                         try {
                             string fileName = Path.GetFileName(cardFile.FullPath);
-                            if (!onlyNewData || !archive.HasFile(this.CardManager.Key, fileName))
+                            if (cardFile.Selected && (!onlyNewData || !archive.HasFile(this.CardManager.Key, fileName)))
                             {
                                 arc = recordsInTable.FindLastByTaskNameAndSeason(task, season);
                                 // if it wasn't in the dataset already or this is a different field than previous files
@@ -250,6 +250,10 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
                         }
                         catch (Exception ex) {
                             _logger.Error("ILF Harvest Archive: " + ex.Message);
+                            if (arc != null)
+                            {
+                                result.AddArchiveSetMessage(archive, arc.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, string.Format("{0} could not be archived: {1}", cardFile.Name, ex.Message), "");
+                            }
                         }
                     }
 
@@ -332,6 +336,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 
                 foreach (var key in fileKeys)
                 {
+                    _device.Folder = Path.GetDirectoryName(Files.First(f => f.Key == key).FullPath);
                     foreach (IfoFile fodmFile in _device.Files)
                     {
                         fodmFile.Selected = fodmFile.Key.Equals(key);
@@ -394,7 +399,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
             }
 
             mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
-            if (fieldOps.GetAllOpRegions().Any())
+            if (fieldOps.GetAllOpRegions().Any() || errors.Any())
             {
                 yield return new mpnFieldOpsCardFileReadResult(this, file, fieldOps, errors);
             }

@@ -229,6 +229,8 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderAscii
                 catch (Exception ex)
                 {
                     _logger.Error(ex.GetMessage(), ex);
+                    if (archiveSetRow != null)
+                        result.AddArchiveSetMessage(archive, archiveSetRow.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, string.Format("{0} could not be archived: {1}", file.Name, ex.Message));
                 }//end catch
             }//end foreach
 
@@ -294,7 +296,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderAscii
             PostProcessOpRegions(fieldOps);
             mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
 
-            if (fieldOps.GetAllOpRegions().Any())
+            if (fieldOps.GetAllOpRegions().Any() || errors.Any())
             {
                 yield return new mpnFieldOpsCardFileReadResult(this, failFile, fieldOps, errors);
             }//end if

@@ -73,11 +73,11 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                     var fileInfo = new FileInfo(file.FullPath);
                     if (fileInfo.Length <= 0x2800) continue;
 
-                    if (onlyNewData && !archive.HasFile(CardManager.Key, file.Key)) continue;
+                    if (onlyNewData && archive.HasFile(CardManager.Key, file.Key)) continue;
 
                     var archiveSet = archiveSets.FindLastByTaskNameAndSeason(file.Task, file.Season);
 
-                    if (archiveSet == null || ShouldSplitArchive(archiveSet))
+                    if (archiveSet == null || !disableSplitting && ShouldSplitArchive(archiveSet))
                     {
                         archiveSet = CreateArchiveSet(archive, file, cropYear, file.Task, comment);
                         archiveSets.Add(archiveSet);

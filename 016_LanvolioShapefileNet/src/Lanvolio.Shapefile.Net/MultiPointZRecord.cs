@@ -41,7 +41,7 @@ namespace Lanvolio.Shapefile.Net
 						var numPoints = StreamUtils.ReadInt32(data, offset);
 						offset += sizeof(int);
 
-						var xy = data.ReadCoords(offset);
+						var xy = data.ReadCoords(32);
 						offset += 8 * 2 * numPoints + 8 * 2;
 
 						var z = data.ReadDoubles(offset, numPoints);
@@ -106,7 +106,7 @@ namespace Lanvolio.Shapefile.Net
 						zRange = Range.Read(data, offset);
 					}
 					else
-						zRange = new Range(0.0, 0.0);
+						zRange = Coords.Count == 0 ? new Range(0.0, 0.0) : new Range(Coords.Min(pt => pt.Item3), Coords.Max(pt => pt.Item3));
 				return zRange;
 			}
 		}

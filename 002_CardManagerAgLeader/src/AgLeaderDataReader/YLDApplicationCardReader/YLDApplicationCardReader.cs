@@ -228,7 +228,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 						try
 						{
 							string fileName = Path.GetFileName(file.FullPath);
-							if (!onlyNewData || !archive.HasFile(CardManager.Key, fileName))
+							if (file.Selected && (!onlyNewData || !archive.HasFile(CardManager.Key, fileName)))
 							{
 								archiveSetRow = archiveSets.FindLastByTaskNameAndSeason(taskName, season);
 
@@ -268,6 +268,10 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 						catch (Exception ex)
 						{
 							_logger.Error("YLD Application Archive: " + ex.Message);
+							if (archiveSetRow != null)
+							{
+								result.AddArchiveSetMessage(archive, archiveSetRow.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, string.Format("{0} could not be archived: {1}", file.Name, ex.Message));
+							}
 						}
 					}
 					result.ArchiveSets.AddRange(archiveSets);
@@ -324,11 +328,13 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 				{
 					filesKeep.Add(file.Key);
 				}
+			}
 
 				foreach (var fileKeep in filesKeep)
 				{
 					try
 					{
+						_device.Folder = Path.GetDirectoryName(Files[fileKeep].FullPath);
 						// select only this file so the summary holds a single file
 						foreach (IfoFile devFile in _device.Files)
 						{
@@ -350,7 +356,6 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 						_logger.Error(ex.Message);
 					}
 				}
-			}
 			_device = null;
 
 			// parse temp files and extract field ops from them
@@ -386,7 +391,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 					PostProcessOpRegions(fieldOp);
 				}
 				TorraNor.FieldOps.Editors.mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
-				if (fieldOps.GetAllOpRegions().Any())
+				if (fieldOps.GetAllOpRegions().Any() || readerErrors.Any())
 				{
 					var cardFile = Files[kvp.Key];
 					yield return new mpnFieldOpsCardFileReadResult(this, cardFile, fieldOps, readerErrors);

@@ -178,9 +178,10 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 											mapFile.Properties.Set("Units", xmlReader.ReadElementText);
 											break;
 										case "TIME":
+											DateTime m3TimeInfo;
 											DateTime.TryParseExact(xmlReader.CurrentNodeText, "h:mm tt", CultureInfo.CurrentCulture,
-												DateTimeStyles.AllowWhiteSpaces, out m3DateInfo);
-											mapFile.Date = m3DateInfo.Date.Add(m3DateInfo.TimeOfDay);
+												DateTimeStyles.AllowWhiteSpaces, out m3TimeInfo);
+											mapFile.Date = m3DateInfo.Date.Add(m3TimeInfo.TimeOfDay);
 
 											if ((mapFile.Date.Value.AddDays(1) >= DateTime.Now) || (mapFile.Date.Value.AddDays(-1) <= DateTime.MinValue))
 											{
@@ -298,7 +299,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 						try
 						{
 							string fileName = Path.GetFileName(file.FullPath);
-							if (!onlyNewData || archive.HasFile(CardManager.Key, fileName))
+							if (!onlyNewData || !archive.HasFile(CardManager.Key, fileName))
 							{
 								archiveSetRow = archiveSets.FindLastByTaskNameAndSeason(taskName, season);
 
@@ -343,6 +344,10 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 						catch (Exception ex)
 						{
 							_logger.Error("YLD archive: " + ex.Message);
+							if (archiveSetRow != null)
+							{
+								result.AddArchiveSetMessage(archive, archiveSetRow.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, string.Format("{0} could not be archived: {1}", file.Name, ex.Message));
+							}
 						}
 					}
 					result.ArchiveSets.AddRange(archiveSets);
@@ -456,11 +461,12 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 					filesKeep.Add(file.Key);
 				}
 
-				foreach (var fileKeep in filesKeep)
+				foreach (var fileKeep in filesKeep.Where(k => k == file.Key))
 				{
 					decimal harvestedValue = 0;
 					try
 					{
+						_device.Folder = Path.GetDirectoryName(Files[fileKeep].FullPath);
 						// select only this file so the summary holds a single file
 						foreach (IfoFile devFile in _device.Files)
 						{
@@ -544,7 +550,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 					_logger.Error($"YLD Harvest Importer: Unable to run field op cleaner: {fieldOpCleanerResult.Issue}");
 				}
 
-				if (fieldOps.GetAllOpRegions().Any())
+				if (fieldOps.GetAllOpRegions().Any() || readerErrors.Any())
 				{
 					var cardFile = Files[kvp.Key];
 					yield return new mpnFieldOpsCardFileReadResult(this, cardFile, fieldOps, readerErrors);

@@ -81,6 +81,8 @@ namespace TorraNor.LandeFen.CardManagers.SST.HarvestShapefile
                 {
                     foreach (string f in EnumerateValidFiles(BaseFolder, "*.shp", SearchOption.AllDirectories))
                     {
+                        try
+                        {
                         string metaFile = MetadataFile(f);
                         if (File.Exists(metaFile))
                         {
@@ -156,6 +158,11 @@ namespace TorraNor.LandeFen.CardManagers.SST.HarvestShapefile
                                     }
                                 }
                             }
+                        }
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.Error("Error reading shapefile " + f + ": " + ex.Message, ex);
                         }
                     }
                 }
@@ -353,7 +360,7 @@ namespace TorraNor.LandeFen.CardManagers.SST.HarvestShapefile
 
             mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
 
-            if (fieldOps.GetAllOpRegions()?.Count() > 0)
+            if (fieldOps.GetAllOpRegions()?.Count() > 0 || errors.Count > 0)
                 yield return new mpnFieldOpsCardFileReadResult(this, forYield, fieldOps, errors);
             cb.EndProgress();
 

@@ -82,7 +82,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                 {
                     foreach (AgLVLogDataStream logDataStream in logContext.LogDataStreamList)
                     {
-                        if (string.IsNullOrEmpty(logDataStream.LoadDataObject.Name) && logDataStream.StreamObjectsValid)
+                        if (string.IsNullOrEmpty(logDataStream.LoadDataObject?.Name) && logDataStream.StreamObjectsValid)
                         {
                             Date = logDataStream.LogContext.StartTime;
                             var device = logDataStream.FindLinkedObject(AgLVLogDataStreamObjectType.MgmtDevice);
@@ -514,7 +514,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                 else if (product != null)
                 {
                     //same thing as xcards zero out the product use row first, so we lose of the ones we ignored, as they are no longer part of the op
-                    foreach (var zero in opRow.ProductUses.AllByResource(p => p.Code == product.Code || product.MixElements.EmptyIfNull().Any(e=>e.MixElementProduct.Code == p.Code)))
+                    foreach (var zero in opRow.ProductUses.AllByResource(p => p.Code == product.Code || product.MixElements.EmptyIfNull().Any(e=>e.MixElementProduct != null && e.MixElementProduct.Code == p.Code)))
                     {
                         zero.Acres = 0;
                         zero.SrcArea = 0;
@@ -621,6 +621,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                 region.AddTaskPropertyUse(attribute.AttrType.ToString(), attribute.AttrValue.ValueAsString, false);
             }
 
+            if (logDataStream.LoadDataObject != null)
             foreach (AgLVProperty prop in logDataStream.LoadDataObject.ObjectProperties.Values.ToList())
             {
                 region.AddTaskPropertyUse(prop.Description, prop.PropValue.ValueAsString, false);

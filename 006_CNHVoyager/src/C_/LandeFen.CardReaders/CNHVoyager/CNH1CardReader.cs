@@ -229,6 +229,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager
                         withoutAcres++;
                         total--;
                         file.Selected = false;
+                        continue;
                     }
 
                     if (!cb.Increment()) break;
@@ -275,6 +276,10 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager
                     catch(Exception ex)
                     {
                         _logger.Error("CNH Voyager Archive: " + ex.Message);
+                        if (archiveSet != null)
+                        {
+                            result.AddArchiveSetMessage(archive, archiveSet.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, $"{file.Name} could not be archived: {ex.Message}", "");
+                        }
                     }
                 }
             }
@@ -402,7 +407,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager
 
                 mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
 
-                if (fieldOps.GetAllOpRegions().Any())
+                if (fieldOps.GetAllOpRegions().Any() || readErrors.Any())
                 {
                     mpnCardFile file_ = Files[kvp.Key];
 

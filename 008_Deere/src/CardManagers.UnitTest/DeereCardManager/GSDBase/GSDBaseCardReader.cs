@@ -245,6 +245,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 			mpnArchiveResult result = new mpnArchiveResult(archive);
 			ArchiveDataSet.ArchiveSetRow archiveSet = null;
 			List<String> subFolders = new List<string>();
+			List<ArchiveDataSet.ArchiveSetRow> usedSets = new List<ArchiveDataSet.ArchiveSetRow>();
 			forwarder.ShowProgress(0, Files.Count, "Copying GSD files");
 
 			foreach (var f in Files)
@@ -281,6 +282,9 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 							if (!subFolders.Contains(subFolder))
 								subFolders.Add(subFolder);
 
+							if (!usedSets.Contains(archiveSet))
+								usedSets.Add(archiveSet);
+
 							int sizeKb = (int)(new FileInfo(f.FullPath).Length / 1024L);
 							archiveSet.AddFile(fileName, sizeKb);
 						}
@@ -288,14 +292,19 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 					catch (Exception e)
 					{
 						_logger.Error("GSD Archive: " + e.Message);
+						if (archiveSet != null)
+						{
+							result.AddArchiveSetMessage(archive, archiveSet.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, $"{f.Name} could not be archived: {e.Message}", "");
+						}
 					}
 				}
 			}
 
 			forwarder.EndProgress();
 
-			if (archiveSet != null)
+			foreach (var usedSet in usedSets)
 			{
+				archiveSet = usedSet;
 				try
 				{
 					//Copy the stuff in the subfolders...
@@ -422,7 +431,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
 
 			mpnHarvestFieldOpCleaner.FixHarvestFieldOps(fieldOps);
 			
-			if (fieldOps?.GetAllOpRegions()?.Count() > 0)
+			if (fieldOps?.GetAllOpRegions()?.Count() > 0 || errors.Count > 0)
 		    {
 		        var result = new mpnFieldOpsCardFileReadResult(this, firstFile, fieldOps, errors);
 		        yield return result;

@@ -80,7 +80,7 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting {
 							fodmFile.Key,
 							sysFile) {
 							Season = "0", //We don't know the season from this makeup.
-							Date = DateTime.Parse(fodmFile.Properties[DatePropertyName].Value),
+							Date = (fodmFile.Properties[DatePropertyName] != null && DateTime.TryParse(fodmFile.Properties[DatePropertyName].Value, out DateTime parsedDate)) ? parsedDate : sysFile.LastWriteTime,
 							Task = (fodmFile.Properties["Task"] != null) ? fodmFile.Properties["Task"].Value : string.Empty,
 						};
 						foreach (COM.FODM.IfoProperty prop in fodmFile.Properties) {
@@ -174,12 +174,12 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting {
 					if (!progress.Increment()) {
 						break;
 					}
+					LandeFen.Data.ArchiveDataSet.ArchiveSetRow archiveSet = null;
 					try {
 						string copyFilename = Path.GetFileName(file.FullPath);
-						if (!onlyNewData || archive.HasFile(CardManager.Key, copyFilename)) {
+						if (!onlyNewData || !archive.HasFile(CardManager.Key, copyFilename)) {
 							bool createNewArchiveRecord = false;
-							LandeFen.Data.ArchiveDataSet.ArchiveSetRow archiveSet =
-							   archiveResult.ArchiveSets.FindLastByTaskNameAndSeason(taskName, season);
+							archiveSet = archiveResult.ArchiveSets.FindLastByTaskNameAndSeason(taskName, season);
 							if (archiveSet != null) {
 								LandeFen.Data.ArchiveDataSet.DataFileRow[] dataFiles = archiveSet.GetDataFileRows();
 								int numDataFiles = 0;
@@ -224,6 +224,9 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting {
 						}
 					} catch (Exception e) {
 						logger.Error("Precision Planting Harvest Archive: " + e.Message);
+						if (archiveSet != null) {
+							archiveResult.AddArchiveSetMessage(archive, archiveSet.ArchiveSetKey, "", LandeFen.Data.ArchiveDataSet.MessageType.Warning, $"{file.Name} could not be archived: {e.Message}", "");
+						}
 					}
 				}
 			}

@@ -89,7 +89,7 @@ namespace TorraNor.LandeFen.CardManagers.Loup
 					{
 						foreach (var seFile in seFiles)
 						{
-							using (FileStream fs = new FileStream(seFile, FileMode.Open))
+							using (FileStream fs = new FileStream(seFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 							{
 								using (StreamReader reader = new StreamReader(fs, System.Text.Encoding.ASCII))
 								{
@@ -327,7 +327,7 @@ namespace TorraNor.LandeFen.CardManagers.Loup
 			PostProcessOpRegions(mpnFieldOps);
 			mpnHarvestFieldOpCleaner.FixHarvestFieldOps(mpnFieldOps);
 
-			if (mpnFieldOps?.GetAllOpRegions()?.Count() > 0)
+			if (mpnFieldOps?.GetAllOpRegions()?.Count() > 0 || errors.Count > 0)
 			{
 				yield return new mpnFieldOpsCardFileReadResult(this, cnt, mpnFieldOps, errors);
 			}

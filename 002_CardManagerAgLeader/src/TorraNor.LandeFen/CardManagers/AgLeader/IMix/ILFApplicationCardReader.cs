@@ -126,13 +126,13 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 
                   foreach (IfoFile file in _device.Files)
                   {
-                     var task = file.Properties["Task"]?.Value;
+                     var task = file.Properties["Task"]?.Value ?? string.Empty;
                      if (!task.ToLower().Contains("harvest"))
                      {
                         var fi = new FileInfo(file.FullPath);
                         var cardFile = new ILFApplicationCardFile(file.Key, fi, this);
                         cardFile.Season = file.Properties["Season"].Value;
-                        cardFile.Date = DateTime.Parse(file.Properties["Date"].Value);
+                        cardFile.Date = (file.Properties["Date"] != null && DateTime.TryParse(file.Properties["Date"].Value, out DateTime parsedDate)) ? parsedDate : fi.LastWriteTime;
                         cardFile.Task = file.Properties["Task"] != null ? file.Properties["Task"].Value : string.Empty;
                         foreach (IfoProperty property in file.Properties)
                         {
@@ -266,6 +266,10 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
                   catch (Exception ex)
                   {
                      _logger.Error("ILF Application Archive: " + ex.Message);
+                     if (archiveSet != null)
+                     {
+                        archiveResult.AddArchiveSetMessage(archive, archiveSet.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, $"{file.Name} could not be archived: {ex.Message}");
+                     }
                   }
                }
 
@@ -350,6 +354,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 
                foreach (var fodmFileKey in selectedFileKeys)
                {
+                  _device.Folder = Path.GetDirectoryName(Files.First(f => f.Key == fodmFileKey).FullPath);
                   foreach (IfoFile fodmFile in _device.Files)
                   {
                      fodmFile.Selected = fodmFile.Key.Equals(fodmFileKey);
@@ -454,7 +459,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeader
 
          mpnHarvestFieldOpCleaner.FixHarvestFieldOps(opRows);
 
-         if (opRows.GetAllOpRegions().Any())
+         if (opRows.GetAllOpRegions().Any() || errors.Any())
          {
             yield return new mpnFieldOpsCardFileReadResult(this, file, opRows, errors);
          }

@@ -77,7 +77,7 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                     !Directory.GetFiles(path, "*.shp", SearchOption.TopDirectoryOnly).Any())
                 {
                     Directory.CreateDirectory(path);
-                    ZipFile.ExtractToDirectory(dfoFile, path);
+                    ZipFile.ExtractToDirectory(dfoFile, path, true);
                 }
             }
 
@@ -252,6 +252,10 @@ namespace TorraNor.LandeFen.CardManagers.Deere
                 catch (Exception e)
                 {
                     _logger.Error($"Deere Field Operations Card Manager Archive: " + e.Message);
+                    if (archiveSet != null)
+                    {
+                        result.AddArchiveSetMessage(archive, archiveSet.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, $"{file.Name} could not be archived: {e.Message}", "");
+                    }
                     continue;
                 }
             }
