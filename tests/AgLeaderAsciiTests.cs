@@ -4,6 +4,7 @@ using System.Linq;
 using TorraNor.FieldOps;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.LandeFen.CardManagers.AgLeaderAscii;
+using TorraNor.LandeFen.Data;
 using Xunit;
 
 namespace TorraNor.LandeFen.Tests
@@ -47,6 +48,12 @@ namespace TorraNor.LandeFen.Tests
             mpnFieldOpsCardReader reader = Cards.Manager(ManagerName).GetFieldOpsCardReader(Cards.Copy("AgLeaderAscii"));
 
             Assert.Equal((2, 0), Cards.ArchiveTwice(reader, Cards.NewFolder()));
+
+            // files of the same name in two folders are both kept
+            string card = Cards.NewFolder(("yield.txt", Row15), ("Load2/yield.txt", Row15.Replace("Load 1", "Load 2")));
+            string archiveFolder = Cards.NewFolder();
+            Cards.Manager(ManagerName).GetFieldOpsCardReader(card).Archive(null, new ArchiveDataSet(archiveFolder), false, "test", null);
+            Assert.Equal(2, Directory.GetFiles(archiveFolder, "*.txt", SearchOption.AllDirectories).Length);
         }
 
         [Fact]

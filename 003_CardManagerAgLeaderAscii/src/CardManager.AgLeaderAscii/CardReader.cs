@@ -216,7 +216,8 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderAscii
 
                     if (File.Exists(possibility))
                     {
-                        string bestFit = Path.Combine(archiveSetRow.RawFolder, name + ".txt");
+                        string bestFit = Path.Combine(archiveSetRow.RawFolder, Path.ChangeExtension(Path.GetRelativePath(BaseFolder, possibility), ".txt"));
+                        Directory.CreateDirectory(Path.GetDirectoryName(bestFit));
                         File.Copy(possibility, bestFit, true);
                         size = (int)(new FileInfo(possibility).Length / 1024); //kb
                     }
