@@ -6,6 +6,7 @@ using AgLeader.VersaComponent.BaseTypes;
 using TorraNor.FieldOps;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.LandeFen.CardManagers.AgLeaderVersatile;
+using TorraNor.LandeFen.Data;
 using TorraNor.LandeFen.Host;
 using TorraNor.Resource.Data;
 using Xunit;
@@ -85,9 +86,16 @@ namespace TorraNor.LandeFen.Tests
         [Fact]
         public void ArchiveCopiesEachAgdataFileAndOnlyNewDataCopiesNothingTwice()
         {
-            mpnFieldOpsCardReader reader = Cards.Manager(ManagerName).GetFieldOpsCardReader(Cards.Copy("Versa"));
+            string card = Cards.Copy("Versa");
+            mpnFieldOpsCardReader reader = Cards.Manager(ManagerName).GetFieldOpsCardReader(card);
 
             Assert.Equal((2, 0), Cards.ArchiveTwice(reader, Cards.NewFolder()));
+
+            // files of the same name in two folders are both kept
+            File.Move(Path.Combine(card, "Harvest.agdata"), Path.Combine(card, "Application.agdata"));
+            string archiveFolder = Cards.NewFolder();
+            Cards.Manager(ManagerName).GetFieldOpsCardReader(card).Archive(null, new ArchiveDataSet(archiveFolder), false, "test", null);
+            Assert.Equal(2, Directory.GetFiles(archiveFolder, "*.agdata", SearchOption.AllDirectories).Length);
         }
 
         [Fact]

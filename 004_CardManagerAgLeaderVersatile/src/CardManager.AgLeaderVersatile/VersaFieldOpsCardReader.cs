@@ -197,7 +197,8 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                 }
                 var folder = archiveSet.RawFolder;
                 Directory.CreateDirectory(folder);
-                var copyTo = Path.Combine(folder, fileName);
+                var copyTo = Path.Combine(folder, Path.ChangeExtension(Path.GetRelativePath(BaseFolder, c.FullPath), null));
+                Directory.CreateDirectory(Path.GetDirectoryName(copyTo));
                 File.Copy(c.FullPath, copyTo + ".agdata", true);
                 alreadySeen.Add(c.FullPath);
                 archiveSet.AddFile(fileName, (int)(new FileInfo(c.FullPath).Length / 1024));
@@ -207,6 +208,8 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
           catch (Exception ex)
           {
             _logger.Error(ex.Message);
+            if (archiveSet != null)
+              results.AddArchiveSetMessage(archive, archiveSet.ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, $"{c.Name} could not be archived: {ex.Message}", "");
           }
         }
       }
