@@ -5,11 +5,12 @@ using Newtonsoft.Json.Linq;
 using TorraNor.GIS.DataProviders.Shapefile;
 using TorraNor.LandeFen.CardManager;
 using TorraNor.LandeFen.Host;
+using TorraNor.Utilities;
 using Xunit;
 
 namespace TorraNor.LandeFen.Tests
 {
-    /// <summary>The Precision Planting 20/20 setup writer on tests/data/Setup/setup.json: the SeedSense configuration, FieldView.json and a boundary shapefile per field.</summary>
+    /// <summary>The Precision Planting 20/20 setup writer on tests/data/Setup/setup.json: the SeedSense configuration, FieldView.json and a boundary shapefile per field; a field it leaves out is reported, as by the Climate setup writer.</summary>
     public class PPSetupTests
     {
         private static string Write()
@@ -31,6 +32,20 @@ namespace TorraNor.LandeFen.Tests
             var fields = (JArray)JObject.Parse(File.ReadAllText(Path.Combine(folder, "FieldView.json")))["fields"];
             Assert.Equal(new[] { "North 40", "Bottom" }, fields.Select(f => (string)f["name"]));
             Assert.StartsWith("POLYGON ((-93.624 42.03", (string)fields[0]["boundary"]);
+        }
+
+        [Fact]
+        public void AFieldLeftOutOfTheSetupFilesIsReported()
+        {
+            JObject json = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "Setup", "setup.json")));
+            json.SelectToken("$..fields[?(@.name == 'Bottom')].boundary").Parent.Remove();
+            Setup setup = Setup.Load(Path.Combine(Cards.NewFolder(("setup.json", json.ToString())), "setup.json"));
+
+            foreach (string manager in new[] { "Precision Planting 20/20 Setup Card Manager", "Climate Setup Card Manager" })
+            {
+                var diagnostics = setup.Publish(Cards.Manager(manager).GetCardWriter(Cards.NewFolder(), setup.Resources, setup.Products, new mpnVRAWriterConfiguration()));
+                Assert.Contains(diagnostics, d => d.Type == mpnDiagnosticType.Warning && d.Message.StartsWith("Field 'Bottom' was left out of the setup files"));
+            }
         }
 
         [Fact]

@@ -126,7 +126,7 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting
 
                     this.AddGrower( grower, workItem );
                     this.AddFarm( farm, workItem );
-                    this.AddField( field, fieldNumber, workItem );
+                    this.AddField( field, fieldNumber, workItem, diagnostics );
 
                     foreach ( var prescription in workItem.Prescriptions )
                     {
@@ -158,7 +158,7 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting
 
                         foreach ( mpnResourceDataSet.FieldRow field in _writer.ResourceDataSet.Field )
                         {
-                            AddField( field, fieldNumber, workItem );
+                            AddField( field, fieldNumber, workItem, diagnostics );
                         }
                     }
 
@@ -214,7 +214,7 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting
             if ( item != null ) item.FarmName = _farms[ farm.Key ].Name;
         }
 
-        private void AddField( mpnResourceDataSet.FieldRow field, int fieldNumber, mpnVRAWorkItem item )
+        private void AddField( mpnResourceDataSet.FieldRow field, int fieldNumber, mpnVRAWorkItem item, mpnDiagnostics diagnostics )
         {
             if ( ! _fields.Contains( field.Key ) )
             {
@@ -278,8 +278,10 @@ namespace TorraNor.LandeFen.CardManagers.PrecisionPlanting
                         }
                     }
                 }
-                catch
-                { }
+                catch ( Exception ex )
+                {
+                    diagnostics.Add( mpnDiagnosticType.Warning, $"Field '{field.Name}' was left out of the setup files: {ex.Message}" );
+                }
             }
 
             if ( item != null && _fields.Contains( item.DomainKey ) ) item.FieldName = _fields[ item.DomainKey ].Name;

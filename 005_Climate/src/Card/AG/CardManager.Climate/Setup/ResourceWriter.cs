@@ -152,7 +152,7 @@ namespace TorraNor.LandeFen.CardManagers.Climate
 
           AddGrower(business, workItem);
           AddFarm(farm, workItem);
-          AddField(field, fieldNumber, workItem);
+          AddField(field, fieldNumber, workItem, diagnostics);
 
           foreach (mpnVRAPrescription prx in workItem.Prescriptions)
           {
@@ -190,7 +190,7 @@ namespace TorraNor.LandeFen.CardManagers.Climate
             // Write the Fields
             foreach (mpnResourceDataSet.FieldRow field in this._writer.ResourceDataSet.Field)
             {
-              AddField(field, fieldNumber, workItem);
+              AddField(field, fieldNumber, workItem, diagnostics);
             }
           }
 
@@ -255,7 +255,7 @@ namespace TorraNor.LandeFen.CardManagers.Climate
       }
     }
 
-    private void AddField(mpnResourceDataSet.FieldRow field, int fieldNumber, mpnVRAWorkItem item)
+    private void AddField(mpnResourceDataSet.FieldRow field, int fieldNumber, mpnVRAWorkItem item, mpnDiagnostics diagnostics)
     {
       if (!this._fields.Contains(field.Key))
       {
@@ -322,7 +322,10 @@ namespace TorraNor.LandeFen.CardManagers.Climate
             }
           }
         }
-        catch { }
+        catch (Exception ex)
+        {
+          diagnostics.Add(mpnDiagnosticType.Warning, $"Field '{field.Name}' was left out of the setup files: {ex.Message}");
+        }
       }
 
       if (item != null)
