@@ -1,3 +1,4 @@
+using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -34,6 +35,7 @@ namespace TorraNor.LandeFen.Tests
             Assert.False(load.FCD[2].Mappable);
             Assert.Equal("Corn", load.ProductUses[0].Name);
             Assert.Equal(12.5 + 13.1 + 600, load.ProductUses[0].SrcQuantity, 6);
+            Assert.Equal(((1.5 + 1.6 + 1.5) * 9.0907, "m2"), (Math.Round(load.ProductUses[0].SrcArea, 9), load.ProductUses[0].SrcAreaUnit));
             Assert.Equal((1.5 + 1.6 + 1.5) * 9.0907 / 4046.8564224, load.Acres, 9);
 
             // a file of two loads: the first load's site without a position is not mappable either

@@ -203,7 +203,7 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderAscii
                     flowSv.SrcValue = region.FlowStats.WeightedAverage;
 
                     mpnProductUseRow productUse = operRow.ProductUses[0];
-                    productUse.SrcAreaUnit = "in2";
+                    productUse.SrcAreaUnit = "m2";
                     productUse.SrcQuantity = region.FlowStats.Sum;
                     productUse.Acres = mpnUOMConverter.ConvertUnits(region.FlowStats.Weight,
                                                                     mpnUnits.SquareMeters, mpnUnits.Acres);
