@@ -223,9 +223,9 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
             switch (product.ProductType)
             {
                 case TorraNor.LandeFen.CardManager.Exporter.ProductType.Fertilizer:
-                    return CNHV2ProductUsage.Seed;
+                    return CNHV2ProductUsage.ApplyFertilizer;
                 case TorraNor.LandeFen.CardManager.Exporter.ProductType.Pesticide:
-                    return CNHV2ProductUsage.LimingProduct;
+                    return CNHV2ProductUsage.PU_Chemical;
                 default:
                     return CNHV2ProductUsage.NotSet;
             }
