@@ -276,7 +276,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 
 		private void ArchiveCardFile(LogCardFile file, ArchiveDataSet archive, mpnArchiveSetList cardArchiveSetList, bool onlyNewData, string comment, int? cropYear, bool disableSplitting)
 		{
-			string fileKey = file.CNHFarm.SUID;
+			string fileKey = file.CNHFarm?.SUID ?? file.Key;
 			_logger.Debug("fileKey = " + fileKey);
 			if (onlyNewData && archive.HasFile(base.CardManager.Key, fileKey))
 			{
@@ -319,7 +319,8 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
 			}
 			string dstFrmDirectory = Path.Combine(dirFrmShare, fileKey + ".fmd");
 			Directory.CreateDirectory(dstFrmDirectory);
-			TorraNor.Utilities.IO.mpnDirectory.CopyDirectory(srcFrmDirectory, dstFrmDirectory, true, true);
+			if (Directory.Exists(srcFrmDirectory))
+				TorraNor.Utilities.IO.mpnDirectory.CopyDirectory(srcFrmDirectory, dstFrmDirectory, true, true);
 		}
 
 		protected virtual mpnCardFiles GetFileList(string rootFolder, bool breakOnAny)
