@@ -179,7 +179,7 @@ namespace TorraNor.LandeFen.CardManager
             {
                 if (!_maxDepth.HasValue)
                 {
-                    _maxDepth = Sections.Select(s => s.Depth).Max();
+                    _maxDepth = Sections.Select(s => s.Depth).DefaultIfEmpty().Max();
                 }
 
                 return _maxDepth.Value;
