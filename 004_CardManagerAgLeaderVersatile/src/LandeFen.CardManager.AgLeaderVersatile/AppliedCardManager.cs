@@ -72,9 +72,9 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
                 if (Directory.Exists(rootFolder))
                 {
                     var files = EnumerateValidFiles(BaseFolder, "*.agdata", SearchOption.AllDirectories);
-                    try
+                    foreach (var file in files)
                     {
-                        foreach (var file in files)
+                        try
                         {
                             var fileInfo = new FileInfo(file);
                             using var fs = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.Read);
@@ -119,10 +119,10 @@ namespace TorraNor.LandeFen.CardManagers.AgLeaderVersatile
 
                             fs.Close();
                         }
-                    }
-                    catch (Exception ex)
-                    {
-                        _logger.Error($"Error reading AgLeader Versatile Applied files: {ex.Message}", ex);
+                        catch (Exception ex)
+                        {
+                            _logger.Error($"Error reading AgLeader Versatile Applied files: {ex.Message}", ex);
+                        }
                     }
                 }
             }
