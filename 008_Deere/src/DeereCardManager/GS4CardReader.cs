@@ -109,6 +109,11 @@ namespace TorraNor.LandeFen.CardManagers.Deere
             catch (Exception exception)
             {
                 _logger.Error(exception.Message, exception);
+                if (archiveSets.Count > 0)
+                {
+                    result.ArchiveSets.AddRange(archiveSets);
+                    result.AddArchiveSetMessage(archive, archiveSets.Last().ArchiveSetKey, "", ArchiveDataSet.MessageType.Warning, $"Archiving stopped: {exception.Message}", "");
+                }
             }
 
             return result;
