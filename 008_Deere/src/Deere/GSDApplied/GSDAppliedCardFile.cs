@@ -321,9 +321,9 @@ namespace TorraNor.LandeFen.CardManagers.Deere.GSDApplication
         {
             mpnOpRegionRow opRegion = region.OpRegionRow;
 
+            opRegion.SrcName = region.OpRegionRow.Name;
             opRegion.Name = string.Empty;
             opRegion.Acres = 0;
-            opRegion.SrcName = region.OpRegionRow.Name;
             opRegion.MonitorBrand = "Deere";
             opRegion.MonitorModel = "GS1";
             opRegion.CardManagerRef = base.CardReader.CardManager.Key;

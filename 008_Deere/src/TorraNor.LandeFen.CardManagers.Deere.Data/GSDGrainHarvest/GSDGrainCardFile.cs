@@ -362,10 +362,10 @@ namespace TorraNor.LandeFen.CardManagers.Deere.GSDGrainHarvest
         private void PopulateOpRegion(mpnCardRegion region, mpnCardMachine machine)
         {
             var tmp = region.OpRegionRow;
+            tmp.SrcName = region.OpRegionRow.Name;
             tmp.Name = string.Empty;
 
             tmp.Acres = 0;
-            tmp.SrcName = region.OpRegionRow.Name;
 
             tmp.MonitorBrand = "Deere";
             tmp.MonitorModel = $@"GS1";
