@@ -165,7 +165,7 @@ namespace TorraNor.LandeFen.CardManagers.CNHVoyager2
                                 iTotalCounted++;
                             }
                             }   // end of for each sample in dataset                                      
-                        cardOpRegion.Acres = mpnUOMConverter.ConvertUnits(acres, mpnUnits.uomAcres, mpnUnits.uomHectares);
+                        cardOpRegion.Acres = mpnUOMConverter.ConvertUnits(acres, mpnUnits.SquareCentimeters, mpnUnits.uomAcres);
                         cardOpRegion.DateCreated = cardOpRegion.StartTime ?? DateTimeOffset.MinValue;
                         if (region.SensorValues != null)
                         {
